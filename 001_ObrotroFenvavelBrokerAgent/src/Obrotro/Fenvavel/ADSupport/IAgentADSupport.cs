@@ -1,0 +1,14 @@
+namespace Obrotro.Fenvavel.ADSupport
+{
+    using System.Security.Principal;
+
+    /// <summary>
+    /// Factory for directory lookup providers.
+    /// </summary>
+    public interface IAgentADSupport
+    {
+        IAgentADSupportProvider CreateProvider();
+
+        IAgentADSupportProvider CreateVdaRegistryBasedProvider();
+    }
+}

@@ -1,0 +1,48 @@
+using System;
+using System.Linq;
+using System.Runtime.CompilerServices;
+using System.Threading.Tasks;
+
+namespace Obrotro.Networking.WebSocket.Core
+{
+    /// <summary>
+    /// Raises an async event by calling every subscriber and awaiting them together.
+    /// </summary>
+    public static class AsyncEventHandlerExtension
+    {
+        [MethodImpl(MethodImplOptions.AggressiveInlining)]
+        public static Task InvokeAsync(this AsyncEventHandler<EventArgs> asyncEvent)
+        {
+            // A null event has no invocation list, so callers must check for subscribers first.
+            var drsDelegates = asyncEvent.GetInvocationList();
+
+            if (drsDelegates.Length == 1)
+            {
+                // A single handler's task is returned directly, which avoids the WhenAll
+                // allocation.
+                return ((AsyncEventHandler<EventArgs>)drsDelegates[0]).Invoke(EventArgs.Empty);
+            }
+            else
+            {
+                // All handlers start before any is awaited; the combined task faults if any of
+                // them faults.
+                return Task.WhenAll(drsDelegates.Select(drsDelegate => ((AsyncEventHandler<EventArgs>)drsDelegate).Invoke(EventArgs.Empty)));
+            }
+        }
+
+        [MethodImpl(MethodImplOptions.AggressiveInlining)]
+        public static Task InvokeAsync<TEventArgs>(this AsyncEventHandler<TEventArgs> asyncEvent, TEventArgs e)
+        {
+            var drsDelegates = asyncEvent.GetInvocationList();
+
+            if (drsDelegates.Length == 1)
+            {
+                return ((AsyncEventHandler<TEventArgs>)drsDelegates[0]).Invoke(e);
+            }
+            else
+            {
+                return Task.WhenAll(drsDelegates.Select(drsDelegate => ((AsyncEventHandler<TEventArgs>)drsDelegate).Invoke(e)));
+            }
+        }
+    }
+}

@@ -1,0 +1,27 @@
+using System;
+using System.Collections.Generic;
+
+namespace Obrotro.Networking.WebSocket.Hub
+{
+    /// <summary>
+    /// Virtual connections removed, with the revision number the change belongs to.
+    /// </summary>
+    public sealed class RpcHubVirtualConnectionsRemovedEventArgs : EventArgs
+    {
+        public RpcHubVirtualConnectionsRemovedEventArgs(IList<RpcHubConnection> rpcHubConnections, long revisionNumber)
+        {
+            Connections = rpcHubConnections;
+            RevisionNumber = revisionNumber;
+        }
+
+        public IList<RpcHubConnection> Connections
+        {
+            get;
+        }
+
+        public long RevisionNumber
+        {
+            get;
+        }
+    }
+}
