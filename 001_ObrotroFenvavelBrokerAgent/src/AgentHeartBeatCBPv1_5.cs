@@ -6,8 +6,6 @@ using System.Threading;
 using Obrotro.CloudServices.Utilities;
 using Obrotro.Fenvavel.BrokerAgent.Accessors;
 using Obrotro.Fenvavel.BrokerAgent.Cde.Events;
-using Obrotro.Fenvavel.BrokerAgent.Exceptions;
-using Obrotro.Fenvavel.BrokerAgent.Helpers;
 using Obrotro.Fenvavel.Protocol.Cbp;
 using Obrotro.Fenvavel.Protocol.Constants;
 using Obrotro.BrokerAgent.EventLog;

@@ -2,9 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using CancellationTokenSource = System.Threading.CancellationTokenSource;
-using Obrotro.Fenvavel.BrokerAgent.WorkerProxy;
 using System.Security.Cryptography.X509Certificates;
-using Obrotro.IcaTransports;
 
 
 namespace Obrotro.Fenvavel.BrokerAgent

@@ -1,8 +1,6 @@
 using Obrotro.Fenvavel.BrokerAgent.Cde.Events;
 using Obrotro.Fenvavel.Protocol.Cbp;
 using Obrotro.Fenvavel.Protocol.Constants;
-using Obrotro.Fenvavel.Protocol.Core;
-using Obrotro.Fenvavel.Protocol.Tracing;
 using Obrotro.Fenvavel.Protocol.Worker;
 using System;
 using System.Collections.Generic;

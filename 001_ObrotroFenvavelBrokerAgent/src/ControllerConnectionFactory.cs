@@ -5,7 +5,6 @@ using System.Threading;
 
 using Obrotro.Fenvavel.Protocol;
 using Obrotro.Fenvavel.Protocol.Cbp;
-using Obrotro.Fenvavel.Diagnostics.Tracing;
 using Obrotro.Networking.WebSocket.Rpc;
 using Obrotro.Networking.WebSocket.Hub;
 using Obrotro.Fenvavel.Protocol.Controller;

@@ -8,7 +8,6 @@ using System.Threading;
 using Obrotro.BrokerAgent.EventLog;
 using Obrotro.Fenvavel.BrokerAgent.Cde.Events;
 using Obrotro.Fenvavel.BrokerAgent.EventLogManagement;
-using Obrotro.Fenvavel.LoadBalancing;
 using Obrotro.Fenvavel.Protocol.Constants;
 
 namespace Obrotro.Fenvavel.BrokerAgent

@@ -2,7 +2,6 @@ namespace Obrotro.Fenvavel.BrokerAgent
 {
     using System;
 
-    using Obrotro.BrokerAgent.Trace;
     using Obrotro.Fenvavel.BrokerAgent.EventLogManagement;
     using Obrotro.Fenvavel.Protocol.Constants;
     using Obrotro.Fenvavel.BrokerAgent.Cde.Events;

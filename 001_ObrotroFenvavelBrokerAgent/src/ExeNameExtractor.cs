@@ -4,7 +4,6 @@ namespace Obrotro.Fenvavel.BrokerAgent
     using System.IO;
     using System.Linq;
     using System.Text.RegularExpressions;
-    using Obrotro.BrokerAgent.Trace;
 
     internal class ExeNameExtractor
     {

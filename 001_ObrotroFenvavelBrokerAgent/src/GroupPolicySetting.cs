@@ -3,7 +3,6 @@ namespace Obrotro.Fenvavel.BrokerAgent
     using System;
     using System.Globalization;
     using Obrotro.BrokerAgent.EventLog;
-    using Obrotro.BrokerAgent.Trace;
     using Obrotro.Fenvavel.BrokerAgent.EventLogManagement;
     using Obrotro.Fenvavel.BrokerAgent.Pal.Registry;
     using Microsoft.Win32;

@@ -6,7 +6,7 @@ using Obrotro.Fenvavel.BrokerAgentUtilities;
 using Obrotro.Fenvavel.Protocol.Cbp;
 using Obrotro.Fenvavel.Protocol.Constants;
 using Obrotro.GroupPolicy.Accessors;
-using PolicyUtilities;
+using static Obrotro.Fenvavel.BrokerAgent.PolicyUtilities;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;

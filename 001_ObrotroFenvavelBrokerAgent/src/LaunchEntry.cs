@@ -1,5 +1,4 @@
 using System;
-using Obrotro.Fenvavel.ControllerInterfaces;
 using Obrotro.Fenvavel.Protocol.Cbp;
 
 namespace Obrotro.Fenvavel.BrokerAgent

@@ -13,9 +13,7 @@ using System.Threading;
 using System.Xml;
 using System.Xml.XPath;
 
-using Obrotro.BrokerAgent.Component;
 using Obrotro.BrokerAgent.EventLog;
-using Obrotro.CloudServices.Log;
 using Obrotro.CloudServices.Utilities;
 using Obrotro.Fenvavel.LegacyCbp;
 using Obrotro.Fenvavel.Protocol.Cbp;

@@ -3,16 +3,10 @@ namespace Obrotro.Fenvavel.BrokerAgent
     using System;
     using System.Linq;
     using System.Collections.Generic;
-    using Obrotro.Fenvavel.BrokerAgent.Abstract;
-    using Obrotro.DaClient;
 
-    using Obrotro.Fenvavel.BrokerAgent.BrokeredSession;
-    using Obrotro.Fenvavel.BrokerAgent.Phobos;
     using Obrotro.Fenvavel.Protocol.Cbp;
     using Obrotro.Fenvavel.Protocol.Constants;
-    using Obrotro.MessageQueue;
     using PerfCounter = Obrotro.Fenvavel.BrokerAgent.Pal.PerfCounter;
-    using Obrotro.Fenvavel.BrokerAgent.Reaper;
 
     /// <summary>
     /// Tracks every session the agent reports on. For each session it keeps a history, forwards

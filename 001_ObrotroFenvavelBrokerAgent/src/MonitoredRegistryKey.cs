@@ -2,12 +2,8 @@ using System;
 using System.ComponentModel;
 using System.Security;
 using System.Threading;
-using Obrotro.CIS.Common.Windows;
 using Obrotro.Fenvavel.BrokerAgent.EventLogManagement;
 using Obrotro.Fenvavel.BrokerAgent.Pal.Registry;
-using Obrotro.Fenvavel.BrokerAgent.Utils;
-using Obrotro.FenvavelVersion;
-using Obrotro.Fenvavel.BrokerAgent.Pal.Registry.Factory;
 
 namespace Obrotro.Fenvavel.BrokerAgent
 {

@@ -14,7 +14,6 @@ using System.Xml;
 using System.Xml.Xsl;
 using System.Xml.XPath;
 using System.Text.RegularExpressions;
-using Obrotro.Fenvavel.Broker;
 using Obrotro.Fenvavel.BrokerAgent.Pal.Registry;
 using Microsoft.Win32;
 using System.Security.AccessControl;

@@ -4,7 +4,6 @@ using Obrotro.Fenvavel.FenvavelUtilities;
 using Obrotro.Fenvavel.Protocol.Cbp;
 using Obrotro.Fenvavel.Protocol.Controller;
 using Obrotro.CloudServices;
-using Obrotro.CloudServices.Diagnostics.Tracing;
 using Obrotro.CloudServices.Security.CCAuth.Net;
 using Obrotro.Xaxd.DistributedTracing;
 using Newtonsoft.Json;

@@ -7,13 +7,10 @@ namespace Obrotro.Fenvavel.BrokerAgent
     using System.Security.Principal;
     using System.Security.Cryptography;
     using Obrotro.Fenvavel.LegacyCbp;
-    using Obrotro.Fenvavel.Protocol.BrokerCore;
     using Obrotro.Fenvavel.Protocol.Cbp;
-    using Obrotro.Fenvavel.Protocol.Common;
     using Obrotro.Fenvavel.Protocol.Constants;
     using Obrotro.Fenvavel.Protocol.Controller;
     using Obrotro.Fenvavel.BrokerAgent.Cde.Events;
-    using Obrotro.LdLog.Core;
     using Obrotro.Networking.WebSocket.Rpc;
     
     /// <summary>

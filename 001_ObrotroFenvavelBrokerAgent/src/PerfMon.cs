@@ -1,4 +1,3 @@
-using Obrotro.Fenvavel.BrokerAgent.Pal.LocalDb;
 using Obrotro.Fenvavel.BrokerAgent.Pal.PerfCounter;
 using System;
 

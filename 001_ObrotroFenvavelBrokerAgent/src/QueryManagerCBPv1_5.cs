@@ -9,7 +9,6 @@ namespace Obrotro.Fenvavel.BrokerAgent
     using Protocol.Constants;
     using Protocol.Worker;
     using ShortcutDiscovery;
-    using Obrotro.Fenvavel.Utility.Trace;
 
     public class QueryManagerCBPv1_5 : IQueryAgent
     {

@@ -1,6 +1,5 @@
 using System;
 using System.Diagnostics;
-using Obrotro.Fenvavel.Capa.Common;
 using Obrotro.CloudServices.Utilities;
 using Obrotro.Xaxd.DistributedTracing;
 using Newtonsoft.Json;

@@ -1,15 +1,10 @@
-using Obrotro.CloudServices.Security.CCAuth.Managed;
 using System.Collections.Concurrent;
 using System.Net.Security;
 using System.Security.Authentication;
 using System.Security.Cryptography.X509Certificates;
-using Obrotro.IcaTransports.WebSocket;
-using Obrotro.IcaTransports;
 using System.Security.Principal;
 using System.Security.AccessControl;
 using System.IO.Pipes;
-using Obrotro.Orchestration.RepositorySDK.Lib.v1;
-using Obrotro.Orchestration.RepositorySDK.Xml.v1;
 
 namespace Obrotro.Fenvavel.BrokerAgent
 {

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
-using Obrotro.BrokerAgent.Trace;
 
 namespace Obrotro.Fenvavel.BrokerAgent
 {

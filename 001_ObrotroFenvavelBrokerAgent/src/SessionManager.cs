@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Obrotro.Common;
-using Obrotro.Common.Encryption;
 using Obrotro.Fenvavel.Protocol.Cbp;
 using Obrotro.Fenvavel.Protocol.Worker;
 using Obrotro.Fenvavel.Protocol.Constants;

@@ -29,6 +29,8 @@ namespace Obrotro.Fenvavel.BrokerAgent
     }
 }
 
+// An older copy of ISessionParametersAccessors: the one built is Accessors/LegacyAgentAccessors.cs.
+#if OLDER_SESSION_PARAMETERS_ACCESSORS
 namespace Obrotro.Fenvavel.BrokerAgent.Accessors
 {
     /// <summary>
@@ -144,3 +146,4 @@ namespace Obrotro.Fenvavel.BrokerAgent.Accessors
         bool AdjustHdxStartUpTimeLoadIndex(IList<LoadRuleIndex> loadBalancingPayload, int countChange);
     }
 }
+#endif

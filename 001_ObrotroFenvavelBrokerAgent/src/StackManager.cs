@@ -1,5 +1,4 @@
 using Obrotro.Diagnostics.Tracing;
-using Obrotro.StackControlCallback.Interop;
 using System;
 using System.Runtime.InteropServices;
 using System.Security.Principal;

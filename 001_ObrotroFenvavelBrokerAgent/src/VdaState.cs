@@ -1,11 +1,9 @@
 using System;
 using System.Globalization;
-using Obrotro.Fenvavel.Accessors;
 using Obrotro.Fenvavel.BrokerAgent.Accessors;
 using Obrotro.Fenvavel.Protocol.Cbp;
 using Obrotro.Fenvavel.BrokerAgent.Pal.Registry;
 using Obrotro.Fenvavel.BrokerAgent.WMI;
-using Obrotro.DesktopWorkerServices;
 using Obrotro.GroupPolicy.Accessors;
 
 namespace Obrotro.Fenvavel.BrokerAgent

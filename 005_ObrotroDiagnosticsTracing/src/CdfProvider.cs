@@ -38,6 +38,7 @@ namespace Obrotro.Diagnostics.Tracing
 
         // unit that handles persistence and logging:
         private static ICdfProviderBackend s_backend;
+        private static readonly object s_backendLock = new object();
 
         // log file provider flushed by the consumer thread while AutoFlush is on:
         private static LogFileProvider s_logFileProvider;
@@ -706,12 +707,12 @@ namespace Obrotro.Diagnostics.Tracing
         {
             // Instansiate provider based on TraceProvider.CdfShared.Type
             if (s_backend == null)
-                lock (CtxTraceListener.SyncRoot)
+                lock (s_backendLock)
                     if (s_backend == null)
                     {
                         Interlocked.Exchange(ref s_backend,
                             (ICdfProviderBackend)TraceProviderFactory.CreateProvider(BackendName,
-                                customSettings: null,
+                                moduleGuid: null,
                                 initCategoryFilter: (category) => { },
                                 changeCategoryFilter: (provider, category) => { },
                                 settingGetter: (context, key) =>

@@ -55,15 +55,15 @@ namespace Obrotro.Diagnostics.Tracing
                 }
                 // The outgoing listener is detached from the filter callback so it can no longer
                 // change this module's filter after being replaced.
-                if (s_provider != null && s_provider is GalretiaTraceListener)
+                if (s_provider != null && s_provider is CtxTraceListener)
                 {
-                    ((GalretiaTraceListener)s_provider).SetChangeCategoryFilterCallback(null);
+                    ((CtxTraceListener)s_provider).SetChangeCategoryFilterCallback(null);
                 }
-                // Only a GalretiaTraceListener is wired to push filter changes back; any other
+                // Only a CtxTraceListener is wired to push filter changes back; any other
                 // provider leaves the filter as it is.
-                if (value is GalretiaTraceListener)
+                if (value is CtxTraceListener)
                 {
-                    ((GalretiaTraceListener)value).SetChangeCategoryFilterCallback(ChangeCategoryFilter);
+                    ((CtxTraceListener)value).SetChangeCategoryFilterCallback(ChangeCategoryFilter);
                 }
                 s_provider = value;
             }

@@ -16,7 +16,7 @@ namespace Obrotro.Diagnostics.Tracing
       {
         foreach (TraceListener listener in Listeners)
         {
-          GalretiaTraceListener galretiaTraceListener = listener as GalretiaTraceListener;
+          CtxTraceListener galretiaTraceListener = listener as CtxTraceListener;
           if (galretiaTraceListener != null)
           {
             return galretiaTraceListener.ModuleGuid;
@@ -47,7 +47,7 @@ namespace Obrotro.Diagnostics.Tracing
 
       foreach (TraceListener listener in Listeners)
       {
-        GalretiaTraceListener galretiaTraceListener = listener as GalretiaTraceListener;
+        CtxTraceListener galretiaTraceListener = listener as CtxTraceListener;
         if (galretiaTraceListener != null)
         {
           galretiaTraceListener.SetChangeCategoryFilterCallback(ChangeCategoryFilter);

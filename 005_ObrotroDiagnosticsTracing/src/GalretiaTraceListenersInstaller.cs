@@ -11,7 +11,7 @@ namespace Obrotro.Diagnostics.Tracing {
     [System.CLSCompliant(false)]
     public class GalretiaTraceListenersInstaller : Installer {
         /// <exclude/>
-        private delegate void ActionToExecute(GalretiaTraceListener galretiaListener);
+        private delegate void ActionToExecute(CtxTraceListener galretiaListener);
 
         protected string AssemblyConfigFileName {
             get { return GetType().Assembly.Location + ".config"; }
@@ -100,7 +100,7 @@ namespace Obrotro.Diagnostics.Tracing {
             // The loop walks a copy, so removing entries from Trace.Listeners does not disturb the
             // iteration. ConsoleProvider instances stay hooked.
             for (var i = listeners.Length - 1; i >= 0; i--) {
-                var galretiaListener = listeners[i] as GalretiaTraceListener;
+                var galretiaListener = listeners[i] as CtxTraceListener;
                 if (galretiaListener != null && !(galretiaListener is ConsoleProvider)) {
                     // Dispose errors are swallowed so that the listener is still removed from
                     // Trace.Listeners.
@@ -132,7 +132,7 @@ namespace Obrotro.Diagnostics.Tracing {
             var listeners = new TraceListener[Trace.Listeners.Count];
             Trace.Listeners.CopyTo(listeners, 0);
             for (var i = listeners.Length - 1; i >= 0; i--) {
-                var galretiaListener = listeners[i] as GalretiaTraceListener;
+                var galretiaListener = listeners[i] as CtxTraceListener;
                 if (galretiaListener != null) {
                     // Enabled is only meaningful after initialization, so it must be initialized
                     // before it is checked.
@@ -290,7 +290,7 @@ namespace Obrotro.Diagnostics.Tracing {
                 var listeners = new TraceListener[Trace.Listeners.Count];
                 Trace.Listeners.CopyTo(listeners, 0);
                 for (var i = listeners.Length - 1; i >= 0; i--){
-                    var galretiaListener = listeners[i] as GalretiaTraceListener;
+                    var galretiaListener = listeners[i] as CtxTraceListener;
                     if (galretiaListener != null && !(galretiaListener is ConsoleProvider)) {
                         try {
                             galretiaListener.Dispose();
@@ -395,7 +395,7 @@ namespace Obrotro.Diagnostics.Tracing {
             }
         }
 
-        private static GalretiaTraceListener CreateGalretiaTaceListener(IInstallerLogger logger, XmlNode listenerNode, string name, Type type) {
+        private static CtxTraceListener CreateGalretiaTaceListener(IInstallerLogger logger, XmlNode listenerNode, string name, Type type) {
             
             logger.LogMessage();
             logger.LogMessage("{0}:", name);
@@ -414,7 +414,7 @@ namespace Obrotro.Diagnostics.Tracing {
             // not register the instance. Initialization then registers it under this name.
             traceListener.Name = name;
 
-            var galretiaListener = traceListener as GalretiaTraceListener;
+            var galretiaListener = traceListener as CtxTraceListener;
             if (galretiaListener != null) {
                 // Now set the rest of the supported attributes
                 var attributesToSet = galretiaListener.InternalGetSupportedAttributes();
@@ -438,7 +438,7 @@ namespace Obrotro.Diagnostics.Tracing {
                 logger.LogMessage("ModuleGuid={0}", galretiaListener.ModuleGuid);
                 return galretiaListener;
             }
-            // Listeners that are not GalretiaTraceListener are only created to check their type.
+            // Listeners that are not CtxTraceListener are only created to check their type.
             // They are disposed and null is returned, and Dispose errors are ignored.
             try{
                 traceListener.Dispose();

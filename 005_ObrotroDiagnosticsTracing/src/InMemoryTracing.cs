@@ -607,7 +607,7 @@ namespace Obrotro.Diagnostics.Tracing
         public int ThreadId;
 
         [MethodImplAttribute(MethodImplOptions.AggressiveInlining)]
-        internal void Load(ITraceProviderInfo provider, TraceCategory category, string message, object[] args)
+        internal void Load(ITraceProviderInfo provider, TraceCategory category, string message, object[] args = null)
         {
             Provider = provider;
             Category = category;
@@ -619,7 +619,7 @@ namespace Obrotro.Diagnostics.Tracing
         }
 
         [MethodImplAttribute(MethodImplOptions.AggressiveInlining)]
-        internal void Load(ITraceProviderInfo provider, TraceCategory category, TC traceContext, string message, object[] args)
+        internal void Load(ITraceProviderInfo provider, TraceCategory category, TC traceContext, string message, object[] args = null)
         {
             Provider = provider;
             Category = category;

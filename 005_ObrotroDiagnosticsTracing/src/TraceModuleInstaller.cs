@@ -101,9 +101,9 @@ namespace Obrotro.Diagnostics.Tracing
 
         public virtual void Install()
         {
-            // Only a GalretiaTraceListener registers or removes anything; for other providers
+            // Only a CtxTraceListener registers or removes anything; for other providers
             // install and uninstall do nothing.
-            GalretiaTraceListener? listener = m_traceModule.TraceProvider as GalretiaTraceListener;
+            CtxTraceListener? listener = m_traceModule.TraceProvider as CtxTraceListener;
 
             if (listener != null)
             {
@@ -113,7 +113,7 @@ namespace Obrotro.Diagnostics.Tracing
 
         public virtual void Uninstall()
         {
-            GalretiaTraceListener? listener = m_traceModule.TraceProvider as GalretiaTraceListener;
+            CtxTraceListener? listener = m_traceModule.TraceProvider as CtxTraceListener;
 
             if (listener != null)
             {

@@ -19,6 +19,7 @@ namespace Obrotro.Diagnostics.Tracing
         /// Values are distinct single bits, so categories combine with bitwise OR and are tested
         /// with AND.
         /// </summary>
+        Critical = 0x01,
         Error = 0x02,
         Warning = 0x04,
         Information = 0x08,
@@ -73,11 +74,6 @@ namespace Obrotro.Diagnostics.Tracing
     }
 
     public delegate void InitCategoryFilter(TraceCategoryIds category);
-
-    /// <summary>
-    /// The returned string is produced after a tracker stops.
-    /// </summary>
-    public delegate string PostStopAction(PerformanceTracker performanceTracker);
 
     public delegate string SettingGetter(SettingGetterContext context, string key);
 

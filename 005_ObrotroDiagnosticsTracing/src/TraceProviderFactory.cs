@@ -232,7 +232,7 @@ namespace Obrotro.Diagnostics.Tracing
             // ignores its new arguments and getter.
             if (CtxTraceListener.LookupInstance(moduleName, out tmp))
             {
-                return tmp;
+                return (ITraceProvider)tmp;
             }
 
             //  Switch logging or tracing target in order of source priority...
@@ -392,7 +392,7 @@ namespace Obrotro.Diagnostics.Tracing
                         // The replacement gets the same callback and initialization as the first
                         // instance.
                         candidateProvider.InitializeProvider(attributeSettingGetter, false);
-                        provider = candidateProvider;
+                        provider = (ITraceProvider)candidateProvider;
                     }
 
                     if (InMemoryTracing.Enabled)
@@ -497,7 +497,7 @@ namespace Obrotro.Diagnostics.Tracing
                 return s_externalProviderLoader(providerTypeString, moduleName);
             }
 
-            foreach (Type t in new Type[] { typeof(CdfProvider), typeof(CsvProvider), typeof(ConsoleProvider), typeof(LogFileProvider), typeof(SmsProvider), typeof(SplunkProvider), typeof(DebugProvider), typeof(NullProvider) })
+            foreach (Type t in new Type[] { typeof(CdfProvider), typeof(CsvProvider), typeof(ConsoleProvider), typeof(LogFileProvider), typeof(SmsProvider), typeof(SplunkProvider), typeof(DebugProvider), typeof(NullProvider), typeof(SystemdProvider) })
             {
                 // Matches either the short or the full type name, so "ConsoleProvider" and its
                 // full namespace-qualified name both work.

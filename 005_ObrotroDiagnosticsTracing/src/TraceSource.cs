@@ -11,7 +11,7 @@ namespace Obrotro.Diagnostics.Tracing
   {
     public string ModuleName { get { return Name; } }
     /// <summary>
-    /// Takes the module id from the first GalretiaTraceListener attached; with none, it is derived
+    /// Takes the module id from the first CtxTraceListener attached; with none, it is derived
     /// from the source name, so the same name always yields the same id.
     /// </summary>
     public string ModuleGuid
@@ -20,7 +20,7 @@ namespace Obrotro.Diagnostics.Tracing
       {
         foreach (TraceListener listener in Listeners)
         {
-          GalretiaTraceListener galretiaTraceListener = listener as GalretiaTraceListener;
+          CtxTraceListener galretiaTraceListener = listener as CtxTraceListener;
           if (galretiaTraceListener != null)
           {
             return galretiaTraceListener.ModuleGuid;
@@ -57,10 +57,10 @@ namespace Obrotro.Diagnostics.Tracing
 
       foreach (TraceListener listener in Listeners)
       {
-        GalretiaTraceListener galretiaTraceListener = listener as GalretiaTraceListener;
+        CtxTraceListener galretiaTraceListener = listener as CtxTraceListener;
         if (galretiaTraceListener != null)
         {
-          // Each GalretiaTraceListener can later narrow this source's filter at runtime through
+          // Each CtxTraceListener can later narrow this source's filter at runtime through
           // this callback.
           galretiaTraceListener.SetChangeCategoryFilterCallback(ChangeCategoryFilter);
         }

@@ -325,9 +325,7 @@ namespace Obrotro.Diagnostics.Tracing
             }
 
             var listener = new SystemdProvider(name);
-            var context = new SettingGetterContext(listener, null);
-            
-            listener.InitializeProvider(context, false);
+            listener.InitializeProvider((obj, key) => null, false);
 
             return listener;
         }
@@ -360,14 +358,14 @@ namespace Obrotro.Diagnostics.Tracing
 
         #region Protected internal methods
 
-        protected internal override CtxTraceListener InitializeProvider(SettingGetterContext context, bool isListener)
+        protected internal override CtxTraceListener InitializeProvider(SettingGetter settingGetter, bool isListener)
         {
-            if (context == null)
+            if (settingGetter == null)
             {
-                throw new ArgumentNullException("context");
+                throw new ArgumentNullException("settingGetter");
             }
 
-            base.InitializeProvider(context, isListener);
+            base.InitializeProvider(settingGetter, isListener);
 
             // The ident string is allocated in unmanaged memory and never freed. syslog keeps the
             // pointer and reads it on every later call, so it has to stay valid for as long as

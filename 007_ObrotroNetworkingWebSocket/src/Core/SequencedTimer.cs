@@ -18,7 +18,7 @@ namespace Obrotro.Networking.WebSocket.Core
         private DateTime m_longIntervalStart;
 
         private Task m_deferredSchedulerTask;
-        private Task m_checkConnectionsTask = Tasks.CompletedTask;
+        private Task m_checkConnectionsTask = Task.CompletedTask;
 
         private readonly string m_tcms;
 
@@ -58,7 +58,7 @@ namespace Obrotro.Networking.WebSocket.Core
 
         protected virtual async Task OnDispatchAsync(SequencedTimerEventArgs eventArgs)
         {
-            using (Log.Rpc.TraceEntryExit(m_tcms, "SequencedTimer.OnDispatchAsync"))
+            using (Log.Rpc.TraceEntryExit(new TC(m_tcms), "SequencedTimer.OnDispatchAsync"))
             {
                 // Copy taken so that an unsubscribe, or Dispose clearing the event, cannot null it
                 // between the check and the call.
@@ -77,7 +77,7 @@ namespace Obrotro.Networking.WebSocket.Core
                     // Errors raised after disposal are dropped without logging.
                     if (!IsDisposed)
                     {
-                        Log.Rpc.TraceError(m_tcms, "SequencedTimer.OnDispatchAsync - Error: {0}", ex);
+                        Log.Rpc.TraceError(new TC(m_tcms), "SequencedTimer.OnDispatchAsync - Error: {0}", ex);
                     }
                 }
             }
@@ -93,7 +93,7 @@ namespace Obrotro.Networking.WebSocket.Core
             {
                 if (IsDisposed)
                 {
-                    return Tasks.CompletedTask;
+                    return Task.CompletedTask;
                 }
 
                 // Cancel any currently pending tasks...
@@ -129,7 +129,7 @@ namespace Obrotro.Networking.WebSocket.Core
                 m_checkConnectionsTask = m_deferredSchedulerTask.ContinueWith(task1 => InternalDispatchAsync(), TaskScheduler.Default).Unwrap();
                 
                 var item = (IDeferredSchedulerWorkItem)m_deferredSchedulerTask.AsyncState;
-                Log.Core.TraceInformation(m_tcms, "SequencedTimer.ScheduleInAsync - Next run in {0} (at: {1})", delayBy, item.StartTime.ToLocalTime());
+                Log.Core.TraceInformation(new TC(m_tcms), "SequencedTimer.ScheduleInAsync - Next run in {0} (at: {1})", delayBy, item.StartTime.ToLocalTime());
 
                 return m_checkConnectionsTask;
             }
@@ -141,7 +141,7 @@ namespace Obrotro.Networking.WebSocket.Core
 
         private async Task InternalDispatchAsync()
         {
-            using (Log.Core.TraceEntryExit(m_tcms, "SequencedTimer.InternalDispatchAsync"))
+            using (Log.Core.TraceEntryExit(new TC(m_tcms), "SequencedTimer.InternalDispatchAsync"))
             {
                 // Set before anything can throw, so the finally block still re-arms after
                 // MaxInterval on failure.
@@ -195,7 +195,7 @@ namespace Obrotro.Networking.WebSocket.Core
                     // Rounded up to whole seconds, so 59.2s is reported as 60s.
                     maxTimeToNextLongIntervalRun = TimeSpan.FromSeconds(Math.Ceiling(maxTimeToNextLongIntervalRun.TotalSeconds));
 
-                    Log.Core.TraceVerbose(m_tcms, "SequencedTimer.InternalDispatchAsync - LongIntervalStart={0}, Elapsed={1}, NextInterval={2}, IsLongInterval={3}, MaxTimeToNextLongIntervalRun={4}", longIntervalStart, elapsedSinceLongIntervalStart, nextInterval, isLongInterval, maxTimeToNextLongIntervalRun);
+                    Log.Core.TraceVerbose(new TC(m_tcms), "SequencedTimer.InternalDispatchAsync - LongIntervalStart={0}, Elapsed={1}, NextInterval={2}, IsLongInterval={3}, MaxTimeToNextLongIntervalRun={4}", longIntervalStart, elapsedSinceLongIntervalStart, nextInterval, isLongInterval, maxTimeToNextLongIntervalRun);
 
                     var eventArgs = new SequencedTimerEventArgs(this, m_longIntervalStart, elapsedSinceLongIntervalStart, nextInterval, isLongInterval, maxTimeToNextLongIntervalRun);
                     await this.OnDispatchAsync(eventArgs).ConfigureAwait(continueOnCapturedContext: false);
@@ -213,14 +213,14 @@ namespace Obrotro.Networking.WebSocket.Core
                             nextInterval = TimeSpan.Zero;
                         }
 
-                        Log.Core.TraceVerbose(m_tcms, "SequencedTimer.InternalDispatchAsync - Adjusted NextInterval={0}", nextInterval);
+                        Log.Core.TraceVerbose(new TC(m_tcms), "SequencedTimer.InternalDispatchAsync - Adjusted NextInterval={0}", nextInterval);
                     }
                 }
                 catch (Exception ex)
                 {
                     if (!IsDisposed)
                     {
-                        Log.Core.TraceError(m_tcms, "SequencedTimer.InternalDispatchAsync - Error: {0}", ex);
+                        Log.Core.TraceError(new TC(m_tcms), "SequencedTimer.InternalDispatchAsync - Error: {0}", ex);
                     }
                 }
                 finally
@@ -236,7 +236,7 @@ namespace Obrotro.Networking.WebSocket.Core
                             m_checkConnectionsTask = m_deferredSchedulerTask.ContinueWith(task1 => InternalDispatchAsync(), TaskScheduler.Default).Unwrap();
 
                             var item = (IDeferredSchedulerWorkItem)m_deferredSchedulerTask.AsyncState;
-                            Log.Core.TraceInformation(m_tcms, "SequencedTimer.InternalDispatchAsync - Next run in {0} (at: {1})", nextInterval, item.StartTime.ToLocalTime());
+                            Log.Core.TraceInformation(new TC(m_tcms), "SequencedTimer.InternalDispatchAsync - Next run in {0} (at: {1})", nextInterval, item.StartTime.ToLocalTime());
                         }
                     }
                 }
@@ -295,7 +295,7 @@ namespace Obrotro.Networking.WebSocket.Core
                             }
                             catch (Exception ex)
                             {
-                                Log.Rpc.TraceError(m_tcms, "SequencedTimer.Dispose - Error: {0}", ex);
+                                Log.Rpc.TraceError(new TC(m_tcms), "SequencedTimer.Dispose - Error: {0}", ex);
                             }
                         }
                     }
@@ -315,14 +315,14 @@ namespace Obrotro.Networking.WebSocket.Core
                             }
                             catch (Exception ex)
                             {
-                                Log.Rpc.TraceError(m_tcms, "SequencedTimer.Dispose - Error: {0}", ex);
+                                Log.Rpc.TraceError(new TC(m_tcms), "SequencedTimer.Dispose - Error: {0}", ex);
                             }
                         }
                     }
                 }
                 catch (Exception ex)
                 {
-                    Log.Core.TraceError(m_tcms, "SequencedTimer.Dispose - Error: {0}", ex);
+                    Log.Core.TraceError(new TC(m_tcms), "SequencedTimer.Dispose - Error: {0}", ex);
                 }
 
                 try
@@ -332,7 +332,7 @@ namespace Obrotro.Networking.WebSocket.Core
                 }
                 catch (Exception ex)
                 {
-                    Log.Core.TraceError(m_tcms, "SequencedTimer.Dispose - Error: {0}", ex);
+                    Log.Core.TraceError(new TC(m_tcms), "SequencedTimer.Dispose - Error: {0}", ex);
                 }
             }
         }

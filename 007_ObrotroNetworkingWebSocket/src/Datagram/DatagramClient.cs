@@ -250,7 +250,7 @@ namespace Obrotro.Networking.WebSocket.Datagram
             lock (ThisLock)
             {
                 if (m_internalStopAsyncTask == null)
-                    return Tasks.CompletedTask;
+                    return Task.CompletedTask;
             }
             return Task.Run(() =>
             {
@@ -259,7 +259,7 @@ namespace Obrotro.Networking.WebSocket.Datagram
                     lock (ThisLock)
                     {
                         if (m_internalStopAsyncTask == null)
-                            return Tasks.CompletedTask;
+                            return Task.CompletedTask;
                         // A client-level DatagramReceived handler and a service supplied through
                         // the options cannot both be used.
                         if ((DatagramReceived != null) && (DatagramReceived.GetInvocationList().Length > 0) && (m_options.m_datagramService != null))
@@ -274,7 +274,7 @@ namespace Obrotro.Networking.WebSocket.Datagram
                         m_datagramService = m_options.m_datagramService ?? new DatagramService<DatagramClient>((c) => { return this; });
                         m_encoding = m_options.m_encoding ?? DatagramOptions.DefaultEncoding;
                     }
-                    return Tasks.CompletedTask;
+                    return Task.CompletedTask;
                 }
                 catch
                 {

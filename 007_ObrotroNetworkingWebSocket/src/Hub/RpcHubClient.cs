@@ -210,7 +210,7 @@ namespace Obrotro.Networking.WebSocket.Hub
       [SuppressMessage("Microsoft.Design", "CA1006:DoNotNestGenericTypesInMemberSignatures")]
       public virtual async Task StartClientAsync(string hostId, RpcHubGetUrisToConnectTo getUrisToConnectToAsync, RpcHubClientOptions options)
       {
-         using (Log.Hub.TraceEntryExit(m_tcms, "RpcHubClient.StartClientAsync"))
+         using (Log.Hub.TraceEntryExit(new TC(m_tcms), "RpcHubClient.StartClientAsync"))
          {
             if (hostId == null) { throw new ArgumentNullException("hostId"); }
             if (getUrisToConnectToAsync == null) { throw new ArgumentNullException("getUrisToConnectToAsync"); }
@@ -246,7 +246,7 @@ namespace Obrotro.Networking.WebSocket.Hub
             m_sequencedTimer = new SequencedTimer(m_options.CheckConnectionsIntervalSequencer ?? new FibonacciIntervalSequencer(), m_tcms);
             m_sequencedTimer.DispatchAsync += SequencedTimer_DispatchAsync;
 
-            Log.Hub.TraceInformation(m_tcms, "RpcHubClient.StartClientAsync - Scheduling timer run...");
+            Log.Hub.TraceInformation(new TC(m_tcms), "RpcHubClient.StartClientAsync - Scheduling timer run...");
             await m_sequencedTimer.ScheduleInAsync(TimeSpan.Zero, true, true).ConfigureAwait(false);
 
             NetworkChange.NetworkAddressChanged += NetworkChange_NetworkAddressChanged;
@@ -256,7 +256,7 @@ namespace Obrotro.Networking.WebSocket.Hub
       [SuppressMessage("Microsoft.Design", "CA1006:DoNotNestGenericTypesInMemberSignatures")]
       public virtual async Task StartGatewayClientAsync(string hostId, RpcHubGetUrisToConnectTo getUrisToConnectToAsync, RpcHubClientOptions options)
       {
-         using (Log.Hub.TraceEntryExit(m_tcms, "RpcHubClient.StartGatewayClientAsync"))
+         using (Log.Hub.TraceEntryExit(new TC(m_tcms), "RpcHubClient.StartGatewayClientAsync"))
          {
             // Set before StartClientAsync, because CreateInternalRpcClient reads it when choosing
             // the client type.
@@ -267,14 +267,14 @@ namespace Obrotro.Networking.WebSocket.Hub
             {
                // Gateway clients require BytesService to exchange protocol information.
                options.BytesEnabled = true;
-               Log.Hub.TraceWarning(m_tcms, "RpcHubClient.StartGatewayClientAsync - Coerced BytesEnabled = True because it's for Gateway client functionality.");
+               Log.Hub.TraceWarning(new TC(m_tcms), "RpcHubClient.StartGatewayClientAsync - Coerced BytesEnabled = True because it's for Gateway client functionality.");
             }
 
             // One base URI is enough: the sequential branch of the timer run stops after the first
             // success.
             if (options.MaxBaseUrisToConnectTo != 1)
             {
-               Log.Hub.TraceWarning(m_tcms, "Changing m_options.MaxBaseUrisToConnectTo to 1");
+               Log.Hub.TraceWarning(new TC(m_tcms), "Changing m_options.MaxBaseUrisToConnectTo to 1");
                options.MaxBaseUrisToConnectTo = 1;
             }
 
@@ -541,7 +541,7 @@ namespace Obrotro.Networking.WebSocket.Hub
       [SuppressMessage("Microsoft.Design", "CA1006:DoNotNestGenericTypesInMemberSignatures")]
       public async Task<IDictionary<RpcHubConnection, object>> ForEachConnectionAsync<TResult>(Func<RpcHubConnection, Task<TResult>> call, int maxDegreeOfParallelism = 0)
       {
-         using (Log.Hub.TraceEntryExit(m_tcms, "RpcHubClient.ForEachConnectionAsync"))
+         using (Log.Hub.TraceEntryExit(new TC(m_tcms), "RpcHubClient.ForEachConnectionAsync"))
          {
             // A value of 0 or less means eight per processor; 32 on 4 processors. Each result is
             // either the call's value or the Exception it threw.
@@ -559,9 +559,9 @@ namespace Obrotro.Networking.WebSocket.Hub
 
                   try
                   {
-                     Log.Hub.TraceInformation(m_tcms, "RpcHubClient.ForEachConnectionAsync - [HostId=\"{0}\", ConnectionId=\"{1}\"] Sending...", rpcHubConnection.HostId, rpcHubConnection.ConnectionId);
+                     Log.Hub.TraceInformation(new TC(m_tcms), "RpcHubClient.ForEachConnectionAsync - [HostId=\"{0}\", ConnectionId=\"{1}\"] Sending...", rpcHubConnection.HostId, rpcHubConnection.ConnectionId);
 
-                     using (Log.Hub.TracePerformance(m_tcms, "RpcHubClient.ForEachConnectionAsync - [HostId=\"{0}\", ConnectionId=\"{1}\"] Took: {{Elapsed}}", rpcHubConnection.HostId, rpcHubConnection.ConnectionId))
+                     using (Log.Hub.TracePerformance(new TC(m_tcms), "RpcHubClient.ForEachConnectionAsync - [HostId=\"{0}\", ConnectionId=\"{1}\"] Took: {{Elapsed}}", rpcHubConnection.HostId, rpcHubConnection.ConnectionId))
                      {
                         results.TryAdd(rpcHubConnection, await call(rpcHubConnection).ConfigureAwait(false));
                      }
@@ -571,7 +571,7 @@ namespace Obrotro.Networking.WebSocket.Hub
                      results.TryAdd(rpcHubConnection, e);
                      if (!IsDisposed)
                      {
-                        Log.Hub.TraceError(m_tcms, "RpcHubClient.ForEachConnectionAsync - [HostId=\"{0}\", ConnectionId=\"{1}\"] Error: {2}", rpcHubConnection.HostId, rpcHubConnection.ConnectionId, e);
+                        Log.Hub.TraceError(new TC(m_tcms), "RpcHubClient.ForEachConnectionAsync - [HostId=\"{0}\", ConnectionId=\"{1}\"] Error: {2}", rpcHubConnection.HostId, rpcHubConnection.ConnectionId, e);
                      }
                   }
                   finally
@@ -590,7 +590,7 @@ namespace Obrotro.Networking.WebSocket.Hub
       /// </summary>
       public void ForEachConnectionOneWay(Action<RpcHubConnection> call)
       {
-         using (Log.Hub.TraceEntryExit(m_tcms, "RpcHubClient.ForEachConnectionOneWay"))
+         using (Log.Hub.TraceEntryExit(new TC(m_tcms), "RpcHubClient.ForEachConnectionOneWay"))
          {
             foreach (var rpcHubConnection in m_connections)
             {
@@ -638,7 +638,7 @@ namespace Obrotro.Networking.WebSocket.Hub
       [SuppressMessage("Microsoft.Design", "CA1006:DoNotNestGenericTypesInMemberSignatures")]
       public async Task<IDictionary<RpcHubConnection, object>> MulticastPropertiesAsync(DynamicProperties properties, bool oneWay = true, int maxDegreeOfParallelism = 0)
       {
-         using (Log.Hub.TraceEntryExit(m_tcms, "RpcHubClient.MulticastPropertiesAsync"))
+         using (Log.Hub.TraceEntryExit(new TC(m_tcms), "RpcHubClient.MulticastPropertiesAsync"))
          {
             if (maxDegreeOfParallelism <= 0)
             {
@@ -653,9 +653,9 @@ namespace Obrotro.Networking.WebSocket.Hub
                   await semaphore.WaitAsync().ConfigureAwait(false);
                   try
                   {
-                     Log.Hub.TraceInformation(m_tcms, "RpcHubClient.MulticastPropertiesAsync - [HostId=\"{0}\", ConnectionId=\"{1}\"] Sending...", rpcHubConnection.HostId, rpcHubConnection.ConnectionId);
+                     Log.Hub.TraceInformation(new TC(m_tcms), "RpcHubClient.MulticastPropertiesAsync - [HostId=\"{0}\", ConnectionId=\"{1}\"] Sending...", rpcHubConnection.HostId, rpcHubConnection.ConnectionId);
 
-                     using (Log.Hub.TracePerformance(m_tcms, "RpcHubClient.MulticastPropertiesAsync - [HostId=\"{0}\", ConnectionId=\"{1}\"] Took: {{Elapsed}}", rpcHubConnection.HostId, rpcHubConnection.ConnectionId))
+                     using (Log.Hub.TracePerformance(new TC(m_tcms), "RpcHubClient.MulticastPropertiesAsync - [HostId=\"{0}\", ConnectionId=\"{1}\"] Took: {{Elapsed}}", rpcHubConnection.HostId, rpcHubConnection.ConnectionId))
                      {
                         var rpcHub = rpcHubConnection.Connection.GetProxy<IRpcHub>(rpcHubConnection.Connection.IsClient ? RpcHubServerServiceId : RpcHubClientServiceId);
 
@@ -675,7 +675,7 @@ namespace Obrotro.Networking.WebSocket.Hub
                      results.TryAdd(rpcHubConnection, e);
                      if (!IsDisposed)
                      {
-                        Log.Hub.TraceError(m_tcms, "RpcHubClient.MulticastPropertiesAsync - [HostId=\"{0}\", ConnectionId=\"{1}\"] Error: {2}", rpcHubConnection.HostId, rpcHubConnection.ConnectionId, e);
+                        Log.Hub.TraceError(new TC(m_tcms), "RpcHubClient.MulticastPropertiesAsync - [HostId=\"{0}\", ConnectionId=\"{1}\"] Error: {2}", rpcHubConnection.HostId, rpcHubConnection.ConnectionId, e);
                      }
                   }
                   finally
@@ -691,7 +691,7 @@ namespace Obrotro.Networking.WebSocket.Hub
 
       protected virtual async Task OnClientConnectingAsync(RpcHubClientConnectingEventArgs eventArgs)
       {
-         using (Log.Hub.TraceEntryExit(m_tcms, "RpcHubClient.OnClientConnectingAsync"))
+         using (Log.Hub.TraceEntryExit(new TC(m_tcms), "RpcHubClient.OnClientConnectingAsync"))
          {
             // Copied to a local so an unsubscribe between the null check and the call cannot cause
             // a null reference.
@@ -706,7 +706,7 @@ namespace Obrotro.Networking.WebSocket.Hub
                {
                   if (!IsDisposed)
                   {
-                     Log.Hub.TraceError(m_tcms, "RpcHubClient.OnClientConnectingAsync - Error: {0}", e);
+                     Log.Hub.TraceError(new TC(m_tcms), "RpcHubClient.OnClientConnectingAsync - Error: {0}", e);
                   }
                }
             }
@@ -715,7 +715,7 @@ namespace Obrotro.Networking.WebSocket.Hub
 
       protected virtual async Task OnClientConnectingFailedAsync(RpcHubClientConnectingFailedEventArgs eventArgs)
       {
-         using (Log.Hub.TraceEntryExit(m_tcms, "RpcHubClient.OnClientConnectingFailedAsync"))
+         using (Log.Hub.TraceEntryExit(new TC(m_tcms), "RpcHubClient.OnClientConnectingFailedAsync"))
          {
             var clientConnectingFailedAsync = ClientConnectingFailedAsync;
             if (clientConnectingFailedAsync != null)
@@ -728,7 +728,7 @@ namespace Obrotro.Networking.WebSocket.Hub
                {
                   if (!IsDisposed)
                   {
-                     Log.Hub.TraceError(m_tcms, "RpcHubClient.OnClientConnectingFailedAsync - Error: {0}", e);
+                     Log.Hub.TraceError(new TC(m_tcms), "RpcHubClient.OnClientConnectingFailedAsync - Error: {0}", e);
                   }
                }
             }
@@ -737,7 +737,7 @@ namespace Obrotro.Networking.WebSocket.Hub
 
       protected virtual async Task OnClientConnectionAcceptedAsync(RpcHubClientConnectionAcceptedEventArgs eventArgs)
       {
-         using (Log.Hub.TraceEntryExit(m_tcms, "RpcHubClient.OnClientConnectionAcceptedAsync"))
+         using (Log.Hub.TraceEntryExit(new TC(m_tcms), "RpcHubClient.OnClientConnectionAcceptedAsync"))
          {
             var clientConnectionAcceptedAsync = ClientConnectionAcceptedAsync;
             if (clientConnectionAcceptedAsync != null)
@@ -750,7 +750,7 @@ namespace Obrotro.Networking.WebSocket.Hub
                {
                   if (!IsDisposed)
                   {
-                     Log.Hub.TraceError(m_tcms, "RpcHubClient.OnClientConnectionAcceptedAsync - Error: {0}", e);
+                     Log.Hub.TraceError(new TC(m_tcms), "RpcHubClient.OnClientConnectionAcceptedAsync - Error: {0}", e);
                   }
                }
             }
@@ -759,16 +759,16 @@ namespace Obrotro.Networking.WebSocket.Hub
 
       protected virtual async Task OnClientConnectedAsync(RpcHubClientConnectedEventArgs eventArgs)
       {
-         using (Log.Hub.TraceEntryExit(m_tcms, "RpcHubClient.OnClientConnectedAsync"))
+         using (Log.Hub.TraceEntryExit(new TC(m_tcms), "RpcHubClient.OnClientConnectedAsync"))
          {
             // Each connection is listed in the log only up to 100 connections.
             if (m_connections.Length <= 100)
             {
-               Log.Hub.TraceVerbose(m_tcms, "RpcHubClient.OnClientConnectedAsync - {0} Connection(s): {1}", m_connections.Length, m_connections.Length > 0 ? ("\n{\n   " + string.Join(",\n   ", m_connections.Select(c => "[" + c.ToString() + "]")) + "\n}") : "{ }");
+               Log.Hub.TraceVerbose(new TC(m_tcms), "RpcHubClient.OnClientConnectedAsync - {0} Connection(s): {1}", m_connections.Length, m_connections.Length > 0 ? ("\n{\n   " + string.Join(",\n   ", m_connections.Select(c => "[" + c.ToString() + "]")) + "\n}") : "{ }");
             }
             else
             {
-               Log.Hub.TraceVerbose(m_tcms, "RpcHubClient.OnClientConnectedAsync - {0} Connection(s): {{ . . . }}", m_connections.Length);
+               Log.Hub.TraceVerbose(new TC(m_tcms), "RpcHubClient.OnClientConnectedAsync - {0} Connection(s): {{ . . . }}", m_connections.Length);
             }
 
             var clientConnectedAsync = ClientConnectedAsync;
@@ -782,7 +782,7 @@ namespace Obrotro.Networking.WebSocket.Hub
                {
                   if (!IsDisposed)
                   {
-                     Log.Hub.TraceError(m_tcms, "RpcHubClient.OnClientConnectedAsync - Error: {0}", e);
+                     Log.Hub.TraceError(new TC(m_tcms), "RpcHubClient.OnClientConnectedAsync - Error: {0}", e);
                   }
                }
             }
@@ -791,15 +791,15 @@ namespace Obrotro.Networking.WebSocket.Hub
 
       protected virtual async Task OnClientDisconnectedAsync(RpcHubClientDisconnectedEventArgs eventArgs)
       {
-         using (Log.Hub.TraceEntryExit(m_tcms, "RpcHubClient.OnClientDisconnectedAsync"))
+         using (Log.Hub.TraceEntryExit(new TC(m_tcms), "RpcHubClient.OnClientDisconnectedAsync"))
          {
             if (m_connections.Length <= 100)
             {
-               Log.Hub.TraceVerbose(m_tcms, "RpcHubClient.OnDisconnected - {0} Connection(s): {1}", m_connections.Length, m_connections.Length > 0 ? ("\n{\n   " + string.Join(",\n   ", m_connections.Select(c => "[" + c.ToString() + "]")) + "\n}") : "{ }");
+               Log.Hub.TraceVerbose(new TC(m_tcms), "RpcHubClient.OnDisconnected - {0} Connection(s): {1}", m_connections.Length, m_connections.Length > 0 ? ("\n{\n   " + string.Join(",\n   ", m_connections.Select(c => "[" + c.ToString() + "]")) + "\n}") : "{ }");
             }
             else
             {
-               Log.Hub.TraceVerbose(m_tcms, "RpcHubClient.OnDisconnected - {0} Connection(s): {{ . . . }}", m_connections.Length);
+               Log.Hub.TraceVerbose(new TC(m_tcms), "RpcHubClient.OnDisconnected - {0} Connection(s): {{ . . . }}", m_connections.Length);
             }
 
             var clientDisconnectedAsync = ClientDisconnectedAsync;
@@ -813,7 +813,7 @@ namespace Obrotro.Networking.WebSocket.Hub
                {
                   if (!IsDisposed)
                   {
-                     Log.Hub.TraceError(m_tcms, "RpcHubClient.OnClientDisconnectedAsync - Error: {0}", e);
+                     Log.Hub.TraceError(new TC(m_tcms), "RpcHubClient.OnClientDisconnectedAsync - Error: {0}", e);
                   }
                }
             }
@@ -826,7 +826,7 @@ namespace Obrotro.Networking.WebSocket.Hub
       /// </summary>
       protected virtual async Task<DynamicProperties> OnClientPropertiesReceivedAsync(RpcHubConnection from, DynamicProperties properties, PropertiesReceivedScenario scenario)
       {
-         using (Log.Hub.TraceEntryExit(m_tcms, "RpcHubClient.OnClientPropertiesReceivedAsync"))
+         using (Log.Hub.TraceEntryExit(new TC(m_tcms), "RpcHubClient.OnClientPropertiesReceivedAsync"))
          {
             var clientPropertiesReceivedAsync = ClientPropertiesReceivedAsync;
             if (clientPropertiesReceivedAsync != null)
@@ -843,7 +843,7 @@ namespace Obrotro.Networking.WebSocket.Hub
 
       protected virtual async Task OnPropertiesReceivedOneWayAsync(RpcHubConnection from, DynamicProperties properties, PropertiesReceivedScenario scenario)
       {
-         using (Log.Hub.TraceEntryExit(m_tcms, "RpcHubClient.OnPropertiesReceivedOneWayAsync"))
+         using (Log.Hub.TraceEntryExit(new TC(m_tcms), "RpcHubClient.OnPropertiesReceivedOneWayAsync"))
          {
             var clientPropertiesReceivedAsync = ClientPropertiesReceivedAsync;
             if (clientPropertiesReceivedAsync != null)
@@ -857,7 +857,7 @@ namespace Obrotro.Networking.WebSocket.Hub
                {
                   if (!IsDisposed)
                   {
-                     Log.Hub.TraceError(m_tcms, "RpcHubClient.OnPropertiesReceivedOneWayAsync - Error: {0}", e);
+                     Log.Hub.TraceError(new TC(m_tcms), "RpcHubClient.OnPropertiesReceivedOneWayAsync - Error: {0}", e);
                   }
                }
             }
@@ -866,7 +866,7 @@ namespace Obrotro.Networking.WebSocket.Hub
 
       protected virtual async Task OnServersListReceivedAsync(RpcHubServersListReceivedEventArgs eventArgs)
       {
-         using (Log.Hub.TraceEntryExit(m_tcms, "RpcHubClient.OnServersListReceivedAsync"))
+         using (Log.Hub.TraceEntryExit(new TC(m_tcms), "RpcHubClient.OnServersListReceivedAsync"))
          {
             var serversListReceivedAsync = ServersListReceivedAsync;
             if (serversListReceivedAsync != null)
@@ -879,7 +879,7 @@ namespace Obrotro.Networking.WebSocket.Hub
                {
                   if (!IsDisposed)
                   {
-                     Log.Hub.TraceError(m_tcms, "RpcHubClient.OnServersListReceivedAsync - Error: {0}", e);
+                     Log.Hub.TraceError(new TC(m_tcms), "RpcHubClient.OnServersListReceivedAsync - Error: {0}", e);
                   }
                }
             }
@@ -928,7 +928,7 @@ namespace Obrotro.Networking.WebSocket.Hub
       [SuppressMessage("Microsoft.Reliability", "CA2000:Dispose objects before losing scope")]
       protected virtual Task BeforeStartAsync()
       {
-         using (Log.Hub.TraceEntryExit(m_tcms, "RpcHubClient.BeforeStartAsync"))
+         using (Log.Hub.TraceEntryExit(new TC(m_tcms), "RpcHubClient.BeforeStartAsync"))
          {
             // Need to check first because it behaves this way:
             // Setting it to the same value changes the BytesService ref.
@@ -985,7 +985,7 @@ namespace Obrotro.Networking.WebSocket.Hub
                m_rpcOptions.CreateDefaultEncodersFactory(m_options.UseJsonEncoding, m_options.CompressionLevel);
             }
 
-            return Tasks.CompletedTask;
+            return Task.CompletedTask;
          }
       }
 
@@ -1002,7 +1002,7 @@ namespace Obrotro.Networking.WebSocket.Hub
             {
                if (!IsDisposed)
                {
-                  Log.Hub.TraceError(m_tcms, "RpcHubClient.OnBytesReceived - Error: {0}", e);
+                  Log.Hub.TraceError(new TC(m_tcms), "RpcHubClient.OnBytesReceived - Error: {0}", e);
                }
             }
          }
@@ -1010,7 +1010,7 @@ namespace Obrotro.Networking.WebSocket.Hub
 
       private async Task RpcClient_ClientConnectingAsync(RpcClientConnectedEventArgs eventArgs)
       {
-         using (Log.Hub.TraceEntryExit(m_tcms, "RpcHubClient.RpcClient_ClientConnectingAsync"))
+         using (Log.Hub.TraceEntryExit(new TC(m_tcms), "RpcHubClient.RpcClient_ClientConnectingAsync"))
          {
             try
             {
@@ -1019,7 +1019,7 @@ namespace Obrotro.Networking.WebSocket.Hub
                var rpcHubConnection = new RpcHubConnection(this, eventArgs.Connection, serverAcceptData.HostId, eventArgs.RequestUri, (DynamicProperties)serverAcceptData.ConnectionProperties);
 
                eventArgs.Connection.Tag = rpcHubConnection;
-               Log.Hub.TraceInformation(m_tcms, "RpcHubClient.RpcClient_ClientConnectingAsync - [HostId=\"{0}\", ConnectionId=\"{1}\", Uri=\"{2}\"]", rpcHubConnection.HostId, rpcHubConnection.ConnectionId, rpcHubConnection.RequestUri);
+               Log.Hub.TraceInformation(new TC(m_tcms), "RpcHubClient.RpcClient_ClientConnectingAsync - [HostId=\"{0}\", ConnectionId=\"{1}\", Uri=\"{2}\"]", rpcHubConnection.HostId, rpcHubConnection.ConnectionId, rpcHubConnection.RequestUri);
 
                long connectionsRevision;
                string replacedConnectionId;
@@ -1038,7 +1038,7 @@ namespace Obrotro.Networking.WebSocket.Hub
                      connectionsRevision = ++m_connectionsRevision;
                      existingRpcHubConnection.MarkAsReplaced(rpcHubConnection.ConnectionId, connectionsRevision);
                      replacedConnectionId = existingRpcHubConnection.ConnectionId;
-                     Log.Hub.TraceWarning(m_tcms, "RpcHubClient.RpcClient_ClientConnectingAsync - Existing connection found for HostId \"{0}\": [ConnectionId=\"{1}\"] being replaced by: [ConnectionId=\"{2}\"] ConnectionsRevision={3}", rpcHubConnection.HostId, replacedConnectionId, rpcHubConnection.ConnectionId, connectionsRevision);
+                     Log.Hub.TraceWarning(new TC(m_tcms), "RpcHubClient.RpcClient_ClientConnectingAsync - Existing connection found for HostId \"{0}\": [ConnectionId=\"{1}\"] being replaced by: [ConnectionId=\"{2}\"] ConnectionsRevision={3}", rpcHubConnection.HostId, replacedConnectionId, rpcHubConnection.ConnectionId, connectionsRevision);
 #pragma warning disable 4014
                      // The old connection is closed on the thread pool, so the map lock is not
                      // held during a network close. The continuation observes the task's exception
@@ -1054,7 +1054,7 @@ namespace Obrotro.Networking.WebSocket.Hub
                         {
                            if (!IsDisposed)
                            {
-                              Log.Hub.TraceError(m_tcms, "RpcHubClient.RpcClient_ClientConnectingAsync - Error attempting to disconnect [{0}]:{1}{2}", existingRpcHubConnection, Environment.NewLine, e);
+                              Log.Hub.TraceError(new TC(m_tcms), "RpcHubClient.RpcClient_ClientConnectingAsync - Error attempting to disconnect [{0}]:{1}{2}", existingRpcHubConnection, Environment.NewLine, e);
                            }
                         }
                      }, TaskScheduler.Default);
@@ -1095,7 +1095,7 @@ namespace Obrotro.Networking.WebSocket.Hub
             {
                if (!IsDisposed)
                {
-                  Log.Hub.TraceError(m_tcms, "RpcHubClient.RpcClient_ClientConnectingAsync - Error: {0}", e);
+                  Log.Hub.TraceError(new TC(m_tcms), "RpcHubClient.RpcClient_ClientConnectingAsync - Error: {0}", e);
                }
             }
          }
@@ -1103,7 +1103,7 @@ namespace Obrotro.Networking.WebSocket.Hub
 
       private async Task RpcClient_ClientDisconnectedAsync(RpcClientDisconnectedEventArgs eventArgs)
       {
-         using (Log.Hub.TraceEntryExit(m_tcms, "RpcHubClient.RpcClient_ClientDisconnectedAsync - [ConnectionId=\"{0}\"]", eventArgs.Connection.ConnectionId))
+         using (Log.Hub.TraceEntryExit(new TC(m_tcms), "RpcHubClient.RpcClient_ClientDisconnectedAsync - [ConnectionId=\"{0}\"]", eventArgs.Connection.ConnectionId))
          {
             long connectionsRevision;
             try
@@ -1139,11 +1139,11 @@ namespace Obrotro.Networking.WebSocket.Hub
 
                         if (virtualConnections.Length <= 100)
                         {
-                           Log.Hub.TraceVerbose(m_tcms, "RpcHubServer.RpcClient_ClientDisconnectedAsync - [ConnectionId=\"{0}\"] Updating self: [{1}] with Removed: {2} Connection(s): {3},\nConnectionsRevision={4}", rpcHubConnection.ConnectionId, this, virtualConnections.Length, "\n{\n   " + string.Join(",\n   ", virtualConnections.Select(c => "[" + c + "]")) + "\n}", connectionsRevision);
+                           Log.Hub.TraceVerbose(new TC(m_tcms), "RpcHubServer.RpcClient_ClientDisconnectedAsync - [ConnectionId=\"{0}\"] Updating self: [{1}] with Removed: {2} Connection(s): {3},\nConnectionsRevision={4}", rpcHubConnection.ConnectionId, this, virtualConnections.Length, "\n{\n   " + string.Join(",\n   ", virtualConnections.Select(c => "[" + c + "]")) + "\n}", connectionsRevision);
                         }
                         else
                         {
-                           Log.Hub.TraceVerbose(m_tcms, "RpcHubServer.RpcClient_ClientDisconnectedAsync - [ConnectionId=\"{0}\"] Updating self: [{1}] with Removed: {2} Connection(s), ConnectionsRevision={3}", rpcHubConnection.ConnectionId, this, virtualConnections.Length, connectionsRevision);
+                           Log.Hub.TraceVerbose(new TC(m_tcms), "RpcHubServer.RpcClient_ClientDisconnectedAsync - [ConnectionId=\"{0}\"] Updating self: [{1}] with Removed: {2} Connection(s), ConnectionsRevision={3}", rpcHubConnection.ConnectionId, this, virtualConnections.Length, connectionsRevision);
                         }
 
                         UpdateVirtualConnections(m_rpcClient, true, rpcHubConnection, request);
@@ -1155,7 +1155,7 @@ namespace Obrotro.Networking.WebSocket.Hub
                   connectionsRevision = rpcHubConnection.GetConnectionsRevision();
                }
 
-               Log.Hub.TraceInformation(m_tcms, "RpcHubClient.RpcClient_ClientDisconnectedAsync - [ConnectionId=\"{0}\", HostId=\"{1}\", Uri=\"{2}\"], ConnectionsRevision={3}{4}", rpcHubConnection.ConnectionId, rpcHubConnection.HostId, rpcHubConnection.RequestUri, connectionsRevision, eventArgs.ExceptionCaught == null ? string.Empty : (" caused by: " + Environment.NewLine + eventArgs.ExceptionCaught.GetBaseException().Message));
+               Log.Hub.TraceInformation(new TC(m_tcms), "RpcHubClient.RpcClient_ClientDisconnectedAsync - [ConnectionId=\"{0}\", HostId=\"{1}\", Uri=\"{2}\"], ConnectionsRevision={3}{4}", rpcHubConnection.ConnectionId, rpcHubConnection.HostId, rpcHubConnection.RequestUri, connectionsRevision, eventArgs.ExceptionCaught == null ? string.Empty : (" caused by: " + Environment.NewLine + eventArgs.ExceptionCaught.GetBaseException().Message));
 
                var rpcHubClientDisconnectedEventArgs = new RpcHubClientDisconnectedEventArgs(rpcHubConnection, connectionsRevision, eventArgs.ExceptionCaught);
 
@@ -1181,7 +1181,7 @@ namespace Obrotro.Networking.WebSocket.Hub
                {
                   if (m_sequencedTimer != null)
                   {
-                     Log.Hub.TraceInformation(m_tcms, "RpcHubClient.RpcClient_ClientDisconnectedAsync - [ConnectionId=\"{0}\"] Scheduling timer run in {1} seconds...", rpcHubConnection.ConnectionId, rpcHubClientDisconnectedEventArgs.ScheduleReconnectIn.TotalSeconds);
+                     Log.Hub.TraceInformation(new TC(m_tcms), "RpcHubClient.RpcClient_ClientDisconnectedAsync - [ConnectionId=\"{0}\"] Scheduling timer run in {1} seconds...", rpcHubConnection.ConnectionId, rpcHubClientDisconnectedEventArgs.ScheduleReconnectIn.TotalSeconds);
 #pragma warning disable 4014
                      Task.Run(() => m_sequencedTimer.ScheduleInAsync(rpcHubClientDisconnectedEventArgs.ScheduleReconnectIn, true, true));
 #pragma warning restore 4014
@@ -1192,7 +1192,7 @@ namespace Obrotro.Networking.WebSocket.Hub
             {
                if (!IsDisposed)
                {
-                  Log.Hub.TraceError(m_tcms, "RpcHubClient.RpcClient_ClientDisconnectedAsync - Error: {0}", e);
+                  Log.Hub.TraceError(new TC(m_tcms), "RpcHubClient.RpcClient_ClientDisconnectedAsync - Error: {0}", e);
                }
             }
          }
@@ -1207,7 +1207,7 @@ namespace Obrotro.Networking.WebSocket.Hub
       /// </summary>
       private async Task SequencedTimer_DispatchAsync(SequencedTimerEventArgs e)
       {
-         using (Log.Hub.TraceEntryExit(m_tcms, "RpcHubClient.SequencedTimer_DispatchAsync"))
+         using (Log.Hub.TraceEntryExit(new TC(m_tcms), "RpcHubClient.SequencedTimer_DispatchAsync"))
          {
             int deltaRequestConnections = 0;
             int connectedCount = 0, failedCount = 0;
@@ -1263,7 +1263,7 @@ namespace Obrotro.Networking.WebSocket.Hub
                      m_lastRunHadFailures = true;
                      if (!IsDisposed)
                      {
-                        Log.Hub.TraceError(m_tcms, "RpcHubClient.SequencedTimer_DispatchAsync - Error getting uris to connect to: {0}", ex);
+                        Log.Hub.TraceError(new TC(m_tcms), "RpcHubClient.SequencedTimer_DispatchAsync - Error getting uris to connect to: {0}", ex);
                      }
                      // A failed URI fetch leaves m_lastRunHadFailures set and skips the rest of
                      // the run. No connection counts change, so the finally block logs "No
@@ -1273,7 +1273,7 @@ namespace Obrotro.Networking.WebSocket.Hub
 
                   if (uris == null || uris.Length == 0)
                   {
-                     Log.Hub.TraceInformation(m_tcms, "RpcHubClient.SequencedTimer_DispatchAsync - No uris to connect to");
+                     Log.Hub.TraceInformation(new TC(m_tcms), "RpcHubClient.SequencedTimer_DispatchAsync - No uris to connect to");
 
                      // An empty or null URI list ends the run without touching
                      // m_lastRunHadFailures.
@@ -1295,7 +1295,7 @@ namespace Obrotro.Networking.WebSocket.Hub
                                    "RpcHubClient.SequencedTimer_DispatchAsync - {0} uri(s): {{" + Environment.NewLine + "   {1}" + Environment.NewLine + "}}",
                                    uris.Length, string.Join("," + Environment.NewLine + "   ",
                                                             from uri in uris select "\"" + uri + "\""));
-                  Log.Hub.TraceVerbose(m_tcms, textToLog);
+                  Log.Hub.TraceVerbose(new TC(m_tcms), textToLog);
 
                   // This comparison ignores case, while m_connectionsByHostId compares HostIds
                   // ordinally.
@@ -1341,11 +1341,11 @@ namespace Obrotro.Networking.WebSocket.Hub
                                  try
                                  {
                                     Log.Hub.TraceInformation(
-                                       m_tcms, "RpcHubClient.SequencedTimer_DispatchAsync - [Uri=\"{0}\"] Connecting...",
+                                       new TC(m_tcms), "RpcHubClient.SequencedTimer_DispatchAsync - [Uri=\"{0}\"] Connecting...",
                                        uriInfo.Uri);
 
                                     using (Log.Hub.TracePerformance(
-                                       m_tcms,
+                                       new TC(m_tcms),
                                        "RpcHubClient.SequencedTimer_DispatchAsync - [Uri=\"{0}\"] Took: {{Elapsed}}", uriInfo.Uri))
                                     {
                                        var connectOptions = new ConnectOptions { Proxy = m_defaultWebProxy, TraceExceptions = false }
@@ -1365,7 +1365,7 @@ namespace Obrotro.Networking.WebSocket.Hub
                                        if (rpcHubClientConnectingEventArgs.Skip)
                                        {
                                           Log.Hub.TraceInformation(
-                                             m_tcms, "RpcHubClient.SequencedTimer_DispatchAsync - Event handler requested to SKIP connection: [Uri=\"{0}\"]",
+                                             new TC(m_tcms), "RpcHubClient.SequencedTimer_DispatchAsync - Event handler requested to SKIP connection: [Uri=\"{0}\"]",
                                              uriInfo.Uri);
                                        }
                                        else
@@ -1399,7 +1399,7 @@ namespace Obrotro.Networking.WebSocket.Hub
                                     if (!IsDisposed)
                                     {
                                        Log.Hub.TraceError(
-                                          m_tcms,
+                                          new TC(m_tcms),
                                           "RpcHubClient.SequencedTimer_DispatchAsync - [Uri=\"{0}\"] Error: {1}",
                                           uriInfo.Uri, ex);
                                     }
@@ -1420,11 +1420,11 @@ namespace Obrotro.Networking.WebSocket.Hub
                            try
                            {
                               Log.Hub.TraceInformation(
-                                 m_tcms, "RpcHubClient.SequencedTimer_DispatchAsync - [Uri=\"{0}\"] Connecting...",
+                                 new TC(m_tcms), "RpcHubClient.SequencedTimer_DispatchAsync - [Uri=\"{0}\"] Connecting...",
                                  uriInfo.Uri);
 
                               using (Log.Hub.TracePerformance(
-                                 m_tcms,
+                                 new TC(m_tcms),
                                  "RpcHubClient.SequencedTimer_DispatchAsync - [Uri=\"{0}\"] Took: {{Elapsed}}", uriInfo.Uri))
                               {
                                  var connectOptions = new ConnectOptions { Proxy = m_defaultWebProxy, TraceExceptions = false }
@@ -1443,7 +1443,7 @@ namespace Obrotro.Networking.WebSocket.Hub
                                  if (rpcHubClientConnectingEventArgs.Skip)
                                  {
                                     Log.Hub.TraceInformation(
-                                       m_tcms, "RpcHubClient.SequencedTimer_DispatchAsync - Event handler requested to SKIP connection: [Uri=\"{0}\"]",
+                                       new TC(m_tcms), "RpcHubClient.SequencedTimer_DispatchAsync - Event handler requested to SKIP connection: [Uri=\"{0}\"]",
                                        uriInfo.Uri);
                                     continue;
                                  }
@@ -1477,7 +1477,7 @@ namespace Obrotro.Networking.WebSocket.Hub
                               if (!IsDisposed)
                               {
                                  Log.Hub.TraceError(
-                                    m_tcms,
+                                    new TC(m_tcms),
                                     "RpcHubClient.SequencedTimer_DispatchAsync - [Uri=\"{0}\"] Error: {1}",
                                     uriInfo.Uri, ex);
                               }
@@ -1524,7 +1524,7 @@ namespace Obrotro.Networking.WebSocket.Hub
                                              item.Key, item.Value)));
 
 
-                     Log.Hub.TraceInformation(m_tcms, textToLogNew);
+                     Log.Hub.TraceInformation(new TC(m_tcms), textToLogNew);
 
                      using (var dispatchSemaphoreForServersList = new SemaphoreSlim(Environment.ProcessorCount * 8))
                      {
@@ -1535,12 +1535,12 @@ namespace Obrotro.Networking.WebSocket.Hub
                                  try
                                  {
                                     Log.Hub.TraceInformation(
-                                       m_tcms,
+                                       new TC(m_tcms),
                                        "RpcHubClient.SequencedTimer_DispatchAsync - [Uri=\"{0}\"] Connecting...",
                                        item.Value);
 
                                     using (Log.Hub.TracePerformance(
-                                       m_tcms,
+                                       new TC(m_tcms),
                                        "RpcHubClient.SequencedTimer_DispatchAsync - [Uri=\"{0}\"] Took: {{Elapsed}}",
                                        item.Value))
                                     {
@@ -1563,7 +1563,7 @@ namespace Obrotro.Networking.WebSocket.Hub
                                        if (rpcHubClientConnectingEventArgs.Skip)
                                        {
                                           Log.Hub.TraceInformation(
-                                             m_tcms,
+                                             new TC(m_tcms),
                                              "RpcHubClient.SequencedTimer_DispatchAsync - Event handler requested to SKIP connection: [Uri=\"{0}\"]",
                                              item.Value);
                                        }
@@ -1585,7 +1585,7 @@ namespace Obrotro.Networking.WebSocket.Hub
                                     if (!IsDisposed)
                                     {
                                        Log.Hub.TraceError(
-                                          m_tcms,
+                                          new TC(m_tcms),
                                           "RpcHubClient.SequencedTimer_DispatchAsync - [Uri=\"{0}\"] Error: {1}",
                                           item.Value, ex);
                                     }
@@ -1601,12 +1601,12 @@ namespace Obrotro.Networking.WebSocket.Hub
                   }
                   else
                   {
-                     Log.Hub.TraceInformation(m_tcms, "RpcHubClient.SequencedTimer_DispatchAsync - No additional servers to connect to");
+                     Log.Hub.TraceInformation(new TC(m_tcms), "RpcHubClient.SequencedTimer_DispatchAsync - No additional servers to connect to");
                   }
                }
                else
                {
-                  Log.Hub.TraceInformation(m_tcms, "RpcHubClient.SequencedTimer_DispatchAsync - No servers list");
+                  Log.Hub.TraceInformation(new TC(m_tcms), "RpcHubClient.SequencedTimer_DispatchAsync - No servers list");
                }
 
                m_lastRunHadFailures = failedCount > 0;
@@ -1616,14 +1616,14 @@ namespace Obrotro.Networking.WebSocket.Hub
                m_lastRunHadFailures = true;
                if (!IsDisposed)
                {
-                  Log.Hub.TraceError(m_tcms, "RpcHubClient.SequencedTimer_DispatchAsync - Error: {0}", ex);
+                  Log.Hub.TraceError(new TC(m_tcms), "RpcHubClient.SequencedTimer_DispatchAsync - Error: {0}", ex);
                }
             }
             finally
             {
                if ((connectedCount == 0) && (failedCount == 0))
                {
-                  Log.Hub.TraceInformation(m_tcms, "RpcHubClient.SequencedTimer_DispatchAsync - No changes to existing {0} connection(s)", m_connections.Length);
+                  Log.Hub.TraceInformation(new TC(m_tcms), "RpcHubClient.SequencedTimer_DispatchAsync - No changes to existing {0} connection(s)", m_connections.Length);
                }
                else
                {
@@ -1634,11 +1634,11 @@ namespace Obrotro.Networking.WebSocket.Hub
 
                   if (m_isGatewayClient)
                   {
-                     Log.Hub.TraceInformation(m_tcms, "RpcHubClient.SequencedTimer_DispatchAsync - Out of {0} uri(s): {1} connected, {2} failed, Connections={3}, Virtual={4}", deltaRequestConnections, connectedCount, failedCount, m_connections.Length, m_connections.Count(c => c.IsVirtual));
+                     Log.Hub.TraceInformation(new TC(m_tcms), "RpcHubClient.SequencedTimer_DispatchAsync - Out of {0} uri(s): {1} connected, {2} failed, Connections={3}, Virtual={4}", deltaRequestConnections, connectedCount, failedCount, m_connections.Length, m_connections.Count(c => c.IsVirtual));
                   }
                   else
                   {
-                     Log.Hub.TraceInformation(m_tcms, "RpcHubClient.SequencedTimer_DispatchAsync - Out of {0} uri(s): {1} connected, {2} failed, Connections={3}", deltaRequestConnections, connectedCount, failedCount, m_connections.Length);
+                     Log.Hub.TraceInformation(new TC(m_tcms), "RpcHubClient.SequencedTimer_DispatchAsync - Out of {0} uri(s): {1} connected, {2} failed, Connections={3}", deltaRequestConnections, connectedCount, failedCount, m_connections.Length);
                   }
                }
 
@@ -1657,7 +1657,7 @@ namespace Obrotro.Networking.WebSocket.Hub
                      catch { }
                      m_sequencedTimer = null;
 
-                     Log.Hub.TraceWarning(m_tcms, "RpcHubClient.SequencedTimer_DispatchAsync - Restarting in 10 seconds...");
+                     Log.Hub.TraceWarning(new TC(m_tcms), "RpcHubClient.SequencedTimer_DispatchAsync - Restarting in 10 seconds...");
                      StaticThreadPoolDeferredScheduler.Instance.ScheduleIn(TimeSpan.FromSeconds(10), RestartOwner);
                   }
                }
@@ -1673,7 +1673,7 @@ namespace Obrotro.Networking.WebSocket.Hub
       /// </summary>
       private async Task<bool> CheckExistingConnectionsAsync(RpcHubCheckConnectionRequest rpcHubCheckConnectionRequest)
       {
-         using (Log.Hub.TraceEntryExit(m_tcms, "RpcHubClient.CheckExistingConnectionsAsync - Check existing connections"))
+         using (Log.Hub.TraceEntryExit(new TC(m_tcms), "RpcHubClient.CheckExistingConnectionsAsync - Check existing connections"))
          {
             IReadOnlyDictionary<string, Uri> serversList = null;
 
@@ -1701,12 +1701,12 @@ namespace Obrotro.Networking.WebSocket.Hub
                   {
                      doReset = true;
 
-                     Log.Hub.TraceWarning(m_tcms, "RpcHubClient.CheckExistingConnectionsAsync - [HostId=\"{0}\", ConnectionId=\"{1}\", Status={2}]", rpcHubConnection.HostId, rpcHubConnection.ConnectionId, reply.Status);
+                     Log.Hub.TraceWarning(new TC(m_tcms), "RpcHubClient.CheckExistingConnectionsAsync - [HostId=\"{0}\", ConnectionId=\"{1}\", Status={2}]", rpcHubConnection.HostId, rpcHubConnection.ConnectionId, reply.Status);
 
                      break;
                   }
 
-                  Log.Hub.TraceInformation(m_tcms, "RpcHubClient.CheckExistingConnectionsAsync - [HostId=\"{0}\", ConnectionId=\"{1}\", Status={2}]", rpcHubConnection.HostId, rpcHubConnection.ConnectionId, reply.Status);
+                  Log.Hub.TraceInformation(new TC(m_tcms), "RpcHubClient.CheckExistingConnectionsAsync - [HostId=\"{0}\", ConnectionId=\"{1}\", Status={2}]", rpcHubConnection.HostId, rpcHubConnection.ConnectionId, reply.Status);
 
                   if (reply.ServersList != null)
                   {
@@ -1726,12 +1726,12 @@ namespace Obrotro.Networking.WebSocket.Hub
                   {
                      if (rpcHubConnection.Connection.IsClosedOrClosing)
                      {
-                        Log.Hub.TraceWarning(m_tcms, "RpcHubClient.CheckExistingConnectionsAsync - [HostId=\"{0}\", ConnectionId=\"{1}\"] Disconnected", rpcHubConnection.HostId, rpcHubConnection.ConnectionId);
+                        Log.Hub.TraceWarning(new TC(m_tcms), "RpcHubClient.CheckExistingConnectionsAsync - [HostId=\"{0}\", ConnectionId=\"{1}\"] Disconnected", rpcHubConnection.HostId, rpcHubConnection.ConnectionId);
                      }
                      else
                      {
                         Log.Hub.TraceError(
-                           m_tcms,
+                           new TC(m_tcms),
                            "RpcHubClient.CheckExistingConnectionsAsync - [HostId=\"{0}\", ConnectionId=\"{1}\"] Error: {2}",
                            rpcHubConnection.HostId, rpcHubConnection.ConnectionId, e);
                      }
@@ -1764,7 +1764,7 @@ namespace Obrotro.Networking.WebSocket.Hub
                   m_serversList = null;
                }
 
-               Log.Hub.TraceWarning(m_tcms, "RpcHubClient.CheckExistingConnectionsAsync - ServersList was expected but never retrieved.");
+               Log.Hub.TraceWarning(new TC(m_tcms), "RpcHubClient.CheckExistingConnectionsAsync - ServersList was expected but never retrieved.");
                return true;
             }
 
@@ -1788,7 +1788,7 @@ namespace Obrotro.Networking.WebSocket.Hub
          var textToLog = string.Format(null,
                                        "RpcHubClient.NewServersList - [Count={0}, RevisionNumber={1}]" + Environment.NewLine + "{{" + Environment.NewLine + "   {2}" + Environment.NewLine + "}}",
                                        serversList.Count, serversListRevisionNumber, String.Join("," + Environment.NewLine + "   ", from item in serversList select String.Format(null, "{{ \"{0}\", \"{1}\" }}", item.Key, item.Value)));
-         Log.Hub.TraceInformation(m_tcms, textToLog);
+         Log.Hub.TraceInformation(new TC(m_tcms), textToLog);
 
          await OnServersListReceivedAsync(new RpcHubServersListReceivedEventArgs(rpcHubConnection, serversList, serversListRevisionNumber)).ConfigureAwait(false);
       }
@@ -1803,10 +1803,10 @@ namespace Obrotro.Networking.WebSocket.Hub
             // The value returned is the revision held, not the new one.
             if ((m_serversListRevisionNumber < newRevisionNumber) && (newRevisionNumber > m_serversListRevisionNumberToFetch) && (m_sequencedTimer != null))
             {
-               Log.Hub.TraceInformation(m_tcms, "RpcHubClient.OnRefreshServersListAsync - [From=\"{0}\", CurrentRevisionNumber={1}, RevisionNumberToFetch={2}, NewRevisionNumber={3}]", from.HostId, m_serversListRevisionNumber, m_serversListRevisionNumberToFetch, newRevisionNumber);
+               Log.Hub.TraceInformation(new TC(m_tcms), "RpcHubClient.OnRefreshServersListAsync - [From=\"{0}\", CurrentRevisionNumber={1}, RevisionNumberToFetch={2}, NewRevisionNumber={3}]", from.HostId, m_serversListRevisionNumber, m_serversListRevisionNumberToFetch, newRevisionNumber);
                m_serversListRevisionNumberToFetch = newRevisionNumber;
 
-               Log.Hub.TraceInformation(m_tcms, "RpcHubClient.OnRefreshServersListAsync - Scheduling timer run...");
+               Log.Hub.TraceInformation(new TC(m_tcms), "RpcHubClient.OnRefreshServersListAsync - Scheduling timer run...");
 #pragma warning disable 4014
                Task.Run(() => m_sequencedTimer.ScheduleInAsync(delay, false, true));
 #pragma warning restore 4014
@@ -1835,7 +1835,7 @@ namespace Obrotro.Networking.WebSocket.Hub
 
       private Task RpcClient_RestartedAsync(EventArgs e)
       {
-         using (Log.Hub.TraceEntryExit(m_tcms, "RpcHubClient.RpcClient_RestartedAsync"))
+         using (Log.Hub.TraceEntryExit(new TC(m_tcms), "RpcHubClient.RpcClient_RestartedAsync"))
          {
             // A restart drops every connection and both revisions, then starts a fresh timer that
             // runs at once.
@@ -1865,25 +1865,25 @@ namespace Obrotro.Networking.WebSocket.Hub
                m_sequencedTimer = new SequencedTimer(m_options.CheckConnectionsIntervalSequencer ?? new FibonacciIntervalSequencer(), m_tcms);
                m_sequencedTimer.DispatchAsync += SequencedTimer_DispatchAsync;
 
-               Log.Hub.TraceInformation(m_tcms, "RpcHubClient.RpcClient_RestartedAsync - Scheduling timer run...");
+               Log.Hub.TraceInformation(new TC(m_tcms), "RpcHubClient.RpcClient_RestartedAsync - Scheduling timer run...");
 #pragma warning disable 4014
                Task.Run(() => m_sequencedTimer.ScheduleInAsync(TimeSpan.Zero, true, true));
 #pragma warning restore 4014
 
-               return Tasks.CompletedTask;
+               return Task.CompletedTask;
             }
          }
       }
 
       private void NetworkChange_NetworkAddressChanged(object sender, EventArgs eventArgs)
       {
-         using (Log.Hub.TraceEntryExit(m_tcms, "RpcHubClient.NetworkChange_NetworkAddressChanged"))
+         using (Log.Hub.TraceEntryExit(new TC(m_tcms), "RpcHubClient.NetworkChange_NetworkAddressChanged"))
          {
             lock (ThisLock)
             {
                if (m_sequencedTimer != null)
                {
-                  Log.Hub.TraceInformation(m_tcms, "RpcHubClient.NetworkChange_NetworkAddressChanged - Scheduling timer run...");
+                  Log.Hub.TraceInformation(new TC(m_tcms), "RpcHubClient.NetworkChange_NetworkAddressChanged - Scheduling timer run...");
 #pragma warning disable 4014
                   // An address change triggers an immediate run, if a timer exists.
                   Task.Run(() => m_sequencedTimer.ScheduleInAsync(TimeSpan.Zero, true, true));
@@ -1987,7 +1987,7 @@ namespace Obrotro.Networking.WebSocket.Hub
 
       protected void RestartOwner(object state)
       {
-         using (Log.Hub.TraceEntryExit(m_tcms, "RpcHubClient.ReStartOwner"))
+         using (Log.Hub.TraceEntryExit(new TC(m_tcms), "RpcHubClient.ReStartOwner"))
          {
             try
             {
@@ -2000,7 +2000,7 @@ namespace Obrotro.Networking.WebSocket.Hub
             }
             catch (Exception ex)
             {
-               Log.Hub.TraceError(m_tcms, "RpcHubClient.ReStartOwner - Error: {0}", ex);
+               Log.Hub.TraceError(new TC(m_tcms), "RpcHubClient.ReStartOwner - Error: {0}", ex);
             }
          }
       }
@@ -2012,7 +2012,7 @@ namespace Obrotro.Networking.WebSocket.Hub
          // Applies a gateway's Removed and Added lists to the map and the owner's RPC connections,
          // all under the map lock. The Added and Removed events are raised while that lock is
          // still held, so handlers must not wait on anything that needs it.
-         using (Log.Hub.TraceEntryExit(m_tcms, "RpcHubClient.UpdateVirtualConnections - From: [{0}]", gatewayHubConnection))
+         using (Log.Hub.TraceEntryExit(new TC(m_tcms), "RpcHubClient.UpdateVirtualConnections - From: [{0}]", gatewayHubConnection))
          {
             try
             {
@@ -2041,7 +2041,7 @@ namespace Obrotro.Networking.WebSocket.Hub
                            m_connectionsByHostId.TryRemove(virtualConnection.HostId, out var removedConnection);
                            removedConnections.Add(removedConnection);
 
-                           Log.Hub.TraceInformation(m_tcms, "RpcHubClient.UpdateVirtualConnections - Remove [HostId \"{0}\", GatewayId=\"{1}\"]", virtualConnection.HostId, virtualConnection.ConnectionId);
+                           Log.Hub.TraceInformation(new TC(m_tcms), "RpcHubClient.UpdateVirtualConnections - Remove [HostId \"{0}\", GatewayId=\"{1}\"]", virtualConnection.HostId, virtualConnection.ConnectionId);
 
                            if ((rpcOwner != null) && !rpcOwner.m_connections.TryRemove(virtualConnection.ConnectionId, out _))
                            {
@@ -2051,7 +2051,7 @@ namespace Obrotro.Networking.WebSocket.Hub
                                  return;
                               }
 
-                              Log.Hub.TraceWarning(m_tcms, "RpcHubClient.UpdateVirtualConnections - Remove [HostId \"{0}\", GatewayId=\"{1}\"] successfully removed from Hub collection but it doesn't exist in Rpc collection", virtualConnection.HostId, virtualConnection.ConnectionId);
+                              Log.Hub.TraceWarning(new TC(m_tcms), "RpcHubClient.UpdateVirtualConnections - Remove [HostId \"{0}\", GatewayId=\"{1}\"] successfully removed from Hub collection but it doesn't exist in Rpc collection", virtualConnection.HostId, virtualConnection.ConnectionId);
                            }
 
                            // The close runs on the thread pool, outside the map lock.
@@ -2067,7 +2067,7 @@ namespace Obrotro.Networking.WebSocket.Hub
                                  return;
                               }
 
-                              Log.Hub.TraceWarning(m_tcms, "RpcHubClient.UpdateVirtualConnections - Remove [HostId \"{0}\", GatewayId=\"{1}\"] was not found in Hub collection but was successfully removed from Rpc collection", virtualConnection.HostId, virtualConnection.ConnectionId);
+                              Log.Hub.TraceWarning(new TC(m_tcms), "RpcHubClient.UpdateVirtualConnections - Remove [HostId \"{0}\", GatewayId=\"{1}\"] was not found in Hub collection but was successfully removed from Rpc collection", virtualConnection.HostId, virtualConnection.ConnectionId);
                            }
                         }
                      }
@@ -2111,7 +2111,7 @@ namespace Obrotro.Networking.WebSocket.Hub
                            rpcConnection.OnConnecting(args);
                            rpcOwner.m_connections.TryAdd(rpcConnection.ConnectionId, rpcConnection);
                         }
-                        Log.Hub.TraceInformation(m_tcms, "RpcHubClient.UpdateVirtualConnections - Add [{0}]", rpcHubConnection);
+                        Log.Hub.TraceInformation(new TC(m_tcms), "RpcHubClient.UpdateVirtualConnections - Add [{0}]", rpcHubConnection);
 
                         if (m_connectionsByHostId.TryGetValue(virtualConnection.HostId, out var existingConnection))
                         {
@@ -2123,7 +2123,7 @@ namespace Obrotro.Networking.WebSocket.Hub
 
                            existingConnection.MarkAsReplaced(rpcHubConnection.ConnectionId, m_connectionsRevision);
 
-                           Log.Hub.TraceWarning(m_tcms, "RpcHubClient.UpdateVirtualConnections - Add [HostId \"{0}\", ConnectionId=\"{1}\"] existing connection being replaced by: [ConnectionId=\"{2}\"]", virtualConnection.HostId, existingConnection.ConnectionId, rpcHubConnection.ConnectionId);
+                           Log.Hub.TraceWarning(new TC(m_tcms), "RpcHubClient.UpdateVirtualConnections - Add [HostId \"{0}\", ConnectionId=\"{1}\"] existing connection being replaced by: [ConnectionId=\"{2}\"]", virtualConnection.HostId, existingConnection.ConnectionId, rpcHubConnection.ConnectionId);
 
                            if (!rpcOwner.m_connections.TryRemove(existingConnection.ConnectionId, out _))
                            {
@@ -2133,7 +2133,7 @@ namespace Obrotro.Networking.WebSocket.Hub
                                  return;
                               }
 
-                              Log.Hub.TraceError(m_tcms, "RpcHubClient.UpdateVirtualConnections - UNEXPECTED: Add [HostId \"{0}\", ConnectionId=\"{1}\"] was not found in Hub collection but was successfully removed from Rpc collection", virtualConnection.HostId, existingConnection.ConnectionId);
+                              Log.Hub.TraceError(new TC(m_tcms), "RpcHubClient.UpdateVirtualConnections - UNEXPECTED: Add [HostId \"{0}\", ConnectionId=\"{1}\"] was not found in Hub collection but was successfully removed from Rpc collection", virtualConnection.HostId, existingConnection.ConnectionId);
                            }
 
                            m_connectionsByHostId[virtualConnection.HostId] = rpcHubConnection;
@@ -2165,7 +2165,7 @@ namespace Obrotro.Networking.WebSocket.Hub
             {
                if (!IsDisposed)
                {
-                  Log.Hub.TraceError(m_tcms, "RpcHubClient.UpdateVirtualConnections - From: [{0}]. Error: {1}", gatewayHubConnection, e);
+                  Log.Hub.TraceError(new TC(m_tcms), "RpcHubClient.UpdateVirtualConnections - From: [{0}]. Error: {1}", gatewayHubConnection, e);
                }
             }
          }
@@ -2173,7 +2173,7 @@ namespace Obrotro.Networking.WebSocket.Hub
 
       internal void GatewayForwardFailed(RpcClient rpcOwner, RpcHubConnection gatewayHubConnection, RpcGatewayForwardFailedRequest request)
       {
-         using (Log.Hub.TraceEntryExit(m_tcms, "RpcHubClient.GatewayForwardFailed - From: [{0}]", gatewayHubConnection))
+         using (Log.Hub.TraceEntryExit(new TC(m_tcms), "RpcHubClient.GatewayForwardFailed - From: [{0}]", gatewayHubConnection))
          {
             try
             {
@@ -2183,7 +2183,7 @@ namespace Obrotro.Networking.WebSocket.Hub
             {
                if (!IsDisposed)
                {
-                  Log.Hub.TraceError(m_tcms, "RpcHubClient.GatewayForwardFailed - From: [{0}]. Error: {1}", gatewayHubConnection, e);
+                  Log.Hub.TraceError(new TC(m_tcms), "RpcHubClient.GatewayForwardFailed - From: [{0}]. Error: {1}", gatewayHubConnection, e);
                }
             }
          }
@@ -2191,7 +2191,7 @@ namespace Obrotro.Networking.WebSocket.Hub
 
       internal void GatewayDispatchFailed(RpcClient rpcOwner, RpcHubConnection gatewayHubConnection, RpcGatewayDispatchFailedRequest request)
       {
-         using (Log.Hub.TraceEntryExit(m_tcms, "RpcHubClient.GatewayDispatchFailed - From: [{0}]", gatewayHubConnection))
+         using (Log.Hub.TraceEntryExit(new TC(m_tcms), "RpcHubClient.GatewayDispatchFailed - From: [{0}]", gatewayHubConnection))
          {
             try
             {
@@ -2201,7 +2201,7 @@ namespace Obrotro.Networking.WebSocket.Hub
             {
                if (!IsDisposed)
                {
-                  Log.Hub.TraceError(m_tcms, "RpcHubClient.GatewayDispatchFailed - From: [{0}]. Error: {1}", gatewayHubConnection, e);
+                  Log.Hub.TraceError(new TC(m_tcms), "RpcHubClient.GatewayDispatchFailed - From: [{0}]. Error: {1}", gatewayHubConnection, e);
                }
             }
          }
@@ -2225,7 +2225,7 @@ namespace Obrotro.Networking.WebSocket.Hub
             }
             else
             {
-               Log.Hub.TraceError(m_tcms, "RpcHubClient.RemoveFaultedVirtualConnection - UNEXPECTED: Rpc connection ConnectionId=\"{0}\" does not have an associated Hub connection", connection.ConnectionId);
+               Log.Hub.TraceError(new TC(m_tcms), "RpcHubClient.RemoveFaultedVirtualConnection - UNEXPECTED: Rpc connection ConnectionId=\"{0}\" does not have an associated Hub connection", connection.ConnectionId);
                Task.Run(() => connection.InternalDisconnectedAsync(DisconnectedReason.VirtualConnectionFaulted, exceptionToThrow(null)));
             }
          }
@@ -2281,7 +2281,7 @@ namespace Obrotro.Networking.WebSocket.Hub
       [SuppressMessage("Microsoft.Usage", "CA2213:DisposableFieldsShouldBeDisposed", MessageId = "m_rpcClient")]
       protected virtual void Dispose(Boolean disposing)
       {
-         using (Log.Hub.TraceEntryExit(m_tcms, "RpcHubClient.Dispose"))
+         using (Log.Hub.TraceEntryExit(new TC(m_tcms), "RpcHubClient.Dispose"))
          {
             try
             {
@@ -2289,7 +2289,7 @@ namespace Obrotro.Networking.WebSocket.Hub
             }
             catch (Exception e)
             {
-               Log.Hub.TraceError(m_tcms, "RpcHubClient.Dispose - Error: {0}", e);
+               Log.Hub.TraceError(new TC(m_tcms), "RpcHubClient.Dispose - Error: {0}", e);
             }
 
             // The timer is stopped before the RPC client is disposed, so no new run starts against
@@ -2302,7 +2302,7 @@ namespace Obrotro.Networking.WebSocket.Hub
                }
                catch (Exception ex)
                {
-                  Log.Hub.TraceError(m_tcms, "RpcHubClient.Dispose - Error: {0}", ex);
+                  Log.Hub.TraceError(new TC(m_tcms), "RpcHubClient.Dispose - Error: {0}", ex);
                }
                try
                {
@@ -2310,7 +2310,7 @@ namespace Obrotro.Networking.WebSocket.Hub
                }
                catch (Exception e)
                {
-                  Log.Hub.TraceError(m_tcms, "RpcHubClient.Dispose - Error: {0}", e);
+                  Log.Hub.TraceError(new TC(m_tcms), "RpcHubClient.Dispose - Error: {0}", e);
                }
 
                m_sequencedTimer = null;
@@ -2328,7 +2328,7 @@ namespace Obrotro.Networking.WebSocket.Hub
                }
                catch (Exception e)
                {
-                  Log.Hub.TraceError(m_tcms, "RpcHubClient.Dispose - Error: {0}", e);
+                  Log.Hub.TraceError(new TC(m_tcms), "RpcHubClient.Dispose - Error: {0}", e);
                }
 
                try
@@ -2337,7 +2337,7 @@ namespace Obrotro.Networking.WebSocket.Hub
                }
                catch (Exception e)
                {
-                  Log.Hub.TraceError(m_tcms, "RpcHubClient.Dispose - Error: {0}", e);
+                  Log.Hub.TraceError(new TC(m_tcms), "RpcHubClient.Dispose - Error: {0}", e);
                }
             }
 
@@ -2349,7 +2349,7 @@ namespace Obrotro.Networking.WebSocket.Hub
                }
                catch (Exception e)
                {
-                  Log.Hub.TraceError(m_tcms, "RpcHubClient.Dispose - Error: {0}", e);
+                  Log.Hub.TraceError(new TC(m_tcms), "RpcHubClient.Dispose - Error: {0}", e);
                }
             }
          }

@@ -673,7 +673,7 @@ namespace Obrotro.Networking.WebSocket.Hub
                 rpcServer.StoppedAsync += e =>
                 {
                     Interlocked.Exchange(ref m_rpcServerConnections, rpcServer.m_connections);
-                    return Tasks.CompletedTask;
+                    return Task.CompletedTask;
                 };
                 // The field is filled only if it is still null, so a value set by an early Stopped
                 // event is not overwritten.
@@ -725,7 +725,7 @@ namespace Obrotro.Networking.WebSocket.Hub
                 rpcServer.StoppedAsync += e =>
                 {
                     Interlocked.Exchange(ref m_rpcServerConnections, rpcServer.m_connections);
-                    return Tasks.CompletedTask;
+                    return Task.CompletedTask;
                 };
                 Interlocked.CompareExchange(ref m_rpcServerConnections, rpcServer.m_connections, null);
             }

@@ -788,7 +788,7 @@ namespace Obrotro.Networking.WebSocket.Hub
                         Interlocked.Exchange(ref m_connections, new RpcHubConnection[0]);
                     }
                 }
-                return Tasks.CompletedTask;
+                return Task.CompletedTask;
             }
         }
 
@@ -1041,7 +1041,7 @@ namespace Obrotro.Networking.WebSocket.Hub
                         {
                             Interlocked.Exchange(ref m_interGatewayClientConnections, m_rpcHubServer.m_interGateway.m_rpcClient.m_connections);
                         }
-                        return Tasks.CompletedTask;
+                        return Task.CompletedTask;
                     }
                 );
                 // This sets the snapshot only if the Stopped handler has not already stored one.
@@ -1053,7 +1053,7 @@ namespace Obrotro.Networking.WebSocket.Hub
                         {
                             Interlocked.Exchange(ref m_interGatewayServerConnections, m_rpcHubServer.m_interGateway.m_rpcServer.m_connections);
                         }
-                        return Tasks.CompletedTask;
+                        return Task.CompletedTask;
                     }
                 );
                 Interlocked.CompareExchange(ref m_interGatewayServerConnections, m_rpcHubServer.m_interGateway.m_rpcServer.m_connections, null);

@@ -32,10 +32,9 @@ namespace Obrotro.Networking.WebSocket.Hub
         public override string ToString()
         {
             // Output looks like HostId="h1", ConnectionId="c7"; values are not escaped.
-            return ThreadStaticStringBuilder
+            return ThreadStaticStringBuilder.ReleaseToString(ThreadStaticStringBuilder
                     .Acquire("HostId=\"").Append(HostId)
-                    .Append("\", ConnectionId=\"").Append(ConnectionId)
-                    .ReleaseToString();
+                    .Append("\", ConnectionId=\"").Append(ConnectionId));
         }
     }
 

@@ -736,7 +736,7 @@ namespace Obrotro.Networking.WebSocket.Rpc
                 if (m_internalStopAsyncTask == null)
                 {
                     //already started.
-                    return Tasks.CompletedTask;
+                    return Task.CompletedTask;
                 }
             }
 
@@ -751,7 +751,7 @@ namespace Obrotro.Networking.WebSocket.Rpc
                         if (m_internalStopAsyncTask == null)
                         {
                             //already started.
-                            return Tasks.CompletedTask;
+                            return Task.CompletedTask;
                         }
                         // A handler on BytesReceived is refused when a custom Options.BytesService
                         // is set. Only the default service below is built from this client.
@@ -796,7 +796,7 @@ namespace Obrotro.Networking.WebSocket.Rpc
                         }
                     }
 
-                    return Tasks.CompletedTask;
+                    return Task.CompletedTask;
                 }
                 catch
                 {
@@ -980,7 +980,7 @@ namespace Obrotro.Networking.WebSocket.Rpc
                     TrySetException(new ConnectionRejectedException("The server closed the connection."));
                 }
 
-                return Tasks.CompletedTask;
+                return Task.CompletedTask;
             }
 
             void IDatagramHandler.AddBytesSent(long count)

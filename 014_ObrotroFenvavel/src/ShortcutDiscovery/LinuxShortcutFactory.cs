@@ -1,5 +1,4 @@
 using Obrotro.Fenvavel.BrokerAgent.Log;
-using Obrotro.Fenvavel.BrokerAgent.DictionaryDataTypes;
 
 namespace Obrotro.Fenvavel.ShortcutDiscovery
 {

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using Obrotro.Fenvavel.BrokerAgent.Log;
-using Obrotro.Fenvavel.Extensions;
 using Obrotro.Fenvavel.Util;
 
 namespace Obrotro.Fenvavel.ADSupport

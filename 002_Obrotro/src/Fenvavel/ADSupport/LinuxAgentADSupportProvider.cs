@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Text;
 using Obrotro.Fenvavel.BrokerAgent.Log;
 using Obrotro.Fenvavel.BrokerAgent.Pal.LdapSearch;
-using Obrotro.Fenvavel.Extensions;
 using Obrotro.Fenvavel.Util;
 
 namespace Obrotro.Fenvavel.ADSupport

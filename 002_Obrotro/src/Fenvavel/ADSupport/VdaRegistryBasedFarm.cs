@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Net;
 using Obrotro.Fenvavel.BrokerAgent.Log;
-using Obrotro.Fenvavel.Extensions;
 using Obrotro.Fenvavel.Util;
 using System.Collections.ObjectModel;
 using System.Security.Principal;

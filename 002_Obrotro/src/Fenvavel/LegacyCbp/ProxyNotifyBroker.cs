@@ -7,7 +7,6 @@ using Obrotro.Fenvavel.BrokerAgent;
 
 using Google.Protobuf;
 using Obrotro.Fenvavel.Protocol.Controller;
-using Obrotro.Fenvavel.Protocol.Types;
 
 namespace Obrotro.Fenvavel.LegacyCbp
 {

@@ -7,7 +7,6 @@ namespace Obrotro.Fenvavel.LegacyCbp
     using System.Collections.Generic;
     using System.Net.Sockets;
     using Obrotro;
-    using UDS = Obrotro.Diagnostics.NetworkIO.UnixDomainSocket;
 
     /// <summary>
     /// ProxyQueryAgent forwards query agent requests received from the CBP proxy to the

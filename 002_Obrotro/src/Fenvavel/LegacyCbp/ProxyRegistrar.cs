@@ -4,10 +4,10 @@ using Obrotro.Fenvavel.BrokerAgent;
 using Obrotro.Fenvavel.LegacyCbp.CBPTypes;
 using Obrotro.Fenvavel.Protocol.Cbp;
 using Obrotro.Fenvavel.Protocol.Controller;
-using Obrotro.Fenvavel.WorkerLibrary;
 using Google.Protobuf;
 using Convert = System.Convert;
 using System.Xml;
+using XmlElement = System.Xml.XmlElement;
 
 namespace Obrotro.Fenvavel.LegacyCbp
 {

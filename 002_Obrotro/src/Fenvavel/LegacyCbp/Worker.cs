@@ -1,7 +1,6 @@
 using Obrotro.Fenvavel.BrokerAgent.Log;
 using Obrotro.Fenvavel.Protocol.Cbp;
 using Obrotro.Fenvavel.Protocol.Controller;
-using Obrotro.Fenvavel.Protocol.WorkerService;
 using Google.Protobuf;
 using System;
 using System.IO;

@@ -1,14 +1,9 @@
 using Obrotro.Fenvavel.BrokerAgent.Accessors;
-using Obrotro.Fenvavel.BrokerAgent.AdapterWorkers.UserDrive.UserContext;
 using Obrotro.Fenvavel.BrokerAgent.Log;
-using Obrotro.Logging;
 using System;
 using System.IO;
 using System.Reflection;
-using Obrotro.Fenvavel.BrokerAgent.Pal.Os;
 using Obrotro.Fenvavel.BrokerAgent.Pal.Registry;
-using RoleType = Obrotro.Fenvavel.BrokerAgent.Accessors.IAgentParametersAccessors.RoleType;
-using XAXDProperties = Obrotro.Fenvavel.BrokerAgent.Accessors.IAgentParametersAccessors.XAXDProperties;
 
 
 namespace Obrotro.GroupPolicy.Accessors

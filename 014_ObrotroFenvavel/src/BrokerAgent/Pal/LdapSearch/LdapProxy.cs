@@ -5,7 +5,6 @@ using System.Threading;
 using System.Net.Sockets;
 using System.IO;
 
-using Obrotro.Fenvavel.BrokerAgent.Utils;
 using Obrotro.Fenvavel.BrokerAgent.Log;
 
 namespace Obrotro.Fenvavel.BrokerAgent.Pal.LdapSearch

@@ -92,7 +92,7 @@ namespace Obrotro.Fenvavel.BrokerAgent.Pal.LocalMappedAccount
         {
             // The native logging is initialised once for each instance, before any native account
             // call.
-            NativeMethods.GalretiaLogInit();
+            NativeMethods.CtxLogInit();
         }
 
         /// <summary>
@@ -124,7 +124,7 @@ namespace Obrotro.Fenvavel.BrokerAgent.Pal.LocalMappedAccount
                 return false;
             }
 
-            var rz = NativeMethods.GALRETIA_AddObrotroLocalUser(
+            var rz = NativeMethods.CTX_AddObrotroLocalUser(
                 pUserName,
                 pPassword,
                 pComment,
@@ -142,16 +142,16 @@ namespace Obrotro.Fenvavel.BrokerAgent.Pal.LocalMappedAccount
         /// </summary>
         /// <param name="pUserName">User name of sAMAccountName for the user account.</param>
         /// <param name="pResult">The return value</param>
-        public bool AddGalretiaUserToGroups(
+        public bool AddCtxUserToGroups(
             string pUserName,
             ref int pResult)
         {
-            Log.BrokerAgent.TraceEntryExit("LocalMappedAccount:AddGalretiaUserToGroups - Add user account: {0} to group", pUserName);
+            Log.BrokerAgent.TraceEntryExit("LocalMappedAccount:AddCtxUserToGroups - Add user account: {0} to group", pUserName);
 
-            var rz = NativeMethods.GALRETIA_AddGalretiaUserToGroups(
+            var rz = NativeMethods.CTX_AddCtxUserToGroups(
                 pUserName,
                 ref pResult);
-            Log.BrokerAgent.TraceEntryExit("LocalMappedAccount:AddGalretiaUserToGroups, result {0}", pResult);
+            Log.BrokerAgent.TraceEntryExit("LocalMappedAccount:AddCtxUserToGroups, result {0}", pResult);
             return rz;
         }
 
@@ -165,7 +165,7 @@ namespace Obrotro.Fenvavel.BrokerAgent.Pal.LocalMappedAccount
             ref int pResult)
         {
             Log.BrokerAgent.TraceEntryExit("LocalMappedAccount:RemoveLocalUser - Remove user account: {0}", pUserName);
-            var rz = NativeMethods.GALRETIA_RemoveLocalUser(
+            var rz = NativeMethods.CTX_RemoveLocalUser(
                 pUserName,
                 !QueryLocalMappedAccountSetting(),
                 ref pResult);

@@ -1,6 +1,5 @@
 using System;
 using System.Runtime.InteropServices;
-using Obrotro.Fenvavel.BrokerAgent.Log;
 
 namespace Obrotro.Fenvavel.BrokerAgent.Pal.LocalMappedAccount
 {

@@ -2,13 +2,7 @@ using System;
 using System.Security;
 using Microsoft.Win32;
 using System.Security.Cryptography;
-using Obrotro.Fenvavel.BrokerAgent.Storage;
-using Obrotro.Fenvavel.BrokerAgentCore;
-using Obrotro.Fenvavel.Configuration;
-using Obrotro.Fenvavel.BrokerAgent.TypedConfiguration;
-using Obrotro.Fenvavel.AeCore;
 using Obrotro.Fenvavel.Util;
-using Obrotro.Fenvavel.BrokerAgent.BrokerProtocol;
 using Obrotro.Fenvavel.BrokerAgent.Log;
 using System.Runtime.CompilerServices;
 

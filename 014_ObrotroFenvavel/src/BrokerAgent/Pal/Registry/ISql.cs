@@ -1,4 +1,3 @@
-using Obrotro.Fenvavel.BrokerAgent.Utils.Data;
 
 
 namespace Obrotro.Fenvavel.BrokerAgent.Pal.Registry

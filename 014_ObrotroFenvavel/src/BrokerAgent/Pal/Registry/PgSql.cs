@@ -832,7 +832,7 @@ namespace Obrotro.Fenvavel.BrokerAgent.Pal.Registry
                 Log.Registry.TraceError("PgSql.RemoveNode: Exception while removing node, Error: {0}", e.Message);
                 Log.RegistryDebug.TraceInformation("Exception: {0}", e.GetType().FullName);
                 // Thrown without the original message, which only appears in the log.
-                throw new PostgresException();
+                throw new PostgresException("PgSql.RemoveNode failed", "ERROR", "ERROR", PostgresErrorCodes.InternalError);
             }
         }
 

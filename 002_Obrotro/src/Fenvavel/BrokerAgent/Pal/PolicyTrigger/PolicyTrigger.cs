@@ -1,5 +1,5 @@
 using Obrotro.Fenvavel.BrokerAgent.Log;
-using Obrotro.Fenvavel.BrokerAgent.PolicyUtilities;
+using static Obrotro.Fenvavel.BrokerAgent.PolicyUtilities;
 using Obrotro.Fenvavel.BrokerAgent.Pal.Registry;
 using System;
 using System.Collections.Generic;

@@ -11,7 +11,7 @@ using System.Reflection;
 using System.Runtime.CompilerServices;
 
 namespace Obrotro.Diagnostics.Tracing {
-    public abstract class GalretiaTraceListener
+    public abstract class CtxTraceListener
           : System.Diagnostics.TraceListener
           , ITraceProviderInfo {
         private static readonly IDictionary<string, WeakReference> s_instances =
@@ -48,11 +48,11 @@ namespace Obrotro.Diagnostics.Tracing {
 
         #region Constructors
 
-        protected GalretiaTraceListener() {
+        protected CtxTraceListener() {
             // required parameterless constructor for CreateInstance method
         }
 
-        protected GalretiaTraceListener(string name)
+        protected CtxTraceListener(string name)
               : base(name) {
             SetModuleName(name);
         }
@@ -70,7 +70,7 @@ namespace Obrotro.Diagnostics.Tracing {
         }
 
         // The installer invokes this method to create a listener instance for logging
-        protected internal virtual GalretiaTraceListener InitializeProvider(SettingGetter settingGetter, bool isListener) {
+        protected internal virtual CtxTraceListener InitializeProvider(SettingGetter settingGetter, bool isListener) {
             
             if (settingGetter == null) {
                 settingGetter = (obj, key) => null;
@@ -126,7 +126,7 @@ namespace Obrotro.Diagnostics.Tracing {
 
                 try {
                     var t = GetType();
-                    GalretiaTraceListener galretiaListener;
+                    CtxTraceListener galretiaListener;
                     if (LookupInstance(Name, out galretiaListener) && galretiaListener.GetType() == t) {
                         // Copy the fields from the matching instance to avoid infinite recursion bugs
                         // where GetModuleGuid causes the constructor to be called again somewhere.
@@ -363,7 +363,7 @@ namespace Obrotro.Diagnostics.Tracing {
         }
 
         /// <exclude/>
-        ~GalretiaTraceListener() {
+        ~CtxTraceListener() {
             Dispose(false);
         }
 
@@ -408,7 +408,7 @@ namespace Obrotro.Diagnostics.Tracing {
         /// Used by the installer to replace the instance after changing the listener attributes but before calling any methods.
         /// This method is the counterpart to LookupInstance.
         /// </summary>
-        internal static void ReplaceInstance(GalretiaTraceListener galretiaListener) {
+        internal static void ReplaceInstance(CtxTraceListener galretiaListener) {
             lock (s_instances) {
                 s_instances[galretiaListener.m_moduleName] = new WeakReference(galretiaListener, trackResurrection: true);
             }
@@ -419,11 +419,11 @@ namespace Obrotro.Diagnostics.Tracing {
         /// The prior listener instance is used to initialize the next instance by copying all the fields.
         /// This method is the counterpart to ReplaceInstance.
         /// </summary>
-        internal static bool LookupInstance(string moduleName, out GalretiaTraceListener galretiaListener) {
+        internal static bool LookupInstance(string moduleName, out CtxTraceListener galretiaListener) {
             lock (s_instances) {
                 WeakReference weakReference;
                 if (s_instances.TryGetValue(moduleName, out weakReference) && weakReference.IsAlive) {
-                    galretiaListener = (GalretiaTraceListener) weakReference.Target;
+                    galretiaListener = (CtxTraceListener) weakReference.Target;
                     return true;
                 }
                 galretiaListener = null;

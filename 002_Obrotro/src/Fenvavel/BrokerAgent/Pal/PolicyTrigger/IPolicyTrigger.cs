@@ -1,0 +1,7 @@
+namespace Obrotro.Fenvavel.BrokerAgent.Pal.PolicyTrigger
+{
+    public interface IPolicyTrigger
+    {
+        void TriggerMachinePolicyEvaluation();
+    }
+}

@@ -1,0 +1,7 @@
+namespace Obrotro.Fenvavel.BrokerAgent.WMI
+{
+    public interface IObrotroVdaRegistrationEvent
+    {
+        int EventType { get; set; }
+    }
+}

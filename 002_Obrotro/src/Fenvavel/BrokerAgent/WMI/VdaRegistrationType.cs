@@ -1,0 +1,8 @@
+namespace Obrotro.Fenvavel.BrokerAgent.WMI
+{
+    public enum VdaRegistrationType
+    {
+        NotRegistered,
+        Registered
+    }
+}

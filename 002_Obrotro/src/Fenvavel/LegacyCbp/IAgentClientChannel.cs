@@ -1,0 +1,8 @@
+namespace Obrotro.Fenvavel.LegacyCbp
+{
+    public interface IAgentClientChannel
+    {
+        void close();
+        void Abort();
+    }
+}

@@ -1,0 +1,7 @@
+namespace Obrotro.Fenvavel.BrokerAgent.Pal.PerfCounter
+{
+    public interface ICounterCreationDataCollectionFactory
+    {
+        ICounterCreationDataCollection NewInstance(ICounterCreationData[] value);
+    }
+}

@@ -1,0 +1,9 @@
+using System;
+
+namespace Obrotro.Fenvavel.BrokerAgent.Pal.PerfCounter
+{
+    public interface IMemoryUsage : IDisposable
+    {
+        ulong GetTotalMemoryInMb();
+    }
+}

@@ -1,0 +1,9 @@
+namespace Obrotro.Fenvavel.BrokerAgent.Pal.PerfCounter
+{
+    public enum PerfCounterCategoryType
+    {
+        Unknown,
+        SingleInstance,
+        MultiInstance
+    }
+}

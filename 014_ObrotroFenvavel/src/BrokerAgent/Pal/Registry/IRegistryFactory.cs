@@ -1,0 +1,7 @@
+namespace Obrotro.Fenvavel.BrokerAgent.Pal.Registry
+{
+    public interface IRegistryFactory
+    {
+        IRegistry NewInstance();
+    }
+}

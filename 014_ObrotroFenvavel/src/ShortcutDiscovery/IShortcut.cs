@@ -1,0 +1,7 @@
+namespace Obrotro.Fenvavel.ShortcutDiscovery
+{
+    public interface IShortcut
+    {
+        byte[] GetIcon();
+    }
+}

@@ -1,0 +1,7 @@
+namespace Obrotro.Fenvavel.ShortcutDiscovery
+{
+    public interface IShortcutFactory
+    {
+        IShortcut CreateShortcut(string path);
+    }
+}

@@ -1,0 +1,67 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Obrotro.Diagnostics.Tracing;
+using Xunit;
+
+namespace Obrotro.Tests
+{
+    public class TracingTests
+    {
+        [Fact]
+        public void AgentModuleWritesToTheProviderThatTheSettingsName()
+        {
+            string folder = Directory.CreateTempSubdirectory().FullName;
+            var settings = new Dictionary<string, string>
+            {
+                ["TraceProvider.SessionMonitoring.Type"] = "LogFileProvider",
+                ["TraceProvider.SessionMonitoring.baseFilename"] = Path.Combine(folder, "agent"),
+            };
+            TraceProviderFactory.SettingGetter = (context, key) => settings.GetValueOrDefault(key);
+            try
+            {
+                Fenvavel.BrokerAgent.Log.SessionMonitoring.TraceError("session {0} lost", 42);
+                var provider = Fenvavel.BrokerAgent.Log.SessionMonitoring.TraceProvider;
+                Assert.IsType<LogFileProvider>(provider);
+                ((IDisposable)provider).Dispose();
+            }
+            finally
+            {
+                TraceProviderFactory.SettingGetter = null;
+            }
+
+            string text = string.Concat(Directory.GetFiles(folder).Select(File.ReadAllText));
+            Assert.Contains("session 42 lost", text);
+        }
+
+        [Fact]
+        public void CommentMetadataIsParsedWithEscapesAndReservedKeys()
+        {
+            string comment = $"\"{TC.MethodKey}\"=\"Run\", \"user\"=\"a \\\"b\\\"\", \"flag\", \"{TC.LineKey}\"=\"12\"";
+
+            string rest = TC.Parse(comment, out string method, out string file, out string line);
+
+            Assert.Equal("Run", method);
+            Assert.Null(file);
+            Assert.Equal("12", line);
+            Assert.Equal("\"user\"=\"a \\\"b\\\"\", \"flag\"", rest);
+
+            var list = new List<KeyValuePair<string, string>>();
+            TC.Parse(comment, list);
+            Assert.Equal(new[] { "a \"b\"", null }, list.Skip(1).Take(2).Select(p => p.Value));
+        }
+
+        [Theory]
+        [InlineData("\"k\"=\"v\", \"open", 1)]          // an unterminated key ends the parse
+        [InlineData("junk \"k\"=\"v\" more", 1)]      // text outside quotes is skipped
+        [InlineData("\"k\"=\"unterminated", 0)]       // an unterminated value is dropped
+        public void MalformedCommentsKeepOnlyWholePairs(string comment, int pairs)
+        {
+            var list = new List<KeyValuePair<string, string>>();
+            TC.Parse(comment, list);
+            Assert.Equal(pairs, list.Count);
+            Assert.All(list, p => Assert.Equal(("k", "v"), (p.Key, p.Value)));
+        }
+    }
+}
