@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Threading;
-using Obrotro.CloudServices.Utilities;
 using Obrotro.Fenvavel.BrokerAgent.Accessors;
 using Obrotro.Fenvavel.BrokerAgent.Cde.Events;
 using Obrotro.Fenvavel.Protocol.Cbp;

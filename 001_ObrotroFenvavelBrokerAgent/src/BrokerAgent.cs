@@ -1,5 +1,4 @@
 using Obrotro.BrokerAgent.EventLog;
-using Obrotro.CloudServices.Utilities;
 using Obrotro.Fenvavel.ADSupport;
 using Obrotro.Fenvavel.BrokerAgent.Cde.Events;
 using Obrotro.Fenvavel.BrokerAgent.EventLogManagement;

@@ -14,14 +14,12 @@ using System.Xml;
 using System.Xml.XPath;
 
 using Obrotro.BrokerAgent.EventLog;
-using Obrotro.CloudServices.Utilities;
 using Obrotro.Fenvavel.LegacyCbp;
 using Obrotro.Fenvavel.Protocol.Cbp;
 using Obrotro.Fenvavel.Protocol.Constants;
 using Obrotro.Fenvavel.Protocol.Controller;
 using Obrotro.Fenvavel.Protocol.Worker;
 using Obrotro.Fenvavel.BrokerAgent.Cde.Events;
-using static Obrotro.Fenvavel.BrokerAgent.ComponentMonitorManager;
 
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;

@@ -23,7 +23,7 @@ namespace Obrotro.Fenvavel.BrokerAgent
 
         // From common session data
         public Guid SessionKey { get; set; }
-        public Protocol Protocol { get; set; }
+        public Accessors.Protocol Protocol { get; set; }
         public bool IsBrokered { get; set; }
 
         // From policies
@@ -392,11 +392,11 @@ namespace Obrotro.Fenvavel.BrokerAgent
 
         // No need to do explicit session ID checks since QuerySessionParameters will fail
 		// if it is an invalid session ID.
-        public Protocol QuerySessionProtocol(Guid sessionKey)
+        public Accessors.Protocol QuerySessionProtocol(Guid sessionKey)
         {
 			// Undefined is returned both for a session that cannot be opened and for a failed
 			// protocol read.
-			Protocol protocol = Protocol.Undefined;
+			Accessors.Protocol protocol = Accessors.Protocol.Undefined;
 			try
 			{
 				using (ISessionParametersAccessors sessionParametersAccessors = PolicyUtilities.PolicySettingsFactory.CreateSessionParametersAccessor(sessionKey))
@@ -406,7 +406,7 @@ namespace Obrotro.Fenvavel.BrokerAgent
 			}
 			catch
 			{
-				protocol = Protocol.Undefined;
+				protocol = Accessors.Protocol.Undefined;
 			}
 
 			return protocol;

@@ -1,6 +1,5 @@
 using System;
 using System.Diagnostics;
-using Obrotro.CloudServices.Utilities;
 using Obrotro.Xaxd.DistributedTracing;
 using Newtonsoft.Json;
 

@@ -9,7 +9,6 @@ using System.Threading.Tasks;
 using Obrotro.CloudServices.Security.CCAuth;
 using Obrotro.CloudServices.Security.CCAuth.Cryptography;
 using Obrotro.CloudServices.Security.CCAuth.Net;
-using Obrotro.CloudServices.Security.CCAuth.Security;
 using Obrotro.Fenvavel.ADSupport;
 using Obrotro.CloudServices.Security.Cryptography;
 using Obrotro.Networking.WebSocket.Core;
@@ -359,7 +358,7 @@ namespace Obrotro.Fenvavel.BrokerAgent
                         string serviceKey = authHandle.CreateServiceKey(request);
                         // The first argument of CreateAuthorizationHeader is passed as null, so
                         // only the service key is used.
-                        return authHandle.CreateAuthorizationHeader(null, serviceKey);
+                        return CCAuthHandle.CreateAuthorizationHeader(null, serviceKey);
                     }
                 }
             }

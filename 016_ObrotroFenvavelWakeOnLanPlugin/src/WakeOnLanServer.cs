@@ -3,6 +3,7 @@ using System.Globalization;
 using System.Net;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
+using Obrotro.Fenvavel.BrokerAgent.Pal.Registry;
 using Log = Obrotro.Fenvavel.BrokerAgent.Log;
 
 namespace Obrotro.Fenvavel.WakeOnLanPlugin
@@ -13,6 +14,11 @@ namespace Obrotro.Fenvavel.WakeOnLanPlugin
     internal class WakeOnLanServer : IDisposable
     {
         private const int UDP_PORT = 9;
+        /// <summary>
+        /// Registry value (HKLM) that replaces the broadcast target, as "address[:port]".
+        /// </summary>
+        private const string ENDPOINT_KEY = @"Software\Obrotro\VirtualDesktopAgent";
+        private const string ENDPOINT_VALUE = "WakeOnLanEndPoint";
         private const int MAC_ADDRESS_LENGTH = 6;
         /// <summary>
         /// 6 bytes of 0xFF plus 16 copies of the 6-byte address: 6 + 16 × 6 = 102.
@@ -28,11 +34,44 @@ namespace Obrotro.Fenvavel.WakeOnLanPlugin
             // Limited broadcast on UDP port 9, which routers do not forward, so the packet stays
             // on the local segment.
             m_ipEndPoint = new IPEndPoint(IPAddress.Broadcast, UDP_PORT);
+            // The registry value WakeOnLanEndPoint, when set, sends the packet elsewhere instead;
+            // a port left out stays 9.
+            string configuredEndPoint = ReadConfiguredEndPoint();
+            if (!string.IsNullOrEmpty(configuredEndPoint))
+            {
+                IPEndPoint endPoint;
+                if (IPEndPoint.TryParse(configuredEndPoint, out endPoint))
+                {
+                    m_ipEndPoint = endPoint.Port == 0 ? new IPEndPoint(endPoint.Address, UDP_PORT) : endPoint;
+                }
+                else
+                {
+                    Log.Plugin.TraceError("Invalid {0} [{1}], using the broadcast address", ENDPOINT_VALUE, configuredEndPoint);
+                }
+            }
             
             m_udpClient = new UdpClient
             {
                 EnableBroadcast = true
             };
+        }
+
+        private static string ReadConfiguredEndPoint()
+        {
+            IRegistry registry = new Registry();
+            IRegistryKey key = registry.LocalMachine.OpenSubkey(ENDPOINT_KEY);
+            if (key == null)
+            {
+                return null;
+            }
+            try
+            {
+                return key.GetValue(ENDPOINT_VALUE) as string;
+            }
+            finally
+            {
+                key.Close();
+            }
         }
 
         public void WakeMachine(byte[] macAddress)

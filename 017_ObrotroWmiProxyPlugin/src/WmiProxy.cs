@@ -6,6 +6,7 @@ using System.Text;
 using Obrotro.Fenvavel.BrokerAgent.Log;
 using Obrotro.Fenvavel.BrokerAgent.Pal.Registry;
 using Obrotro.Fenvavel.CommandQueueInterface;
+using Registry = Obrotro.Fenvavel.BrokerAgent.Pal.Registry.Registry;
 
 namespace Obrotro.WmiProxyPlugin
 {

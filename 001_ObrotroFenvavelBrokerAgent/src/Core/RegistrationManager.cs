@@ -27,7 +27,7 @@ namespace Obrotro.Fenvavel.BrokerAgent
         /// </summary>
         private const string DefaultRegistrarEndpointPattern = "http://{0}:{1}/Obrotro/CdsController/IRegistrar";
         private const string RegistrarContract = "IRegistrar";
-        private const string PersistedControllersFileName = "ListOfDDCs.xml";
+        private const string PersistedControllersFileName = "ListOfDDCs.json";
         /// <summary>
         /// Used when the controller does not send a heartbeat period.
         /// </summary>
@@ -225,7 +225,7 @@ namespace Obrotro.Fenvavel.BrokerAgent
                 if (!string.IsNullOrEmpty(location))
                 {
                     Directory.CreateDirectory(location);
-                    File.WriteAllText(Path.Combine(location, PersistedControllersFileName), Obrotro.Fenvavel.BrokerAgentUtilities.SerializationSupport.Serialize(data));
+                    File.WriteAllText(Path.Combine(location, PersistedControllersFileName), Newtonsoft.Json.JsonConvert.SerializeObject(data));
                 }
             }
             catch (Exception ex)
@@ -243,7 +243,7 @@ namespace Obrotro.Fenvavel.BrokerAgent
                 string file = string.IsNullOrEmpty(location) ? null : Path.Combine(location, PersistedControllersFileName);
                 if (file != null && File.Exists(file))
                 {
-                    var data = Obrotro.Fenvavel.BrokerAgentUtilities.SerializationSupport.Deserialize<ListOfDDcsListIfSids>(File.ReadAllText(file));
+                    var data = Newtonsoft.Json.JsonConvert.DeserializeObject<ListOfDDcsListIfSids>(File.ReadAllText(file));
                     data.UpdateLists();
                     return data.GroupsOfDDCs.Select(g => (IList<string>)g).ToList();
                 }

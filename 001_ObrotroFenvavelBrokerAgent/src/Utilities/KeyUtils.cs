@@ -5,7 +5,6 @@ using System.Security.AccessControl;
 using System.Security.Principal;
 using System.Security.Cryptography;
 using Obrotro.CloudServices;
-using Obrotro.CloudServices.Utilities;
 using Newtonsoft.Json;
 
 namespace Obrotro.Fenvavel.BrokerAgent.Utilities

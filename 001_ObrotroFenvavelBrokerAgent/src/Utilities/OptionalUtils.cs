@@ -1,5 +1,4 @@
 using Obrotro.CloudServices;
-using Obrotro.CloudServices.Utilities;
 
 namespace Obrotro.Fenvavel.BrokerAgent.Utilities
 {

@@ -27,7 +27,7 @@ namespace Obrotro.Fenvavel.ShortcutDiscovery
             long time = PubAppConst.TIME_CLEAN_PUB_APP_CACHE;
             try
             {
-                using(IRegistryKey k = new Registry().LocalMachine.OpenSubkey(PubAppConst.REG_KEY_PUBAPP)) 
+                using(IRegistryKey k = new Obrotro.Fenvavel.BrokerAgent.Pal.Registry.Registry().LocalMachine.OpenSubkey(PubAppConst.REG_KEY_PUBAPP)) 
                 {
                     if (k == null)
                     {
@@ -47,12 +47,12 @@ namespace Obrotro.Fenvavel.ShortcutDiscovery
             }
             catch (Exception e)
             {
-                ShortcutEnumerator.TraceError(String.Format("AppCleanScheduler.getPubAppCacheExpiredTime: Failed with exception: {0}", e.GetBaseException()));
-                ShortcutEnumeratorDebug.TraceInformation("Exception: {0}", e);
+                BrokerAgent.Log.ShortcutEnumerator.TraceError(String.Format("AppCleanScheduler.getPubAppCacheExpiredTime: Failed with exception: {0}", e.GetBaseException()));
+                BrokerAgent.Log.ShortcutEnumeratorDebug.TraceInformation("Exception: {0}", e);
             }
             finally
             {
-                ShortcutEnumerator.TraceExit(string.Format("AppCleanScheduler.getPubAppCacheExpiredTime: get cache expired time [{0}] from database.", time));
+                BrokerAgent.Log.ShortcutEnumerator.TraceExit(string.Format("AppCleanScheduler.getPubAppCacheExpiredTime: get cache expired time [{0}] from database.", time));
             }
             return time;
         }
@@ -81,7 +81,7 @@ namespace Obrotro.Fenvavel.ShortcutDiscovery
             }
             catch(Exception ex)
             {
-                ShortcutEnumerator.TraceInformation("cancel error {0}", ex);
+                BrokerAgent.Log.ShortcutEnumerator.TraceInformation("cancel error {0}", ex);
             }
             finally
             {

@@ -17,12 +17,12 @@ namespace Obrotro.Fenvavel.ShortcutDiscovery
              * Wait the enumeration procedure ending.
              * Start clean.
              */
-            ShortcutEnumerator.TraceInformation("AppCleanThread.run: run clean up thread to delete the application cache."
+            BrokerAgent.Log.ShortcutEnumerator.TraceInformation("AppCleanThread.run: run clean up thread to delete the application cache."
                     + $"{DateTime.Now}");
             // The fixed 300-second delay gives enumeration time to finish before its converted
             // icons vanish; the cache expiry time is not used here.
             Thread.Sleep(TimeSpan.FromSeconds(300));
-            ShortcutEnumerator.TraceInformation(
+            BrokerAgent.Log.ShortcutEnumerator.TraceInformation(
                 string.Format("AppCleanThread.run: run clean up thread to delete the converted .ico file under {0}.",
                     PubAppConst.APP_WINDOWS_TYPE_ICON_DIR));
 
@@ -34,14 +34,14 @@ namespace Obrotro.Fenvavel.ShortcutDiscovery
                     // A file can disappear between listing and deleting, hence the existence
                     // check; an IOException ends the loop and leaves the remaining files.
                     if(File.Exists(filePath))  File.Delete(filePath);
-                    ShortcutEnumerator.TraceInformation(string.Format("AppCleanScheduler.run:  clean icon file {0} ",
+                    BrokerAgent.Log.ShortcutEnumerator.TraceInformation(string.Format("AppCleanScheduler.run:  clean icon file {0} ",
                         filePath));
                 }
             }
             catch (IOException e)
             {
-                ShortcutEnumerator.TraceError(string.Format("AppCleanScheduler.run:  Failed with exception: {0}", e.GetBaseException()));
-                ShortcutEnumeratorDebug.TraceInformation("Exception: {0}", e);
+                BrokerAgent.Log.ShortcutEnumerator.TraceError(string.Format("AppCleanScheduler.run:  Failed with exception: {0}", e.GetBaseException()));
+                BrokerAgent.Log.ShortcutEnumeratorDebug.TraceInformation("Exception: {0}", e);
             }
         }
     }

@@ -21,7 +21,7 @@ namespace Obrotro.Fenvavel.ShortcutDiscovery
             DirectoryInfo di = Directory.CreateDirectory(PubAppConst.APP_WINDOWS_TYPE_ICON_DIR);
             if (!di.Exists)
             {
-                ShortcutEnumerator.TraceError("AppIconManager.AppIconManager: Create icon temp directory failed."); 
+                BrokerAgent.Log.ShortcutEnumerator.TraceError("AppIconManager.AppIconManager: Create icon temp directory failed."); 
             }
         }
 
@@ -71,7 +71,7 @@ namespace Obrotro.Fenvavel.ShortcutDiscovery
             // first converted one is reused.
             windowsIconPath = PubAppConst.APP_WINDOWS_TYPE_ICON_DIR + Path.DirectorySeparatorChar + iconFileFullName +
                               PubAppConst.OPERATOR_DOT + PubAppConst.APP_ICON_SUFFIX_ICO;
-            ShortcutEnumerator.TraceInformation(
+            BrokerAgent.Log.ShortcutEnumerator.TraceInformation(
                 string.Format("AppIconManager.getICOPath: Get .ico file full path: {0}", windowsIconPath));
             return windowsIconPath;
         }
@@ -135,7 +135,7 @@ namespace Obrotro.Fenvavel.ShortcutDiscovery
                 return !File.Exists(windowsIconPath);
             }
 
-            ShortcutEnumerator.TraceInformation("IsICOExisted() == false, no ico impact.");
+            BrokerAgent.Log.ShortcutEnumerator.TraceInformation("IsICOExisted() == false, no ico impact.");
             return true;
         }
 
@@ -152,7 +152,7 @@ namespace Obrotro.Fenvavel.ShortcutDiscovery
             else
                 path = PubAppConst.OPERATOR_EMPTY;
 
-            ShortcutEnumerator.TraceInformation(
+            BrokerAgent.Log.ShortcutEnumerator.TraceInformation(
                 string.Format("AppIconManager.getWinICOPathWithoutSuffix: Get windows .ico file path without .ico suffix.{0}",
                     path));
             return path;
@@ -165,7 +165,7 @@ namespace Obrotro.Fenvavel.ShortcutDiscovery
         /// </summary>
         public string CreateLinkForSameICO(int suffix)
         {
-            ShortcutEnumerator.TraceInformation("==>FileAttributes may have some problems.");
+            BrokerAgent.Log.ShortcutEnumerator.TraceInformation("==>FileAttributes may have some problems.");
 
             //linkPath = path/firefox2.ico"
             string linkPath = GetWinICOPathWithoutSuffix();
@@ -176,24 +176,24 @@ namespace Obrotro.Fenvavel.ShortcutDiscovery
             string targetPath = GetICOPath();
             FileInfo pTargetPath = new FileInfo(targetPath);
 
-            ShortcutEnumerator.TraceInformation($"string linkPath = {linkPath}; pLinkPath = {pLinkPath.FullName}; pTargetPath = {pTargetPath.FullName}");
+            BrokerAgent.Log.ShortcutEnumerator.TraceInformation($"string linkPath = {linkPath}; pLinkPath = {pLinkPath.FullName}; pTargetPath = {pTargetPath.FullName}");
             try
             {
                 if (!pLinkPath.Exists)
                 {
                     string result = AgentUtils.ExecScript("ln", new[] { "-s", pTargetPath.FullName, pLinkPath.FullName});
-                    ShortcutEnumerator.TraceInformation("AppIconManager, 164, Need more SymbolicLink support[result {0}]", result);
+                    BrokerAgent.Log.ShortcutEnumerator.TraceInformation("AppIconManager, 164, Need more SymbolicLink support[result {0}]", result);
                 }
             }
             catch (IOException e)
             {
-                ShortcutEnumerator.TraceError(
+                BrokerAgent.Log.ShortcutEnumerator.TraceError(
                     string.Format("AppIconManager.createLinkForSameICO: Failed with exception '{0}'", e.Message));
-                ShortcutEnumeratorDebug.TraceInformation($"{e}");
+                BrokerAgent.Log.ShortcutEnumeratorDebug.TraceInformation($"{e}");
                 return PubAppConst.OPERATOR_EMPTY;
             }
             
-            ShortcutEnumerator.TraceInformation(string.Format("AppIconManager.createLinkForSameICO: link path is {0}",pLinkPath.Name));
+            BrokerAgent.Log.ShortcutEnumerator.TraceInformation(string.Format("AppIconManager.createLinkForSameICO: link path is {0}",pLinkPath.Name));
             return linkPath;
         }
     }

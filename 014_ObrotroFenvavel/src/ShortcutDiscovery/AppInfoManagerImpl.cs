@@ -59,7 +59,7 @@ namespace Obrotro.Fenvavel.ShortcutDiscovery
         /// </summary>
         private List<string> GetDesktopFileDirs()
         {
-            ShortcutEnumerator.TraceEntry("GetDesktopFileDirs");
+            BrokerAgent.Log.ShortcutEnumerator.TraceEntry("GetDesktopFileDirs");
             List<string> desktopFileDirList = new List<string>();
 
             string path = PubAppUtils.GetEnvValue(PubAppConst.ENV_XDG_DATA_HOME);
@@ -89,7 +89,7 @@ namespace Obrotro.Fenvavel.ShortcutDiscovery
 
             AddDesktopFileDirs(PubAppConst.APP_FILE_DIR_LOCAL, desktopFileDirList);
             AddDesktopFileDirs(PubAppConst.APP_FILE_DIR_DEFAULT, desktopFileDirList);
-            ShortcutEnumerator.TraceExit("GetDesktopFileDirs");
+            BrokerAgent.Log.ShortcutEnumerator.TraceExit("GetDesktopFileDirs");
             return desktopFileDirList;
         }
 

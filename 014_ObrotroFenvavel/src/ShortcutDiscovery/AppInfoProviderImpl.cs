@@ -130,7 +130,7 @@ namespace Obrotro.Fenvavel.ShortcutDiscovery
             // Splitting on one space means an executable path containing spaces is cut at the
             // first space.
             string execFile = temp[0];
-            ShortcutEnumerator.TraceInformation(
+            BrokerAgent.Log.ShortcutEnumerator.TraceInformation(
                 string.Format("AppInfoProviderImpl.getCommandLineExec: get exec {0} from executable program",
                     execFile));
             return execFile;
@@ -186,7 +186,7 @@ namespace Obrotro.Fenvavel.ShortcutDiscovery
 
             if (string.IsNullOrEmpty(iconPath))
             {
-                ShortcutEnumerator.TraceError(
+                BrokerAgent.Log.ShortcutEnumerator.TraceError(
                     "AppInfoProviderImpl.getLinuxIconPath: Invalid icon value defined in desktopfile.");
                 return PubAppConst.OPERATOR_EMPTY;
             }
@@ -194,7 +194,7 @@ namespace Obrotro.Fenvavel.ShortcutDiscovery
             //is a full path.
             if (iconPath.Contains(PubAppConst.OPERATOR_SLASH))
             {
-                ShortcutEnumerator.TraceInformation(
+                BrokerAgent.Log.ShortcutEnumerator.TraceInformation(
                     string.Format(
                         "AppInfoProviderImpl.getLinuxIconPath: {0} is a full path. return it.",
                         iconPath));
@@ -213,7 +213,7 @@ namespace Obrotro.Fenvavel.ShortcutDiscovery
                 string[] temp = envDataDirs.Split(PubAppConst.OPERATOR_SEPARATOR_COLON, StringSplitOptions.None);
                 foreach (string t in temp)
                 {
-                    ShortcutEnumerator.TraceInformation(
+                    BrokerAgent.Log.ShortcutEnumerator.TraceInformation(
                         string.Format(
                             "AppInfoProviderImpl.getLinuxIconPath: search {0} under {1}.",
                             PubAppConst.APP_ICON_DIR_BASE, t));
@@ -243,7 +243,7 @@ namespace Obrotro.Fenvavel.ShortcutDiscovery
             // Compute the full path.
             foreach (string dir in dirList)
             {
-                ShortcutEnumerator.TraceInformation(
+                BrokerAgent.Log.ShortcutEnumerator.TraceInformation(
                     string.Format("AppInfoProviderImpl.getLinuxIconPath: search icon under {0}",
                         dir));
 
@@ -280,7 +280,7 @@ namespace Obrotro.Fenvavel.ShortcutDiscovery
                     if (temp != null && temp.Length > 0 && !string.IsNullOrEmpty(temp[0]))
                     {
                         returnPath = temp[0];
-                        ShortcutEnumerator.TraceInformation(
+                        BrokerAgent.Log.ShortcutEnumerator.TraceInformation(
                             "Finally, return path " + returnPath + ".");
                         return returnPath;
                     }
@@ -329,12 +329,12 @@ namespace Obrotro.Fenvavel.ShortcutDiscovery
             if (index > 0)
             {
                 path = execFile.Substring(0, index);
-                ShortcutEnumerator.TraceInformation(
+                BrokerAgent.Log.ShortcutEnumerator.TraceInformation(
                     string.Format(
                         "AppInfoProviderImpl.getWorkingDirectory: get working path {0} from executable program", path));
             }
 
-            ShortcutEnumerator.TraceInformation(
+            BrokerAgent.Log.ShortcutEnumerator.TraceInformation(
                 string.Format("AppInfoProviderImpl.getWorkingDirectory: get working path {0}", path));
             return path;
         }
@@ -360,7 +360,7 @@ namespace Obrotro.Fenvavel.ShortcutDiscovery
                 isAliasOf = true;
             }
 
-            ShortcutEnumerator.TraceInformation(
+            BrokerAgent.Log.ShortcutEnumerator.TraceInformation(
                 string.Format(
                     "Check {0} field return {1}",
                     PubAppConst.DESKTOP_FILE_KEY_ALIAS, isAliasOf));
@@ -403,7 +403,7 @@ namespace Obrotro.Fenvavel.ShortcutDiscovery
         {
             if (rootDir == null || string.IsNullOrEmpty(iconPrefix))
             {
-                ShortcutEnumerator.TraceError("AppInfoProviderImpl.getIconResolutionPath: Invalid parameter!");
+                BrokerAgent.Log.ShortcutEnumerator.TraceError("AppInfoProviderImpl.getIconResolutionPath: Invalid parameter!");
                 return PubAppConst.OPERATOR_EMPTY;
             }
 
@@ -427,7 +427,7 @@ namespace Obrotro.Fenvavel.ShortcutDiscovery
                                                PubAppConst.OPERATOR_DOT + suffix;
                             if (File.Exists(candidate))
                             {
-                                ShortcutEnumerator.TraceInformation(
+                                BrokerAgent.Log.ShortcutEnumerator.TraceInformation(
                                     string.Format(
                                         "AppInfoProviderImpl.getIconResolutionPath: The file {0} is found and returned",
                                         candidate));
@@ -438,8 +438,8 @@ namespace Obrotro.Fenvavel.ShortcutDiscovery
                     }
                     catch (Exception e)
                     {
-                        ShortcutEnumerator.TraceError(string.Format("AppInfoProviderImpl.getIconResolutionPath: Failed with exception: {0}",e.Message));
-                        ShortcutEnumeratorDebug.TraceInformation("Exception: {0}", e);
+                        BrokerAgent.Log.ShortcutEnumerator.TraceError(string.Format("AppInfoProviderImpl.getIconResolutionPath: Failed with exception: {0}",e.Message));
+                        BrokerAgent.Log.ShortcutEnumeratorDebug.TraceInformation("Exception: {0}", e);
                     }
                 }
             }

@@ -32,7 +32,7 @@ namespace Obrotro.Fenvavel.ShortcutDiscovery
             }
             catch (Exception ex)
             {
-                ShortcutEnumerator.TraceInformation("CtxIniConfigurationUtil, read config file[{0}] error, '{1}'",
+                BrokerAgent.Log.ShortcutEnumerator.TraceInformation("CtxIniConfigurationUtil, read config file[{0}] error, '{1}'",
                     confFilePath, ex.Message);
                 // Fallback for files the parser rejects: every '#' becomes ';' and the text is
                 // parsed again. Any failure here escapes the constructor.
@@ -47,7 +47,7 @@ namespace Obrotro.Fenvavel.ShortcutDiscovery
                 data = parser.ReadData(stateNew);
                 // This trace indexes the "Desktop Entry" section, so the fallback assumes a
                 // desktop-entry file.
-                ShortcutEnumerator.TraceInformation("test convert format; {0}={1}", "Name", data["Desktop Entry"]["Name"]);
+                BrokerAgent.Log.ShortcutEnumerator.TraceInformation("test convert format; {0}={1}", "Name", data["Desktop Entry"]["Name"]);
 
                 sr.Dispose();
             }
@@ -67,12 +67,12 @@ namespace Obrotro.Fenvavel.ShortcutDiscovery
             }
             catch (Exception ex)
             {
-                ShortcutEnumerator.TraceInformation("{0}", ex.Message);
+                BrokerAgent.Log.ShortcutEnumerator.TraceInformation("{0}", ex.Message);
                 sectionNode = null;
             }
             finally
             {
-                ShortcutEnumerator.TraceInformation("sectionName is {0} {1}", sectionName, sectionNode);
+                BrokerAgent.Log.ShortcutEnumerator.TraceInformation("sectionName is {0} {1}", sectionName, sectionNode);
             }
         }
 
@@ -85,7 +85,7 @@ namespace Obrotro.Fenvavel.ShortcutDiscovery
             // Check section exists?
             if (sectionNode == null)
             {
-                ShortcutEnumerator.TraceError("CtxIniConfigurationUtil.getConfStringValueFromCurrentSection: Invalid parameter");
+                BrokerAgent.Log.ShortcutEnumerator.TraceError("CtxIniConfigurationUtil.getConfStringValueFromCurrentSection: Invalid parameter");
                 throw new IOException("sectionNode null value");
             }
 
@@ -99,7 +99,7 @@ namespace Obrotro.Fenvavel.ShortcutDiscovery
             }
             catch(Exception ex)
             {
-                ShortcutEnumerator.TraceError("CtxIniConfigurationUtil.getConfStringValueFromCurrentSection: {0}", ex.Message);
+                BrokerAgent.Log.ShortcutEnumerator.TraceError("CtxIniConfigurationUtil.getConfStringValueFromCurrentSection: {0}", ex.Message);
                 value = defaultValue;               
             }
             return value;
@@ -117,7 +117,7 @@ namespace Obrotro.Fenvavel.ShortcutDiscovery
             }
             catch (Exception ex)
             {
-                ShortcutEnumerator.TraceError($"get data error. {sectionName} {key}. Error {ex.Message}");
+                BrokerAgent.Log.ShortcutEnumerator.TraceError($"get data error. {sectionName} {key}. Error {ex.Message}");
                 value = defaultValue;
             }
             return value;

@@ -252,14 +252,14 @@ namespace Obrotro.Fenvavel.CasEvents
 			// When the toggle is off, the event is discarded without a log entry.
 			if (casFeatureEnabled)
 			{
-				var binaryData = CasCommandQueuePayloadSerializer.Serialize(new CasCommandQueuePayload[] { payload }, wrapMessage: true);
+				var binaryData = CasCommandQueuePayloadSerializer.Serialize(new CasCommandQueuePayload[] { payload });
 
 				BrokerAgent.Log.BrokerAgent.TraceInformation(
 					"CasEventListener.SendToCommandQueue: sending CasEvent to Broker: EventType {0}, ProductHeader {1}, JsonPayload {2}",
 					payload.EventType, payload.ProductHeader, payload.JsonPayload);
 
 				_informationManager.PluginCommandQueue.AddToCommandQueue(
-					pull: false,
+					false,
 					_brokerComponentName,
 					_casLaunchEvent,
 					binaryData

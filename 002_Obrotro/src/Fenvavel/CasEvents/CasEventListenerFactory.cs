@@ -1,6 +1,5 @@
 using Obrotro.Fenvavel.BrokerAgent;
 using Obrotro.Fenvavel.BrokerAgent.CasEvents;
-using Obrotro.Fenvavel.BrokerAgent.Log;
 
 namespace Obrotro.Fenvavel.CasEvents
 {

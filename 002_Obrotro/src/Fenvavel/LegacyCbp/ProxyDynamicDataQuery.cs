@@ -1,6 +1,7 @@
 using Obrotro.Fenvavel.BrokerAgent;
 using Obrotro.Fenvavel.LegacyCbp.CBPTypes;
 using Google.Protobuf;
+using Log = Obrotro.Fenvavel.BrokerAgent.Log;
 using System;
 using System.Net.Sockets;
 

@@ -2,6 +2,7 @@ using Obrotro.Fenvavel.BrokerAgent;
 using Obrotro.Fenvavel.LegacyCbp.CBPTypes;
 using Obrotro.Fenvavel.Protocol .Controller;
 using Google.Protobuf;
+using Log = Obrotro.Fenvavel.BrokerAgent.Log;
 using System;
 using System.Collections.Generic;
 

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Diagnostics;
 using Google.Protobuf;
+using Log = Obrotro.Fenvavel.BrokerAgent.Log;
 using Obrotro.Fenvavel.BrokerAgent.Log;
 using Cbp = Obrotro.Fenvavel.Protocol.Cbp;
 using PBCbp = Obrotro.Fenvavel.LegacyCbp.CBPTypes;
@@ -86,7 +87,7 @@ namespace Obrotro.Fenvavel.LegacyCbp
                     addressType = Obrotro.Fenvavel.Protocol.Cbp.AddressType.FullyQualifiedDomainName;
                     break;
                 case Obrotro.Fenvavel.LegacyCbp.CBPTypes.AddressType.Ipv6:
-                    addressType = Obrotro.Fenvavel.Protocol.Cbp.AddressType.Ipv6;
+                    addressType = Obrotro.Fenvavel.Protocol.Cbp.AddressType.IPv6;
                     break;
             }
 
@@ -290,10 +291,10 @@ namespace Obrotro.Fenvavel.LegacyCbp
             PBCbp.PrepareResult result = PBCbp.PrepareResult.FailedPrepareResult;
             switch (prepareResult)
             {
-                case Cbp.PrepareResult.SuccessPrepareResult:
+                case Cbp.PrepareResult.Success:
                     result = PBCbp.PrepareResult.SuccessPrepareResult;
                     break;
-                case Cbp.PrepareResult.FailedPrepareResult:
+                case Cbp.PrepareResult.Failed:
                     result = PBCbp.PrepareResult.FailedPrepareResult;
                     break;
                 case Cbp.PrepareResult.Overloaded:
@@ -323,7 +324,7 @@ namespace Obrotro.Fenvavel.LegacyCbp
                 case Cbp.PrepareResult.CredentialsTypeNotSupported:
                     result = PBCbp.PrepareResult.CredentialsTypeNotSupported;
                     break;
-                case Cbp.PrepareResult.MismatchTenantOrAnonymousIds:
+                case Cbp.PrepareResult.MismatchTenantOrAnonymousIDs:
                     result = PBCbp.PrepareResult.MismatchTenantOrAnonymousIds;
                     break;
             }
@@ -344,7 +345,7 @@ namespace Obrotro.Fenvavel.LegacyCbp
                 case Cbp.AddressType.FullyQualifiedDomainName:
                     addressType = PBCbp.AddressType.FullyQualifiedDomainName;
                     break;
-                case Cbp.AddressType.Ipv6:
+                case Cbp.AddressType.IPv6:
                     addressType = PBCbp.AddressType.Ipv6;
                     break;
             }
@@ -461,10 +462,10 @@ namespace Obrotro.Fenvavel.LegacyCbp
             PBCbp.RendezvousResult protobufResult = PBCbp.RendezvousResult.FailedRendezvousResult;
             switch (result)
             {
-                case Cbp.RendezvousResult.SuccessRendezvousResult:
+                case Cbp.RendezvousResult.Success:
                     protobufResult = PBCbp.RendezvousResult.SuccessRendezvousResult;
                     break;
-                case Cbp.RendezvousResult.FailedRendezvousResult:
+                case Cbp.RendezvousResult.Failed:
                     protobufResult = PBCbp.RendezvousResult.FailedRendezvousResult;
                     break;
             }
@@ -638,7 +639,7 @@ namespace Obrotro.Fenvavel.LegacyCbp
                 UDS.SendAll(socket, rsp);
             }
 
-            Log.CBP.TraceExit();
+            Log.CBP.TraceExit("ProcessILaunchMessage");
         }
     }
 }

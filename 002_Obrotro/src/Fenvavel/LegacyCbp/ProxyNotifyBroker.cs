@@ -6,6 +6,7 @@ using Obrotro.Fenvavel.Protocol.Cbp;
 using Obrotro.Fenvavel.BrokerAgent;
 
 using Google.Protobuf;
+using Log = Obrotro.Fenvavel.BrokerAgent.Log;
 using Obrotro.Fenvavel.Protocol.Controller;
 
 namespace Obrotro.Fenvavel.LegacyCbp

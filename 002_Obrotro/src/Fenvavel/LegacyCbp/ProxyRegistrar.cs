@@ -5,6 +5,7 @@ using Obrotro.Fenvavel.LegacyCbp.CBPTypes;
 using Obrotro.Fenvavel.Protocol.Cbp;
 using Obrotro.Fenvavel.Protocol.Controller;
 using Google.Protobuf;
+using Log = Obrotro.Fenvavel.BrokerAgent.Log;
 using Convert = System.Convert;
 using System.Xml;
 using XmlElement = System.Xml.XmlElement;
@@ -41,7 +42,7 @@ namespace Obrotro.Fenvavel.LegacyCbp
             CBPTypes.RegisterReason pbReason = CBPTypes.RegisterReason.StartUp;
             switch (reason)
             {
-                case Protocol.Cbp.RegisterReason.StartUp:
+                case Protocol.Cbp.RegisterReason.Startup:
                     pbReason = CBPTypes.RegisterReason.StartUp;
                     break;
                 case Protocol.Cbp.RegisterReason.BrokerRequested:
@@ -261,7 +262,7 @@ namespace Obrotro.Fenvavel.LegacyCbp
             CBPTypes.DeregisterReason pbReason = CBPTypes.DeregisterReason.ShutDown;
             switch (reason)
             {
-                case Protocol.Cbp.DeregisterReason.ShutDown:
+                case Protocol.Cbp.DeregisterReason.Shutdown:
                     pbReason = CBPTypes.DeregisterReason.ShutDown;
                     break;
                 case Protocol.Cbp.DeregisterReason.Suspending:

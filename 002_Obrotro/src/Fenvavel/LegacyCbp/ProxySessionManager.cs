@@ -43,19 +43,19 @@ namespace Obrotro.Fenvavel.LegacyCbp {
         private static Protocol.Cbp.MessageStyle Convert2CBPMessageStyle(CBPTypes.MessageStyle messageStyle) {
             // Defaults to Critical, so any CBP style outside the four listed cases is shown as a
             // critical message rather than rejected.
-            Protocol.Cbp.MessageStyle style = Protocol.Cbp.MessageStyle.MessageStyleCritical;
+            Protocol.Cbp.MessageStyle style = Protocol.Cbp.MessageStyle.Critical;
             switch (messageStyle) {
                 case CBPTypes.MessageStyle.Critical:
-                    style = Protocol.Cbp.MessageStyle.MessageStyleCritical;
+                    style = Protocol.Cbp.MessageStyle.Critical;
                     break;
                 case CBPTypes.MessageStyle.Question:
-                    style = Protocol.Cbp.MessageStyle.MessageStyleQuestion;
+                    style = Protocol.Cbp.MessageStyle.Question;
                     break;
                 case CBPTypes.MessageStyle.Exclamation:
-                    style = Protocol.Cbp.MessageStyle.MessageStyleExclamation;
+                    style = Protocol.Cbp.MessageStyle.Exclamation;
                     break;
                 case CBPTypes.MessageStyle.Information:
-                    style = Protocol.Cbp.MessageStyle.MessageStyleInformation;
+                    style = Protocol.Cbp.MessageStyle.Information;
                     break;
                 default:
                     break;

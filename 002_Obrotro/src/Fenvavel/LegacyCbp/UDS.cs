@@ -115,7 +115,7 @@ namespace Obrotro.Fenvavel.LegacyCbp
         {
             byte[] sendBytes = message.ToByteArray();
 
-            Socket s = new Socket(AddressFamily.Unix, SocketType.Stream, ProtocolType.IP);
+            Socket s = new Socket(System.Net.Sockets.AddressFamily.Unix, SocketType.Stream, ProtocolType.IP);
             s.ReceiveBufferSize = SocketBufferSize;
             s.SendBufferSize = SocketBufferSize;
             UnixDomainSocketEndPoint ep = new UnixDomainSocketEndPoint(ProtobufCommon.controllerSocketFile);

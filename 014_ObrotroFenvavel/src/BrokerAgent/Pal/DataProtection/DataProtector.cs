@@ -130,7 +130,7 @@ namespace Obrotro.Fenvavel.BrokerAgent.Pal.DataProtection
     /// <returns>byte array of protected data</returns>
     public byte[] Protect(byte[] userData, byte[] optionalEntropy, DataProtectionScope scope)
     {
-      BrokerAgent.TraceEntry("DataProtector:Protect ");
+      Log.BrokerAgent.TraceEntry("DataProtector:Protect ");
       string plainText = System.Text.Encoding.Unicode.GetString(userData); 
       //retreive text from utf16 encoded input which in turn is the result of conversion from SecureString
 
@@ -141,7 +141,7 @@ namespace Obrotro.Fenvavel.BrokerAgent.Pal.DataProtection
       Array.Clear(userData,0,userData.Length);
       Array.Clear(optionalEntropy,0,optionalEntropy.Length);
 
-      BrokerAgent.TraceExit("DataProtector:Protect");
+      Log.BrokerAgent.TraceExit("DataProtector:Protect");
       return resultBytes;
     }
 
@@ -154,10 +154,10 @@ namespace Obrotro.Fenvavel.BrokerAgent.Pal.DataProtection
     /// <returns>decrypted byte data</returns>
     public byte[] Unprotect(byte[] encryptedData, byte[] optionalEntropy, DataProtectionScope scope)
     {
-      BrokerAgent.TraceEntry("DataProtector:Unprotect ");
+      Log.BrokerAgent.TraceEntry("DataProtector:Unprotect ");
 
       byte[] resultBytes = DecryptStringFromBytes(encryptedData, DeriveBytesFromKey(optionalEntropy, KeyBytes));
-      BrokerAgent.TraceExit("DataProtector:Unprotect");
+      Log.BrokerAgent.TraceExit("DataProtector:Unprotect");
 
       return resultBytes;
     }
@@ -172,9 +172,9 @@ namespace Obrotro.Fenvavel.BrokerAgent.Pal.DataProtection
     ///<exception cref="System.ArgumentNullException">Exception is thrown when input is null</exception>
     public byte[] ProtectEx(byte[] userData, byte[] optionalEntropy, DataProtectionScope scope)
     {
-      BrokerAgent.TraceEntry("DataProtector:ProtectEx ");
+      Log.BrokerAgent.TraceEntry("DataProtector:ProtectEx ");
       byte[] encryptedData = EncryptBytesToBytes_Aes(userData, DeriveBytesFromKey(optionalEntropy, KeyBytes));
-      BrokerAgent.TraceExit("DataProtector:ProtectEx");
+      Log.BrokerAgent.TraceExit("DataProtector:ProtectEx");
       return encryptedData;
     }
 
@@ -188,9 +188,9 @@ namespace Obrotro.Fenvavel.BrokerAgent.Pal.DataProtection
     ///<exception cref="System.ArgumentNullException">Exception is thrown when input is null.</exception>
     public byte[] UnprotectEx(byte[] encryptedData, byte[] optionalEntropy, DataProtectionScope scope)
     {
-      BrokerAgent.TraceEntry("DataProtector:UnprotectEx ");
+      Log.BrokerAgent.TraceEntry("DataProtector:UnprotectEx ");
       byte[] unencryptedData = DecryptBytesFromBytes_Aes(encryptedData, DeriveBytesFromKey(optionalEntropy, KeyBytes));
-      BrokerAgent.TraceExit("DataProtector:UnprotectEx");
+      Log.BrokerAgent.TraceExit("DataProtector:UnprotectEx");
       return unencryptedData;
     }
 

@@ -239,7 +239,7 @@ namespace Obrotro.Fenvavel.BrokerAgent.Pal.Registry
                             childPath = NormalizePrefPath(reader.GetString(0));
                             // Example with this node /HKLM/A: row /HKLM/A/B leaves "/B" and is
                             // kept as "B". Row /HKLM/A/B/C leaves "/B/C" and is skipped.
-                            relativeChildPath = childPath.Replace(this.absolutePath, "");
+                            relativeChildPath = childPath.Replace(this.absolutePath, "", StringComparison.OrdinalIgnoreCase);
 
                             // 0 = Current Node, Also a child referencing itself
                             // -1 = Grandchildren will have a "/" beyond the first

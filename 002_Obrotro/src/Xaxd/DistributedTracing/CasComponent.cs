@@ -1,0 +1,9 @@
+namespace Obrotro.Xaxd.DistributedTracing
+{
+    public enum CasComponent
+    {
+        VDA,
+        HDX_Engine,
+        FENVAVEL
+    }
+}

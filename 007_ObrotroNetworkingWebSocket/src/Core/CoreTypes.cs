@@ -1,0 +1,261 @@
+using System;
+using System.Collections.Generic;
+using System.Net;
+using System.Net.WebSockets;
+using System.Runtime.Serialization;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+using Obrotro.Networking.WebSocket.Rpc;
+
+namespace Obrotro.Networking.WebSocket.Core
+{
+    /// <summary>
+    /// Event handler whose subscribers are awaited (see AsyncEventHandlerExtension.InvokeAsync).
+    /// </summary>
+    public delegate Task AsyncEventHandler<TEventArgs>(TEventArgs e);
+
+    /// <summary>
+    /// A work item run by an IDispatchThreadPool.
+    /// </summary>
+    public interface IDispatchThreadPoolTarget
+    {
+        void Dispatch();
+    }
+
+    public interface IDispatchThreadPool
+    {
+        int TotalThreads { get; }
+        int AvailableThreads { get; }
+        /// <summary>Text for the trace lines, or null when the pool has nothing to report.</summary>
+        string PrettyPrintThreads();
+        void Enqueue(IDispatchThreadPoolTarget workItem);
+    }
+
+    public enum DeferredSchedulerWorkItemStatus
+    {
+        Requested = 0,
+        Active,
+        Invoked,
+        CanceledAfterRequested,
+        CanceledAfterActive,
+    }
+
+    public interface IDeferredSchedulerWorkItem
+    {
+        DateTime StartTime { get; }
+        WaitCallback CallBack { get; }
+        object Args { get; }
+        DeferredSchedulerWorkItemStatus Status { get; }
+    }
+
+    /// <summary>
+    /// Why a connection (or its transport) went down.
+    /// </summary>
+    public enum DisconnectedReason
+    {
+        LocalClose = 0,
+        RemoteClose,
+        Error,
+        Timeout,
+        OwnerStop,
+        ErrorConnecting,
+        ClientDisposed,
+        VirtualConnectionRemoved,
+        VirtualConnectionFaulted,
+    }
+
+    /// <summary>
+    /// Gives the intervals of a SequencedTimer: GetNext walks the sequence up to MaxInterval, Reset
+    /// starts it over.
+    /// </summary>
+    public interface IIntervalSequencer
+    {
+        TimeSpan MaxInterval { get; }
+        bool IsReset { get; }
+        void Reset();
+        TimeSpan GetNext();
+    }
+
+    public abstract class IntervalSequencer : IIntervalSequencer
+    {
+        public static TimeSpan DefaultMinInterval => TimeSpan.FromSeconds(1);
+        public static TimeSpan DefaultMaxInterval => TimeSpan.FromMinutes(5);
+
+        protected IntervalSequencer(TimeSpan? minInterval, TimeSpan? maxInterval)
+        {
+            MinInterval = minInterval ?? DefaultMinInterval;
+            MaxInterval = maxInterval ?? DefaultMaxInterval;
+            if (MinInterval <= TimeSpan.Zero) MinInterval = DefaultMinInterval;
+            if (MaxInterval < MinInterval) MaxInterval = MinInterval;
+            IsReset = true;
+        }
+
+        public TimeSpan MinInterval { get; }
+        public TimeSpan MaxInterval { get; }
+        public bool IsReset { get; private set; }
+
+        public void Reset()
+        {
+            IsReset = true;
+            OnReset();
+        }
+
+        public TimeSpan GetNext()
+        {
+            IsReset = false;
+            var next = Next();
+            return next > MaxInterval ? MaxInterval : next;
+        }
+
+        protected abstract void OnReset();
+        protected abstract TimeSpan Next();
+    }
+
+    /// <summary>
+    /// MinInterval times 1, 1, 2, 3, 5, 8, ... capped at MaxInterval.
+    /// </summary>
+    public sealed class FibonacciIntervalSequencer : IntervalSequencer
+    {
+        private long m_previous;
+        private long m_current;
+
+        public FibonacciIntervalSequencer() : this(null, null) { }
+
+        public FibonacciIntervalSequencer(TimeSpan? minInterval, TimeSpan? maxInterval) : base(minInterval, maxInterval)
+        {
+            OnReset();
+        }
+
+        protected override void OnReset()
+        {
+            m_previous = 0;
+            m_current = 1;
+        }
+
+        protected override TimeSpan Next()
+        {
+            var ticks = MinInterval.Ticks * m_current;
+            if (ticks < MaxInterval.Ticks)
+            {
+                var next = m_previous + m_current;
+                m_previous = m_current;
+                m_current = next;
+                return TimeSpan.FromTicks(ticks);
+            }
+            return MaxInterval;
+        }
+    }
+
+    /// <summary>
+    /// Options of one ClientWebSocket connect: proxy, request headers and sub-protocols.
+    /// </summary>
+    public class ConnectOptions
+    {
+        private readonly Dictionary<string, string> m_requestHeaders = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+
+        public IWebProxy Proxy { get; set; }
+        public bool TraceExceptions { get; set; } = true;
+        public IList<string> SubProtocols { get; } = new List<string>();
+        public IReadOnlyDictionary<string, string> RequestHeaders => m_requestHeaders;
+
+        public ConnectOptions SetRequestHeader(string headerName, string headerValue)
+        {
+            m_requestHeaders[headerName] = headerValue;
+            return this;
+        }
+
+        public void Apply(ClientWebSocket webSocket)
+        {
+            if (Proxy != null) webSocket.Options.Proxy = Proxy;
+            foreach (var header in m_requestHeaders) webSocket.Options.SetRequestHeader(header.Key, header.Value);
+            foreach (var subProtocol in SubProtocols) webSocket.Options.AddSubProtocol(subProtocol);
+        }
+    }
+
+    /// <summary>
+    /// A property bag exchanged between hub peers. Keys that start with '*' are the library's own.
+    /// </summary>
+    [CollectionDataContract(Name = "DynamicProperties", Namespace = LibraryConstants.DataContractNamespace, ItemName = "Property", KeyName = "Key", ValueName = "Value")]
+    public class DynamicProperties : Dictionary<string, object>
+    {
+        public DynamicProperties() : base(StringComparer.Ordinal) { }
+
+        public DynamicProperties(IDictionary<string, object> dictionary) : base(dictionary, StringComparer.Ordinal) { }
+
+        public T GetValueOrDefault<T>(string key, T defaultValue = default(T))
+        {
+            T value;
+            return TryGetValue(key, out value) ? value : defaultValue;
+        }
+
+        public bool TryGetValue<T>(string key, out T value)
+        {
+            object o;
+            if (TryGetValue(key, out o) && o is T)
+            {
+                value = (T)o;
+                return true;
+            }
+            value = default(T);
+            return false;
+        }
+
+        public StringBuilder ToString(StringBuilder sb, string separator)
+        {
+            return ToString(sb, null, separator);
+        }
+
+        /// <summary>
+        /// Appends Key="Value" pairs for the keys that pass the filter.
+        /// </summary>
+        public StringBuilder ToString(StringBuilder sb, Func<string, bool> keyFilter, string separator)
+        {
+            var first = true;
+            foreach (var pair in this)
+            {
+                if (keyFilter != null && !keyFilter(pair.Key)) continue;
+                if (!first) sb.Append(separator);
+                first = false;
+                sb.Append(pair.Key).Append("=\"").Append(pair.Value).Append('"');
+            }
+            return sb;
+        }
+
+        public override string ToString()
+        {
+            return ToString(new StringBuilder(), ", ").ToString();
+        }
+    }
+
+    /// <summary>
+    /// What a WebSocketListener asks of its owner.
+    /// </summary>
+    internal interface IWebSocketListenerHandler
+    {
+        HttpListener CreateHttpListener();
+        Task ServerAcceptConnectionAsync(RpcServerAcceptConnectionEventArgs eventArgs);
+        Task HandleNewConnectionAsync(RpcServerAcceptConnectionEventArgs eventArgs, WebSocketContext webSocketContext);
+    }
+}
+
+namespace Obrotro.Networking.WebSocket
+{
+    internal static class LibraryConstants
+    {
+        public const string DataContractNamespace = "http://schemas.vendor.example/Obrotro.Networking.WebSocket";
+    }
+}
+
+namespace Obrotro.Networking.WebSocket.Resources
+{
+    internal static class MainResources
+    {
+        public const string DeferredScheduler_Exception_CallbackNull = "The callback cannot be null.";
+        public const string DeferredScheduler_Exception_ActionNull = "The action cannot be null.";
+        public const string DeferredScheduler_Exception_FunctionNull = "The function cannot be null.";
+        public const string DeferredScheduler_Exception_TaskIsNotCancelable = "The task was not created by this scheduler and cannot be canceled.";
+        public const string DatagramClient_Exception_AlreadyStarted = "Already started.";
+        public const string DatagramClient_Exception_StopAsyncInProgress = "A stop is in progress.";
+    }
+}
