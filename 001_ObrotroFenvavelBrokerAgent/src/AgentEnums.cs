@@ -7,7 +7,9 @@ namespace Obrotro.Fenvavel.BrokerAgent
     {
         AppLaunch,
         AppKilled,
-        Undefined
+        Undefined,
+        Resume,
+        Lingering
     }
 
     public enum AgentConnectionMode
@@ -101,6 +103,8 @@ namespace Obrotro.Fenvavel.BrokerAgent
         AppNotify = 11,
         Connect = 12,
         PreparingSession = 13,
+        Ready = 14,
+        BrokerReserved = 15,
         /// <summary>
         /// Undefined stays at 100, clear of the ordinary event numbers.
         /// </summary>
@@ -151,7 +155,9 @@ namespace Obrotro.Fenvavel.BrokerAgent
     {
         Windows,
         Linux,
-        Other
+        Other,
+        Server,
+        Client
     }
 
     public enum BrokerAgentState
@@ -197,6 +203,12 @@ namespace Obrotro.Fenvavel.BrokerAgent
         /// give either one.
         /// </summary>
         CBPv_Max = CBPv1_5, //Maximum supported CBP version
+        /// <summary>
+        /// Aliases: CBPv1_0 is CBPv1; HcVersion is the first version with which plug-in messages
+        /// and notifications are exchanged (CBPv1_5).
+        /// </summary>
+        CBPv1_0 = CBPv1,
+        HcVersion = CBPv1_5,
         /// <summary>
         /// Must stay above every real version so that comparisons against CBPv_Max still hold.
         /// </summary>

@@ -228,7 +228,8 @@ namespace Obrotro.Fenvavel.BrokerAgent
 	{
 		Normal = 0,
 		SimulatedPrimary = 1,
-		SimulatedSecondary = 2
+		SimulatedSecondary = 2,
+		NonPersistent = 3
 	}
 
 	/// <summary>

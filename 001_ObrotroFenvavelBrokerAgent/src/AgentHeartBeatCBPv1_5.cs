@@ -107,7 +107,7 @@ namespace Obrotro.Fenvavel.BrokerAgent
                 m_LoadBalancingRoutine = new LoadBalancingMultiSession(this, m_InformationManager.EventLogManager);
                 switch (InformationManager.g_BrokerAgentOS)
                 {
-                    case InformationManager.VdaType.Windows_Server:
+                    case BrokerAgentOS.Server:
                         m_SessionMonitorRoutine = new SessionMonitoring(m_InformationManager.StackManager, true);
                         break;
                 }

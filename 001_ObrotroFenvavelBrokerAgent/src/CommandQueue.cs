@@ -226,7 +226,8 @@ namespace Obrotro.Fenvavel.BrokerAgent
             //based on registration event
             switch (registrationEvent)
             {
-                case RegistrationEvent.Registered:
+                case RegistrationEvent.RegisteredHard:
+                case RegistrationEvent.RegisteredSoft:
                     lock (m_CommandQueueLock)
                     {
                         m_Registered = true;

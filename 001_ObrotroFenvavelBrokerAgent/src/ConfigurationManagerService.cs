@@ -96,7 +96,7 @@ namespace Obrotro.Fenvavel.BrokerAgent
                     catch (MxPolicyManagerException exp)
                     {
                         Log.BrokerAgent.TraceError("ConfigurationManagerService.Set Exception:{0}", exp);
-                        result = SetResult.Error;
+                        result = SetResult.Rejected;
 
                         AoTracing.AoTraceError("CONFIGURATION SET Config Set Fail: VDA machine SID: {0}, Broker IP addresses: {1}, Error code: {2}",
                             (m_InformationManager != null && m_InformationManager.ComputerSID != null) ? m_InformationManager.ComputerSID : "NULL_INFORMATIONMANAGER OR NULL_COMPUTERSID",
@@ -106,7 +106,7 @@ namespace Obrotro.Fenvavel.BrokerAgent
                     catch (Exception exp)
                     {
                         Log.BrokerAgent.TraceError("ConfigurationManagerService.Set Exception:{0}", exp.ToString());
-                        result = SetResult.Error;
+                        result = SetResult.Rejected;
 
                         AoTracing.AoTraceError("CONFIGURATION SET Config Set Fail: VDA machine SID: {0}, Broker IP addresses: {1}, Error code: {2}",
                             (m_InformationManager != null && m_InformationManager.ComputerSID != null) ? m_InformationManager.ComputerSID: "NULL_INFORMATIONMANAGER OR NULL_COMPUTERSID", 
@@ -118,7 +118,7 @@ namespace Obrotro.Fenvavel.BrokerAgent
                 {
                     Log.BrokerAgent.TraceError("ConfigurationManagerService.Set - ERROR: Pre-XD5 Broker, failed the Set call");
                     // This is pre-5.0 Broker - fall back to any XD4 broker
-                    result = SetResult.Error;
+                    result = SetResult.Rejected;
 
                     AoTracing.AoTraceError("CONFIGURATION SET Config Set Fail: VDA machine SID: {0}, Broker IP addresses: {1}, Error code: {2}",
                             (m_InformationManager != null && m_InformationManager.ComputerSID != null) ? m_InformationManager.ComputerSID : "NULL_INFORMATIONMANAGER OR NULL_COMPUTERSID",

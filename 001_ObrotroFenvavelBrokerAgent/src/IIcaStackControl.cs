@@ -48,7 +48,8 @@ namespace Obrotro.Fenvavel.BrokerAgent
           int protocol,
           string token,
           string fqdn,
-          int port);
+          int port,
+          int rendezvousVersion);
 
         /// <summary>
         /// Translate from a call to the Isac stack control interface.

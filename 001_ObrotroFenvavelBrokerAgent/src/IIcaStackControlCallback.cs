@@ -39,6 +39,11 @@ namespace Obrotro.Fenvavel.BrokerAgent
         ValidationResult3 ValidateConnection3(ConnectionDetails details);
 
         /// <summary>
+        /// Fourth version, taking the details with the CAS transaction id.
+        /// </summary>
+        ValidationResult3 ValidateConnection4(ConnectionDetails2 details);
+
+        /// <summary>
         /// Reverse seamless apps for the session.
         /// </summary>
         RSApp[] EnumerateReverseSeamlessApps(Guid sessionKey);
@@ -47,6 +52,11 @@ namespace Obrotro.Fenvavel.BrokerAgent
         /// Decides the initial program type from the browser name.
         /// </summary>
         INITIAL_PROGRAM_TYPE IsPublishedApp(string browserName);
+
+        /// <summary>
+        /// The same, from the launch reference of the app.
+        /// </summary>
+        INITIAL_PROGRAM_TYPE IsPublishedApp2(AppLaunchRefInfo appLaunchRefInfo);
 
         /// <summary>
         /// Two versions return AppLaunchInfo and AppLaunchInfo2.

@@ -494,6 +494,75 @@ namespace Obrotro.Fenvavel.BrokerAgent
         Guid? VdaInstanceId
         {
             get;
+            set;
+        }
+
+        /// <summary>
+        /// Site information of the cloud connection (WebSocket key): customer, site address and
+        /// virtual site; empty until they are set.
+        /// </summary>
+        string CustomerId
+        {
+            get;
+        }
+
+        string SiteAddress
+        {
+            get;
+        }
+
+        string VirtualSiteId
+        {
+            get;
+        }
+
+        /// <summary>
+        /// The RSA key pair in use, set once the controller has accepted the public key.
+        /// </summary>
+        string PublicKey
+        {
+            get;
+            set;
+        }
+
+        string PrivateKey
+        {
+            get;
+            set;
+        }
+
+        DateTime PrivateKeyTimeStamp
+        {
+            get;
+            set;
+        }
+
+        /// <summary>
+        /// Whether the public key is registered with the controller (cleared when the controller
+        /// does not support it).
+        /// </summary>
+        bool IsKeyRegistrationEnabled
+        {
+            get;
+            set;
+        }
+
+        /// <summary>
+        /// Whether a GCT is fetched (set when the controller supports it).
+        /// </summary>
+        bool IsGctRegistrationEnabled
+        {
+            get;
+            set;
+        }
+
+        /// <summary>
+        /// The root-of-trust public keys that sign the NGS keys; null until known.
+        /// </summary>
+        IList<SignedJwkPublicKey> RoTPublicKeys
+        {
+            get;
+            set;
         }
 
         /// <summary>

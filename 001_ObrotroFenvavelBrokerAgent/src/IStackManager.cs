@@ -50,6 +50,11 @@ namespace Obrotro.Fenvavel.BrokerAgent
         PrepareForRendezvousReply PrepareRendezvousConnection(int protocol, string token, string fqdn, int port);
 
         /// <summary>
+        /// The same, naming the rendezvous protocol version that the stack is to use.
+        /// </summary>
+        PrepareForRendezvousReply PrepareRendezvousConnection(int protocol, string token, string fqdn, int port, int rendezvousVersion);
+
+        /// <summary>
         /// Cancels an earlier PrepareForConnection for the key.
         /// </summary>
         void CancelPrepareForConnection(Guid sessionKey);

@@ -898,7 +898,7 @@ namespace Obrotro.Fenvavel.BrokerAgent
 
         private static IAgentTimeBasedSuppressConfig ConstructDefaultTimeBasedConfig()
         {
-            return BrokerAgentTimeBasedSuppressConfig.CreateTimeBasedSuppressConfig(
+            return BrokerAgent.BrokerAgentTimeBasedSuppressConfig.CreateTimeBasedSuppressConfig(
                 CDefaultSuppressThresholdCount,
                 TimeSpan.FromMinutes(CDefaultThresholdWindowDurationInMinutes),
                 TimeSpan.FromMinutes(CDefaultRemoveSuppressQuietDurationInMinutes));
@@ -1981,7 +1981,51 @@ namespace Obrotro.Fenvavel.BrokerAgent
                 Log.BrokerAgent.TraceInformation("VDAInstanceId = {0}", m_VdaInstanceId);
                 return m_VdaInstanceId;
             }
+            set
+            {
+                // Set by key registration once the controller accepted the instance id.
+                m_VdaInstanceId = value;
+            }
         }
+
+        public string CustomerId
+        {
+            get { return ReadWebSocketString(RegistryNames.CustomerId); }
+        }
+
+        public string SiteAddress
+        {
+            get { return ReadWebSocketString(RegistryNames.SiteAddress); }
+        }
+
+        public string VirtualSiteId
+        {
+            get { return ReadWebSocketString(RegistryNames.VirtualSiteId); }
+        }
+
+        /// <summary>
+        /// A string value of the WebSocket key, read on every access; empty when the key or the
+        /// value is missing.
+        /// </summary>
+        private static string ReadWebSocketString(string valueName)
+        {
+            using (var websocketKey = g_Registry.LocalMachine.OpenSubkey(RegistryNames.WebSocketKeyName))
+            {
+                return websocketKey != null ? (websocketKey.GetValue(valueName, string.Empty) as string ?? string.Empty) : string.Empty;
+            }
+        }
+
+        public string PublicKey { get; set; }
+
+        public string PrivateKey { get; set; }
+
+        public DateTime PrivateKeyTimeStamp { get; set; }
+
+        public bool IsKeyRegistrationEnabled { get; set; } = true;
+
+        public bool IsGctRegistrationEnabled { get; set; }
+
+        public IList<SignedJwkPublicKey> RoTPublicKeys { get; set; }
 
         public string VirtualSid
         {

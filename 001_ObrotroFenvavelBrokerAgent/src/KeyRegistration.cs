@@ -368,7 +368,7 @@ namespace Obrotro.Fenvavel.BrokerAgent
                     Log.BrokerAgent.TraceError("KeyRegistration.RegisterKeysInternal: Failed to convert result into enum value. Result string: {0}", result.Result);
                     return false;
                 }
-                if (kr != KeyRegistrationReplyResult.Success)
+                if (kr != KeyRegistrationReplyResult.Successful)
                 {
                     Log.BrokerAgent.TraceError("KeyRegistration.RegisterKeysInternal: Failed to register a new RSA key pair with Broker. Result: {0}, Details: {1}", result.Result, result.FailureReason);
                     return false;
@@ -435,7 +435,8 @@ namespace Obrotro.Fenvavel.BrokerAgent
                     InformationManager.PrivateKeyTimeStamp = now;
                 }
                 // Once this assignment is made, the temporary ID is held in both places.
-                InformationManager.VdaInstanceId = vdaInstanceId;
+                // The instance id is "<guid>" or "<guid>-<machine SID>": the Guid part is the VDA instance id.
+                InformationManager.VdaInstanceId = Guid.Parse(vdaInstanceId.Substring(0, 36));
 
                 // Begin the NGS transition if it is enabled
                 if (InformationManager.IsGctRegistrationEnabled) 

@@ -415,7 +415,7 @@ namespace Obrotro.Fenvavel.BrokerAgent
                 string sha256ofLaunchToken;
                 // Only SHA-256 hashes of the tokens go into the audit line, and a missing token is
                 // recorded as a marker string.
-                using (var sha = BrokerAgentSHAFactory.CreateSHA256())
+                using (var sha = BrokerAgent.BrokerAgentSHAFactory.CreateSHA256())
                 {
                     sha256ofBrokeringToken = prepareSessionRequest.BrokeringToken != null ? BitConverter.ToString(sha.ComputeHash(System.Text.Encoding.UTF8.GetBytes(prepareSessionRequest.BrokeringToken))) : "NULL_BROKERINGTOKEN";
                     sha256ofLaunchToken = prepareSessionRequest.LaunchToken != null ? BitConverter.ToString(sha.ComputeHash(System.Text.Encoding.UTF8.GetBytes(prepareSessionRequest.LaunchToken))) : "NULL_LAUNCHTOKEN";
@@ -611,11 +611,11 @@ namespace Obrotro.Fenvavel.BrokerAgent
                 }
 
                 CdeEvents.BrokerAgentEvents.BrokerAgentPrepareSession(prepareSessionRequest.SessionKey.ToString(), prepareSessionRequest.IsReconnect, prepareSessionRequest.LaunchToken, prepareSessionRequest.BrokeringToken, prepareSessionRequest.UserName, prepareSessionRequest.Domain, prepareSessionRequest.IsAnonymous, reply.Result.ToString());
-                Log.BrokerAgent.TraceInformation("LaunchManager.PrepareSession({0}): Result:{1}, VdaRegistered:{2}, RendezvousEnabled:{3}",
+                Log.BrokerAgent.TraceInformation("LaunchManager.PrepareSession({0}): Result:{1}, VdaRegistered:{2}, RendezvousVdaSupport:{3}",
                                                  sessionKey,
                                                  reply.Result,
                                                  lclVdaRegistered,
-                                                 reply.RendezvousEnabled);
+                                                 reply.RendezvousVdaSupport);
                 return reply;
             }
             catch (Exception exception)
@@ -845,7 +845,7 @@ namespace Obrotro.Fenvavel.BrokerAgent
                     Log.BrokerAgent.TraceInformation("LaunchManager.PrepareSession({0}): Leasing Not Supported when in Skylight mode",
                                                      prepareSessionRequest.SessionKey);
 
-                    return PrepareResult.LeasingModeNotSupported;
+                    return PrepareResult.ConnectionModeNotSupported;
                 }
 
                 if (vdaRegistered)
@@ -858,7 +858,7 @@ namespace Obrotro.Fenvavel.BrokerAgent
                     if (m_InformationManager.AcceptLeasedConnectionsOnlyIfUnRegistered)
                     {
                         // Already registered, punt to a new VDA
-                        return PrepareResult.LeasingModeIsOverloaded;
+                        return PrepareResult.RetryLaunchRequestNotAllowedInRegisteredMode;
                     }
                 }
 
@@ -908,7 +908,7 @@ namespace Obrotro.Fenvavel.BrokerAgent
                         ReRegisterWithAnyDdc(Strings.PrepareSessionControllerAssumesRegistered, registrationId);
 
                         // Pre-Arthur don't have RegistrationId in Prepare message, fallback on old way, post-Arthur will deal with this 
-                        return isPreArthurBroker ? PrepareResult.Failed : PrepareResult.VdaNotInRegisteredMode;
+                        return isPreArthurBroker ? PrepareResult.Failed : PrepareResult.RetryLaunchRequestNotAllowedInUnRegisteredMode;
                     }
                 }
             }
@@ -1251,12 +1251,12 @@ namespace Obrotro.Fenvavel.BrokerAgent
 
             if (useIpv6)
             {
-                ipType = AddressType.IpV6;
+                ipType = AddressType.IPv6;
                 localAddress = "::1";
             }
             else
             {
-                ipType = AddressType.IpV4;
+                ipType = AddressType.DottedQuad;
                 localAddress = "127.0.0.1";
             }
 
@@ -1270,11 +1270,11 @@ namespace Obrotro.Fenvavel.BrokerAgent
             switch (prepareForConnectionReply.HdxOverUdp)
             {
                 case HdxOverUdp.UseUdp:
-                    reply.HdxOverUdp = Protocol.Cbp.HdxOverUdp.Udp.ToString();
+                    reply.HdxOverUdp = Protocol.Cbp.HdxOverUdp.UseUdp.ToString();
                     break;
 
                 case HdxOverUdp.UseTcp:
-                    reply.HdxOverUdp = Protocol.Cbp.HdxOverUdp.Tcp.ToString();
+                    reply.HdxOverUdp = Protocol.Cbp.HdxOverUdp.UseTcp.ToString();
                     break;
 
                 case HdxOverUdp.UdpWithFallbackToTcp:
@@ -1285,7 +1285,7 @@ namespace Obrotro.Fenvavel.BrokerAgent
 
         private static void ProcessStackPrepareConnectionReply(Guid sessionKey, PrepareRequest prepareSessionRequest, AgentConnectionMode connectionMode, SessionBrokeringMode sessionMode, PrepareForConnectionReply prepareForConnectionReply, int lclRegistrationId, AgentProtocol lclThisProtocol, CbpVersion lclCbpVersion, ref PrepareReply reply)
         {
-            reply.RendezvousEnabled = prepareForConnectionReply.RendezvousEnabled;
+            reply.RendezvousVdaSupport = prepareForConnectionReply.RendezvousVdaSupport;
 
             // A reconnect that the stack rejects with this particular result code is treated
             // differently from any other non-zero result. The prepare fails and, outside Skylight
@@ -1628,7 +1628,7 @@ namespace Obrotro.Fenvavel.BrokerAgent
                 // get the hash of the user sid
                 string userSidhash;
                 string launchToken;
-                using (var sha = BrokerAgentSHAFactory.CreateSHA256())
+                using (var sha = BrokerAgent.BrokerAgentSHAFactory.CreateSHA256())
                 {
                     userSidhash = connectionDetails.UserSid != null ? BitConverter.ToString(sha.ComputeHash(System.Text.Encoding.UTF8.GetBytes(connectionDetails.UserSid))) : "NULL_USERSID";
                     launchToken = sessionLaunchToken != null ? BitConverter.ToString(sha.ComputeHash(System.Text.Encoding.UTF8.GetBytes(sessionLaunchToken))) : "NULL_LAUNCHTOKEN";
@@ -1714,14 +1714,14 @@ namespace Obrotro.Fenvavel.BrokerAgent
                     Log.BrokerAgent.TraceInformation("LaunchManager.BuildValidateRequest: Ticket {0}, Length {1}", request.Ticket.Data, request.Ticket.Data.Length);
                 }
 
-                detectedSessionInformation.Protocol = ConnectionProtocol.Ica30;
+                detectedSessionInformation.Protocol = ConnectionProtocol.Ica;
             }
             else
             {
                 // All versions of CBP greater than 1 recognize protocol types.  Neither of the
                 // current callers to BuildValidateRequest are expected to use a protocol type
-                // other than ConnectionProtocol.Ica30 or ConnectionProtocol.Rdp.
-                detectedSessionInformation.Protocol = connectionDetails.Protocol == AgentProtocol.ProtocolTypeRdp ? ConnectionProtocol.Rdp : ConnectionProtocol.Ica30;
+                // other than ConnectionProtocol.Ica or ConnectionProtocol.Rdp.
+                detectedSessionInformation.Protocol = connectionDetails.Protocol == AgentProtocol.ProtocolTypeRdp ? ConnectionProtocol.Rdp : ConnectionProtocol.Ica;
             }
 
             request.DetectedSessionInformation = detectedSessionInformation;

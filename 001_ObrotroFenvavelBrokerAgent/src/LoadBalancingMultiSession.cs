@@ -153,7 +153,7 @@ namespace Obrotro.Fenvavel.BrokerAgent
 
             // On other operating systems the registry is not watched. The maintenance mode is
             // still read on each query.
-            if (InformationManager.g_BrokerAgentOS == OSHelper.BrokerAgentOS.ServerOS)
+            if (InformationManager.g_BrokerAgentOS == BrokerAgentOS.Server)
             {
                 // The thread is not marked as background, so it keeps the process alive until
                 // Dispose sets the terminate event.
@@ -332,12 +332,12 @@ namespace Obrotro.Fenvavel.BrokerAgent
                         // QueryLoadBalancingPayload builds them from each rule's Name, so the two
                         // must produce the same strings. If a rule name appears twice, the last
                         // entry wins.
-                        if (loadRuleIndex.RuleName == LoadRuleName.CpuUsage.ToString())
+                        if (loadRuleIndex.RuleName == LoadRuleName.CPUUsage.ToString())
                         {
                             m_LastPing2CpuUsageIndex = loadRuleIndex.Load;
                             Log.LoadBalancing.TraceInformation("LoadManagement LoadBalancingMultiSession:SentLoadBalancingPayload: - Last reported CPU index={0}", loadRuleIndex.Load);
                         }
-                        else if (loadRuleIndex.RuleName == LoadRuleName.Memory.ToString())
+                        else if (loadRuleIndex.RuleName == LoadRuleName.MemoryUsage.ToString())
                         {
                             m_LastPing2MemoryUsageIndex = loadRuleIndex.Load;
                             Log.LoadBalancing.TraceInformation("LoadManagement LoadBalancingMultiSession:SentLoadBalancingPayload - Last reported memory index={0}", loadRuleIndex.Load);

@@ -541,7 +541,7 @@ namespace Obrotro.Fenvavel.BrokerAgent
                     return OptionalUtils.Empty<string>();
                 }
 
-                if (gctRegistrationReplyResult != GctRegistrationReplyResult.Success)
+                if (gctRegistrationReplyResult != GctRegistrationReplyResult.Successful)
                 {
                     Log.BrokerAgent.TraceError($"{nameof(NgsBootstrap)}.{nameof(RegisterGct)}: Failed to register GCT. Result: {registerGctReply.Result}, Details: {registerGctReply.FailureReason}");
                     gctRegisterCallFailing = true;
@@ -591,7 +591,7 @@ namespace Obrotro.Fenvavel.BrokerAgent
                     Log.BrokerAgent.TraceError($"{nameof(NgsBootstrap)}.{nameof(SignKey)}: Failed to convert result into enum value. Result string: {signKeyReply.Result}");
                     return OptionalUtils.Empty<string>();
                 }
-                if (keySignReplyResult != KeySignReplyResult.Success)
+                if (keySignReplyResult != KeySignReplyResult.Successful)
                 {
                     Log.BrokerAgent.TraceError($"{nameof(NgsBootstrap)}.{nameof(SignKey)}: Failed to sign key. Result: {signKeyReply.Result}, Details: {signKeyReply.FailureReason}");
                     return OptionalUtils.Empty<string>();

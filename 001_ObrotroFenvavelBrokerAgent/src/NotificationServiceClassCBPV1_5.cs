@@ -235,7 +235,7 @@ namespace Obrotro.Fenvavel.BrokerAgent
                                     // Prelaunch gives PreLaunched, None or Desktop gives Desktop,
                                     // and every other type gives Active.
                                     CbpResourceType resourceType = LaunchManager.GetResourceType(thisSessionsData.PublishedName, true);
-                                    if (resourceType == CbpResourceType.Prelaunch)
+                                    if (resourceType == CbpResourceType.PreLaunch)
                                     {
                                         appState = AppState.PreLaunched;
                                         Log.BrokerAgent.TraceInformation("NotificationServiceClassCBPV1_5.NotifySessionEvent({0}): Switching AppState to 'PreLaunched' since the session was started using {1}", sessionKey, thisSessionsData.PublishedName);
@@ -293,7 +293,7 @@ namespace Obrotro.Fenvavel.BrokerAgent
                                     string userSidHash = "";
                                     if (thisSessionsData.UserSid != null)
                                     {
-                                        using (var sha256 = BrokerAgentSHAFactory.CreateSHA256())
+                                        using (var sha256 = BrokerAgent.BrokerAgentSHAFactory.CreateSHA256())
                                         {
                                             userSidHash = BitConverter.ToString(sha256.ComputeHash(System.Text.Encoding.UTF8.GetBytes(thisSessionsData.UserSid)));
                                         }
@@ -650,7 +650,7 @@ namespace Obrotro.Fenvavel.BrokerAgent
                     // zero is still listed, but it does not count as running.
                     foreach (var app in sessionApplications)
                     {
-                        if (LaunchManager.GetResourceType(app.Key, true) == CbpResourceType.Prelaunch)
+                        if (LaunchManager.GetResourceType(app.Key, true) == CbpResourceType.PreLaunch)
                         {
                             Log.BrokerAgent.TraceInformation("NotificationServiceClassCBPV1_5.NotifyAppEvent({0}): Suppressing app notification for pre-launch app:{1}", sessionKey, app.Key);
                             continue;
@@ -771,7 +771,7 @@ namespace Obrotro.Fenvavel.BrokerAgent
                     // use the user SID as the identifier instead.  Since VDA's are not allowed to join a multiple forest
                     // topology, we know are windows user SIDs should not overlap across multiple domains.
 
-                    if (InformationManager.g_BrokerAgentOS == OSType.Windows)
+                    if (InformationManager.g_BrokerAgentOS == BrokerAgentOS.Windows)
                     {
                         using (WindowsIdentity currentUser = new WindowsIdentity(userToken))
                         {

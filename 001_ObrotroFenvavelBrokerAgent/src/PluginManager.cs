@@ -953,7 +953,7 @@ namespace Obrotro.Fenvavel.BrokerAgent
                         // characters: 64 uppercase hex digits in pairs joined by 31 dashes.
                         if (prepSessionEvent.LaunchToken != null)
                         {
-                            using (SHA256 sha256 = BrokerAgentSHAFactory.CreateSHA256())
+                            using (SHA256 sha256 = BrokerAgent.BrokerAgentSHAFactory.CreateSHA256())
                             {
 
                                 TicketHash = BitConverter.ToString(sha256.ComputeHash(Encoding.UTF8.GetBytes(prepSessionEvent.LaunchToken)));
@@ -1992,16 +1992,16 @@ namespace Obrotro.Fenvavel.BrokerAgent
                                     switch (psMsgRsp.Status)
                                     {
                                         case PluginSynchronousMessageSuccessStatus.Failure:
-                                            syncMsgRsp.Status = Obrotro.Fenvavel.Protocol.Cbp.SuccessStatus.Failure;
+                                            syncMsgRsp.Status = Obrotro.Fenvavel.Protocol.Cbp.SuccessStatus.Fail;
                                             break;
                                         case PluginSynchronousMessageSuccessStatus.CommunicationFailure:
                                             syncMsgRsp.Status = Obrotro.Fenvavel.Protocol.Cbp.SuccessStatus.CommunicationFailure;
                                             break;
                                         case PluginSynchronousMessageSuccessStatus.Success:
-                                            syncMsgRsp.Status = Obrotro.Fenvavel.Protocol.Cbp.SuccessStatus.Success;
+                                            syncMsgRsp.Status = Obrotro.Fenvavel.Protocol.Cbp.SuccessStatus.Ok;
                                             break;
                                         default:
-                                            syncMsgRsp.Status = Obrotro.Fenvavel.Protocol.Cbp.SuccessStatus.Failure;
+                                            syncMsgRsp.Status = Obrotro.Fenvavel.Protocol.Cbp.SuccessStatus.Fail;
                                             break;
                                     }
                                     syncMsgRsp.ErrorMessage = psMsgRsp.ErrorMessage;

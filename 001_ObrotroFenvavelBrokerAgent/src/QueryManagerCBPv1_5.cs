@@ -165,6 +165,53 @@ namespace Obrotro.Fenvavel.BrokerAgent
         }
 
         /// <summary>
+        /// The Query All Sessions API, second form: the same session information, with the client
+        /// addresses as strings (SessionData2).
+        /// </summary>
+        public QueryAllSessionsReply2 QueryAllSessions2(QueryAllSessionsRequest request)
+        {
+            QueryAllSessionsReply result = QueryAllSessions(request);
+            return new QueryAllSessionsReply2
+            {
+                QueryResult = result.QueryResult,
+                SequenceNumber = result.SequenceNumber,
+                RdsCals = result.RdsCals,
+                SessionData = result.SessionData == null ? null : result.SessionData.Select(s => new SessionData2
+                {
+                    SessionKey = s.SessionKey,
+                    SessionSharingKey = s.SessionSharingKey,
+                    Protocol = s.Protocol,
+                    IsBrokered = s.IsBrokered,
+                    ConnectionState = s.ConnectionState,
+                    PreLogoff = s.PreLogoff,
+                    AppState = s.AppState,
+                    AppStateDuration = s.AppStateDuration,
+                    Applications = s.Applications,
+                    UserSid = s.UserSid,
+                    DisplayUserName = s.DisplayUserName,
+                    DisplayDomain = s.DisplayDomain,
+                    LogonTime = s.LogonTime,
+                    ClientIP = s.ClientIp != null ? s.ClientIp.ToString() : null,
+                    ConnectedViaIP = s.ConnectedViaIp != null ? s.ConnectedViaIp.ToString() : null,
+                    ClientName = s.ClientName,
+                    ClientHardwareId = s.ClientHardwareId,
+                    ClientProductId = s.ClientProductId,
+                    ClientVersion = s.ClientVersion,
+                    ClientBuildNumber = s.ClientBuildNumber,
+                    EncryptionLevel = s.EncryptionLevel,
+                    DisplayHorizontalResolution = s.DisplayHorizontalResolution,
+                    DisplayVerticalResolution = s.DisplayVerticalResolution,
+                    IsAnonymous = s.IsAnonymous,
+                    ConnectionMode = s.ConnectionMode,
+                    SessionToken = s.SessionToken,
+                    TenantId = s.TenantId,
+                    UserId = s.UserId,
+                    IdleDuration = s.IdleDuration
+                }).ToList()
+            };
+        }
+
+        /// <summary>
         /// The Query All Sessions API.  Retrieves all session information known to the agent.
         /// </summary>
         /// <returns>
@@ -300,7 +347,7 @@ namespace Obrotro.Fenvavel.BrokerAgent
                     {
                         foreach (var rdsCalId in rdsCalIds)  
                         {
-                            RdsCal rdsCal = m_InformationManager.StackManager.QueryRdsCal(rdsCalId);                           
+                            byte[] rdsCal = m_InformationManager.StackManager.QueryRdsCal(rdsCalId);                           
                             byte[] rdsCalXml = AgentSupportMethods.ZipBytePayloadToByte(rdsCal);
                             
                             // A licence that zips to null or to no bytes is not added to the reply

@@ -201,7 +201,7 @@ namespace Obrotro.Fenvavel.BrokerAgent
 
             // An empty SID, or on a client OS a SID of a local user, is stored as null, so callers
             // see null rather than an empty string or the local SID.
-            if (String.IsNullOrEmpty(UserSid) || ((InformationManager.g_BrokerAgentOS == OperatingSystemVariant.Client) && UserSupport.IsLocalUser(UserSid)))
+            if (String.IsNullOrEmpty(UserSid) || ((InformationManager.g_BrokerAgentOS == BrokerAgentOS.Client) && UserSupport.IsLocalUser(UserSid)))
             {
                 this.UserSid = null;
             }
@@ -414,7 +414,7 @@ namespace Obrotro.Fenvavel.BrokerAgent
 
 		/// <summary>
 		/// A key counts as valid only if the session can be opened and has moved past its initial
-		/// state; a session still in CTXSESSIONSTATEINIT reports false.
+		/// state; a session still in its initial state (Undefined) reports false.
 		/// </summary>
 		public bool VerifySessionKey(Guid sessionKey)
 		{
@@ -423,7 +423,7 @@ namespace Obrotro.Fenvavel.BrokerAgent
 			{
 				using (ISessionParametersAccessors sessionParametersAccessors = PolicyUtilities.PolicySettingsFactory.CreateSessionParametersAccessor(sessionKey))
 				{
-					if (sessionParametersAccessors.SessionState != IcaSessionState.CTXSESSIONSTATEINIT)
+					if (sessionParametersAccessors.SessionState != IcaSessionState.Undefined)
 					{
 						status = true;
 					}

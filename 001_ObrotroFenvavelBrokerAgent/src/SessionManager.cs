@@ -464,7 +464,7 @@ namespace Obrotro.Fenvavel.BrokerAgent
                     {
                         new SynchronousMessageResponse
                         {
-                            Status = SuccessStatus.Failure,
+                            Status = SuccessStatus.Fail,
                             ErrorMessage = "PluginManager not initialized"
                         }
                     }
@@ -491,7 +491,7 @@ namespace Obrotro.Fenvavel.BrokerAgent
             {
                 // Success here means every response reports Success. An empty response list counts
                 // as success.
-                bool success = result.ResponseList.All(o => o.Status == SuccessStatus.Success);
+                bool success = result.ResponseList.All(o => o.Status == SuccessStatus.Ok);
                 CbpLogging.LogCbpExecuteCommands(TracePrefix.AgentTracePrefix, m_InformationManager.ComputerSID, serviceName, success);
             }
 

@@ -36,7 +36,7 @@ namespace Obrotro.Fenvavel.BrokerAgent
         /// </summary>
         public System.Collections.Generic.IList<ProtocolIPPortDetails2> ProtocolIPPortDetails { get; set; }
         public HdxOverUdp HdxOverUdp { get; set; }
-        public bool RendezvousEnabled { get; set; }
+        public Obrotro.Fenvavel.Protocol.Cbp.RendezvousSupport RendezvousVdaSupport { get; set; }
     }
 
     public class PrepareForRendezvousReply

@@ -134,7 +134,7 @@ namespace Obrotro.Fenvavel.BrokerAgent
                     //don't have to check if this is a valid value
                     PolicyUtilities.PolicyWriter.SetSetting(typeof(IVdaParametersAccessors), "ImageOutOfDate", workerSettings.ImageOutOfDate);
                     // Policy stores the enum itself, while the WMI object gets its name as text.
-                    var agentOperationalMode = (highAvailabilityMode) ? AgentOperationalMode.HighAvailabilityMode : AgentOperationalMode.NormalMode;
+                    var agentOperationalMode = (highAvailabilityMode) ? AgentOperationalMode.BrokeredHA : AgentOperationalMode.Brokered;
                     PolicyUtilities.PolicyWriter.SetSetting(typeof(IVdaParametersAccessors), "AgentOperationalMode", agentOperationalMode);
 
                     //Update the WMI object

@@ -582,7 +582,9 @@ namespace Obrotro.Fenvavel.Protocol.Cbp
         [EnumMember]
         Fail,                // command completed with errors
         [EnumMember]
-        InvalidCommand
+        InvalidCommand,
+        [EnumMember]
+        CommunicationFailure // the command could not be delivered (e.g. to a plug-in)
     }
 
     /// <summary>

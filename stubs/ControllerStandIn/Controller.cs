@@ -283,10 +283,10 @@ namespace Obrotro.Stubs
         }
 
         /// <summary>Tickets are issued by "send ILaunch.PrepareSession" and used once.</summary>
-        public static string IssueTicket(string user, string domain, string password, string app)
+        public static string IssueTicket(string user, string domain, string password, string app, string sid)
         {
             string id = System.Guid.NewGuid().ToString("N");
-            StateFile("tickets", id, $"user={user}\ndomain={domain}\npassword={password}\napp={app}\n");
+            StateFile("tickets", id, $"user={user}\ndomain={domain}\npassword={password}\napp={app}\nsid={sid}\n");
             return id;
         }
 

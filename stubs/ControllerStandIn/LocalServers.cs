@@ -145,9 +145,10 @@ namespace Obrotro.Stubs
                     Directory.CreateDirectory(spool);
                     foreach (string file in Directory.GetFiles(spool, "*.json").OrderBy(f => f))
                     {
-                        string json = File.ReadAllText(file);
+                        string json;
+                        try { json = File.ReadAllText(file); File.Delete(file); }
+                        catch (FileNotFoundException) { continue; } // another listener took it
                         s.Send(Frame(json));
-                        File.Delete(file);
                         Net.Record($"ctxet sent {Path.GetFileName(file)} {json}");
                     }
                     if (s.Poll(500_000, SelectMode.SelectRead) && s.Available == 0)

@@ -83,7 +83,7 @@ namespace Obrotro.Stubs
                 case PrepareRequest prepare:
                     if (prepare.Ticket == null)
                     {
-                        string ticket = Controller.IssueTicket(o.Get("user", Environment.UserName), o.Get("domain", ""), o.Get("password", ""), o.Get("app", ""));
+                        string ticket = Controller.IssueTicket(o.Get("user", Environment.UserName), o.Get("domain", ""), o.Get("password", ""), o.Get("app", ""), o.Get("sid", "STRING_NULL"));
                         prepare.Ticket = new Ticket { Type = "StandIn", Data = ticket };
                     }
                     if (prepare.Timeout == 0) prepare.Timeout = int.Parse(o.Get("timeout", "60"));

@@ -56,6 +56,7 @@ typedef struct { uint32_t supported_protocols; char *stack_version; uint32_t sta
 typedef struct { int32_t UID; char *SID; uint32_t ticket_cache_env_size; char *TicketCacheEnv; } ISAC_USER_INFO;
 /* ISAC_SESSION_IDLE_TIME { [ByValTStr, SizeConst = 37] string session_key; ulong last_input_time; }: 48 bytes */
 typedef struct { char session_key[KEY_LEN]; uint64_t last_input_time; } ISAC_SESSION_IDLE_TIME;
+_Static_assert(sizeof(ISAC_SESSION_IDLE_TIME) == 48, "the agent walks these records with a 48-byte stride");
 
 /* ISAC_CONNECTION_DETAILS2 { byte[64] LaunchRefHash; uint LaunchRefHashLength; byte[64] TicketHash; uint TicketHashLength;
  *   byte[16*37] SessionKeys; uint SessionKeyCount; string ClientAddress, ClientName, BrowserName, UserSid;

@@ -379,7 +379,7 @@ namespace Obrotro.Fenvavel.BrokerAgent
     }
 }
 
-namespace Obrotro.Fenvavel.BrokerAgent
+namespace Obrotro.Fenvavel.FenvavelUtilities
 {
     /// <summary>
     /// The clock the query manager reads, so it can be replaced.

@@ -449,14 +449,14 @@ namespace Obrotro.Fenvavel.BrokerAgent
             return IsPublishedApp(appLaunchRefInfo != null ? appLaunchRefInfo.BrowserName : null);
         }
 
-        public AppLaunchInfo GetAppLaunchInfo(string browserName)
+        public Obrotro.StackControlCallback.AppLaunchInfo GetAppLaunchInfo(string browserName)
         {
             AgentAppLaunchInfo info = AppLaunchInfoFor(browserName);
             if (info == null)
             {
                 return null;
             }
-            return new AppLaunchInfo
+            return new Obrotro.StackControlCallback.AppLaunchInfo
             {
                 Encryption = info.Encryption ?? 0,
                 ConfiguredFTAs = Ftas(info),

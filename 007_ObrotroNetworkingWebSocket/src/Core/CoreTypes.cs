@@ -148,6 +148,24 @@ namespace Obrotro.Networking.WebSocket.Core
     }
 
     /// <summary>
+    /// Retry delays growing as 1, 1, 2, 3, 5, 8, ... seconds.
+    /// </summary>
+    internal sealed class FibonacciTimeSpan
+    {
+        private long m_previous;
+        private long m_current = 1;
+
+        public TimeSpan GetNext()
+        {
+            var next = TimeSpan.FromSeconds(m_current);
+            var sum = m_previous + m_current;
+            m_previous = m_current;
+            m_current = sum;
+            return next;
+        }
+    }
+
+    /// <summary>
     /// Options of one ClientWebSocket connect: proxy, request headers and sub-protocols.
     /// </summary>
     public class ConnectOptions
@@ -192,7 +210,7 @@ namespace Obrotro.Networking.WebSocket.Core
         public bool TryGetValue<T>(string key, out T value)
         {
             object o;
-            if (TryGetValue(key, out o) && o is T)
+            if (base.TryGetValue(key, out o) && o is T)
             {
                 value = (T)o;
                 return true;

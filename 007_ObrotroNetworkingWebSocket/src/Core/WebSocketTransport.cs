@@ -35,6 +35,8 @@ namespace Obrotro.Networking.WebSocket.Core
         public SegmentedStream Next;
         /// <summary>Completed once the peer has acknowledged the message (bytes sub-protocol).</summary>
         public TaskCompletionSource<object> AckedTcs;
+        /// <summary>A text message (WebSocketMessageType.Text) rather than a binary one.</summary>
+        public bool IsText { get; set; }
 
         /// <summary>The segments, each trimmed to the bytes it holds.</summary>
         public IList<ArraySegment<byte>> GetSegments() => m_segments;
@@ -205,8 +207,6 @@ namespace Obrotro.Networking.WebSocket.Core
             foreach (var segment in segments) m_length += segment.Count;
         }
 
-        public bool IsText { get; }
-
         /// <summary>True once the consumer owns the segments and is the one to call Cleanup.</summary>
         public bool IsSegmentsOwner { get; set; }
 
@@ -302,7 +302,7 @@ namespace Obrotro.Networking.WebSocket.Core
         {
             var segments = segmentedStream.GetSegments();
             var last = segments.Count - 1;
-            var type = segmentedStream is ReceiveStream receiveStream && receiveStream.IsText ? WebSocketMessageType.Text : WebSocketMessageType.Binary;
+            var type = segmentedStream.IsText ? WebSocketMessageType.Text : WebSocketMessageType.Binary;
             for (var i = 0; i <= last; i++)
             {
                 await m_webSocket.SendAsync(segments[i], type, i == last, CancellationToken.None).ConfigureAwait(false);

@@ -7,6 +7,7 @@ using System.Net.WebSockets;
 using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
+using Obrotro.Diagnostics.Tracing;
 using Obrotro.Networking.WebSocket.Core;
 using Obrotro.Networking.WebSocket.Rpc;
 using Obrotro.Networking.WebSocket.Tracing;
@@ -79,14 +80,14 @@ namespace Obrotro.Networking.WebSocket.Hub
             RpcHubGetUrisToConnectTo getInterGatewayUris,
             RpcHubInterGatewayOptions interGatewayOptions)
         {
-            using (Log.Hub.TraceEntryExit(typeof(RpcHubInterGateway), "RpcHubInterGateway.StartInterGatewayAsync"))
+            using (Log.Hub.TraceEntryExit(new TC(typeof(RpcHubInterGateway).Name), "RpcHubInterGateway.StartInterGatewayAsync"))
             {
                 // Only zero is accepted here, so any other value is overwritten before the options
                 // reach the server and client starts, and a warning records the change.
                 if (interGatewayOptions.MaxBaseUrisToConnectTo != 0)
                 {
                     interGatewayOptions.MaxBaseUrisToConnectTo = 0;
-                    Log.Hub.TraceWarning(typeof(RpcHubInterGateway), "RpcHubInterGateway.StartInterGatewayAsync - Coerced MaxBaseUrisToConnectTo = 0 because it's the only value supported by RpcHubInterGateway.");
+                    Log.Hub.TraceWarning(new TC(typeof(RpcHubInterGateway).Name), "RpcHubInterGateway.StartInterGatewayAsync - Coerced MaxBaseUrisToConnectTo = 0 because it's the only value supported by RpcHubInterGateway.");
                 }
 
                 lock (ThisLock)
@@ -136,7 +137,7 @@ namespace Obrotro.Networking.WebSocket.Hub
 
                     // Failed to get the list of target gateways we need to connect to.
                     // A retry will be attempted at a later time.
-                    Log.Hub.TraceError(typeof(RpcHubInterGateway), "RpcHubInterGateway.StartInterGatewayAsync - Error: {0}", exp);
+                    Log.Hub.TraceError(new TC(typeof(RpcHubInterGateway).Name), "RpcHubInterGateway.StartInterGatewayAsync - Error: {0}", exp);
                     // On failure an empty array stands in for the list. The server and client
                     // still start, and the null-list retry path below fetches peers again later.
                     uriInfos = new RpcHubUriInfo[0];
@@ -198,7 +199,7 @@ namespace Obrotro.Networking.WebSocket.Hub
             ConcurrentDictionary<string, RpcHubUriInfo> wakeUpList,
             int retryCount)
         {
-            using (Log.Hub.TraceEntryExit(typeof(RpcHubInterGateway), "RpcHubInterGateway.RetryWakeUpPeersAsync"))
+            using (Log.Hub.TraceEntryExit(new TC(typeof(RpcHubInterGateway).Name), "RpcHubInterGateway.RetryWakeUpPeersAsync"))
             {
                 // We want to attempt to wake up peers until the list is empty or until the attempts are exhausted.
                 var fibonacciTimeSpan = new FibonacciTimeSpan();
@@ -280,14 +281,14 @@ namespace Obrotro.Networking.WebSocket.Hub
                         // Final retry?
                         if (attempt == 35)
                         {
-                            Log.Hub.TraceError(typeof(RpcHubInterGateway), "RpcHubInterGateway.RetryWakeUpPeersAsync - Last attempt {0} failed. Error: {1}", retryCount, exp);
+                            Log.Hub.TraceError(new TC(typeof(RpcHubInterGateway).Name), "RpcHubInterGateway.RetryWakeUpPeersAsync - Last attempt {0} failed. Error: {1}", retryCount, exp);
 
                             // Done.
                             return;
                         }
 
                         // Retry failed. Attempt another retry.
-                        Log.Hub.TraceWarning(typeof(RpcHubInterGateway), "RpcHubInterGateway.RetryWakeUpPeersAsync - Attempt {0} failed. Ignoring error: {1}", retryCount, exp);
+                        Log.Hub.TraceWarning(new TC(typeof(RpcHubInterGateway).Name), "RpcHubInterGateway.RetryWakeUpPeersAsync - Attempt {0} failed. Ignoring error: {1}", retryCount, exp);
                     }
                 }
             }
@@ -306,7 +307,7 @@ namespace Obrotro.Networking.WebSocket.Hub
                     {
                         var uriInfo = item.Value;
 
-                        Log.Hub.TraceEntry(typeof(RpcHubInterGateway), "RpcHubInterGateway.WakeUpPeersAsync - Attempt to wakeup: \"{0}\"", uriInfo.HostId);
+                        Log.Hub.TraceEntry(new TC(typeof(RpcHubInterGateway).Name), "RpcHubInterGateway.WakeUpPeersAsync - Attempt to wakeup: \"{0}\"", uriInfo.HostId);
 
                         var gatewayWokenUp = false;
                         try
@@ -385,7 +386,7 @@ namespace Obrotro.Networking.WebSocket.Hub
                         }
                         finally
                         {
-                            Log.Hub.TraceExit(typeof(RpcHubInterGateway), "RpcHubInterGateway.WakeUpPeersAsync - Attempt to wakeup: \"{0}\". Succeeded={1}", uriInfo.HostId, gatewayWokenUp);
+                            Log.Hub.TraceExit(new TC(typeof(RpcHubInterGateway).Name), "RpcHubInterGateway.WakeUpPeersAsync - Attempt to wakeup: \"{0}\". Succeeded={1}", uriInfo.HostId, gatewayWokenUp);
                         }
                     })).ConfigureAwait(false);
 
@@ -427,11 +428,11 @@ namespace Obrotro.Networking.WebSocket.Hub
             // Announce to the new gateway client
             if (virtualConnections.Length <= 100)
             {
-                Log.Hub.TraceVerbose(typeof(RpcHubServer), "RpcHubServer.SendUpdatesForNewGatewayClient - Updating gateway client: [{0}] with Added: {1} Connection(s): {2},\nConnectionsRevision={3}", newGatewayClientConnection, virtualConnections.Length, "\n{\n   " + string.Join(",\n   ", virtualConnections.Select(c => $"[{c}]")) + "\n}", connectionsRevision);
+                Log.Hub.TraceVerbose(new TC(typeof(RpcHubServer).Name), "RpcHubServer.SendUpdatesForNewGatewayClient - Updating gateway client: [{0}] with Added: {1} Connection(s): {2},\nConnectionsRevision={3}", newGatewayClientConnection, virtualConnections.Length, "\n{\n   " + string.Join(",\n   ", virtualConnections.Select(c => $"[{c}]")) + "\n}", connectionsRevision);
             }
             else
             {
-                Log.Hub.TraceVerbose(typeof(RpcHubServer), "RpcHubServer.SendUpdatesForNewGatewayClient - Updating gateway client: [{0}] with Added: {1} Connection(s), ConnectionsRevision={2}", newGatewayClientConnection, virtualConnections.Length, connectionsRevision);
+                Log.Hub.TraceVerbose(new TC(typeof(RpcHubServer).Name), "RpcHubServer.SendUpdatesForNewGatewayClient - Updating gateway client: [{0}] with Added: {1} Connection(s), ConnectionsRevision={2}", newGatewayClientConnection, virtualConnections.Length, connectionsRevision);
             }
             newGatewayClientConnection.GetChannel<IRpcGatewayClient>(RpcGatewayClientServiceId).UpdateConnectionsOneWay(request);
 
@@ -449,7 +450,7 @@ namespace Obrotro.Networking.WebSocket.Hub
             ForEachConnectionOneWay(
                 peerConnection =>
                 {
-                    Log.Hub.TraceVerbose(typeof(RpcHubServer), "RpcHubServer.SendUpdatesForNewGatewayClient - Updating peer: [{0}] with Added: [{1}], ConnectionsRevision={2}", peerConnection, newGatewayClientConnection, serverConnectionsRevision);
+                    Log.Hub.TraceVerbose(new TC(typeof(RpcHubServer).Name), "RpcHubServer.SendUpdatesForNewGatewayClient - Updating peer: [{0}] with Added: [{1}], ConnectionsRevision={2}", peerConnection, newGatewayClientConnection, serverConnectionsRevision);
                     peerConnection.GetChannel<IRpcInterGateway>(RpcInterGatewayServiceId).UpdateConnectionsOneWay(interGatewayUpdateConnectionsRequest);
                 });
         }
@@ -457,7 +458,7 @@ namespace Obrotro.Networking.WebSocket.Hub
         /// <inheritdoc />
         protected override async Task OnClientConnectingAsync(RpcHubClientConnectingEventArgs eventArgs)
         {
-            using (Log.Hub.TraceEntryExit(typeof(RpcHubInterGateway), "RpcHubInterGateway.OnClientConnectingAsync"))
+            using (Log.Hub.TraceEntryExit(new TC(typeof(RpcHubInterGateway).Name), "RpcHubInterGateway.OnClientConnectingAsync"))
             {
                 await base.OnClientConnectingAsync(eventArgs).ConfigureAwait(false);
             }
@@ -466,7 +467,7 @@ namespace Obrotro.Networking.WebSocket.Hub
         /// <inheritdoc />
         protected override async Task OnClientConnectingFailedAsync(RpcHubClientConnectingFailedEventArgs eventArgs)
         {
-            using (Log.Hub.TraceEntryExit(typeof(RpcHubInterGateway), "RpcHubInterGateway.OnClientConnectingFailedAsync"))
+            using (Log.Hub.TraceEntryExit(new TC(typeof(RpcHubInterGateway).Name), "RpcHubInterGateway.OnClientConnectingFailedAsync"))
             {
                 await base.OnClientConnectingFailedAsync(eventArgs).ConfigureAwait(false);
             }
@@ -475,7 +476,7 @@ namespace Obrotro.Networking.WebSocket.Hub
         /// <inheritdoc />
         protected override async Task OnClientConnectionAcceptedAsync(RpcHubClientConnectionAcceptedEventArgs eventArgs)
         {
-            using (Log.Hub.TraceEntryExit(typeof(RpcHubInterGateway), "RpcHubInterGateway.OnClientConnectionAcceptedAsync"))
+            using (Log.Hub.TraceEntryExit(new TC(typeof(RpcHubInterGateway).Name), "RpcHubInterGateway.OnClientConnectionAcceptedAsync"))
             {
                 await base.OnClientConnectionAcceptedAsync(eventArgs).ConfigureAwait(false);
             }
@@ -484,7 +485,7 @@ namespace Obrotro.Networking.WebSocket.Hub
         /// <inheritdoc />
         protected override async Task OnClientConnectedAsync(RpcHubClientConnectedEventArgs eventArgs)
         {
-            using (Log.Hub.TraceEntryExit(typeof(RpcHubInterGateway), "RpcHubInterGateway.OnClientConnectedAsync"))
+            using (Log.Hub.TraceEntryExit(new TC(typeof(RpcHubInterGateway).Name), "RpcHubInterGateway.OnClientConnectedAsync"))
             {
                 // Let base class do it's job first.
                 await base.OnClientConnectedAsync(eventArgs).ConfigureAwait(false);
@@ -497,7 +498,7 @@ namespace Obrotro.Networking.WebSocket.Hub
         /// <inheritdoc />
         protected override async Task OnClientDisconnectedAsync(RpcHubClientDisconnectedEventArgs eventArgs)
         {
-            using (Log.Hub.TraceEntryExit(typeof(RpcHubInterGateway), "RpcHubInterGateway.OnClientDisconnectedAsync"))
+            using (Log.Hub.TraceEntryExit(new TC(typeof(RpcHubInterGateway).Name), "RpcHubInterGateway.OnClientDisconnectedAsync"))
             {
                 // Announce the removed (virtual) connection to all gateway clients on behalf of the socket server (as if they were directly connected).
                 m_ownerRpcHubServer.MulticastRemovedVirtualServerToAllGatewayClients(eventArgs.Connection);
@@ -510,7 +511,7 @@ namespace Obrotro.Networking.WebSocket.Hub
         /// <inheritdoc />
         protected override async Task OnServerAcceptConnectionAsync(RpcHubServerAcceptConnectionEventArgs eventArgs)
         {
-            using (Log.Hub.TraceEntryExit(typeof(RpcHubInterGateway), "RpcHubInterGateway.OnServerAcceptConnectionAsync"))
+            using (Log.Hub.TraceEntryExit(new TC(typeof(RpcHubInterGateway).Name), "RpcHubInterGateway.OnServerAcceptConnectionAsync"))
             {
                 // The comparison here ignores case, while the client filter and the wake-up filter
                 // use CompareOrdinal. A connecting peer whose HostId sorts lower is refused, so
@@ -523,7 +524,7 @@ namespace Obrotro.Networking.WebSocket.Hub
                     // Gateway peer resolved as client instead.
                     eventArgs.Reject(409, RpcGatewayServerAcceptConnectionRejectedDescription);
 
-                    Log.Hub.TraceInformation(typeof(RpcHubClient), "RpcHubClient.OnServerAcceptConnectionAsync - Wakeup call received");
+                    Log.Hub.TraceInformation(new TC(typeof(RpcHubClient).Name), "RpcHubClient.OnServerAcceptConnectionAsync - Wakeup call received");
 
                     // Run the sequencedTimer with an immediate scheduling.
                     await m_sequencedTimer.ScheduleInAsync(TimeSpan.Zero, true, true).ConfigureAwait(false);
@@ -537,7 +538,7 @@ namespace Obrotro.Networking.WebSocket.Hub
         /// <inheritdoc />
         protected override async Task OnServerConnectingAsync(RpcHubServerConnectedEventArgs eventArgs)
         {
-            using (Log.Hub.TraceEntryExit(typeof(RpcHubInterGateway), "RpcHubInterGateway.OnServerConnectingAsync"))
+            using (Log.Hub.TraceEntryExit(new TC(typeof(RpcHubInterGateway).Name), "RpcHubInterGateway.OnServerConnectingAsync"))
             {
                 await base.OnServerConnectingAsync(eventArgs).ConfigureAwait(false);
             }
@@ -546,7 +547,7 @@ namespace Obrotro.Networking.WebSocket.Hub
         /// <inheritdoc />
         protected override async Task OnServerConnectedAsync(RpcHubServerConnectedEventArgs eventArgs)
         {
-            using (Log.Hub.TraceEntryExit(typeof(RpcHubInterGateway), "RpcHubInterGateway.OnServerConnectedAsync"))
+            using (Log.Hub.TraceEntryExit(new TC(typeof(RpcHubInterGateway).Name), "RpcHubInterGateway.OnServerConnectedAsync"))
             {
                 // Let base class do it's job first.
                 await base.OnServerConnectedAsync(eventArgs).ConfigureAwait(false);
@@ -559,7 +560,7 @@ namespace Obrotro.Networking.WebSocket.Hub
         /// <inheritdoc />
         protected override async Task OnServerDisconnectedAsync(RpcHubServerDisconnectedEventArgs eventArgs)
         {
-            using (Log.Hub.TraceEntryExit(typeof(RpcHubInterGateway), "RpcHubInterGateway.OnServerDisconnectedAsync"))
+            using (Log.Hub.TraceEntryExit(new TC(typeof(RpcHubInterGateway).Name), "RpcHubInterGateway.OnServerDisconnectedAsync"))
             {
                 // Announce the removed (virtual) connection to all gateway clients on behalf of the socket server (as if they were directly connected).
                 m_ownerRpcHubServer.MulticastRemovedVirtualServerToAllGatewayClients(eventArgs.Connection);
@@ -760,7 +761,7 @@ namespace Obrotro.Networking.WebSocket.Hub
 
         internal void PropagateGatewayDestinationNotFound(RpcHubConnection interGatewayConnection, string connectionId)
         {
-            using (Log.Hub.TraceEntryExit(typeof(RpcHubInterGateway), "RpcHubInterGateway.PropagateGatewayDestinationNotFound - From: [{0}], ConnectionId=\"{1}\"", interGatewayConnection, connectionId))
+            using (Log.Hub.TraceEntryExit(new TC(typeof(RpcHubInterGateway).Name), "RpcHubInterGateway.PropagateGatewayDestinationNotFound - From: [{0}], ConnectionId=\"{1}\"", interGatewayConnection, connectionId))
             {
                 var request = new RpcGatewayDispatchFailedRequest { ConnectionId = connectionId };
 
@@ -774,7 +775,7 @@ namespace Obrotro.Networking.WebSocket.Hub
                 {
                     if (!IsDisposed)
                     {
-                        Log.Hub.TraceError(typeof(RpcHubInterGateway), "RpcHubInterGateway.PropagateGatewayDestinationNotFound - Error: {0}", exp);
+                        Log.Hub.TraceError(new TC(typeof(RpcHubInterGateway).Name), "RpcHubInterGateway.PropagateGatewayDestinationNotFound - Error: {0}", exp);
                     }
                 }
             }

@@ -594,7 +594,7 @@ namespace Obrotro.Networking.WebSocket.Hub
                 {
                     RpcHubAcceptData acceptData = new RpcHubAcceptData()
                     {
-                        Version = "1.0",
+                        RpcHubVersion = "1.0",
                         HostId = HostId,
                         ConnectionProperties = rpcHubAcceptConnectionEventArgs.ClientConnectionProperties ?? new DynamicProperties(),
                         Properties = rpcHubAcceptConnectionEventArgs.AcceptProperties ?? new DynamicProperties(),
@@ -1129,7 +1129,7 @@ namespace Obrotro.Networking.WebSocket.Hub
                 // base.Dispose runs even when the server was never started or was already
                 // disposed.
                 base.Dispose(disposing);
-                Log.Hub.TraceExit();
+                Log.Hub.TraceExit("RpcHubServer.Dispose");
             }
         }
 

@@ -980,7 +980,7 @@ namespace Obrotro.Networking.WebSocket.Rpc
                     TrySetException(new ConnectionRejectedException("The server closed the connection."));
                 }
 
-                return Task.CompletedTask;
+                return System.Threading.Tasks.Task.CompletedTask;
             }
 
             void IDatagramHandler.AddBytesSent(long count)

@@ -2164,6 +2164,7 @@ namespace Obrotro.Networking.WebSocket.Rpc
             if (m_owner.m_rpcServices != null)
                 m_serviceInvokers = CreateServiceInvokers(m_owner.m_rpcServices, acceptDataThatWillBeSentToClient, acceptTag);
             m_bytesReceiver = m_owner.m_bytesService.GetTarget(this, acceptDataThatWillBeSentToClient, acceptTag);
+            m_replyInInspector = m_owner.m_options.m_replyInInspector;
         }
         #endregion
         #region Fields
@@ -2184,6 +2185,7 @@ namespace Obrotro.Networking.WebSocket.Rpc
         private int m_pendingAcks;
         private readonly short m_maxPendingAcks;
         private object m_tag;
+        internal readonly IRpcReplyInInspector m_replyInInspector;
         #endregion
 
         #region Nested types

@@ -4,8 +4,8 @@ using System.IO;
 using System.Reflection;
 using System.Threading;
 using Obrotro.Fenvavel.BrokerAgent;
+using Log = Obrotro.Fenvavel.BrokerAgent.Log;
 using Obrotro.Fenvavel.BrokerAgent.Pal.Registry;
-using Obrotro.Fenvavel.BrokerAgent.ComponentInterfaces;
 using Obrotro.Monitor.Pipeline;
 using Obrotro.Monitor.VdaPlugin.VdaCommands;
 

@@ -1,5 +1,6 @@
 using System;
 using Obrotro.Fenvavel.BrokerAgent;
+using Log = Obrotro.Fenvavel.BrokerAgent.Log;
 using Obrotro.Fenvavel.BrokerAgent.Pal.Registry;
 
 namespace Obrotro.Monitor.VdaPlugin

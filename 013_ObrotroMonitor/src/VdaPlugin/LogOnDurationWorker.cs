@@ -1,6 +1,6 @@
 using System;
 using Obrotro.Fenvavel.BrokerAgent;
-using Obrotro.Fenvavel.BrokerAgent.ComponentInterfaces;
+using Log = Obrotro.Fenvavel.BrokerAgent.Log;
 using Obrotro.Monitor.Pipeline;
 using Obrotro.Monitor.VdaPlugin.VdaCommands;
 

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Configuration;
-using Obrotro.Fenvavel.BrokerAgent.CommandQueue.CommandUtils;
 using Obrotro.Fenvavel.BrokerAgent.Log;
 using System.Threading;
 using Obrotro.Monitor.Pipeline;

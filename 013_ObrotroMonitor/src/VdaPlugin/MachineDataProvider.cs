@@ -6,7 +6,7 @@ using System.IO;
 using System.Xml.Serialization;
 using System.Linq;
 using Obrotro.Fenvavel.BrokerAgent;
-using Obrotro.Fenvavel.Platform;
+using Log = Obrotro.Fenvavel.BrokerAgent.Log;
 
 using Obrotro.Monitor.VdaPlugin.VdaCommands;
 

@@ -1,4 +1,5 @@
 using Obrotro.Fenvavel.BrokerAgent;
+using Log = Obrotro.Fenvavel.BrokerAgent.Log;
 using System;
 using System.Globalization;
 using System.IO;

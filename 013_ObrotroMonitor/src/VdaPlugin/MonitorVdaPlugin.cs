@@ -1,4 +1,5 @@
 using Obrotro.Fenvavel.BrokerAgent;
+using Log = Obrotro.Fenvavel.BrokerAgent.Log;
 using Obrotro.Monitor.Pipeline;
 using System;
 using System.IO;

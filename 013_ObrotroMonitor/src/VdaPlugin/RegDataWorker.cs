@@ -2,10 +2,9 @@ using System;
 using System.Collections.Generic;
 using Obrotro.Fenvavel.BrokerAgent.Pal.Registry;
 using Obrotro.Fenvavel.BrokerAgent.Log;
-using Obrotro.Fenvavel.BrokerAgent.CommandQueue.CommandUtils;
 using System.Threading;
 using Obrotro.Fenvavel.BrokerAgent.Pal;
-using Obrotro.Fenvavel.BrokerAgent.Pal.Exec;
+using Registry = Obrotro.Fenvavel.BrokerAgent.Pal.Registry.Registry;
 
 namespace Obrotro.Monitor.VdaPlugin
 {

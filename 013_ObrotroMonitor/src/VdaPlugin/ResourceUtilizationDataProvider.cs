@@ -3,6 +3,7 @@ using System.IO;
 using System.Reflection;
 using System.Threading;
 using Obrotro.Fenvavel.BrokerAgent;
+using Log = Obrotro.Fenvavel.BrokerAgent.Log;
 using Obrotro.Monitor.Pipeline;
 using VdaCommands = Obrotro.Monitor.VdaPlugin.VdaCommands;
 

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
-using Obrotro.Fenvavel.BrokerAgent.Log;
+using Log = Obrotro.Fenvavel.BrokerAgent.Log;
 using Obrotro.Fenvavel.Util;
 
 namespace Obrotro.Fenvavel.ADSupport

@@ -1,7 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Text;
-using Obrotro.Fenvavel.BrokerAgent.Log;
+using System.Security.Principal;
+using Log = Obrotro.Fenvavel.BrokerAgent.Log;
 using Obrotro.Fenvavel.BrokerAgent.Pal.LdapSearch;
 using Obrotro.Fenvavel.Util;
 
@@ -67,7 +68,7 @@ namespace Obrotro.Fenvavel.ADSupport
                 sid = result[0];
             }
 
-            BrokerAgent.TraceInformation("FindThisComputerSid: found as {0}", sid);
+            Log.BrokerAgent.TraceInformation("FindThisComputerSid: found as {0}", sid);
             return sid;
         }
         public string FindThisComputerDN()
@@ -83,9 +84,9 @@ namespace Obrotro.Fenvavel.ADSupport
         /// rethrown as ADSupportException with FailedToGetAttributes, so no partly filled result is
         /// returned.
         /// </summary>
-        public AgentComputerAttributes FindAttributesForComputerSid(ISecurityIdentifier computerSid)
+        public AgentComputerAttributes FindAttributesForComputerSid(SecurityIdentifier computerSid)
         {
-            BrokerAgent.TraceEntry("FindAttributesForComputerSid - Entry");
+            Log.BrokerAgent.TraceEntry("FindAttributesForComputerSid - Entry");
 
             // Spns starts as an empty array so callers and the string.Join below never see null.
             // SamAccountName and Dns stay unset when their search finds nothing.
@@ -94,13 +95,13 @@ namespace Obrotro.Fenvavel.ADSupport
                 Spns = new string[0]
             };
 
-            BrokerAgent.TraceInformation("Using SID : {0}", computerSid.AsString());
+            Log.BrokerAgent.TraceInformation("Using SID : {0}", computerSid.Value);
 
             try
             {
                 ILdapSearch ldapSearch = new LdapProxy();
                 IList<string> spnsResult = ldapSearch.Search("NONE",
-                    "(objectSid=" + EscapeLdapFilterValue(computerSid.AsString()) + ")",
+                    "(objectSid=" + EscapeLdapFilterValue(computerSid.Value) + ")",
                     "servicePrincipalName");
                 if (spnsResult != null && spnsResult.Count > 0)
                 {
@@ -111,7 +112,7 @@ namespace Obrotro.Fenvavel.ADSupport
                 }
 
                 IList<string> samResult = ldapSearch.Search("NONE",
-                    "(objectSid=" + EscapeLdapFilterValue(computerSid.AsString()) + ")",
+                    "(objectSid=" + EscapeLdapFilterValue(computerSid.Value) + ")",
                     "sAMAccountName");
                 if (samResult != null && samResult.Count > 0)
                 {
@@ -119,14 +120,14 @@ namespace Obrotro.Fenvavel.ADSupport
                 }
 
                 IList<string> dnsResult =
-                    ldapSearch.Search("NONE", "(objectSid=" + EscapeLdapFilterValue(computerSid.AsString()) + ")",
+                    ldapSearch.Search("NONE", "(objectSid=" + EscapeLdapFilterValue(computerSid.Value) + ")",
                         "dNSHostName");
                 if (dnsResult != null && dnsResult.Count > 0)
                 {
                     result.Dns = dnsResult[0];
                 }
 
-                BrokerAgent.TraceInformation(
+                Log.BrokerAgent.TraceInformation(
                     "FindAttributesForComputerSid - Get sAMAccountName: {0}, dNSHostName: {1}, servicePrincipalName: {2}",
                     result.SamAccountName,
                     result.Dns,
@@ -135,12 +136,12 @@ namespace Obrotro.Fenvavel.ADSupport
             }
             catch (Exception e)
             {
-                BrokerAgent.TraceError("FindAttributesForComputerSid:Error getting attributes from SID Error {0}\n{1}",
-                    computerSid.AsString(), e);
+                Log.BrokerAgent.TraceError("FindAttributesForComputerSid:Error getting attributes from SID Error {0}\n{1}",
+                    computerSid.Value, e);
                 throw new ADSupportException(ADSupportError.FailedToGetAttributes, e);
             }
 
-            BrokerAgent.TraceExit("FindAttributesForComputerSid - Exit");
+            Log.BrokerAgent.TraceExit("FindAttributesForComputerSid - Exit");
             return result;
         }
 

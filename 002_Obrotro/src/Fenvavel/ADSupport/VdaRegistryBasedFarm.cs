@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Net;
-using Obrotro.Fenvavel.BrokerAgent.Log;
+using Log = Obrotro.Fenvavel.BrokerAgent.Log;
 using Obrotro.Fenvavel.Util;
 using System.Collections.ObjectModel;
 using System.Security.Principal;
@@ -59,21 +59,21 @@ namespace Obrotro.Fenvavel.ADSupport
         /// </summary>
         public void AddControllerToFarm(string controllerDn)
         {
-            BrokerAgent.TraceError("VDARegistryBasedFarm - AddControllerToFarm not implemented");
+            Log.BrokerAgent.TraceError("VDARegistryBasedFarm - AddControllerToFarm not implemented");
             throw new ADSupportException(ADSupportError.InvalidOperation,
                 new NotImplementedException("Cannot add controllers to a registry-based farm"));
         }
 
         public void RemoveControllerFromFarm(string controllerDn)
         {
-            BrokerAgent.TraceError("VDARegistryBasedFarm - RemoveControllerFromFarm not implemented");
+            Log.BrokerAgent.TraceError("VDARegistryBasedFarm - RemoveControllerFromFarm not implemented");
             throw new ADSupportException(ADSupportError.InvalidOperation,
                 new NotImplementedException("Cannot remove controllers from a registry-based farm"));
         }
 
         public void UpdateControllerScp(string controllerDn, IList<RegistrarEndpointInfo> wcfEndpoints)
         {
-            BrokerAgent.TraceError("VDARegistryBasedFarm - UpdateControllerScp not implemented");
+            Log.BrokerAgent.TraceError("VDARegistryBasedFarm - UpdateControllerScp not implemented");
             throw new ADSupportException(ADSupportError.InvalidOperation,
                 new NotImplementedException("Cannot update controller SCP in a registry-based farm"));
         }
@@ -81,7 +81,7 @@ namespace Obrotro.Fenvavel.ADSupport
 
         public void DisableStaleScpsForCurrentController()
         {
-            BrokerAgent.TraceError("VDARegistryBasedFarm - DisableStaleScpsForCurrentController not implemented");
+            Log.BrokerAgent.TraceError("VDARegistryBasedFarm - DisableStaleScpsForCurrentController not implemented");
             throw new ADSupportException(ADSupportError.InvalidOperation,
                 new NotImplementedException("Cannot disable controllers SCP's in a registry-based farm"));
         }
@@ -90,7 +90,7 @@ namespace Obrotro.Fenvavel.ADSupport
         {
             get
             {
-                BrokerAgent.TraceError("VDARegistryBasedFarm - CurrentMachineDN not implemented");
+                Log.BrokerAgent.TraceError("VDARegistryBasedFarm - CurrentMachineDN not implemented");
                 throw new ADSupportException(ADSupportError.InvalidOperation,
                     new NotImplementedException("Cannot retrieve controllers CN in a registry-based farm"));
             }
@@ -102,9 +102,9 @@ namespace Obrotro.Fenvavel.ADSupport
         /// </summary>
         public IList<IAgentADControllerInfo> FindControllers()
         {
-            BrokerAgent.TraceEntry("VDARegistryBasedFarm - FindControllers");
+            Log.BrokerAgent.TraceEntry("VDARegistryBasedFarm - FindControllers");
 
-            BrokerAgent.TraceExit("VDARegistryBasedFarm - FindControllers");
+            Log.BrokerAgent.TraceExit("VDARegistryBasedFarm - FindControllers");
             return m_ControllerInfoList;
         }
 
@@ -120,7 +120,7 @@ namespace Obrotro.Fenvavel.ADSupport
             string endpointPattern, bool supportMultipleForestEnvironment, bool useCnameLookup,
             bool cnameSuppressOrgFqdnLookup)
         {
-            BrokerAgent.TraceEntry("VDARegistryBasedFarm.Initialize");
+            Log.BrokerAgent.TraceEntry("VDARegistryBasedFarm.Initialize");
 
             List<SecurityIdentifier> securityIdentifierList = null;
 
@@ -128,7 +128,7 @@ namespace Obrotro.Fenvavel.ADSupport
             {
                 foreach (string ddc in ddcs)
                 {
-                    BrokerAgent.TraceInformation(String.Format(CultureInfo.InvariantCulture, "\t{0}", ddc));
+                    Log.BrokerAgent.TraceInformation(String.Format(CultureInfo.InvariantCulture, "\t{0}", ddc));
                 }
 
                 List<string> dnList = new List<string>();
@@ -138,7 +138,7 @@ namespace Obrotro.Fenvavel.ADSupport
                 if (sids != null)
                 {
                     // Special case: we've been explicitly given a list of SIDs (by the command-line install); assume they're correct & skip the lookup
-                    BrokerAgent.TraceInformation(
+                    Log.BrokerAgent.TraceInformation(
                         "VDARegistryBasedFarm.Initialize - Found hard-coded list of SIDs: {0}", sids);
 
                     dnList.AddRange(ddcs);
@@ -154,7 +154,7 @@ namespace Obrotro.Fenvavel.ADSupport
                             if (useCnameLookup)
                             {
                                 IPHostEntry entry = Dns.GetHostEntry(ddc);
-                                BrokerAgent.TraceInformation(
+                                Log.BrokerAgent.TraceInformation(
                                     "VDARegistryBasedFarm.Initialize - Using CNAME Lookup: ddc {0} got dns {1}", ddc,
                                     entry.HostName);
                                 // The canonical name and every alias each become a controller.
@@ -164,7 +164,7 @@ namespace Obrotro.Fenvavel.ADSupport
                                 dnList.AddRange(entry.Aliases);
                                 foreach (string dns in entry.Aliases)
                                 {
-                                    BrokerAgent.TraceInformation(
+                                    Log.BrokerAgent.TraceInformation(
                                         "VDARegistryBasedFarm.Initialize - ddc {0} got dns alias {1}", ddc, dns);
                                 }
                             }
@@ -173,7 +173,7 @@ namespace Obrotro.Fenvavel.ADSupport
                         {
                             // A DNS failure skips this name's lookup results. The finally block
                             // still decides whether the configured name itself is kept.
-                            BrokerAgent.TraceError(
+                            Log.BrokerAgent.TraceError(
                                 "VDARegistryBasedFarm.Initialize - Failed to find '{0}' in DNS; discarding from list. Exception: {1}",
                                 ddc, ex);
                         }
@@ -183,7 +183,7 @@ namespace Obrotro.Fenvavel.ADSupport
                             // whose DNS lookup failed then contributes no controller.
                             if (useCnameLookup & cnameSuppressOrgFqdnLookup)
                             {
-                                BrokerAgent.TraceInformation(
+                                Log.BrokerAgent.TraceInformation(
                                     "VDARegistryBasedFarm.Initialize - CNameSuppressOrgFqdnLookup is set");
                             }
                             else
@@ -202,7 +202,7 @@ namespace Obrotro.Fenvavel.ADSupport
                 CreateControllerInfo(dnList, securityIdentifierList, port);
             }
 
-            BrokerAgent.TraceExit("VDARegistryBasedFarm.Initialize");
+            Log.BrokerAgent.TraceExit("VDARegistryBasedFarm.Initialize");
         }
 
         /// <summary>
@@ -213,7 +213,7 @@ namespace Obrotro.Fenvavel.ADSupport
         {
             List<IAgentADControllerInfo> controllerList = new List<IAgentADControllerInfo>();
 
-            BrokerAgent.TraceInformation("Creating controller info for {0} controllers", controllers.Count);
+            Log.BrokerAgent.TraceInformation("Creating controller info for {0} controllers", controllers.Count);
 
             foreach (string controller in controllers)
             {
@@ -233,7 +233,7 @@ namespace Obrotro.Fenvavel.ADSupport
 
                 controllerList.Add(controllerInfo);
 
-                BrokerAgent.TraceInformation("Adding controller to list: {0}, {1}, {2}",
+                Log.BrokerAgent.TraceInformation("Adding controller to list: {0}, {1}, {2}",
                     controllerInfo.ControllerDns, controllerInfo.ControllerName,
                     controllerInfo.ControllerRegistrarInfo[0].Address);
             }

@@ -9,15 +9,12 @@ namespace Obrotro.Fenvavel.Isac
     using System.Threading;
     using System.Diagnostics;
     using Obrotro.Fenvavel.BrokerAgent;
-    using Obrotro.Fenvavel.BrokerAgent.AgentToController.Serializable;
     using Obrotro.Fenvavel.BrokerAgent.Log;
     using Obrotro.Fenvavel.Protocol.Cbp;
-    using Obrotro.Fenvavel.Diagnostic;
-    using WorkerInterface = Obrotro.Fenvavel.Worker;
     using System.Net.Sockets;
 
     using BrokerAgentLog = Obrotro.Fenvavel.BrokerAgent.Log.BrokerAgent;
-    using StackReturnValues = Obrotro.Fenvavel.BrokerAgent.StackReturnValues;
+    using StackReturnValues = Obrotro.Fenvavel.BrokerAgent.IcaStackToAgentReturnCodes;
     using Obrotro.Xaxd.DistributedTracing;
     
     /// <summary>
@@ -294,7 +291,7 @@ namespace Obrotro.Fenvavel.Isac
             bool success = false;
 
             // This is assigned only inside the m_StackControl check, before any use.
-            StackControlCallback.PROTOCOL_TYPE protocolType;
+            Obrotro.StackControlCallback.PROTOCOL_TYPE protocolType;
 
             try
             {
@@ -315,11 +312,11 @@ namespace Obrotro.Fenvavel.Isac
                     switch (selectedProtocol)
                     {
                         case AgentProtocol.Udp:
-                            protocolType = StackControlCallback.PROTOCOL_TYPE.EdtUdp;
+                            protocolType = Obrotro.StackControlCallback.PROTOCOL_TYPE.PROTOCOL_TYPE_EDT_UDP;
                             break;
 
                         default:
-                            protocolType = StackControlCallback.PROTOCOL_TYPE.Ica;
+                            protocolType = Obrotro.StackControlCallback.PROTOCOL_TYPE.PROTOCOL_TYPE_ICA;
                             break;
                     }
 
@@ -341,25 +338,26 @@ namespace Obrotro.Fenvavel.Isac
                             {
                                 // Optionally send a W3C activity-id; null is treated the same as not sending it
                                 resultsDetails = m_StackControl4.PrepareForConnection4(protocolType, sessionKey, isReconnect, (uint)timeout.TotalMilliseconds, String.Empty,
-                             StackControlCallback.IP_ADDRESS_TYPE.IPAT_UNKNOWN, stackActivity?.TransactionId(), out RendezvousEnabled, out hdxOverUdp);
+                             Obrotro.StackControlCallback.IP_ADDRESS_TYPE.IP_ADDRESS_TYPE_UNKNOWN, stackActivity?.TransactionId(), out RendezvousEnabled, out hdxOverUdp);
                             }
                             else if (m_StackControl3 != null)
                             {
                                 // This is the same call as the v4 one, without the activity id.
                                 resultsDetails = m_StackControl3.PrepareForConnection3(protocolType, sessionKey, isReconnect, (uint)timeout.TotalMilliseconds, String.Empty,
-                             StackControlCallback.IP_ADDRESS_TYPE.IPAT_UNKNOWN, out RendezvousEnabled, out hdxOverUdp);
+                             Obrotro.StackControlCallback.IP_ADDRESS_TYPE.IP_ADDRESS_TYPE_UNKNOWN, out RendezvousEnabled, out hdxOverUdp);
                             }
                             else
                             {
                                 // v2 returns no rendezvous value, so RendezvousEnabled stays 0 and
-                                // the VDA is still reported as Supported.
+                                // the VDA is still reported as Disabled.
                                 resultsDetails = m_StackControl2.PrepareForConnection2(protocolType, sessionKey, isReconnect, (uint)timeout.TotalMilliseconds, String.Empty,
-                                                                                                                StackControlCallback.IP_ADDRESS_TYPE.IPAT_UNKNOWN, out hdxOverUdp);
+                                                                                                                Obrotro.StackControlCallback.IP_ADDRESS_TYPE.IP_ADDRESS_TYPE_UNKNOWN, out hdxOverUdp);
                             }
 
-                            // Every v2-or-newer stack is reported as at least Supported. It
-                            // becomes Enabled only on an exact 0x02.
-                            result.RendezvousVdaSupport = RendezvousSupport.Supported;
+                            // Every v2-or-newer stack supports rendezvous, so it is reported as at
+                            // least Disabled (supported, not enabled). It becomes Enabled only on
+                            // an exact 0x02.
+                            result.RendezvousVdaSupport = RendezvousSupport.Disabled;
                             BrokerAgentLog.TraceInformation("AgentToStack.PrepareForConnection  RendezvousEnabled uint received from ICA stack = {0}", RendezvousEnabled);
                             if (RendezvousEnabled == RendezvousEnabledOnVda) // To ensure compatibility with older versions
                             {
@@ -385,13 +383,13 @@ namespace Obrotro.Fenvavel.Isac
                             // is reported as Off.
                             switch (hdxOverUdp.HdxOverUdp)
                             {
-                                case StackControlService.HDX_OVER_UDP.UDP_WITH_FALLBACK:
+                                case StackControlService.HDX_OVER_UDP.UDP_WITH_FALLBACK_TO_TCP:
                                     result.HdxOverUdp = HdxOverUdp.UdpWithFallback;
                                     break;
-                                case StackControlService.HDX_OVER_UDP.UDP_ONLY:
+                                case StackControlService.HDX_OVER_UDP.USE_UDP:
                                     result.HdxOverUdp = HdxOverUdp.UdpOnly;
                                     break;
-                                case StackControlService.HDX_OVER_UDP.HDX_UDP_OFF:
+                                case StackControlService.HDX_OVER_UDP.USE_TCP:
                                 default:
                                     result.HdxOverUdp = HdxOverUdp.Off;
                                     break;
@@ -417,7 +415,7 @@ namespace Obrotro.Fenvavel.Isac
                         {
                             // A v1 stack yields only the four TCP entries, and HdxOverUdp stays
                             // Off.
-                            var resultsDetails = m_StackControl.PrepareForConnection(protocolType, sessionKey, isReconnect, (uint)timeout.TotalMilliseconds, String.Empty, StackControlCallback.IP_ADDRESS_TYPE.IPAT_UNKNOWN);
+                            var resultsDetails = m_StackControl.PrepareForConnection(protocolType, sessionKey, isReconnect, (uint)timeout.TotalMilliseconds, String.Empty, Obrotro.StackControlCallback.IP_ADDRESS_TYPE.IP_ADDRESS_TYPE_UNKNOWN);
 
                             // Convert the return results to FENVAVEL results
                             result.ProtocolIPPortDetails.Add(CreatePortDetails2((uint)resultsDetails.IcaRdpPort, resultsDetails.IpAddress, Stack2Agent.StackIpAddressTypeToAgentIpAddressType(resultsDetails.IpAddressType)));

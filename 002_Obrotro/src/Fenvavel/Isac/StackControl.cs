@@ -10,7 +10,7 @@ using IP_ADDRESS_TYPE = Obrotro.StackControlCallback.IP_ADDRESS_TYPE;
 namespace Obrotro.Fenvavel.Isac
 {
     using Obrotro.Fenvavel.BrokerAgent;
-    using Obrotro.Fenvavel.BrokerAgent.Log;
+    using Log = Obrotro.Fenvavel.BrokerAgent.Log;
 
     /// <summary>
     /// This class wraps the native Isac calls. Each method converts a failing status or OS error
@@ -37,7 +37,7 @@ namespace Obrotro.Fenvavel.Isac
 
         public void CancelPrepareForConnection(Guid SessionKey /* SessionKey*/)
         {
-            BrokerAgent.TraceEntry("StackControl.CancelPrepareForConnection");
+            Log.BrokerAgent.TraceEntry("StackControl.CancelPrepareForConnection");
 
             // IntPtr.Zero is passed as the first argument on every native call in this class. The
             // session key is passed in its default Guid string form, for example
@@ -51,12 +51,12 @@ namespace Obrotro.Fenvavel.Isac
             {
                 throw new COMException("StackControl.CancelPrepareForConnection: Failed to cancel the prepare for connection request.", (lastError == 0 ? (int)stat : lastError));
             }
-            BrokerAgent.TraceExit("StackControl.CancelPrepareForConnection: status {0}", stat);
+            Log.BrokerAgent.TraceExit("StackControl.CancelPrepareForConnection: status {0}", stat);
         }
 
         public void Disconnect(System.Guid SessionKey /* SessionKey*/)
         {
-            BrokerAgent.TraceEntry("StackControl.Disconnect");
+            Log.BrokerAgent.TraceEntry("StackControl.Disconnect");
 
             CTX_STATUS stat = IsacDisconnectSessionKey(IntPtr.Zero, SessionKey.ToString());
             int lastError = Marshal.GetLastWin32Error();
@@ -64,12 +64,12 @@ namespace Obrotro.Fenvavel.Isac
             {
                 throw new COMException("StackControl.Disconnect: Failed to disconnect the user.", (lastError == 0 ? (int)stat : lastError));
             }
-            BrokerAgent.TraceExit("StackControl.Disconnect: status {0}", stat);
+            Log.BrokerAgent.TraceExit("StackControl.Disconnect: status {0}", stat);
         }
 
         public string[] EnumerateSessionKeys()
         {
-            BrokerAgent.TraceEntry("StackControl.EnumerateSessionKeys");
+            Log.BrokerAgent.TraceEntry("StackControl.EnumerateSessionKeys");
 
             IntPtr SessionKeys = IntPtr.Zero;
             uint counter = 0;
@@ -78,13 +78,13 @@ namespace Obrotro.Fenvavel.Isac
             int lastError = Marshal.GetLastWin32Error();
             if (lastError == 0 && response == CTX_STATUS.CTXSTATUS_SUCCESS)
             {
-                BrokerAgent.TraceInformation("StackControl.EnumerateSessionKeys: count {0}", counter);
+                Log.BrokerAgent.TraceInformation("StackControl.EnumerateSessionKeys: count {0}", counter);
                 string[] sessionkeys = new string[counter];
                 IntPtr tempPtr = SessionKeys;
                 for (int i = 0; i < counter; i++)
                 {
                     sessionkeys[i] = Marshal.PtrToStringAnsi(tempPtr);
-                    BrokerAgent.TraceInformation("StackControl.EnumerateSessionKeys: sessionkeys[{0}] = {1}", i, sessionkeys[i]);
+                    Log.BrokerAgent.TraceInformation("StackControl.EnumerateSessionKeys: sessionkeys[{0}] = {1}", i, sessionkeys[i]);
                     // Each key is read as an ANSI string from a block of fixed-size records, so
                     // the pointer advances by a 37-byte stride rather than by string length. For
                     // example, the third key starts 74 bytes into the block. The stride must match
@@ -110,7 +110,7 @@ namespace Obrotro.Fenvavel.Isac
 
         public IDictionary<string, System.UInt64> EnumerateSessionsIdleTime()
         {
-            BrokerAgent.TraceEntry("StackControl.EnumerateSessionsIdleTime");
+            Log.BrokerAgent.TraceEntry("StackControl.EnumerateSessionsIdleTime");
 
             IntPtr SessionKeys = IntPtr.Zero;
             uint counter = 0;
@@ -119,7 +119,7 @@ namespace Obrotro.Fenvavel.Isac
             int lastError = Marshal.GetLastWin32Error();
             if (lastError == 0 && response == CTX_STATUS.CTXSTATUS_SUCCESS)
             {
-                BrokerAgent.TraceInformation("StackControl.EnumerateSessionsIdleTime: count {0}", counter);
+                Log.BrokerAgent.TraceInformation("StackControl.EnumerateSessionsIdleTime: count {0}", counter);
                 IDictionary<string, System.UInt64> sessionkeys = new Dictionary<string, System.UInt64>();
                 IntPtr tempPtr = SessionKeys;
                 for (int i = 0; i < counter; i++)
@@ -128,7 +128,7 @@ namespace Obrotro.Fenvavel.Isac
                     // Dictionary.Add throws on a duplicate key, so two records with the same
                     // session key abort the whole enumeration.
                     sessionkeys.Add(sessionIdle.session_key, sessionIdle.last_input_time);
-                    BrokerAgent.TraceInformation("StackControl.EnumerateSessionsIdleTime: sessionkeys[{0}] = {1}", sessionIdle.session_key, sessionIdle.last_input_time);
+                    Log.BrokerAgent.TraceInformation("StackControl.EnumerateSessionsIdleTime: sessionkeys[{0}] = {1}", sessionIdle.session_key, sessionIdle.last_input_time);
                     // Records are walked with a fixed 48-byte stride, which must equal the native
                     // size of ISAC_SESSION_IDLE_TIME including its padding. If the struct layout
                     // changes, this constant has to change with it.
@@ -150,7 +150,7 @@ namespace Obrotro.Fenvavel.Isac
 
         public UserInfo GetUserInfo(System.Guid SessionKey /* SessionKey*/)
         {
-            BrokerAgent.TraceEntry("StackControl.GetUserInfo");
+            Log.BrokerAgent.TraceEntry("StackControl.GetUserInfo");
 
             ISAC_USER_INFO UserInfoStruct = new ISAC_USER_INFO();
             UserInfo userinfo = new UserInfo();
@@ -177,7 +177,7 @@ namespace Obrotro.Fenvavel.Isac
                 }
                 else
                 {
-                    BrokerAgent.TraceInformation("StackControl.GetUserInfo: ticket_cache_env_size <= 0!");
+                    Log.BrokerAgent.TraceInformation("StackControl.GetUserInfo: ticket_cache_env_size <= 0!");
                     // A zero size means no cache string is read or freed, and callers always get a
                     // non-null, empty TicketCacheEnv.
                     userinfo.TicketCacheEnv = "";
@@ -187,14 +187,14 @@ namespace Obrotro.Fenvavel.Isac
             {
                 throw new COMException("StackControl.GetUserInfo: Failed to get user information for session key.", (lastError == 0 ? (int)stat : lastError));
             }
-            BrokerAgent.TraceExit("StackControl.GetUserInfo: userInfo UID: {0}, SID: {1}, TicketCacheEnv: {2}, status: {3}", 
+            Log.BrokerAgent.TraceExit("StackControl.GetUserInfo: userInfo UID: {0}, SID: {1}, TicketCacheEnv: {2}, status: {3}", 
                 userinfo.UID, userinfo.SID, userinfo.TicketCacheEnv, stat);
             return userinfo;
         }
 
         public void LogoffUser(System.Guid SessionKey /* SessionKey*/)
         {
-            BrokerAgent.TraceEntry("StackControl.LogoffUser");
+            Log.BrokerAgent.TraceEntry("StackControl.LogoffUser");
 
             CTX_STATUS stat = IsacLogoffSessionKey(IntPtr.Zero, SessionKey.ToString());
             int lastError = Marshal.GetLastWin32Error();
@@ -204,7 +204,7 @@ namespace Obrotro.Fenvavel.Isac
                 // it is zero. The native status only appears in the message text.
                 throw new COMException("StackControl.LogoffUser: Failed to log off the user. Error: IsacLogoffSessionKey returned " + stat.ToString(), lastError);
             }
-            BrokerAgent.TraceExit("StackControl.LogoffUser: status {0}", stat);
+            Log.BrokerAgent.TraceExit("StackControl.LogoffUser: status {0}", stat);
         }
 
         public ProtocolIPPortDetails PrepareForConnection(Obrotro.StackControlCallback.PROTOCOL_TYPE Protocol,
@@ -214,7 +214,7 @@ namespace Obrotro.Fenvavel.Isac
             string ClientIpAddress,
             IP_ADDRESS_TYPE ClientIpAddressType)
         {
-            BrokerAgent.TraceEntry("StackControl.PrepareForConnection");
+            Log.BrokerAgent.TraceEntry("StackControl.PrepareForConnection");
 
             ProtocolIPPortDetails portDetails = new ProtocolIPPortDetails();
 
@@ -229,9 +229,9 @@ namespace Obrotro.Fenvavel.Isac
                 // exception carries 5.
                 throw new COMException("StackControl.PrepareForConnection: Failed to process prepare for connection request.", (lastError == 0 ? (error_code == 0 ? (int)stat : error_code) : lastError));
             }
-            BrokerAgent.TraceEntry("StackControl.PrepareForConnection: IcaRdpPort: {0}, CgpPort: {1}, SslPort: {2}, Html5Port: {3}, IpAddress: {4}, IpAddressType: {5}",
+            Log.BrokerAgent.TraceEntry("StackControl.PrepareForConnection: IcaRdpPort: {0}, CgpPort: {1}, SslPort: {2}, Html5Port: {3}, IpAddress: {4}, IpAddressType: {5}",
                 portDetails.IcaRdpPort, portDetails.CgpPort, portDetails.SslPort, portDetails.Html5Port, portDetails.IpAddress, portDetails.IpAddressType);
-            BrokerAgent.TraceExit("StackControl.PrepareForConnection: status {0}", stat);
+            Log.BrokerAgent.TraceExit("StackControl.PrepareForConnection: status {0}", stat);
 
             return portDetails;
         }
@@ -244,7 +244,7 @@ namespace Obrotro.Fenvavel.Isac
             IP_ADDRESS_TYPE ClientIpAddressType,
             out ProtocolUdpPortDetails udpPortDetails)
         {
-            BrokerAgent.TraceEntry("StackControl.PrepareForConnection2");
+            Log.BrokerAgent.TraceEntry("StackControl.PrepareForConnection2");
 
             ProtocolIPPortDetails portDetails = new ProtocolIPPortDetails();
             udpPortDetails = new ProtocolUdpPortDetails();
@@ -256,11 +256,11 @@ namespace Obrotro.Fenvavel.Isac
             {
                 throw new COMException("StackControl.PrepareForConnection2: Failed to process prepare for connection request.", (lastError == 0 ? (error_code == 0 ? (int)stat : error_code) : lastError));
             }
-            BrokerAgent.TraceExit("StackControl.PrepareForConnection2: IcaRdpPort: {0}, CgpPort: {1}, SslPort: {2}, Html5Port: {3}, IpAddress: {4}, IpAddressType: {5}, ",
+            Log.BrokerAgent.TraceExit("StackControl.PrepareForConnection2: IcaRdpPort: {0}, CgpPort: {1}, SslPort: {2}, Html5Port: {3}, IpAddress: {4}, IpAddressType: {5}, ",
                  portDetails.IcaRdpPort, portDetails.CgpPort, portDetails.SslPort, portDetails.Html5Port, portDetails.IpAddress, portDetails.IpAddressType);
-            BrokerAgent.TraceExit("StackControl.PrepareForConnection2: UdpIcaPort: {0}, UdpCgpPort: {1}, UdpDtlsPort; {2}, UdpHtml5Port: {3}, HdxOverUdp; {4}",
+            Log.BrokerAgent.TraceExit("StackControl.PrepareForConnection2: UdpIcaPort: {0}, UdpCgpPort: {1}, UdpDtlsPort; {2}, UdpHtml5Port: {3}, HdxOverUdp; {4}",
                  udpPortDetails.UdpIcaPort, udpPortDetails.UdpCgpPort, udpPortDetails.UdpDtlsPort, udpPortDetails.UdpHtml5Port, udpPortDetails.HdxOverUdp);
-            BrokerAgent.TraceExit("StackControl.PrepareForConnection2: error_code {0}, status {1}", error_code, stat);
+            Log.BrokerAgent.TraceExit("StackControl.PrepareForConnection2: error_code {0}, status {1}", error_code, stat);
 
             return portDetails;
         }
@@ -274,7 +274,7 @@ namespace Obrotro.Fenvavel.Isac
                                                            out uint RendezvousEnabled,
                                                            out ProtocolUdpPortDetails udpPortDetails)
         {
-            BrokerAgent.TraceEntry("StackControl.PrepareForConnection3");
+            Log.BrokerAgent.TraceEntry("StackControl.PrepareForConnection3");
 
             ProtocolIPPortDetails portDetails = new ProtocolIPPortDetails();
             udpPortDetails = new ProtocolUdpPortDetails();
@@ -290,12 +290,12 @@ namespace Obrotro.Fenvavel.Isac
             {
                 throw new COMException("StackControl.PrepareForConnection3: Failed to process prepare for connection request.", (lastError == 0 ? (error_code == 0 ? (int)stat : error_code) : lastError));
             }
-            BrokerAgent.TraceExit("StackControl.PrepareForConnection3: IcaRdpPort: {0}, CgpPort: {1}, SslPort: {2}, Html5Port: {3}, IpAddress: {4}, IpAddressType: {5}, ",
+            Log.BrokerAgent.TraceExit("StackControl.PrepareForConnection3: IcaRdpPort: {0}, CgpPort: {1}, SslPort: {2}, Html5Port: {3}, IpAddress: {4}, IpAddressType: {5}, ",
                  portDetails.IcaRdpPort, portDetails.CgpPort, portDetails.SslPort, portDetails.Html5Port, portDetails.IpAddress, portDetails.IpAddressType);
-            BrokerAgent.TraceExit("StackControl.PrepareForConnection3: UdpIcaPort: {0}, UdpCgpPort: {1}, UdpDtlsPort; {2}, UdpHtml5Port: {3}, HdxOverUdp; {4}",
+            Log.BrokerAgent.TraceExit("StackControl.PrepareForConnection3: UdpIcaPort: {0}, UdpCgpPort: {1}, UdpDtlsPort; {2}, UdpHtml5Port: {3}, HdxOverUdp; {4}",
                  udpPortDetails.UdpIcaPort, udpPortDetails.UdpCgpPort, udpPortDetails.UdpDtlsPort, udpPortDetails.UdpHtml5Port, udpPortDetails.HdxOverUdp);
-            BrokerAgent.TraceExit("StackControl.PrepareForConnection3: Rendezvous model: {0}", (RendezvousEnabled == 2 ? "Enabled" : "Disabled"));
-            BrokerAgent.TraceExit("StackControl.PrepareForConnection3: error_code {0}, status {1}", error_code, stat);
+            Log.BrokerAgent.TraceExit("StackControl.PrepareForConnection3: Rendezvous model: {0}", (RendezvousEnabled == 2 ? "Enabled" : "Disabled"));
+            Log.BrokerAgent.TraceExit("StackControl.PrepareForConnection3: error_code {0}, status {1}", error_code, stat);
 
             return portDetails;
         }
@@ -310,7 +310,7 @@ namespace Obrotro.Fenvavel.Isac
                                                            out uint RendezvousEnabled,
                                                            out ProtocolUdpPortDetails udpPortDetails)
         {
-            BrokerAgent.TraceEntry("StackControl.PrepareForConnection4");
+            Log.BrokerAgent.TraceEntry("StackControl.PrepareForConnection4");
 
             ProtocolIPPortDetails portDetails = new ProtocolIPPortDetails();
             udpPortDetails = new ProtocolUdpPortDetails();
@@ -325,12 +325,12 @@ namespace Obrotro.Fenvavel.Isac
             {
                 throw new COMException("StackControl.PrepareForConnection4: Failed to process prepare for connection request.", (lastError == 0 ? (error_code == 0 ? (int)stat : error_code) : lastError));
             }
-            BrokerAgent.TraceExit("StackControl.PrepareForConnection4: IcaRdpPort: {0}, CgpPort: {1}, SslPort: {2}, Html5Port: {3}, IpAddress: {4}, IpAddressType: {5}, ",
+            Log.BrokerAgent.TraceExit("StackControl.PrepareForConnection4: IcaRdpPort: {0}, CgpPort: {1}, SslPort: {2}, Html5Port: {3}, IpAddress: {4}, IpAddressType: {5}, ",
                  portDetails.IcaRdpPort, portDetails.CgpPort, portDetails.SslPort, portDetails.Html5Port, portDetails.IpAddress, portDetails.IpAddressType);
-            BrokerAgent.TraceExit("StackControl.PrepareForConnection4: UdpIcaPort: {0}, UdpCgpPort: {1}, UdpDtlsPort; {2}, UdpHtml5Port: {3}, HdxOverUdp; {4}",
+            Log.BrokerAgent.TraceExit("StackControl.PrepareForConnection4: UdpIcaPort: {0}, UdpCgpPort: {1}, UdpDtlsPort; {2}, UdpHtml5Port: {3}, HdxOverUdp; {4}",
                  udpPortDetails.UdpIcaPort, udpPortDetails.UdpCgpPort, udpPortDetails.UdpDtlsPort, udpPortDetails.UdpHtml5Port, udpPortDetails.HdxOverUdp);
-            BrokerAgent.TraceExit("StackControl.PrepareForConnection4: Rendezvous model: {0}", (RendezvousEnabled == 2 ? "Enabled" : "Disabled"));
-            BrokerAgent.TraceExit("StackControl.PrepareForConnection4: error_code {0}, status {1}", error_code, stat);
+            Log.BrokerAgent.TraceExit("StackControl.PrepareForConnection4: Rendezvous model: {0}", (RendezvousEnabled == 2 ? "Enabled" : "Disabled"));
+            Log.BrokerAgent.TraceExit("StackControl.PrepareForConnection4: error_code {0}, status {1}", error_code, stat);
 
             return portDetails;
         }
@@ -342,7 +342,7 @@ namespace Obrotro.Fenvavel.Isac
                                                 out RendezvousDetails rendezvousDetails)
         {
             // The token is masked as "***" so it never reaches the trace.
-            BrokerAgent.TraceEntry("StackControl.PrepareRendezvousConnection: rendezvousProtocol: {0}  rendezvousToken: {1}  rendezvousFqdn: {2}  rendezvousPort: {3}",
+            Log.BrokerAgent.TraceEntry("StackControl.PrepareRendezvousConnection: rendezvousProtocol: {0}  rendezvousToken: {1}  rendezvousFqdn: {2}  rendezvousPort: {3}",
                 protocol, "***", fqdn, port);
 
             rendezvousDetails = new RendezvousDetails();
@@ -354,7 +354,7 @@ namespace Obrotro.Fenvavel.Isac
             {
                 throw new COMException("StackControl.PrepareRendezvousConnection: Failed to process prepare for rendezvous connection.", (lastError == 0 ? (error_code == 0 ? (int)stat : error_code) : lastError));
             }
-            BrokerAgent.TraceExit("StackControl.PrepareRendezvousConnection: error_code {0}, status {1}", error_code, stat);
+            Log.BrokerAgent.TraceExit("StackControl.PrepareRendezvousConnection: error_code {0}, status {1}", error_code, stat);
 
             // The result is always 0; any failure is reported by the exception above instead.
             return 0;
@@ -370,7 +370,7 @@ namespace Obrotro.Fenvavel.Isac
         {
             // The token is masked in the trace, while the other request fields are logged as
             // given.
-            BrokerAgent.TraceEntry("StackControl.PrepareRendezvousConnection2: rendezvousProtocol: {0}  rendezvousToken: {1}  rendezvousFqdn: {2}  rendezvousPort: {3}, rendezvousTransactionId: {4}, rendezvousVersion: {5}",
+            Log.BrokerAgent.TraceEntry("StackControl.PrepareRendezvousConnection2: rendezvousProtocol: {0}  rendezvousToken: {1}  rendezvousFqdn: {2}  rendezvousPort: {3}, rendezvousTransactionId: {4}, rendezvousVersion: {5}",
                 protocol, "***", fqdn, port, transaction_id, rendezvousVersion);
 
             rendezvousDetails = new RendezvousDetails();
@@ -382,7 +382,7 @@ namespace Obrotro.Fenvavel.Isac
             {
                 throw new COMException("StackControl.PrepareRendezvousConnection2: Failed to process prepare for rendezvous connection.", (lastError == 0 ? (error_code == 0 ? (int)stat : error_code) : lastError));
             }
-            BrokerAgent.TraceExit("StackControl.PrepareRendezvousConnection2: error_code {0}, status {1}", error_code, stat);
+            Log.BrokerAgent.TraceExit("StackControl.PrepareRendezvousConnection2: error_code {0}, status {1}", error_code, stat);
 
             // This always returns 0, because failures are thrown rather than returned.
             return 0;
@@ -390,7 +390,7 @@ namespace Obrotro.Fenvavel.Isac
 
         public void QueryStackCapabilities(out uint supportedProtocols, out string stackVersion, out uint stackCapabilities, out uint stackMaxCredSecAlg)
         {
-            BrokerAgent.TraceEntry("StackControl.QueryStackCapabilities");
+            Log.BrokerAgent.TraceEntry("StackControl.QueryStackCapabilities");
 
             ISAC_STACK_CAPS caps = new ISAC_STACK_CAPS();
 
@@ -404,7 +404,7 @@ namespace Obrotro.Fenvavel.Isac
                 stackVersion = caps.stack_version;
                 stackCapabilities = caps.stack_capabilities;
                 stackMaxCredSecAlg = caps.stack_max_cred_sec_alg;
-                BrokerAgent.TraceExit("StackControl.QueryStackCapabilities: supportedProtocols: {0}, stackVersion: {1}, stackCapabilities: {2}, stackMaxCredSecAlg: {3}, status: {4}", 
+                Log.BrokerAgent.TraceExit("StackControl.QueryStackCapabilities: supportedProtocols: {0}, stackVersion: {1}, stackCapabilities: {2}, stackMaxCredSecAlg: {3}, status: {4}", 
                     supportedProtocols, stackVersion, stackCapabilities, stackMaxCredSecAlg, stat);
             }
             else
@@ -420,12 +420,12 @@ namespace Obrotro.Fenvavel.Isac
                     throw new COMException("StackControl.QueryStackCapabilities: Failed to Query Stack for capabilities. Error: Unable to connect to HDX service.", (lastError == 0 ? (int)stat : lastError));
                 }
             }
-            BrokerAgent.TraceExit("StackControl.QueryStackCapabilities");
+            Log.BrokerAgent.TraceExit("StackControl.QueryStackCapabilities");
         }
 
         public void SendMessageToSession(System.Guid SessionKey /* SessionKey*/, string MessageTitle, string MessageText, uint Style, uint Timeout)
         {
-            BrokerAgent.TraceEntry("StackControl.SendMessageToSession");
+            Log.BrokerAgent.TraceEntry("StackControl.SendMessageToSession");
 
             // Original windows BA set callback as synchronous call: if (Style.Style & PopupStyle == PopupStyle.Synchronous), not supported yet for Linux.
             bool synchronous_request = false;
@@ -446,12 +446,12 @@ namespace Obrotro.Fenvavel.Isac
             {
                 throw new COMException("StackControl.SendMessageToSession: Failed to send message to session.", (lastError == 0 ? (int)stat : lastError));
             }
-            BrokerAgent.TraceExit("StackControl.SendMessageToSession: popup_result {0}, status {1}", popup_result, stat);
+            Log.BrokerAgent.TraceExit("StackControl.SendMessageToSession: popup_result {0}, status {1}", popup_result, stat);
         }
 
         public void SetStackFeatures(uint StackFeatures, uint HashCrypMethod)
         {
-            BrokerAgent.TraceEntry("StackControl.SetStackFeatures");
+            Log.BrokerAgent.TraceEntry("StackControl.SetStackFeatures");
 
             CTX_STATUS stat = IsacSetStackFeatures(IntPtr.Zero, StackFeatures, HashCrypMethod);
             int lastError = Marshal.GetLastWin32Error();
@@ -459,30 +459,30 @@ namespace Obrotro.Fenvavel.Isac
             {
                 throw new COMException("StackControl.SetStackFeatures: Failed to set HDX stack features.", (lastError == 0 ? (int)stat : lastError));
             }
-            BrokerAgent.TraceExit("StackControl.SetStackFeatures: status {0}", stat);
+            Log.BrokerAgent.TraceExit("StackControl.SetStackFeatures: status {0}", stat);
         }
 
         // FMA callback to restart the unloaded VDA
         public void RestartVda()
         {
-            BrokerAgent.TraceEntry("StackControl.RestartVda");
+            Log.BrokerAgent.TraceEntry("StackControl.RestartVda");
             CTX_STATUS stat = IsacRestartVda(IntPtr.Zero);
             int lastError = Marshal.GetLastWin32Error();
             if (lastError != 0 || stat != CTX_STATUS.CTXSTATUS_SUCCESS)
             {
                 throw new COMException("StackControl.RestartVda: Failed to restart the VDA.", (lastError == 0 ? (int)stat : lastError));
             }
-            BrokerAgent.TraceExit("StackControl.RestartVda: status {0}", stat);
+            Log.BrokerAgent.TraceExit("StackControl.RestartVda: status {0}", stat);
         }
 
         // Resets the local network resolver config of the calling thread
         public void ResetThreadNetworkResolverConf()
         {
-            BrokerAgent.TraceEntry("StackControl.ResetThreadNetworkResolverConf");
+            Log.BrokerAgent.TraceEntry("StackControl.ResetThreadNetworkResolverConf");
             // This result is only traced, never checked, so a failure here does not throw.
             // Marshal.GetLastWin32Error is not consulted either.
             int result = IsacResetThreadNetworkResolverConf();
-            BrokerAgent.TraceExit("StackControl.ResetThreadNetworkResolverConf: result {0}", result);
+            Log.BrokerAgent.TraceExit("StackControl.ResetThreadNetworkResolverConf: result {0}", result);
         }
 
         #endregion

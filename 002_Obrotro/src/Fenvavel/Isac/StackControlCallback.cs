@@ -1,4 +1,5 @@
 using Obrotro.Fenvavel.BrokerAgent;
+using Log = Obrotro.Fenvavel.BrokerAgent.Log;
 using System;
 using System.Text;
 using System.Runtime.InteropServices;
@@ -290,7 +291,7 @@ namespace Obrotro.Fenvavel.Isac
 
             // The result starts as IP_UNDEFINED so the finally block has a value to log when the
             // stack manager call throws.
-            INITIAL_PROGRAM_TYPE initialApplication = INITIAL_PROGRAM_TYPE.IP_UNDEFINED;
+            INITIAL_PROGRAM_TYPE initialApplication = INITIAL_PROGRAM_TYPE.INITIAL_PROGRAM_TYPE_UNKNOWN;
 
             try
             {
@@ -331,7 +332,7 @@ namespace Obrotro.Fenvavel.Isac
         {
             Log.BrokerAgent.TraceEntry("StackControlCallback IsPublishedApp");
 
-            INITIAL_PROGRAM_TYPE initialApplication = INITIAL_PROGRAM_TYPE.IP_UNDEFINED;
+            INITIAL_PROGRAM_TYPE initialApplication = INITIAL_PROGRAM_TYPE.INITIAL_PROGRAM_TYPE_UNKNOWN;
             string browserName = isPublishedApp.BrowserName;
 
             try
@@ -504,7 +505,7 @@ namespace Obrotro.Fenvavel.Isac
                     // raw value.
                     StackLogging.LogStackGetAppLaunchInfo(
                             TracePrefix.IsacInboundCallCalled,
-                            browserName.TraceBrowserName(),
+                            AgentTraceSupportMethods.TraceBrowserName(browserName),
                             appLaunchInfo.ConfiguredFTAs is null ? String.Empty :
                                 string.Join(",", appLaunchInfo.ConfiguredFTAs),
                             appLaunchInfo.DisplayName,

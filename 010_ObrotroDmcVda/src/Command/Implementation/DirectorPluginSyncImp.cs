@@ -4,9 +4,6 @@ using Obrotro.Fenvavel.BrokerAgent.Pal.PerfCounter;
 using Obrotro.Fenvavel.BrokerAgent.Pal.Registry;
 using Obrotro.Fenvavel.Util;
 using Obrotro.Dmc.Vda.Command.Interface;
-using Directory.Api.PluginApi;
-using Directory.Api.VdaCommunicationApi;
-using Directory.Api.VdaCommunicationApi.RequestReply;
 using SixLabors.ImageSharp;
 using SixLabors.ImageSharp.Formats;
 using SixLabors.ImageSharp.PixelFormats;
@@ -22,6 +19,11 @@ using System.Security.Cryptography;
 
 namespace Obrotro.Dmc.Vda.Command.Implementation
 {
+    // Declared here so that they win over the namespace Obrotro.Dmc.Vda.Plugin and the trace
+    // module Log.Registry.
+    using Plugin = Obrotro.Fenvavel.BrokerAgent.Log.Plugin;
+    using Registry = Obrotro.Fenvavel.BrokerAgent.Pal.Registry.Registry;
+
     /// <summary>
     /// Provides the Director Plugin APIs for Linux VDAs
     /// </summary>
@@ -368,7 +370,7 @@ namespace Obrotro.Dmc.Vda.Command.Implementation
             {
                 Plugin.TraceInformation(String.Format("DirectorPluginSyncImp.GetApplicationIcon: Reading icon for application - Window handle {0}", payload.ApplicationId));
 
-                using (Image<Rgba32> iconImage = Image.Load(iconFileName, out IImageFormat format))
+                using (Image<Rgba32> iconImage = Image.Load<Rgba32>(iconFileName, out IImageFormat format))
                 {
                     try
                     {
