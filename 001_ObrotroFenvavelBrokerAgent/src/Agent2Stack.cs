@@ -12,30 +12,30 @@ namespace Obrotro.Fenvavel.BrokerAgent
         {
             switch (mode)
             {
-                case AgentConnectionMode.Brokered: return CONNECTION_MODE.TELESERVER_MODE_BROKERED;
-                case AgentConnectionMode.Unbrokered: return CONNECTION_MODE.TELESERVER_MODE_UNBROKERED;
-                case AgentConnectionMode.ThirdPartyBroker: return CONNECTION_MODE.TELESERVER_MODE_THIRD_PARTY_BROKERED;
-                case AgentConnectionMode.ThirdPartyBrokerWithLicensing: return CONNECTION_MODE.TELESERVER_MODE_WITH_LICENSING;
-                case AgentConnectionMode.LeasedConnection: return CONNECTION_MODE.TELESERVER_MODE_LEASED_CONNECTION_BROKERED;
-                case AgentConnectionMode.VdaHighAvailabilityMode: return CONNECTION_MODE.TELESERVER_MODE_HIGH_AVAILABILITY_BROKERED;
-                default: return CONNECTION_MODE.TELESERVER_MODE_UNDEFINED;
+                case AgentConnectionMode.Brokered: return CONNECTION_MODE.BROKERED;
+                case AgentConnectionMode.Unbrokered: return CONNECTION_MODE.UNBROKERED;
+                case AgentConnectionMode.ThirdPartyBroker: return CONNECTION_MODE.THIRD_PARTY_BROKER;
+                case AgentConnectionMode.ThirdPartyBrokerWithLicensing: return CONNECTION_MODE.THIRD_PARTY_BROKER_WITH_LICENSING;
+                case AgentConnectionMode.LeasedConnection: return CONNECTION_MODE.LEASED_CONNECTION;
+                case AgentConnectionMode.VdaHighAvailabilityMode: return CONNECTION_MODE.VDA_HIGH_AVAILABILITY_MODE;
+                default: return CONNECTION_MODE.UNDEFINED;
             }
         }
 
         /// <summary>
-        /// Levels 1 to 5 map in order from low to 256-bit; zero, negative or larger values fall
-        /// back to the lowest level.
+        /// Levels 1 to 5 map in order onto the stack levels 1 to 5 (basic to RC5 128-bit); zero,
+        /// negative or larger values fall back to the lowest level.
         /// </summary>
         internal static ENCRYPTION_LEVEL AgentEncryptionLevelToStackEncryptionLevel(int level)
         {
             switch (level)
             {
-                case 1: return ENCRYPTION_LEVEL.ENCRYPTION_LEVEL_LOW;
-                case 2: return ENCRYPTION_LEVEL.ENCRYPTION_LEVEL_CLIENT_COMPATIBLE;
-                case 3: return ENCRYPTION_LEVEL.ENCRYPTION_LEVEL_HIGH;
-                case 4: return ENCRYPTION_LEVEL.ENCRYPTION_LEVEL_128BIT;
-                case 5: return ENCRYPTION_LEVEL.ENCRYPTION_LEVEL_256BIT;
-                default: return ENCRYPTION_LEVEL.ENCRYPTION_LEVEL_LOW;
+                case 1: return ENCRYPTION_LEVEL.ENCRYPTION_LEVEL_BASIC;
+                case 2: return ENCRYPTION_LEVEL.ENCRYPTION_LEVEL_RC5LOGIN;
+                case 3: return ENCRYPTION_LEVEL.ENCRYPTION_LEVEL_RC540;
+                case 4: return ENCRYPTION_LEVEL.ENCRYPTION_LEVEL_RC556;
+                case 5: return ENCRYPTION_LEVEL.ENCRYPTION_LEVEL_RC5128;
+                default: return ENCRYPTION_LEVEL.ENCRYPTION_LEVEL_BASIC;
             }
         }
     }

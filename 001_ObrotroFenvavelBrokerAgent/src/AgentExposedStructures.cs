@@ -229,7 +229,8 @@ namespace Obrotro.Fenvavel.BrokerAgent
 		Normal = 0,
 		SimulatedPrimary = 1,
 		SimulatedSecondary = 2,
-		NonPersistent = 3
+		NonPersistent = 3,
+		Standalone = 4
 	}
 
 	/// <summary>

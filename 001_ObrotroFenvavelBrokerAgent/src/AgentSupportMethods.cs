@@ -175,7 +175,7 @@ namespace Obrotro.Fenvavel.BrokerAgent
         /// </summary>
         public static string ConvertByteArrayToString(byte[] sourceByteArray)
         {
-            return Encoding.Unicode.GetString(sourceByteArray, 0, sourceByteArray.Length - Endian.SizeofWideChar);
+            return Encoding.Unicode.GetString(sourceByteArray, 0, sourceByteArray.Length - UnicodeEncoding.CharSize);
         }
 
         /// <summary>

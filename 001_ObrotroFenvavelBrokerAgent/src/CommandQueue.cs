@@ -85,6 +85,41 @@ namespace Obrotro.Fenvavel.BrokerAgent
         }
 
         /// <summary>
+        /// Adds a binary payload: like the string form, the payload is zipped into the message.
+        /// </summary>
+        public void AddToCommandQueue(bool urgent, string componentName, string commandName, byte[] commandQueuePayload)
+        {
+            Log.BrokerAgent.TraceEntry("CommandQueue.AddToCommandQueue - Adding message - urgent: {0}, componentName: {1}, commandName: {2}, payload bytes: {3}", urgent, componentName, commandName, commandQueuePayload != null ? commandQueuePayload.Length : 0);
+
+            if (m_CbpVersion != CbpVersion.CBPv1_5)
+            {
+                Log.BrokerAgent.TraceError("CommandQueue.AddToCommandQueue - CbpVersion: {0} not CBPv1_5, ignoring call to AddToCommandQueue", m_CbpVersion);
+            }
+            else if (commandQueuePayload != null && commandQueuePayload.Length > 0)
+            {
+                CommandQueueMessage message =
+                    new CommandQueueMessage()
+                    {
+                        CommandName = commandName,
+                        ComponentName = componentName,
+                        Payload = AgentSupportMethods.ZipBytePayloadToByte(commandQueuePayload)
+                    };
+                lock (m_CommandQueueLock)
+                {
+                    if (urgent)
+                    {
+                        m_UrgentCommandQueue.Enqueue(message);
+                    }
+                    else
+                    {
+                        m_RegularCommandQueue.Enqueue(message);
+                    }
+                }
+            }
+            Log.BrokerAgent.TraceExit("CommandQueue.AddToCommandQueue");
+        }
+
+        /// <summary>
         /// Moves urgent messages into messageList in FIFO order until the next payload would push
         /// the total over maxBytes. Returns the total payload bytes moved.
         /// </summary>

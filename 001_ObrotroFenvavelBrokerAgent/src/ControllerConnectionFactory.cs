@@ -177,7 +177,7 @@ namespace Obrotro.Fenvavel.BrokerAgent
         /// Tries each endpoint of each service reference in order and returns the first channel
         /// that is not null. It returns null if the list is empty or every attempt fails.
         /// </summary>
-        public T CreateControllerChannel<T>(IList<ServiceReference> servicesReferences, bool throwOnError, bool allowNtlmAuthentication, bool cacheFactory) where T : class
+        public T CreateControllerChannel<T>(IList<ServiceReference> servicesReferences, bool throwOnError, bool allowNtlmAuthentication, bool cacheFactory = false, bool hasSpnInSandbox = false) where T : class
         {
             Log.BrokerAgent.TraceEntry("ControllerConnectionFactory.CreateControllerChannel");
             T channel = null;

@@ -17,6 +17,14 @@ namespace Obrotro.Fenvavel.BrokerAgent
             string commandQueuePayload);
 
         /// <summary>
+        /// The same for a binary payload (e.g. a serialized CasCommandQueuePayload).
+        /// </summary>
+        void AddToCommandQueue(bool urgent,
+            string componentName,
+            string commandName,
+            byte[] commandQueuePayload);
+
+        /// <summary>
         /// Fills messageList with messages up to maxBytes and returns an int. GetRegularMessages
         /// reads the regular queue the same way.
         /// </summary>

@@ -27,11 +27,14 @@ namespace Obrotro.Fenvavel.BrokerAgent
 
         /// <summary>
         /// Tries a list of service references. allowNtlmAuthentication permits NTLM.
+        /// hasSpnInSandbox tells that the controller SPN is known in the sandbox (Kerberos on
+        /// Windows); the legacy and websocket channels do not use it.
         /// </summary>
         T CreateControllerChannel<T>(IList<ServiceReference> servicesReferences,
             bool throwOnError,
             bool allowNtlmAuthentication,
-            bool doNotCache) where T : class;
+            bool doNotCache = false,
+            bool hasSpnInSandbox = false) where T : class;
 
         /// <summary>
         /// Authenticates with a ticket cache and a Uid instead of Windows credentials.

@@ -116,6 +116,16 @@ namespace Obrotro.Fenvavel.BrokerAgent
         /// This is called when registrar capabilities message is received.
         /// </summary>
         void AddCapabilities(IList<string> capabilities);
+
+        /// <summary>
+        /// The capabilities that the controller gave at registration; null until registered.
+        /// </summary>
+        IList<string> ControllerCapabilities { get; }
+
+        /// <summary>
+        /// Runs a call on the registrar channel of the controller that the agent is registered with.
+        /// </summary>
+        T WithChannel<T>(Func<Obrotro.Fenvavel.Protocol.Controller.IRegistrar, T> func);
     }
     
 }

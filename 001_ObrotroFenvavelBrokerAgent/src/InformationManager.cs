@@ -51,6 +51,9 @@ namespace Obrotro.Fenvavel.BrokerAgent
         public static IObrotroWmiObjectFactory g_ObrotroWmiObjectFactory = null;
         public static IWmiHelper g_WmiHelper = null;
         public static IAgentClientChannelFactory g_ClientChannelFactory = null;
+        // The host's SID factory (AgentService's ISecurityIdentifierFactory); GctUtils derives the
+        // Linux data-protection entropy from it.
+        public static ISecurityIdentifierFactory g_SidFactory = null;
 
         /// <summary>
         /// This must run before any InformationManager is constructed, because the constructor

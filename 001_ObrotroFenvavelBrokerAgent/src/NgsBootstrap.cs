@@ -168,7 +168,7 @@ namespace Obrotro.Fenvavel.BrokerAgent
 
             switch (gctDataCheckResult)
             {
-                case GctUtils.GctDataCheckResult.Valid:
+                case GctUtils.GctDataCheckResult.CanReuseData:
                     Log.BrokerAgent.TraceInformation($"{nameof(NgsBootstrap)}.{nameof(GetGctData)}: Existing valid data found, skipping {nameof(RegisterGct)} and {nameof(SignKey)} calls.");
                     return maybeGctData.Value;
                 case GctUtils.GctDataCheckResult.NeedNewGct:

@@ -423,7 +423,7 @@ namespace Obrotro.Fenvavel.BrokerAgent
 			{
 				using (ISessionParametersAccessors sessionParametersAccessors = PolicyUtilities.PolicySettingsFactory.CreateSessionParametersAccessor(sessionKey))
 				{
-					if (sessionParametersAccessors.SessionState != IcaSessionState.Undefined)
+					if (sessionParametersAccessors.SessionState != Session_State.Undefined)
 					{
 						status = true;
 					}

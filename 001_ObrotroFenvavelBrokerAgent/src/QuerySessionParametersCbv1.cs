@@ -6,6 +6,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
+using Microsoft.Win32;
 
 using Dbg = Obrotro.Diagnostics.Tracing;
 
@@ -46,14 +47,14 @@ namespace Obrotro.Fenvavel.BrokerAgent
             if (agentSessionData != null)
             {
                 //if it's a RDP request on a TS that is not brokered, then it mean a Windows on Linux VDA, then use console protocol for that case
-                if (agentSessionData.Protocol == Protocol.Rdp && !agentSessionData.IsBrokered)
-                    agentSessionData.Protocol = Protocol.Console;
+                if (agentSessionData.Protocol == Accessors.Protocol.Rdp && !agentSessionData.IsBrokered)
+                    agentSessionData.Protocol = Accessors.Protocol.Console;
               
                 // Added before the protocol branch so both the console and the remote path report
                 // the logon time.
                 CBPv1ConditionallyAddDataToSend(dataToSend, key, ".LogonTime", launchTimestamp);
 
-                if (agentSessionData.Protocol != Protocol.Console)
+                if (agentSessionData.Protocol != Accessors.Protocol.Console)
                 {
                     CBPv1ConditionallyAddDataToSend(dataToSend, key, ".ConnectedViaIP", agentSessionData.ConnectedViaIP);
 
@@ -179,7 +180,7 @@ namespace Obrotro.Fenvavel.BrokerAgent
             {
                 // After a reconnect the machine is always reported as "FullCapacity", whatever the
                 // protocol.
-                if (agentSessionData.Protocol == Protocol.Console)
+                if (agentSessionData.Protocol == Accessors.Protocol.Console)
                 {
                     CBPv1ConditionallyAddDataToSend(dataToSend, key, ".State", "ConsoleLoggedIn");
                     CBPv1ConditionallyAddDataToSend(dataToSend, key, ".LogonTime", launchTimestamp);

@@ -28,7 +28,7 @@ namespace Obrotro.Fenvavel.BrokerAgent
             try
             {
                 // The XML includes private parameters when includePrivateParams is true.
-                string publicKeyXmlString = RSAExtension.ToXmlString(key, includePrivateParams);
+                string publicKeyXmlString = key.ToXmlString(includePrivateParams);
                 return Convert.ToBase64String(Encoding.GetBytes(publicKeyXmlString));
             }
             catch (Exception e)

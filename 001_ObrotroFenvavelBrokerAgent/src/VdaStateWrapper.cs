@@ -62,8 +62,8 @@ namespace Obrotro.Fenvavel.BrokerAgent
         /// <param name="simulatedMode"></param>
         public void DeRegisterVdaStateInfo(bool simulatedMode)
         {
-            // The simulatedMode flag is forwarded unchanged; its meaning lies in VdaState.
-            VdaState.DeRegisterVdaStateInfo(simulatedMode);
+            // VdaState keeps no simulated-mode variant, so simulatedMode is not passed on.
+            VdaState.DeRegisterVdaStateInfo();
         }
 
         /// <summary>
@@ -82,8 +82,8 @@ namespace Obrotro.Fenvavel.BrokerAgent
         /// <param name="simulatedMode"></param>
         public void ClearVdaStateInfo(bool simulatedMode)
         {
-            // Like the deregistration call, this only forwards simulatedMode.
-            VdaState.ClearVdaStateInfo(simulatedMode);
+            // Like the deregistration call, simulatedMode is not passed on.
+            VdaState.ClearVdaStateInfo();
         }
     }
 }

@@ -949,6 +949,25 @@ namespace Obrotro.Fenvavel.Protocol.Cbp
         /// </summary>
         [System.Runtime.Serialization.DataMember(IsRequired = false, EmitDefaultValue = false)]
         public VdaLeaseSettings VdaLeaseSettings { get; set; }
+
+        /// <summary>
+        /// The user that reconnects to share a session.
+        /// </summary>
+        [System.Runtime.Serialization.DataMember(IsRequired = false, EmitDefaultValue = false)]
+        public string UserId { get; set; }
+
+        /// <summary>
+        /// The resource through which the user reconnects to share a session.
+        /// </summary>
+        [System.Runtime.Serialization.DataMember(IsRequired = false, EmitDefaultValue = false)]
+        public System.Guid ResourceKey { get; set; }
+
+        /// <summary>
+        /// The CPF token supplied by the cloud delivery controller.
+        /// </summary>
+        [System.Runtime.Serialization.DataMember(IsRequired = false, EmitDefaultValue = false)]
+        public string CpfToken { get; set; }
+
         public System.Runtime.Serialization.ExtensionDataObject ExtensionData { get; set; }
     }
 
@@ -967,6 +986,13 @@ namespace Obrotro.Fenvavel.Protocol.Cbp
         /// </summary>
         [System.Runtime.Serialization.DataMember]
         public PrepareRequest PrepareSessionRequest { get; set; }
+
+        /// <summary>
+        /// The reverse-prepare result as JSON (a ReversePrepareResult), given when the agent allows
+        /// the request itself.
+        /// </summary>
+        [System.Runtime.Serialization.DataMember(IsRequired = false, EmitDefaultValue = false)]
+        public string MiniLease { get; set; }
 
         public System.Runtime.Serialization.ExtensionDataObject ExtensionData { get; set; }
     }

@@ -67,11 +67,30 @@ namespace Obrotro.Fenvavel.BrokerAgent
         public static void LogCbpCancelLaunch(TracePrefix prefix, params object[] args) { Write(prefix, args); }
         public static void LogCbpExecuteCommands(TracePrefix prefix, params object[] args) { Write(prefix, args); }
         public static void LogCbpGet(TracePrefix prefix, params object[] args) { Write(prefix, args); }
-        public static void LogCbpNotifyApp(TracePrefix prefix, params object[] args) { Write(prefix, args); }
-        public static void LogCbpNotifyConnectEvent(TracePrefix prefix, params object[] args) { Write(prefix, args); }
+        public static void LogCbpNotifyApp(TracePrefix traceMarker, string sessionBrokeringMode, string cbpDdcVersion, string computerSid, Guid sessionKey, int appEvent, string browserName, long sequenceNumber,
+                                           string sessionApplications, string userSid, bool success, bool notified, bool isInitialised, string appState, bool appChangeIsSkipped)
+        {
+            Write(traceMarker, new object[] { sessionBrokeringMode, cbpDdcVersion, computerSid, sessionKey, appEvent, browserName, sequenceNumber, sessionApplications, userSid, success, notified, isInitialised, appState, appChangeIsSkipped });
+        }
+
+        public static void LogCbpNotifyConnectEvent(TracePrefix traceMarker, string sessionBrokeringMode, string cbpDdcVersion, string computerSid, string protocol, bool success, bool notified)
+        {
+            Write(traceMarker, new object[] { sessionBrokeringMode, cbpDdcVersion, computerSid, protocol, success, notified });
+        }
+
         public static void LogCbpNotifyListenerStateChange(TracePrefix prefix, params object[] args) { Write(prefix, args); }
-        public static void LogCbpNotifySessionEvent(TracePrefix prefix, params object[] args) { Write(prefix, args); }
-        public static void LogCbpNotifyUserToken(TracePrefix prefix, params object[] args) { Write(prefix, args); }
+        public static void LogCbpNotifySessionEvent(TracePrefix traceMarker, string sessionEvent, string sessionBrokeringMode, string cbpDdcVersion, string computerSid, Guid sessionKey, long sequenceNumber,
+                                                    string userSid, string terminateReasonCode, bool success, bool notified, bool isInitialised)
+        {
+            Write(traceMarker, new object[] { sessionEvent, sessionBrokeringMode, cbpDdcVersion, computerSid, sessionKey, sequenceNumber, userSid, terminateReasonCode, success, notified, isInitialised });
+        }
+
+        public static void LogCbpNotifyUserToken(TracePrefix traceMarker, string sessionBrokeringMode, string cbpDdcVersion, string computerSid, Guid sessionKey, long sequenceNumber, string userSid,
+                                                 bool success, bool notified, bool isInitialised)
+        {
+            Write(traceMarker, new object[] { sessionBrokeringMode, cbpDdcVersion, computerSid, sessionKey, sequenceNumber, userSid, success, notified, isInitialised });
+        }
+
         public static void LogCbpPing(TracePrefix prefix, params object[] args) { Write(prefix, args); }
         public static void LogCbpPing2(TracePrefix prefix, params object[] args) { Write(prefix, args); }
         public static void LogCbpPrepareAppSession(TracePrefix prefix, params object[] args) { Write(prefix, args); }

@@ -58,7 +58,7 @@ namespace Obrotro.Fenvavel.BrokerAgent.MachineInstanceMetadata
             if (!m_AreQueriesStarted)
             {
                 // Queries are only applicable for VDA in standalone cloud mode
-                if (m_InformationManager.VdaExecutionModeValue == ExecutionMode.Standalone)
+                if (m_InformationManager.VdaExecutionModeValue == VdaExecutionMode.Standalone)
                 {
                     // The timer starts here, so the wait is bounded by five seconds from the first
                     // start, not from the call to wait.

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Net;
 using System.Net.WebSockets;
-using System.Runtime.Serialization;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
@@ -193,13 +192,42 @@ namespace Obrotro.Networking.WebSocket.Core
 
     /// <summary>
     /// A property bag exchanged between hub peers. Keys that start with '*' are the library's own.
+    /// On the wire it is the plain Dictionary&lt;string, object&gt; that it wraps, so both encoders
+    /// carry it without type hints; the conversions wrap and unwrap that dictionary.
     /// </summary>
-    [CollectionDataContract(Name = "DynamicProperties", Namespace = LibraryConstants.DataContractNamespace, ItemName = "Property", KeyName = "Key", ValueName = "Value")]
-    public class DynamicProperties : Dictionary<string, object>
+    public class DynamicProperties : IDictionary<string, object>, IReadOnlyDictionary<string, object>
     {
-        public DynamicProperties() : base(StringComparer.Ordinal) { }
+        private readonly Dictionary<string, object> m_dictionary;
 
-        public DynamicProperties(IDictionary<string, object> dictionary) : base(dictionary, StringComparer.Ordinal) { }
+        public DynamicProperties() : this(null) { }
+
+        public DynamicProperties(Dictionary<string, object> dictionary)
+        {
+            m_dictionary = dictionary ?? new Dictionary<string, object>(StringComparer.Ordinal);
+        }
+
+        public static implicit operator Dictionary<string, object>(DynamicProperties properties) => properties?.m_dictionary;
+
+        public static explicit operator DynamicProperties(Dictionary<string, object> dictionary) => dictionary == null ? null : new DynamicProperties(dictionary);
+
+        public object this[string key] { get => m_dictionary[key]; set => m_dictionary[key] = value; }
+        public ICollection<string> Keys => m_dictionary.Keys;
+        public ICollection<object> Values => m_dictionary.Values;
+        IEnumerable<string> IReadOnlyDictionary<string, object>.Keys => m_dictionary.Keys;
+        IEnumerable<object> IReadOnlyDictionary<string, object>.Values => m_dictionary.Values;
+        public int Count => m_dictionary.Count;
+        bool ICollection<KeyValuePair<string, object>>.IsReadOnly => false;
+        public void Add(string key, object value) => m_dictionary.Add(key, value);
+        void ICollection<KeyValuePair<string, object>>.Add(KeyValuePair<string, object> item) => ((ICollection<KeyValuePair<string, object>>)m_dictionary).Add(item);
+        public void Clear() => m_dictionary.Clear();
+        bool ICollection<KeyValuePair<string, object>>.Contains(KeyValuePair<string, object> item) => ((ICollection<KeyValuePair<string, object>>)m_dictionary).Contains(item);
+        public bool ContainsKey(string key) => m_dictionary.ContainsKey(key);
+        void ICollection<KeyValuePair<string, object>>.CopyTo(KeyValuePair<string, object>[] array, int arrayIndex) => ((ICollection<KeyValuePair<string, object>>)m_dictionary).CopyTo(array, arrayIndex);
+        public IEnumerator<KeyValuePair<string, object>> GetEnumerator() => m_dictionary.GetEnumerator();
+        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => m_dictionary.GetEnumerator();
+        public bool Remove(string key) => m_dictionary.Remove(key);
+        bool ICollection<KeyValuePair<string, object>>.Remove(KeyValuePair<string, object> item) => ((ICollection<KeyValuePair<string, object>>)m_dictionary).Remove(item);
+        public bool TryGetValue(string key, out object value) => m_dictionary.TryGetValue(key, out value);
 
         public T GetValueOrDefault<T>(string key, T defaultValue = default(T))
         {
@@ -210,7 +238,7 @@ namespace Obrotro.Networking.WebSocket.Core
         public bool TryGetValue<T>(string key, out T value)
         {
             object o;
-            if (base.TryGetValue(key, out o) && o is T)
+            if (m_dictionary.TryGetValue(key, out o) && o is T)
             {
                 value = (T)o;
                 return true;
@@ -230,7 +258,7 @@ namespace Obrotro.Networking.WebSocket.Core
         public StringBuilder ToString(StringBuilder sb, Func<string, bool> keyFilter, string separator)
         {
             var first = true;
-            foreach (var pair in this)
+            foreach (var pair in m_dictionary)
             {
                 if (keyFilter != null && !keyFilter(pair.Key)) continue;
                 if (!first) sb.Append(separator);

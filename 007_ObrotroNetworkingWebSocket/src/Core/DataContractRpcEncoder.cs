@@ -147,7 +147,7 @@ namespace Obrotro.Networking.WebSocket.Core
         protected RpcEncodersFactory(IEnumerable<Type> inboundContracts, IEnumerable<Type> outboundContracts, IEnumerable<Type> additionalEncoderKnownTypes, IEnumerable<Type> additionalDecoderKnownTypes)
         {
             var contractTypes = GetKnownTypes(inboundContracts).Concat(GetKnownTypes(outboundContracts))
-                .Concat(new[] { typeof(DynamicProperties), typeof(Hub.RpcHubAcceptData) }).ToList();
+                .Concat(new[] { typeof(Hub.RpcHubAcceptData) }).ToList();
             EncoderKnownTypes = contractTypes.Concat(additionalEncoderKnownTypes ?? Enumerable.Empty<Type>()).Distinct().ToList();
             DecoderKnownTypes = contractTypes.Concat(additionalDecoderKnownTypes ?? Enumerable.Empty<Type>()).Distinct().ToList();
         }

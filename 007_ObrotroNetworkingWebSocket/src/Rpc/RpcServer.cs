@@ -75,6 +75,8 @@ namespace Obrotro.Networking.WebSocket.Rpc
         public async Task StartServerAsync(params string[] prefixes)
         {
             await EnsureStartedAsync().ConfigureAwait(false);
+            // A server speaks one sub-protocol to all its clients: RpcPlusBytes when bytes are enabled.
+            m_bytesEnabled = m_options.m_bytesEnabled;
             var listener = new WebSocketListener(this);
             listener.Start(prefixes);
             m_listener = listener;

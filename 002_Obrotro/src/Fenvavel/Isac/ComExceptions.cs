@@ -1,5 +1,4 @@
 using System;
-using System.Runtime.InteropServices;
 
 namespace Obrotro.Fenvavel.Isac
 {
@@ -7,7 +6,7 @@ namespace Obrotro.Fenvavel.Isac
     /// A stack call made before ConnectToStackControlServer, or after a failure dropped the
     /// connection. The message names the missing object.
     /// </summary>
-    public class ComNotInitializedException : COMException
+    public class ComNotInitializedException : Exception
     {
         public ComNotInitializedException(string objectName)
             : base("Stack control object not initialized: " + objectName)
@@ -19,7 +18,7 @@ namespace Obrotro.Fenvavel.Isac
     /// A stack call failed other than with a stack error; the connection was dropped, so the next
     /// call must connect again.
     /// </summary>
-    public class ComCommunicationsFailureException : COMException
+    public class ComCommunicationsFailureException : Exception
     {
         public ComCommunicationsFailureException(string message)
             : base(message)

@@ -286,7 +286,7 @@ namespace Obrotro.Fenvavel.Isac
             // error changes ConnectionResults.
             result.ConnectionResults = (int)StackReturnValues.S_OK;
             result.ProtocolIPPortDetails = new List<ProtocolIPPortDetails2>();
-            result.HdxOverUdp = HdxOverUdp.Off;
+            result.HdxOverUdp = Obrotro.Fenvavel.BrokerAgent.HdxOverUdp.UseTcp;
             result.RendezvousVdaSupport = RendezvousSupport.Unknown;
             bool success = false;
 
@@ -380,18 +380,18 @@ namespace Obrotro.Fenvavel.Isac
                             result.ProtocolIPPortDetails.Add(CreatePortDetails2((uint)hdxOverUdp.UdpCgpPort, resultsDetails.IpAddress, resultsIpAddressType));
                             result.ProtocolIPPortDetails.Add(CreatePortDetails2((uint)hdxOverUdp.UdpHtml5Port, resultsDetails.IpAddress, resultsIpAddressType));
                             // Any value other than the two UDP modes, including unrecognised ones,
-                            // is reported as Off.
+                            // is reported as UseTcp.
                             switch (hdxOverUdp.HdxOverUdp)
                             {
                                 case StackControlService.HDX_OVER_UDP.UDP_WITH_FALLBACK_TO_TCP:
-                                    result.HdxOverUdp = HdxOverUdp.UdpWithFallback;
+                                    result.HdxOverUdp = Obrotro.Fenvavel.BrokerAgent.HdxOverUdp.UdpWithFallbackToTcp;
                                     break;
                                 case StackControlService.HDX_OVER_UDP.USE_UDP:
-                                    result.HdxOverUdp = HdxOverUdp.UdpOnly;
+                                    result.HdxOverUdp = Obrotro.Fenvavel.BrokerAgent.HdxOverUdp.UseUdp;
                                     break;
                                 case StackControlService.HDX_OVER_UDP.USE_TCP:
                                 default:
-                                    result.HdxOverUdp = HdxOverUdp.Off;
+                                    result.HdxOverUdp = Obrotro.Fenvavel.BrokerAgent.HdxOverUdp.UseTcp;
                                     break;
                             }
 
@@ -414,7 +414,7 @@ namespace Obrotro.Fenvavel.Isac
                         else
                         {
                             // A v1 stack yields only the four TCP entries, and HdxOverUdp stays
-                            // Off.
+                            // UseTcp.
                             var resultsDetails = m_StackControl.PrepareForConnection(protocolType, sessionKey, isReconnect, (uint)timeout.TotalMilliseconds, String.Empty, Obrotro.StackControlCallback.IP_ADDRESS_TYPE.IP_ADDRESS_TYPE_UNKNOWN);
 
                             // Convert the return results to FENVAVEL results

@@ -180,7 +180,7 @@ namespace Obrotro.GroupPolicy.Accessors
     private void DeleteValueAndEmptyKeys(string valueName, string path)
     {
       var iLocalMachine = new Obrotro.Fenvavel.BrokerAgent.Pal.Registry.Registry().LocalMachine;
-      var key = iLocalMachine.OpenSubkey(path);
+      var key = iLocalMachine.OpenSubkey(path, true);
       if (key != null)
       {
         key.DeleteSubkeyTree(valueName);
@@ -216,7 +216,7 @@ namespace Obrotro.GroupPolicy.Accessors
       if (sessionKey == Guid.Empty)
         throw new ArgumentNullException(nameof(sessionKey));
       var iLocalMachine = new Obrotro.Fenvavel.BrokerAgent.Pal.Registry.Registry().LocalMachine;
-      var key = iLocalMachine.OpenSubkey(CtxSessionKey);
+      var key = iLocalMachine.OpenSubkey(CtxSessionKey, true);
       if (key != null)
       {
         // Nothing is done when the CtxSessions key is absent.

@@ -1,5 +1,9 @@
 namespace Obrotro.Fenvavel.BrokerAgent.Pal.PerfCounter
 {
+    /// <summary>
+    /// How NextValue derives a counter's value. double_type, the ratio counters that SysStat fills
+    /// (value and base), reads like AverageCount64: RawValue / RawBaseValue.
+    /// </summary>
     public enum PerfCounterType
     {
         NumberOfItems32,
@@ -11,6 +15,6 @@ namespace Obrotro.Fenvavel.BrokerAgent.Pal.PerfCounter
         AverageCount64,
         RawFraction,
         RawBase,
-        double_type
+        double_type = AverageCount64
     }
 }
