@@ -155,6 +155,7 @@ namespace Obrotro.Tests
             InformationManager.g_Registry = registry.Registry();
             InformationManager.g_RegistryFactory = registry.Factory();
             InformationManager.g_BrokerAgentOS = BrokerAgentOS.Linux;
+            Obrotro.Fenvavel.BrokerAgent.Cde.Events.CdeEvents.BrokerAgentEvents = CoreFake<Obrotro.Fenvavel.BrokerAgent.Cde.Events.IBrokerAgentCdeEvents>.Create((name, args) => null);
             InformationManager.g_MemoryUsage = CoreFake<IMemoryUsage>.Create((name, args) => name == "GetTotalMemoryInMb" ? (object)8192UL : null);
             InformationManager.g_PerformanceCounterFactory = CoreFake<IPerformanceCounterFactory>.Create((name, args) => null);
             var agentParameters = CoreFake<Obrotro.Fenvavel.BrokerAgent.Accessors.IAgentParametersAccessors>.Create((name, args) => null);
