@@ -74,6 +74,7 @@ namespace Obrotro.Fenvavel.BrokerAgent
         ProtocolTypeConsole = 0,  // Console connection (Physical keyboard/monitor connections)
         ProtocolTypeIca = 1,  // ICA connection
         ProtocolTypeRdp = 2,  // RDP connection
+        Udp = 3,  // HDX over UDP (EDT)
         /// <summary>
         /// Undefined is 10 rather than 3, which leaves room for further protocol values below it.
         /// </summary>

@@ -183,7 +183,8 @@ namespace Obrotro.Fenvavel.BrokerAgent
 	{
 		AgentTracePrefix = 0,
 		StackTracePrefix,
-		BrokerStackPrefix
+		BrokerStackPrefix,
+		IsacInboundCallCalled
 	};
 
 	/// <summary>

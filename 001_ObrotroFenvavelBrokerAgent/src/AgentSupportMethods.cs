@@ -378,7 +378,7 @@ namespace Obrotro.Fenvavel.BrokerAgent
         {
             try
             {
-                return ProtectedData.Protect(data, entropy, DataProtectionScope.CurrentUser);
+                return InformationManager.g_Protector.Protect(data, entropy, DataProtectionScope.CurrentUser);
             }
             catch (CryptographicException e)
             {
@@ -395,7 +395,7 @@ namespace Obrotro.Fenvavel.BrokerAgent
         {
             try
             {
-                return ProtectedData.Unprotect(data, entropy, DataProtectionScope.CurrentUser);
+                return InformationManager.g_Protector.Unprotect(data, entropy, DataProtectionScope.CurrentUser);
             }
             catch (CryptographicException e)
             {

@@ -2,6 +2,10 @@ using Obrotro.BrokerAgent.EventLog;
 using Obrotro.Fenvavel.ADSupport;
 using Obrotro.Fenvavel.BrokerAgent.Cde.Events;
 using Obrotro.Fenvavel.BrokerAgent.EventLogManagement;
+using Obrotro.Fenvavel.BrokerAgent.Pal.WebsocketKey;
+using Obrotro.Fenvavel.BrokerAgent.Pal.LocalMappedAccount;
+using Obrotro.Fenvavel.BrokerAgent.Pal.DataProtection;
+using Obrotro.Fenvavel.BrokerAgent.CasEvents;
 using Obrotro.Fenvavel.BrokerAgent.Pal.LdapSearch;
 using Obrotro.Fenvavel.BrokerAgent.Pal.PerfCounter;
 using Obrotro.Fenvavel.BrokerAgent.Pal.Plugin;
@@ -67,8 +71,10 @@ namespace Obrotro.Fenvavel.BrokerAgent
         private bool m_SkylightMode;
         private bool m_NonDomainJoinedMode;
         private bool m_UseLicenseConcentrator;
+        private ICasEventListenerFactory m_CasEventListenerFactory;
+        private ICasEventListener m_CasEventListener;
 
-        public BrokerAgent(BrokerAgentOS os, IRegistry registry, IRegistryFactory registryFactory, ILdapSearch ldapSearch, ILegacyCbp legacyCbp, IPolicyTrigger policyTrigger, IActivatePlugin activatePlugin, IPerformanceCounterFactory performanceCounterFactory, IMemoryUsage memoryUsage, IPolicyWriter policyWriter, IPolicySettingsFactory policySettignsFactory, IIsacSettingsFactory isacSettingsFactory, StartWcfServices startServices, IAgentADSupport agentAdSupport, IBrokerAgentCdeEvents cdeEvents, IAgentEventLogManager eventLogManager, IAgentNTEventLog ntEventLog, IAgentThrottlingBehaviourFactory agentThrottingBehaviourFactory, IAgentTimeBasedSuppressConfigFactory agentTimeBasedSuppressConfigFactory, IShortcutEnumerator shortcutEnumerator, IShortcutFactory shortcutFactory, ISessionIdKeyConversion sessionIdKeyConversion, IObrotroWmiObjectFactory obrotroWmiObjectFactory, IWmiHelper wmiHelper, IAgentSHAFactory agentSHAFactory, IAgentClientChannelFactory agentClientChannelfactory)
+        public BrokerAgent(BrokerAgentOS os, IRegistry registry, IRegistryFactory registryFactory, ISecurityIdentifierFactory securityIdentifierFactory, ILdapSearch ldapSearch, ILegacyCbp legacyCbp, IPolicyTrigger policyTrigger, IActivatePlugin activatePlugin, IPerformanceCounterFactory performanceCounterFactory, IMemoryUsage memoryUsage, IPolicyWriter policyWriter, IPolicySettingsFactory policySettignsFactory, IIsacSettingsFactory isacSettingsFactory, StartWcfServices startServices, IAgentADSupport agentAdSupport, IBrokerAgentCdeEvents cdeEvents, IAgentEventLogManager eventLogManager, IAgentNTEventLog ntEventLog, IAgentThrottlingBehaviourFactory agentThrottingBehaviourFactory, IAgentTimeBasedSuppressConfigFactory agentTimeBasedSuppressConfigFactory, IShortcutEnumerator shortcutEnumerator, IShortcutFactory shortcutFactory, ISessionIdKeyConversion sessionIdKeyConversion, IObrotroWmiObjectFactory obrotroWmiObjectFactory, IWmiHelper wmiHelper, IAgentSHAFactory agentSHAFactory, IAgentClientChannelFactory agentClientChannelfactory, ILocalMappedAccount localMappedAccount, IWebsocketKey websocketKey, IProtector protector, ICasEventListenerFactory casEventListenerFactory)
         {
             Log.BrokerAgent.TraceEntry("BrokerAgent()");
             // The PAL instances are static and are registered before anything else, because
@@ -77,6 +83,11 @@ namespace Obrotro.Fenvavel.BrokerAgent
             InformationManager.g_ObrotroWmiObjectFactory = obrotroWmiObjectFactory;
             InformationManager.g_WmiHelper = wmiHelper;
             InformationManager.g_ClientChannelFactory = agentClientChannelfactory;
+            InformationManager.g_SidFactory = securityIdentifierFactory;
+            InformationManager.g_LocalMappedAccount = localMappedAccount;
+            InformationManager.g_WebsocketKey = websocketKey;
+            InformationManager.g_Protector = protector;
+            m_CasEventListenerFactory = casEventListenerFactory;
 
             m_LegacyCbp = legacyCbp;
             PolicyUtilities.PolicyWriter = policyWriter;
@@ -567,6 +578,8 @@ namespace Obrotro.Fenvavel.BrokerAgent
 
                         Log.BrokerAgent.TraceInformation("BrokerAgent.ActualOnStart Before initialization of Command Queue");
                         m_InformationManager.PluginCommandQueue = new CommandQueue(m_InformationManager); // must create before plugin manager
+                        m_CasEventListener = m_CasEventListenerFactory.CreateCasEventListener(m_InformationManager);
+                        m_CasEventListener.Start();
 
                         if (!m_SkylightMode)
                         {
@@ -774,6 +787,13 @@ namespace Obrotro.Fenvavel.BrokerAgent
                     {
                         m_InformationManager.ReaperThreadForCleanup.Dispose();
                         m_InformationManager.ReaperThreadForCleanup = null;
+                    }
+
+                    if (m_CasEventListener != null)
+                    {
+                        m_CasEventListener.Stop();
+                        m_CasEventListener.Dispose();
+                        m_CasEventListener = null;
                     }
 
                     if (m_InformationManager.PluginManager != null)

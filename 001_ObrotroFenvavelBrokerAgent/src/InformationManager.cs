@@ -1,3 +1,6 @@
+using Obrotro.Fenvavel.BrokerAgent.Pal.WebsocketKey;
+using Obrotro.Fenvavel.BrokerAgent.Pal.LocalMappedAccount;
+using Obrotro.Fenvavel.BrokerAgent.Pal.DataProtection;
 using Obrotro.Fenvavel.ADSupport;
 using Obrotro.Fenvavel.BrokerAgent.Accessors;
 using Obrotro.Fenvavel.BrokerAgent.EventLogManagement;
@@ -54,6 +57,9 @@ namespace Obrotro.Fenvavel.BrokerAgent
         // The host's SID factory (AgentService's ISecurityIdentifierFactory); GctUtils derives the
         // Linux data-protection entropy from it.
         public static ISecurityIdentifierFactory g_SidFactory = null;
+        public static ILocalMappedAccount g_LocalMappedAccount = null;
+        public static IWebsocketKey g_WebsocketKey = null;
+        public static IProtector g_Protector = null;
 
         /// <summary>
         /// This must run before any InformationManager is constructed, because the constructor

@@ -433,6 +433,7 @@ namespace Obrotro.Fenvavel.BrokerAgent
                                 // again for 180 days.
                                 webSocketRegKey.SetValue("PrivateKeyTimeStamp", DateTime.Now.ToString("s"));
                                 webSocketRegKey.SetValue("PrivateKey", keyPair.PrivateKey);
+                                InformationManager.g_WebsocketKey.TriggerWebsocketKeyUpdate();
                                 Log.BrokerAgent.TraceInformation($"{nameof(WebSocketHubClient)}.{nameof(RotateKeyPair)}: Rotate key pair successful");
                             }
                             else

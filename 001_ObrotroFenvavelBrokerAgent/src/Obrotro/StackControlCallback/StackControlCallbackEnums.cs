@@ -82,6 +82,7 @@ namespace Obrotro.StackControlCallback
         IP_ADDRESS_TYPE_IPV4 = 0,
         IP_ADDRESS_TYPE_IPV6 = 1,
         IP_ADDRESS_TYPE_FQDN = 2,
+        IP_ADDRESS_TYPE_UNKNOWN = 3,
     }
 
     /// <summary>
@@ -114,6 +115,7 @@ namespace Obrotro.StackControlCallback
         PROTOCOL_TYPE_CONSOLE = 0,
         PROTOCOL_TYPE_ICA = 1,
         PROTOCOL_TYPE_RDP = 2,
+        PROTOCOL_TYPE_EDT_UDP = 3,
     }
 
     /// <summary>

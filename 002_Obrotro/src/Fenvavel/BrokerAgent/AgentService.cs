@@ -169,26 +169,23 @@ namespace Obrotro.Fenvavel.BrokerAgent
                 InitAndStartWcfService(serviceId, hostNameLowerCase);
             }
 
-            // Always reports a connected state; this method reports no failure.
-            return BrokerAgentState.RunningConnectedToController;
+            // Always reports that every service started; this method reports no failure.
+            return BrokerAgentState.AllWcfServicesStarted;
         }
 
         // Common method to init and start a single service
         private void InitAndStartWcfService(ServiceId serviceId, string hostAddress)
         {
             Log.BrokerAgent.TraceInformation("Setting up ALL {0} WCF service", serviceId);
-            // The NdsApi variants register nothing. DynamicDataQuery sets its manager type but
-            // adds no endpoint, and unknown ids are logged and skipped.
+            // DynamicDataQuery sets its manager type but adds no endpoint, and unknown ids are
+            // logged and skipped.
             switch (serviceId)
             {
-                case ServiceId.NdsApi :
-                case ServiceId.NdsApiV2 :
-                    break;
-                case ServiceId.Launch :
+                case ServiceId.LaunchManager :
                     ProxyLaunch.ManagerType = typeof(LaunchManager);
                     AddServcie(hostAddress, "ILaunch");
                     break;
-                case ServiceId.Configuration :
+                case ServiceId.ConfigurationManager :
                     ProxyConfiguration.ManagerType = typeof(ConfigurationManagerService);
                     AddServcie(hostAddress, "IConfiguration");
                     break;
@@ -196,10 +193,10 @@ namespace Obrotro.Fenvavel.BrokerAgent
                     ProxySessionManager.ManagerType = typeof(SessionManager);
                     AddServcie(hostAddress, "ISessionManager");
                     break;
-                case ServiceId.DynamicDataQuery :
+                case ServiceId.QueryManager :
                     ProxyDynamicDataQuery.ManagerType = typeof(QueryManagerCBPv1);
                     break;
-                case ServiceId.QueryAgent :
+                case ServiceId.QueryAgentManager :
                     ProxyQueryAgent.ManagerType = typeof(QueryManagerCBPv1_5);
                     AddServcie(hostAddress, "IQueryAgent");
                     break;
