@@ -25,7 +25,7 @@ namespace Obrotro.Fenvavel.BrokerAgent
         /// Registrar address used when no RegistrarEndpointPattern is configured. {0} is the
         /// controller name, {1} the registrar port.
         /// </summary>
-        private const string DefaultRegistrarEndpointPattern = "http://{0}:{1}/Obrotro/CdsController/IRegistrar";
+        private const string DefaultRegistrarEndpointPattern = "http://{0}:{1}/Obrotro/FenvavelController/IRegistrar";
         private const string RegistrarContract = "IRegistrar";
         private const string PersistedControllersFileName = "ListOfDDCs.json";
         /// <summary>

@@ -43,8 +43,8 @@ namespace Obrotro.Fenvavel.BrokerAgent
         #region IStackManager
 
         /// <summary>
-        /// Without a stack passed in, the stack control is made by the PAL's stack factory, which
-        /// also starts the callback server of the stack (on its own thread).
+        /// Without a stack passed in, the stack control is made by the PAL's stack factory. The
+        /// stack's callback server is started last by BrokerAgent.ActualOnStart.
         /// </summary>
         public void Initialize(IInformationManager cache, IIcaStackControl simulatedStack)
         {
@@ -56,20 +56,6 @@ namespace Obrotro.Fenvavel.BrokerAgent
             if (m_Stack == null)
             {
                 Log.BrokerAgent.TraceError("StackManager.Initialize: no stack control is available");
-            }
-            if (simulatedStack == null && factory != null)
-            {
-                new Thread(() =>
-                {
-                    try
-                    {
-                        factory.InitializeStackControlCallback();
-                    }
-                    catch (Exception ex)
-                    {
-                        Log.BrokerAgent.TraceError("StackManager.Initialize: the stack callback server stopped: {0}", ex);
-                    }
-                }) { Name = "Stack Control Callback", IsBackground = true }.Start();
             }
             Log.BrokerAgent.TraceExit("StackManager.Initialize");
         }
