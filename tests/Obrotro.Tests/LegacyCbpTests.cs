@@ -15,7 +15,7 @@ namespace Obrotro.Tests
     /// The Linux CBP transport: requests framed (4-byte length, then the protobuf) on the Unix
     /// sockets of ProtobufCommon, served here in the role of the local controller relay.
     /// </summary>
-    [Collection("CbpSockets")]
+    [Collection("AgentStatics")]
     public class LegacyCbpTests
     {
         private static byte[] ReadFrame(Socket s)

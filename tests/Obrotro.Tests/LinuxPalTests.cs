@@ -4,6 +4,8 @@ using System.Linq;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading.Tasks;
+using System.Security.Cryptography;
+using Obrotro.Fenvavel.BrokerAgent.Pal.DataProtection;
 using Obrotro.Fenvavel.BrokerAgent.Pal.LdapSearch;
 using Obrotro.Fenvavel.BrokerAgent.Pal.PerfCounter;
 using Obrotro.Fenvavel.CasEvents;
@@ -16,7 +18,7 @@ namespace Obrotro.Tests
     /// The Linux PAL jobs that talk to local servers over Unix sockets (served here in their role),
     /// read /proc, or scan the desktop entries.
     /// </summary>
-    [Collection("CbpSockets")]
+    [Collection("AgentStatics")]
     public class LinuxPalTests
     {
         private static Socket Listen(string path)
@@ -127,6 +129,22 @@ namespace Obrotro.Tests
                 Environment.SetEnvironmentVariable("XDG_DATA_HOME", previous);
                 Directory.Delete(home, true);
             }
+        }
+
+        [Fact]
+        public void ProtectedDataComesBackOnlyWithTheSameEntropy()
+        {
+            var protector = new DataProtector();
+            byte[] secret = Encoding.Unicode.GetBytes("p@ssw0rd");
+            // Protect clears the arrays it is given, so each call gets its own copies.
+            byte[] cipher = protector.Protect((byte[])secret.Clone(), Encoding.UTF8.GetBytes("entropy-1"), DataProtectionScope.LocalMachine);
+
+            Assert.NotEqual(secret, cipher);
+            Assert.Equal(secret, protector.Unprotect(cipher, Encoding.UTF8.GetBytes("entropy-1"), DataProtectionScope.LocalMachine));
+            byte[] other = null;
+            try { other = protector.Unprotect(cipher, Encoding.UTF8.GetBytes("entropy-2"), DataProtectionScope.LocalMachine); }
+            catch (CryptographicException) { }
+            Assert.NotEqual(secret, other);
         }
     }
 }

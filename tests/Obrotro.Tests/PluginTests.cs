@@ -13,10 +13,12 @@ using Obrotro.Dmc.Vda.Command;
 using Obrotro.Fenvavel.BrokerAgent;
 using Obrotro.Fenvavel.BrokerAgent.Pal.Plugin;
 using Obrotro.Fenvavel.BrokerAgent.Pal.Registry;
+using Obrotro.Fenvavel.CommandQueueInterface;
 using Obrotro.Fenvavel.Protocol.Cbp;
 using Obrotro.WmiProxyPlugin;
 using Xunit;
 using AgentCommandQueue = Obrotro.Fenvavel.BrokerAgent.CommandQueue;
+using PluginCommandQueue = Obrotro.Fenvavel.CommandQueueInterface.CommandQueue;
 using Registry = Obrotro.Fenvavel.BrokerAgent.Pal.Registry.Registry;
 
 namespace Obrotro.Tests
@@ -184,6 +186,7 @@ namespace Obrotro.Tests
         }
     }
 
+    [Collection("AgentStatics")]
     public class PluginTests : IClassFixture<PluginAgent>
     {
         private readonly PluginAgent m_Agent;
@@ -200,7 +203,7 @@ namespace Obrotro.Tests
 
             var response = m_Agent.Execute("WakeOnLanPlugin", "WakeOnLan", mac);
 
-            Assert.Equal(SuccessStatus.Success, response.Status);
+            Assert.Equal(SuccessStatus.Ok, response.Status);
             m_Agent.WakeOnLanListener.Client.ReceiveTimeout = 5000;
             IPEndPoint from = null;
             byte[] packet = m_Agent.WakeOnLanListener.Receive(ref from);
@@ -220,7 +223,7 @@ namespace Obrotro.Tests
 
             var response = m_Agent.Execute("WmiProxyPlugin", "WMISELECTWIN32COMPUTERSYSTEM", request.ToArray());
 
-            Assert.Equal(SuccessStatus.Success, response.Status);
+            Assert.Equal(SuccessStatus.Ok, response.Status);
             var reply = XDocument.Parse(Encoding.UTF8.GetString(AgentSupportMethods.UnzipBytePayloadFromByte(response.GZippedMessage)));
             string processors = reply.Descendants().Where(e => e.Name.LocalName == "KeyValueOfstringanyType")
                 .Single(e => e.Elements().First().Value == "NumberOfLogicalProcessors").Elements().Last().Value;
@@ -235,7 +238,7 @@ namespace Obrotro.Tests
             {
                 Thread.Sleep(i == 0 ? 0 : 500);
                 var response = m_Agent.Execute("DirectorVdaPlugin", "GetMachineMetricValues", new byte[0]);
-                Assert.Equal(SuccessStatus.Success, response.Status);
+                Assert.Equal(SuccessStatus.Ok, response.Status);
                 metrics = SerializerUtil.DeserializePayload<MachineMetrics>(AgentSupportMethods.UnzipBytePayloadFromByte(response.GZippedMessage));
             }
 
@@ -269,12 +272,17 @@ namespace Obrotro.Tests
         }
 
         [Fact]
-        public void UnknownWmiCommandIsNotRecognized()
+        public void UnknownWmiCommandIsNotRecognizedAndReportedAsFailed()
         {
-            var response = m_Agent.Execute("WmiProxyPlugin", "UNKNOWNCOMMAND", new byte[0]);
+            var messages = new PluginSynchronousMessageList();
+            messages.MessageList.Add(new PluginSynchronousMessage("UNKNOWNCOMMAND", new byte[0]));
+            var pluginResponse = m_Agent.Execute("WmiProxyPlugin", "UNKNOWNCOMMAND", new byte[0]);
 
-            Assert.Equal(SuccessStatus.InvalidCommand, response.Status);
-            Assert.Equal("Invalid Command : UNKNOWNCOMMAND", response.ErrorMessage);
+            var response = PluginCommandQueue.CallPluginSynchronousMethod(typeof(WmiProxy).Assembly, messages).ResponseList.Single();
+
+            Assert.Equal(PluginSynchronousMessageSuccessStatus.CommandNotRecognized, response.Status);
+            Assert.Equal(SuccessStatus.Fail, pluginResponse.Status);
+            Assert.Equal("Invalid Command : UNKNOWNCOMMAND", pluginResponse.ErrorMessage);
         }
     }
 }

@@ -13,16 +13,16 @@ namespace Obrotro.Fenvavel.BrokerAgent.Pal.WebsocketKey
         /// </summary>
         public void TriggerWebsocketKeyUpdate()
         {
-            BrokerAgent.Log.BrokerAgent.TraceEntryExit("WebsocketKey:TriggerWebsocketKeyUpdate - Enter");
+            Log.BrokerAgent.TraceEntryExit("WebsocketKey:TriggerWebsocketKeyUpdate - Enter");
 
             // At present: only trigger the publickey zip file pacakge.
             string[] arguments = { "--update-key" };
             // The exit code is only logged; a failing script is not reported to the caller.
             var exitValue = AgentUtils.ExecScriptWithExitValue("/var/xdl/mcs/ad_join.sh", arguments);
-            BrokerAgent.Log.BrokerAgent.TraceInformation(
+            Log.BrokerAgent.TraceInformation(
                 "WebsocketKey:TriggerWebsocketKeyUpdate - Update result: {0}", exitValue);
 
-            BrokerAgent.Log.BrokerAgent.TraceEntryExit("WebsocketKey:TriggerWebsocketKeyUpdate - Exit");
+            Log.BrokerAgent.TraceEntryExit("WebsocketKey:TriggerWebsocketKeyUpdate - Exit");
         }
 
         /// <summary>
@@ -30,15 +30,15 @@ namespace Obrotro.Fenvavel.BrokerAgent.Pal.WebsocketKey
         /// </summary>
         public void TriggerKeyDataBackup() 
         {
-            BrokerAgent.Log.BrokerAgent.TraceEntryExit("WebsocketKey:TriggerKeyDataBackup - Enter");
+            Log.BrokerAgent.TraceEntryExit("WebsocketKey:TriggerKeyDataBackup - Enter");
             
             string[] arguments = { "--backup-keydata" };
             // Same script as the key update, with a different flag; the result is only traced.
             int exitValue = AgentUtils.ExecScriptWithExitValue("/var/xdl/mcs/ad_join.sh", arguments);
-            BrokerAgent.Log.BrokerAgent.TraceInformation(
+            Log.BrokerAgent.TraceInformation(
                 "WebsocketKey:TriggerWebsocketKeyUpdate - Backup result: {0}", exitValue);
             
-            BrokerAgent.Log.BrokerAgent.TraceEntryExit("WebsocketKey:TriggerKeyDataBackup - Exit");
+            Log.BrokerAgent.TraceEntryExit("WebsocketKey:TriggerKeyDataBackup - Exit");
         }
     }
 }
