@@ -79,6 +79,9 @@ namespace Obrotro.Stubs
                         SetRequest = Settings(r.Endpoint?.Address),
                     };
                     reply.Services.AddRange(r.Services);
+                    // The controller speaks the CBP versions it supports (--cbp, default CBPv1_5) that the
+                    // worker offers.
+                    reply.ControllerCapabilities.AddRange(r.WorkerCapabilites.Intersect(O.Get("cbp", "CBPv1_5").Split(','), StringComparer.OrdinalIgnoreCase));
                     reply.RegistrationServices.AddRange(r.Services.SelectMany(sr => sr.Endpoints).Select(e => e.Contract));
                     return reply;
                 }

@@ -479,8 +479,8 @@ namespace Obrotro.Fenvavel.BrokerAgent
             }
 
             RegisteredDdcFqdn = null;
-            m_InformationManager.RegisteredDdcFqdn = null;
-            m_InformationManager.RegisteredDdcIp = null;
+            m_InformationManager.RegisteredDdcFqdn = string.Empty;
+            m_InformationManager.RegisteredDdcIp = string.Empty;
             CallVdaState(VdaState.DeRegisterVdaStateInfo);
             Notify(RegistrationEvent.NotRegistered);
         }

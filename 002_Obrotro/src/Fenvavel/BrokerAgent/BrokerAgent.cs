@@ -4,6 +4,7 @@ using System;
 using System.Diagnostics;
 using System.Globalization;
 using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 
 namespace Obrotro.Fenvavel.BrokerAgent
@@ -15,6 +16,7 @@ namespace Obrotro.Fenvavel.BrokerAgent
     class Program
     {
         private static AgentService m_Service = null;
+        private static PosixSignalRegistration m_SigTermRegistration = null;
 
         /// <summary>
         /// Process the exception inner exceptions also
@@ -78,6 +80,9 @@ namespace Obrotro.Fenvavel.BrokerAgent
             // Registered before the service starts so that Stop still runs if start-up is
             // interrupted by a process exit.
             AppDomain.CurrentDomain.ProcessExit += new EventHandler(CurrentDomain_ProcessExit);
+            // SIGTERM (a service stop) ends the process through Environment.Exit, so that the
+            // process-exit handler runs as on any other exit.
+            m_SigTermRegistration = PosixSignalRegistration.Create(PosixSignal.SIGTERM, context => Environment.Exit(0));
 
             try
             {

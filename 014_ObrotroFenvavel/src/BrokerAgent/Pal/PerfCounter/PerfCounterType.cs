@@ -1,8 +1,9 @@
 namespace Obrotro.Fenvavel.BrokerAgent.Pal.PerfCounter
 {
     /// <summary>
-    /// How NextValue derives a counter's value. double_type, the ratio counters that SysStat fills
-    /// (value and base), reads like AverageCount64: RawValue / RawBaseValue.
+    /// How NextValue derives a counter's value. RawFraction (the type the load rules' PerfMon asks
+    /// for) and double_type, the ratio counters that SysStat fills (value and base), read like
+    /// AverageCount64: RawValue / RawBaseValue.
     /// </summary>
     public enum PerfCounterType
     {
@@ -13,7 +14,7 @@ namespace Obrotro.Fenvavel.BrokerAgent.Pal.PerfCounter
         RateOfCountsPerSecond64,
         AverageTimer32,
         AverageCount64,
-        RawFraction,
+        RawFraction = AverageCount64,
         RawBase,
         double_type = AverageCount64
     }

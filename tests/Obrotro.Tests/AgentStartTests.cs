@@ -1,0 +1,115 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
+using System.Threading;
+using Obrotro.Fenvavel.BrokerAgent.Pal.Registry;
+using Xunit;
+
+namespace Obrotro.Tests
+{
+    /// <summary>
+    /// The agent as it runs (Program.Main -> AgentService.Start, stopped by SIGTERM) against the real
+    /// registry store and the controller stand-in that stubs/setup-hosts.sh installs as obrotro-standin.
+    /// </summary>
+    public class AgentStartTests
+    {
+        private static Process StartStandIn(string log, params string[] options)
+        {
+            var psi = new ProcessStartInfo("obrotro-standin") { RedirectStandardOutput = true, RedirectStandardError = true };
+            foreach (var argument in new[] { "serve-all", "--heartbeat", "1000", "--log", log }.Concat(options))
+            {
+                psi.ArgumentList.Add(argument);
+            }
+            var process = Process.Start(psi);
+            process.OutputDataReceived += (s, e) => { };
+            process.ErrorDataReceived += (s, e) => { };
+            process.BeginOutputReadLine();
+            process.BeginErrorReadLine();
+            WaitFor(() => File.Exists(log) && File.ReadAllText(log).Contains("/var/xdl/.cbpcontroller"), 30);
+            return process;
+        }
+
+        private static Process StartAgent()
+        {
+            return Process.Start(new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "BrokerAgent")) { RedirectStandardOutput = true });
+        }
+
+        private static void StopAgent(Process agent)
+        {
+            Process.Start("kill", "-TERM " + agent.Id).WaitForExit();
+            Assert.True(agent.WaitForExit(60000), "the agent did not stop");
+        }
+
+        private static string[] Calls(string log, string call)
+        {
+            using var reader = new StreamReader(new FileStream(log, FileMode.Open, FileAccess.Read, FileShare.ReadWrite));
+            return reader.ReadToEnd().Split('\n').Where(l => l.Contains(" " + call + " ")).ToArray();
+        }
+
+        private static void WaitFor(Func<bool> condition, int seconds)
+        {
+            var stopwatch = Stopwatch.StartNew();
+            while (!condition())
+            {
+                Assert.True(stopwatch.Elapsed.TotalSeconds < seconds, "timed out");
+                Thread.Sleep(250);
+            }
+        }
+
+        [Fact]
+        public void AgentRegistersHeartbeatsAnswersTheWorkerSocketAndDeregisters()
+        {
+            string log = Path.GetTempFileName();
+            using var standIn = StartStandIn(log);
+            var agent = StartAgent();
+            try
+            {
+                WaitFor(() => Calls(log, "IRegistrar.Register accepted").Length == 1, 60);
+                WaitFor(() => Calls(log, "IRegistrar.Ping2 accepted").Length >= 2, 90);
+                var loads = Calls(log, "IRegistrar.Ping2 accepted")
+                    .SelectMany(l => Regex.Matches(Regex.Match(l, "load=(\\S*)").Groups[1].Value, ":(-?\\d+)").Select(m => int.Parse(m.Groups[1].Value)))
+                    .ToList();
+                Assert.NotEmpty(loads);
+                Assert.All(loads, load => Assert.InRange(load, 0, 10000));
+
+                var send = Process.Start(new ProcessStartInfo("obrotro-standin", "send IQueryAgent.QueryAllSessions") { RedirectStandardOutput = true });
+                string reply = send.StandardOutput.ReadToEnd();
+                send.WaitForExit();
+                Assert.Equal(0, send.ExitCode);
+                Assert.Contains("\"QueryResult\": \"Success\"", reply);
+            }
+            finally
+            {
+                StopAgent(agent);
+                standIn.Kill();
+            }
+            Assert.Single(Calls(log, "IRegistrar.Deregister accepted"));
+        }
+
+        [Fact]
+        public void AgentRetriesWhenTheControllerRefusesRegistration()
+        {
+            string log = Path.GetTempFileName();
+            IRegistryKey key = new Registry().LocalMachine.OpenSubkey(@"Software\Obrotro\VirtualDesktopAgent", true);
+            key.SetValue("StartUpRetryDelaySec", 1);
+            key.SetValue("MaxRegistrationRetryPeriodSec", 2);
+            using var standIn = StartStandIn(log, "--refuse-register");
+            var agent = StartAgent();
+            try
+            {
+                WaitFor(() => Calls(log, "IRegistrar.Register refused").Length >= 3, 90);
+                Assert.Empty(Calls(log, "IRegistrar.Ping2"));
+            }
+            finally
+            {
+                StopAgent(agent);
+                standIn.Kill();
+                key.DeleteValue("StartUpRetryDelaySec");
+                key.DeleteValue("MaxRegistrationRetryPeriodSec");
+                key.Close();
+            }
+        }
+    }
+}
