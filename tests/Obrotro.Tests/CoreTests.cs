@@ -10,34 +10,11 @@ namespace Obrotro.Tests
 {
     public class CoreTests
     {
-        /// <summary>Interface fake: each call goes to the handler (member name, arguments).</summary>
-        public class CoreTestsFake<T> : DispatchProxy where T : class
-        {
-            private Func<string, object[], object> m_Handler;
-
-            public static T Create(Func<string, object[], object> handler)
-            {
-                T proxy = Create<T, CoreTestsFake<T>>();
-                ((CoreTestsFake<T>)(object)proxy).m_Handler = handler;
-                return proxy;
-            }
-
-            protected override object Invoke(MethodInfo targetMethod, object[] args)
-            {
-                object result = m_Handler(targetMethod.Name, args);
-                if (result == null && targetMethod.ReturnType.IsValueType && targetMethod.ReturnType != typeof(void))
-                {
-                    return Activator.CreateInstance(targetMethod.ReturnType);
-                }
-                return result;
-            }
-        }
-
         [Fact]
         public void CoreCommandQueue_QueuesBinaryPayloadOnlyOnceRegisteredWithCbp15()
         {
             RegistrationNotification handler = null;
-            var registration = CoreTestsFake<IRegistrationManager>.Create((name, args) =>
+            var registration = CoreFake<IRegistrationManager>.Create((name, args) =>
             {
                 if (name == "SubscribeForRegistrationNotifications")
                 {
@@ -47,7 +24,7 @@ namespace Obrotro.Tests
             });
             using (var reaper = new ReaperThread(TimeSpan.FromHours(1)))
             {
-                var im = CoreTestsFake<IInformationManager>.Create((name, args) =>
+                var im = CoreFake<IInformationManager>.Create((name, args) =>
                     name == "get_RegistrationManager" ? registration :
                     name == "get_ReaperThreadForCleanup" ? reaper :
                     name == "get_CommandQueueCleanupTimePeriod" ? (object)TimeSpan.FromMinutes(10) : null);
@@ -76,12 +53,12 @@ namespace Obrotro.Tests
         public void CoreConfigurationSet_FromPreXd5BrokerIsRejectedAndReRegisters()
         {
             var calls = new List<string>();
-            var registration = CoreTestsFake<IRegistrationManager>.Create((name, args) => { calls.Add(name); return null; });
-            var im = CoreTestsFake<IInformationManager>.Create((name, args) =>
+            var registration = CoreFake<IRegistrationManager>.Create((name, args) => { calls.Add(name); return null; });
+            var im = CoreFake<IInformationManager>.Create((name, args) =>
                 name == "get_RegistrationManager" ? registration :
                 name == "get_ComputerSID" ? "S-1-5-21-1-2-3-4" : null);
             string cdeResult = null;
-            CdeEvents.BrokerAgentEvents = CoreTestsFake<IBrokerAgentCdeEvents>.Create((name, args) =>
+            CdeEvents.BrokerAgentEvents = CoreFake<IBrokerAgentCdeEvents>.Create((name, args) =>
             {
                 if (name == "BrokerAgentSet")
                 {

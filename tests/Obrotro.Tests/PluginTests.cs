@@ -24,31 +24,6 @@ using Registry = Obrotro.Fenvavel.BrokerAgent.Pal.Registry.Registry;
 namespace Obrotro.Tests
 {
     /// <summary>
-    /// Interface stand-in for the agent's managers: each call goes to a handler (name, arguments).
-    /// </summary>
-    public class PluginFake<T> : DispatchProxy where T : class
-    {
-        private Func<string, object[], object> m_Handler;
-
-        public static T Create(Func<string, object[], object> handler)
-        {
-            T proxy = Create<T, PluginFake<T>>();
-            ((PluginFake<T>)(object)proxy).m_Handler = handler;
-            return proxy;
-        }
-
-        protected override object Invoke(MethodInfo targetMethod, object[] args)
-        {
-            object result = m_Handler(targetMethod.Name, args);
-            if (result == null && targetMethod.ReturnType.IsValueType && targetMethod.ReturnType != typeof(void))
-            {
-                return Activator.CreateInstance(targetMethod.ReturnType);
-            }
-            return result;
-        }
-    }
-
-    /// <summary>
     /// The agent's PluginManager loading the four plug-ins named in the real registry (PostgreSQL,
     /// stubs/setup-db.sh), registered on CBP 1.5. Wake-on-LAN is pointed at a UDP listener on
     /// 127.0.0.1, and a logged-on session with logon timings is put in the registry for the
@@ -88,7 +63,7 @@ namespace Obrotro.Tests
                 connection.SetValue("DesktopReady", "2026-01-02 03:04:35");
             }
 
-            var registrationManager = PluginFake<IRegistrationManager>.Create((name, args) =>
+            var registrationManager = CoreFake<IRegistrationManager>.Create((name, args) =>
             {
                 if (name == "SubscribeForRegistrationNotifications")
                 {
@@ -97,7 +72,7 @@ namespace Obrotro.Tests
                 return null;
             });
             IInformationManager informationManager = null;
-            informationManager = PluginFake<IInformationManager>.Create((name, args) =>
+            informationManager = CoreFake<IInformationManager>.Create((name, args) =>
             {
                 switch (name)
                 {
