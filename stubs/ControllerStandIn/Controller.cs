@@ -244,7 +244,8 @@ namespace Obrotro.Stubs
                 ProductLicenseName = Opt("license-name", "StandIn"),
                 LicensingModel = Opt("licensing-model", "UserDevice"),
                 LicenseBurnInDate = Opt("license-burn-in", System.DateTime.UtcNow.ToString("yyyy.MMdd")),
-                HasValidLicense = Opt("valid-license", "true") == "true",
+                // No licence is vouched for: the stand-in reports none.
+                HasValidLicense = false,
                 LicenseServerName = Opt("license-server", "localhost"),
                 LicenseServerPort = int.Parse(Opt("license-port", "27000")),
                 DesktopTypeUuid = new Guid { Value = SiteGuid().ToString() },

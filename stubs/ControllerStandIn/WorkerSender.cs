@@ -98,6 +98,11 @@ namespace Obrotro.Stubs
                     // What "isac connect" needs to present this launch as the client would.
                     Console.Error.WriteLine($"ticket={prepare.Ticket.Data} ticketHash={Convert.ToHexString(prepare.TicketHash.ToByteArray())} sessionKey={prepare.SessionKey.Value}");
                     break;
+                case GetRequest get when get.SinkServices.Count == 0:
+                    // The controller's notification sink goes with its query (QueryManagerCBPv1 keeps the first).
+                    string sink = o.Get("controller", "http://localhost/").TrimEnd('/') + "/Obrotro/FenvavelController/IDynamicDataSink";
+                    get.SinkServices.Add(new ServiceReference { Endpoints = { new EndpointReference { Address = sink, Binding = "WsHttpBindingIDynamicDataSinkEndpoint", Contract = "IDynamicDataSink" } } });
+                    break;
                 case SessionList list when o.Has("session"):
                     list.SessionKeys.Add(new Obrotro.Fenvavel.LegacyCbp.CBPTypes.Guid { Value = o.Get("session", "") });
                     break;

@@ -42,6 +42,15 @@ namespace Obrotro.Tests
             Assert.True(agent.WaitForExit(60000), "the agent did not stop");
         }
 
+        private static string Send(string call)
+        {
+            var send = Process.Start(new ProcessStartInfo("obrotro-standin", "send " + call) { RedirectStandardOutput = true, RedirectStandardError = true });
+            string reply = send.StandardOutput.ReadToEnd();
+            send.WaitForExit();
+            Assert.Equal(0, send.ExitCode);
+            return reply;
+        }
+
         private static string[] Calls(string log, string call)
         {
             using var reader = new StreamReader(new FileStream(log, FileMode.Open, FileAccess.Read, FileShare.ReadWrite));
@@ -74,11 +83,9 @@ namespace Obrotro.Tests
                 Assert.NotEmpty(loads);
                 Assert.All(loads, load => Assert.InRange(load, 0, 10000));
 
-                var send = Process.Start(new ProcessStartInfo("obrotro-standin", "send IQueryAgent.QueryAllSessions") { RedirectStandardOutput = true });
-                string reply = send.StandardOutput.ReadToEnd();
-                send.WaitForExit();
-                Assert.Equal(0, send.ExitCode);
-                Assert.Contains("\"QueryResult\": \"Success\"", reply);
+                // The controller's session query makes the agent hard registered; then it takes launches.
+                Assert.Contains("\"QueryResult\": \"Success\"", Send("IQueryAgent.QueryAllSessions"));
+                Assert.Contains("\"result\": \"Success_PrepareResult\"", Send("ILaunch.PrepareSession --user tester --domain LOCAL --password secret"));
             }
             finally
             {
