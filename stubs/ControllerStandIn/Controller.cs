@@ -78,7 +78,13 @@ namespace Obrotro.Stubs
                         RegistrationResult = refuse ? "Refused" : "Registered",
                         SetRequest = Settings(r.Endpoint?.Address),
                     };
-                    reply.Services.AddRange(r.Services);
+                    // The controller's own services, at the registrar's address, for the agent's
+                    // ticketing and notification channels (002 JavaProxy.AttemptConnection).
+                    string controllerBase = (r.Endpoint?.Address ?? "http://localhost/Obrotro/FenvavelController/IRegistrar").Replace("/IRegistrar", "/");
+                    foreach (string contract in new[] { "ITicketing", "INotifyBroker", "IDynamicDataSink" })
+                    {
+                        reply.Services.Add(new ServiceReference { Endpoints = { new EndpointReference { Address = controllerBase + contract, Binding = "WsHttpBinding" + contract + "Endpoint", Contract = contract } } });
+                    }
                     // The controller speaks the CBP versions it supports (--cbp, default CBPv1_5) that the
                     // worker offers.
                     reply.ControllerCapabilities.AddRange(r.WorkerCapabilites.Intersect(O.Get("cbp", "CBPv1_5").Split(','), StringComparer.OrdinalIgnoreCase));

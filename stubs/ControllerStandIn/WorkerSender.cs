@@ -86,7 +86,7 @@ namespace Obrotro.Stubs
                         string ticket = Controller.IssueTicket(o.Get("user", Environment.UserName), o.Get("domain", ""), o.Get("password", ""), o.Get("app", ""), o.Get("sid", "STRING_NULL"));
                         prepare.Ticket = new Ticket { Type = "StandIn", Data = ticket };
                     }
-                    if (prepare.Timeout == 0) prepare.Timeout = int.Parse(o.Get("timeout", "60"));
+                    if (prepare.Timeout == 0) prepare.Timeout = int.Parse(o.Get("timeout", "60000")); // milliseconds, as LaunchManager reads it
                     if (prepare.LaunchToken.Length == 0) prepare.LaunchToken = System.Guid.NewGuid().ToString();
                     prepare.SessionKey ??= new Obrotro.Fenvavel.LegacyCbp.CBPTypes.Guid { Value = System.Guid.NewGuid().ToString() };
                     prepare.TenantId ??= new Obrotro.Fenvavel.LegacyCbp.CBPTypes.Guid { Value = System.Guid.Empty.ToString() };
