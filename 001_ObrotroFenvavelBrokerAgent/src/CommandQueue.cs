@@ -69,19 +69,24 @@ namespace Obrotro.Fenvavel.BrokerAgent
                         ComponentName = componentName,
                         Payload = AgentSupportMethods.ZipStringPayloadToByte(commandQueuePayload)
                     };
-                lock (m_CommandQueueLock)
-                {
-                    if (urgent)
-                    {
-                        m_UrgentCommandQueue.Enqueue(message);
-                    }
-                    else
-                    {
-                        m_RegularCommandQueue.Enqueue(message);
-                    }
-                }
+                Enqueue(urgent, message);
             }
             Log.BrokerAgent.TraceExit("CommandQueue.AddToCommandQueue");
+        }
+
+        private void Enqueue(bool urgent, CommandQueueMessage message)
+        {
+            lock (m_CommandQueueLock)
+            {
+                if (urgent)
+                {
+                    m_UrgentCommandQueue.Enqueue(message);
+                }
+                else
+                {
+                    m_RegularCommandQueue.Enqueue(message);
+                }
+            }
         }
 
         /// <summary>
@@ -104,17 +109,7 @@ namespace Obrotro.Fenvavel.BrokerAgent
                         ComponentName = componentName,
                         Payload = AgentSupportMethods.ZipBytePayloadToByte(commandQueuePayload)
                     };
-                lock (m_CommandQueueLock)
-                {
-                    if (urgent)
-                    {
-                        m_UrgentCommandQueue.Enqueue(message);
-                    }
-                    else
-                    {
-                        m_RegularCommandQueue.Enqueue(message);
-                    }
-                }
+                Enqueue(urgent, message);
             }
             Log.BrokerAgent.TraceExit("CommandQueue.AddToCommandQueue");
         }
