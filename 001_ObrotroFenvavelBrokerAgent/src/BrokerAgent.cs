@@ -572,6 +572,8 @@ namespace Obrotro.Fenvavel.BrokerAgent
                     {
                         Log.BrokerAgent.TraceInformation("BrokerAgent.ActualOnStart Before start of Registration Manager");
                         m_InformationManager.RegistrationManager = new RegistrationManager(m_InformationManager);
+                        KeyRegistration.InformationManager = m_InformationManager;
+                        KeyRegistration.SubscribeForRegistrationNotifications();
 
                         Log.BrokerAgent.TraceInformation("BrokerAgent.ActualOnStart Befoe start of Notification Manager");
                         m_InformationManager.NotificationManager = new NotificationManager();

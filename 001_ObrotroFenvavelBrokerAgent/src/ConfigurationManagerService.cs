@@ -51,6 +51,7 @@ namespace Obrotro.Fenvavel.BrokerAgent
                     {
                         // Process broker request
                         ProcessWorkerSettings(request.WorkerSettings, request.ControllerCapabilities);
+                        m_InformationManager.BrokerSiteInformation = request.SiteInformation;
 
                         string tracePolicyDefinition;
                         // These strings exist only for the trace, and placeholders stand in for

@@ -299,6 +299,11 @@ namespace Obrotro.Fenvavel.BrokerAgent
         WorkerSettings BrokerWorkerSettings { get; set; }
 
         /// <summary>
+        /// Site information of the last Set request; null before one.
+        /// </summary>
+        Obrotro.Fenvavel.Protocol.Cbp.SiteInformation BrokerSiteInformation { get; set; }
+
+        /// <summary>
         /// This flag and the ones below it each suppress one kind of event log message.
         /// </summary>
         bool SuppressServiceStartupMessages { get; }
@@ -498,8 +503,9 @@ namespace Obrotro.Fenvavel.BrokerAgent
         }
 
         /// <summary>
-        /// Site information of the cloud connection (WebSocket key): customer, site address and
-        /// virtual site; empty until they are set.
+        /// Site information: customer, site address and virtual site, each from the Set request
+        /// (BrokerSiteInformation), else from the cloud connection (WebSocket key); empty until
+        /// they are set.
         /// </summary>
         string CustomerId
         {

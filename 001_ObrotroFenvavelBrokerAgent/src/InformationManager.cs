@@ -1999,17 +1999,17 @@ namespace Obrotro.Fenvavel.BrokerAgent
 
         public string CustomerId
         {
-            get { return ReadWebSocketString(RegistryNames.CustomerId); }
+            get { return !string.IsNullOrEmpty(BrokerSiteInformation?.CustomerId) ? BrokerSiteInformation.CustomerId : ReadWebSocketString(RegistryNames.CustomerId); }
         }
 
         public string SiteAddress
         {
-            get { return ReadWebSocketString(RegistryNames.SiteAddress); }
+            get { return !string.IsNullOrEmpty(BrokerSiteInformation?.SiteAddress) ? BrokerSiteInformation.SiteAddress : ReadWebSocketString(RegistryNames.SiteAddress); }
         }
 
         public string VirtualSiteId
         {
-            get { return ReadWebSocketString(RegistryNames.VirtualSiteId); }
+            get { return !string.IsNullOrEmpty(BrokerSiteInformation?.VirtualSiteId) ? BrokerSiteInformation.VirtualSiteId : ReadWebSocketString(RegistryNames.VirtualSiteId); }
         }
 
         /// <summary>
@@ -2299,6 +2299,8 @@ namespace Obrotro.Fenvavel.BrokerAgent
         }
 
         public Obrotro.Fenvavel.Protocol.Cbp.WorkerSettings BrokerWorkerSettings { get; set; }
+
+        public Obrotro.Fenvavel.Protocol.Cbp.SiteInformation BrokerSiteInformation { get; set; }
 
         public int MaxIconsToFetch
         {

@@ -707,6 +707,8 @@ namespace Obrotro.Fenvavel.BrokerAgent
             }
             m_InformationManager.RegisteredDdcFqdn = controller;
             m_InformationManager.RegisteredDdcIp = connection.RegistrarLocation;
+            m_InformationManager.ServerConnectionWorkerId = registrationId.ToString(CultureInfo.InvariantCulture);
+            m_InformationManager.DesktopId = m_InformationManager.ComputerSID;
             Log.BrokerAgent.TraceInformation("RegistrationManager.Accept: registered with {0}, CBP {1}, mode {2}, id {3}", controller, cbpVersion, sessionMode, registrationId);
 
             IAgentHeartBeat heartBeat = m_HeartBeatFactory();
@@ -721,6 +723,12 @@ namespace Obrotro.Fenvavel.BrokerAgent
             CallVdaState(() => VdaState.RegisterVdaStateInfo(RegisteredModeValue.Soft, DateTime.UtcNow.ToString(CultureInfo.InvariantCulture), cbpVersion,
                                                              m_InformationManager.DesktopId, controller, sessionMode, discoveryMethod));
             Notify(RegistrationEvent.RegisteredSoft);
+
+            // The settings of the reply take effect as those of a later Set call.
+            if (reply.SetRequest != null && reply.SetRequest.WorkerSettings != null)
+            {
+                ConfigurationManagerService.SetInternal(reply.SetRequest);
+            }
         }
 
         #endregion

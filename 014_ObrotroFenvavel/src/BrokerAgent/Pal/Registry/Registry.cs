@@ -10,6 +10,7 @@ namespace Obrotro.Fenvavel.BrokerAgent.Pal.Registry
 
         private IRegistryKey hkcu = null;
         private IRegistryKey hklm = null;
+        private IRegistryKey hkcr = null;
 
         /// <summary>
         /// Created on first use and cached until Close().
@@ -32,7 +33,18 @@ namespace Obrotro.Fenvavel.BrokerAgent.Pal.Registry
             }
         }
 
-        public IRegistryKey ClassesRoot { get; }
+        /// <summary>
+        /// HKLM\Software\Classes, as on the platform the code comes from.
+        /// </summary>
+        public IRegistryKey ClassesRoot
+        {
+            get
+            {
+                if (null == hkcr) hkcr = new RegistryKey(new PgSql("/HKLM/Software/Classes"), false);
+                return hkcr;
+            }
+        }
+
         public IRegistryKey CurrentConfig { get; }
         public IRegistryKey DynData { get; }
         public IRegistryKey PerformanceData { get; }
@@ -52,6 +64,11 @@ namespace Obrotro.Fenvavel.BrokerAgent.Pal.Registry
             {
                 hklm.Close();
                 hklm = null;
+            }
+            if (null != hkcr)
+            {
+                hkcr.Close();
+                hkcr = null;
             }
         }
 

@@ -20,7 +20,10 @@ INSERT INTO "Key" ("Path") VALUES
     -- The session list (value "{GUID}" = session id), filled by the session stack; empty: no session.
     ('HKLM\Software\Obrotro\Ica\'),
     ('HKLM\Software\Obrotro\Ica\Session\'),
-    ('HKLM\Software\Obrotro\Ica\Session\CtxSessions\')
+    ('HKLM\Software\Obrotro\Ica\Session\CtxSessions\'),
+    -- Registry.ClassesRoot: the file type associations (FtaModel), one subkey per extension and
+    -- file type; empty: none registered.
+    ('HKLM\Software\Classes\')
 ON CONFLICT DO NOTHING;
 
 INSERT INTO "Value" ("Name", "ValueDWORD", "ValueSZ", "KeyID")
