@@ -419,6 +419,10 @@ namespace Obrotro.Fenvavel.BrokerAgent
                                 int commandQueueMessageSendBytesCount = 0;
                                 string myLoadRuleString;
 
+                                // The key pair that KeyRegistration registered, for the controller
+                                // to check by the public key's hash; none before the first one.
+                                var keyData = Utilities.KeyUtils.ReadKeyData();
+
                                 // The message list starts empty and is filled only when LHC is not
                                 // active.
                                 ping2Request = new Ping2Request
@@ -437,7 +441,10 @@ namespace Obrotro.Fenvavel.BrokerAgent
                                     // properties used in VDA machine inventory
                                     MachineMetaData = metadata != null ? metadata.MachineMetaData : null,
                                     SessionMetaData = metadata != null ? metadata.SessionMetaData : null,
-                                    SessionIdleTimes = sessionIdleTimeDictionary
+                                    SessionIdleTimes = sessionIdleTimeDictionary,
+                                    KeyValidationRequest = keyData.HasValue
+                                        ? new KeyValidationRequest { InstanceId = keyData.Value.VdaInstanceId, PublicKeyHash = System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(keyData.Value.PublicKey)) }
+                                        : null
                                 };
 
                                 // LHC message should not be queued in WorkCommandQueue.

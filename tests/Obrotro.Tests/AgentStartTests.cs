@@ -2,6 +2,8 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Security.Cryptography;
+using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
 using Obrotro.Fenvavel.BrokerAgent.Pal.Registry;
@@ -44,10 +46,16 @@ namespace Obrotro.Tests
 
         private static string Send(string call)
         {
-            var send = Process.Start(new ProcessStartInfo("obrotro-standin", "send " + call) { RedirectStandardOutput = true, RedirectStandardError = true });
-            string reply = send.StandardOutput.ReadToEnd();
-            send.WaitForExit();
-            Assert.Equal(0, send.ExitCode);
+            return StandIn("send " + call, out _);
+        }
+
+        private static string StandIn(string arguments, out string info)
+        {
+            var standIn = Process.Start(new ProcessStartInfo("obrotro-standin", arguments) { RedirectStandardOutput = true, RedirectStandardError = true });
+            string reply = standIn.StandardOutput.ReadToEnd();
+            info = standIn.StandardError.ReadToEnd();
+            standIn.WaitForExit();
+            Assert.Equal(0, standIn.ExitCode);
             return reply;
         }
 
@@ -71,8 +79,12 @@ namespace Obrotro.Tests
         public void AgentRegistersHeartbeatsAnswersTheWorkerSocketAndDeregisters()
         {
             string log = Path.GetTempFileName();
+            const string keyData = "/var/xdl/vda/keydata.json";
+            File.Delete(keyData);
+            IRegistryKey classes = new Registry().LocalMachine.OpenSubkey(@"Software\Classes", true);
             using var standIn = StartStandIn(log);
             var agent = StartAgent();
+            string instance = null;
             try
             {
                 WaitFor(() => Calls(log, "IRegistrar.Register accepted").Length == 1, 60);
@@ -85,12 +97,35 @@ namespace Obrotro.Tests
 
                 // The controller's session query makes the agent hard registered; then it takes launches.
                 Assert.Contains("\"QueryResult\": \"Success\"", Send("IQueryAgent.QueryAllSessions"));
-                Assert.Contains("\"result\": \"Success_PrepareResult\"", Send("ILaunch.PrepareSession --user tester --domain LOCAL --password secret"));
+
+                // Hard registered, the agent registers its key; later Ping2s carry it for validation.
+                WaitFor(() => Calls(log, "IRegistrar.RegisterKey accepted").Length == 1, 60);
+                string registerKey = Calls(log, "IRegistrar.RegisterKey accepted")[0];
+                instance = Regex.Match(registerKey, "instance=(\\S+)").Groups[1].Value;
+                string hash = Convert.ToBase64String(SHA256.HashData(Encoding.UTF8.GetBytes(Regex.Match(registerKey, "\"PublicKey\": \"([^\"]+)\"").Groups[1].Value)));
+                WaitFor(() => Calls(log, "IRegistrar.Ping2 accepted").Any(l => l.Contains("\"InstanceId\": \"" + instance + "\", \"PublicKeyHash\": \"" + hash + "\"")), 30);
+
+                // A registered file type is answered with its open command.
+                using (var key = classes.CreateSubkey(".txt")) key.SetValue("", "txtfile");
+                using (var key = classes.CreateSubkey(@"txtfile\Shell\Open\Command")) key.SetValue("", "\"/usr/bin/gedit\" %1");
+                Assert.Matches("\"ExtensionName\": \"\\.txt\".*\"Name\": \"txtfile\".*\"OpenExecutable\": \"gedit\"", Send("IQueryAgent.QueryAllFtas"));
+
+                // A client connects with the launch: the controller validates it and the connection is allowed.
+                Assert.Contains("\"result\": \"Success_PrepareResult\"", StandIn("send ILaunch.PrepareSession --user tester --domain LOCAL --password secret", out string issued));
+                string connect = StandIn($"isac connect key={Regex.Match(issued, "sessionKey=(\\S+)").Groups[1].Value} ticket={Regex.Match(issued, "ticketHash=(\\S+)").Groups[1].Value}", out _);
+                Assert.StartsWith("result=1 ", connect);
+                Assert.Single(Calls(log, "ITicketing.Validate accepted"));
             }
             finally
             {
                 StopAgent(agent);
                 standIn.Kill();
+                classes.DeleteSubkeyTree(".txt", false);
+                classes.DeleteSubkeyTree("txtfile", false);
+                classes.Close();
+                File.Delete(keyData);
+                File.Delete("/var/xdl/vda/ListOfDDCs.json");
+                if (instance != null) File.Delete(Path.Combine("/var/xdl/stand-in/keys", instance));
             }
             Assert.Single(Calls(log, "IRegistrar.Deregister accepted"));
         }
