@@ -68,6 +68,9 @@ namespace Obrotro.Stubs
                     var r = RegisterRequest.Parser.ParseFrom(data);
                     request = r;
                     summary = $"id={r.Id} reason={r.RegisterReason} endpoint={r.Endpoint?.Address} ip={r.IpAddress}";
+                    // The controller speaks the CBP versions it supports (--cbp, default CBPv1_5) that the
+                    // worker offers, in its reply and in the settings it hands out with it.
+                    var capabilities = r.WorkerCapabilites.Intersect(O.Get("cbp", "CBPv1_5").Split(','), StringComparer.OrdinalIgnoreCase).ToList();
                     var reply = new Reply
                     {
                         Result = !refuse,
@@ -76,7 +79,7 @@ namespace Obrotro.Stubs
                         CredentialSecurityVersion = r.CredentialSecurityVersion,
                         SiteGuid = new Guid { Value = SiteGuid().ToString() },
                         RegistrationResult = refuse ? "Refused" : "Registered",
-                        SetRequest = Settings(r.Endpoint?.Address),
+                        SetRequest = Settings(r.Endpoint?.Address, capabilities),
                     };
                     // The controller's own services, at the registrar's address, for the agent's
                     // ticketing and notification channels (002 JavaProxy.AttemptConnection).
@@ -85,10 +88,11 @@ namespace Obrotro.Stubs
                     {
                         reply.Services.Add(new ServiceReference { Endpoints = { new EndpointReference { Address = controllerBase + contract, Binding = "WsHttpBinding" + contract + "Endpoint", Contract = contract } } });
                     }
-                    // The controller speaks the CBP versions it supports (--cbp, default CBPv1_5) that the
-                    // worker offers.
-                    reply.ControllerCapabilities.AddRange(r.WorkerCapabilites.Intersect(O.Get("cbp", "CBPv1_5").Split(','), StringComparer.OrdinalIgnoreCase));
+                    reply.ControllerCapabilities.AddRange(capabilities);
                     reply.RegistrationServices.AddRange(r.Services.SelectMany(sr => sr.Endpoints).Select(e => e.Contract));
+                    // A moment after accepting, the controller asks for the worker's sessions, which makes it hard registered.
+                    if (method == ControllerMethod.Register && !refuse)
+                        new System.Threading.Thread(QuerySessionsAfterRegister) { IsBackground = true }.Start();
                     return reply;
                 }
                 case ControllerMethod.Ping:
@@ -151,7 +155,7 @@ namespace Obrotro.Stubs
                 {
                     var r = ValidateRequest.Parser.ParseFrom(data);
                     request = r;
-                    var ticket = TakeTicket(r.Ticket?.Data);
+                    var ticket = TakeTicket(r.Ticket?.Data, r.LaunchToken);
                     summary = $"ticket={(ticket == null ? "unknown" : "known")} sessionKey={r.SessionKey?.Value} client={r.ClaimedSessionInformation?.ClientName}";
                     if (refuse || ticket == null)
                         return new ValidateReply { ValidateResult = ValidateResult.Deny, RequestType = StringNull };
@@ -241,7 +245,7 @@ namespace Obrotro.Stubs
         }
 
         /// <summary>The settings the controller hands out at registration and with Configuration.Set.</summary>
-        public static SetRequest Settings(string controllerAddress)
+        public static SetRequest Settings(string controllerAddress, IEnumerable<string> capabilities)
         {
             string controller = Uri.TryCreate(controllerAddress ?? "", UriKind.Absolute, out var uri) ? uri.Host : "localhost";
             var ws = new WorkerSettings
@@ -272,8 +276,24 @@ namespace Obrotro.Stubs
             ws.Controllers.Add(controller);
             ws.DefinedFeatures.AddRange(Opt("features", "").Split(',', StringSplitOptions.RemoveEmptyEntries));
             ws.EnabledFeatures.AddRange(ws.DefinedFeatures);
-            var set = new SetRequest { WorkerSettings = ws, SiteInformation = new SiteInformation { CustomerId = StringNull, SiteAddress = controller, VirtualSiteId = StringNull } };
+            var set = new SetRequest { WorkerSettings = ws, SiteInformation = new SiteInformation { CustomerId = Opt("customer-id", "StandInCustomer"), SiteAddress = controller, VirtualSiteId = Opt("virtual-site-id", SiteGuid().ToString()) } };
+            set.ControllerCapabilities.AddRange(capabilities);
             return set;
+        }
+
+        /// <summary>IQueryAgent.QueryAllSessions to the worker socket, recorded like the calls the controller gets.</summary>
+        private static void QuerySessionsAfterRegister()
+        {
+            System.Threading.Thread.Sleep(1000);
+            try
+            {
+                var reply = (QueryAllSessionsReply)WorkerSender.Call(WorkerInterface.IqueryAgent, WorkerMethod.QueryAllSessions, new QueryAllSessionsRequest(), O.Get("worker-socket", "/var/xdl/.cbpworker"));
+                Net.Record($"IQueryAgent.QueryAllSessions sent result={reply.QueryResult} sessions={reply.SessionData.Count} {JsonFormatter.Default.Format(reply)}");
+            }
+            catch (Exception e) when (e is SocketException || e is IOException)
+            {
+                Net.Record("IQueryAgent.QueryAllSessions failed: " + e.Message);
+            }
         }
 
         private static string Opt(string name, string fallback) => O == null ? fallback : O.Get(name, fallback);
@@ -292,19 +312,22 @@ namespace Obrotro.Stubs
             return new KeyValidationResult { Result = match ? "Successful" : "KeyNotMatched", FailureReason = match ? StringNull : "public key hash differs" };
         }
 
-        /// <summary>Tickets are issued by "send ILaunch.PrepareSession" and used once.</summary>
-        public static string IssueTicket(string user, string domain, string password, string app, string sid)
+        /// <summary>Tickets are issued with their launch token by "send ILaunch.PrepareSession" and used once.</summary>
+        public static string IssueTicket(string user, string domain, string password, string app, string sid, string launchToken)
         {
-            string id = System.Guid.NewGuid().ToString("N");
-            StateFile("tickets", id, $"user={user}\ndomain={domain}\npassword={password}\napp={app}\nsid={sid}\n");
+            string id = Obrotro.Fenvavel.BrokerAgent.CredentialSecurity.CreateTicket();
+            StateFile("tickets", id, $"user={user}\ndomain={domain}\npassword={password}\napp={app}\nsid={sid}\ntoken={launchToken}\n");
             return id;
         }
 
-        private static Dictionary<string, string> TakeTicket(string id)
+        /// <summary>CBPv1 validates with the ticket, later versions with the launch token issued with it.</summary>
+        private static Dictionary<string, string> TakeTicket(string id, string launchToken)
         {
-            if (string.IsNullOrEmpty(id)) return null;
-            string file = Path.Combine(O.State, "tickets", Safe(id));
-            if (!File.Exists(file)) return null;
+            string dir = Path.Combine(O.State, "tickets");
+            bool byToken = !string.IsNullOrEmpty(launchToken) && launchToken != StringNull;
+            string file = !Directory.Exists(dir) ? null : Directory.GetFiles(dir).FirstOrDefault(f =>
+                Path.GetFileName(f) == Safe(id ?? "") || (byToken && File.ReadAllLines(f).Contains("token=" + launchToken)));
+            if (file == null) return null;
             var values = File.ReadAllLines(file).Where(l => l.Contains('=')).ToDictionary(l => l.Split('=', 2)[0], l => l.Split('=', 2)[1]);
             File.Delete(file);
             return values;

@@ -2,10 +2,9 @@
 // /var/xdl/.cbpworker (002 LegacyCbp/Worker.cs, WorkerThread.cs) and prints the decoded reply.
 using System;
 using System.Linq;
-using System.Security.Cryptography;
-using System.Text;
 using Google.Protobuf;
 using Google.Protobuf.Reflection;
+using Obrotro.Fenvavel.BrokerAgent;
 using Obrotro.Fenvavel.LegacyCbp.CBPTypes;
 
 namespace Obrotro.Stubs
@@ -21,19 +20,24 @@ namespace Obrotro.Stubs
             var method = (WorkerMethod)ParseEnum(WorkerMethod.Set, parts[1]);
             Controller.UseOptions(o);
 
-            var (requestDescriptor, replyParser) = Types(method);
+            var requestDescriptor = Types(method).Item1;
             IMessage request = o.Positional.Count > 1
                 ? JsonParser.Default.Parse(o.Positional[1], requestDescriptor)
                 : requestDescriptor.Parser.ParseFrom(ByteString.Empty);
-            Complete(method, request, o);
-            FillNullStrings(request);
-
-            var message = new ToWorkerMessage { Interface = iface, Method = method, Data = request.ToByteString() };
-            using var s = Net.Connect(o.Get("socket", "/var/xdl/.cbpworker"));
-            Net.WriteFrame(s, message.ToByteArray());
-            IMessage reply = replyParser.ParseFrom(Net.ReadFrame(s));
+            Complete(method, ref request, o);
+            IMessage reply = Call(iface, method, request, o.Get("socket", "/var/xdl/.cbpworker"));
             Console.WriteLine(new JsonFormatter(JsonFormatter.Settings.Default.WithFormatDefaultValues(true)).Format(reply));
             return 0;
+        }
+
+        /// <summary>Sends one call to the worker socket and returns the agent's decoded reply.</summary>
+        public static IMessage Call(WorkerInterface iface, WorkerMethod method, IMessage request, string socket)
+        {
+            FillNullStrings(request);
+            var message = new ToWorkerMessage { Interface = iface, Method = method, Data = request.ToByteString() };
+            using var s = Net.Connect(socket);
+            Net.WriteFrame(s, message.ToByteArray());
+            return Types(method).Item2.ParseFrom(Net.ReadFrame(s));
         }
 
         /// <summary>Accepts the descriptor's name ("ILaunch", "Disconnect_Worker"), with or without the leading I.</summary>
@@ -73,24 +77,32 @@ namespace Obrotro.Stubs
         }
 
         /// <summary>Fills what a controller always sends and the command line did not give.</summary>
-        private static void Complete(WorkerMethod method, IMessage request, Options o)
+        private static void Complete(WorkerMethod method, ref IMessage request, Options o)
         {
             switch (request)
             {
-                case SetRequest set when set.WorkerSettings == null:
-                    set.MergeFrom(Controller.Settings(o.Get("controller", "http://localhost/")));
+                case SetRequest set:
+                    // The settings as at registration, under what the JSON gives (its lists added to them).
+                    var settings = Controller.Settings(o.Get("controller", "http://localhost/"), o.Get("cbp", "CBPv1_5").Split(',').Where(c => c != "none"));
+                    settings.MergeFrom(set);
+                    request = settings;
                     break;
                 case PrepareRequest prepare:
+                    if (prepare.LaunchToken.Length == 0) prepare.LaunchToken = System.Guid.NewGuid().ToString();
                     if (prepare.Ticket == null)
                     {
-                        string ticket = Controller.IssueTicket(o.Get("user", Environment.UserName), o.Get("domain", ""), o.Get("password", ""), o.Get("app", ""), o.Get("sid", "STRING_NULL"));
+                        string ticket = Controller.IssueTicket(o.Get("user", Environment.UserName), o.Get("domain", ""), o.Get("password", ""), o.Get("app", ""), o.Get("sid", "STRING_NULL"), prepare.LaunchToken);
                         prepare.Ticket = new Ticket { Type = "StandIn", Data = ticket };
+                        // CBP 1.5 takes the user from here (LaunchManager.ProcessValidationResponse), the password encrypted with the ticket.
+                        prepare.UserName = o.Get("user", Environment.UserName);
+                        prepare.Domain = o.Get("domain", "");
+                        prepare.EncryptedPassword = ByteString.CopyFrom(CredentialSecurity.EncryptPassword(CredentialSecurity.VERSION_CBP1_5, ticket, o.Get("password", "")));
+                        prepare.CredentialsType = "Password";
                     }
                     if (prepare.Timeout == 0) prepare.Timeout = int.Parse(o.Get("timeout", "60000")); // milliseconds, as LaunchManager reads it
-                    if (prepare.LaunchToken.Length == 0) prepare.LaunchToken = System.Guid.NewGuid().ToString();
                     prepare.SessionKey ??= new Obrotro.Fenvavel.LegacyCbp.CBPTypes.Guid { Value = System.Guid.NewGuid().ToString() };
                     prepare.TenantId ??= new Obrotro.Fenvavel.LegacyCbp.CBPTypes.Guid { Value = System.Guid.Empty.ToString() };
-                    if (prepare.TicketHash.IsEmpty) prepare.TicketHash = ByteString.CopyFrom(SHA256.HashData(Encoding.UTF8.GetBytes(prepare.Ticket.Data)));
+                    if (prepare.TicketHash.IsEmpty) prepare.TicketHash = ByteString.CopyFrom(CredentialSecurity.HashTicket(CredentialSecurity.VERSION_CBP1_5, prepare.Ticket.Data));
                     if (prepare.Protocol.Length == 0) prepare.Protocol = "ICA";
                     if (prepare.AddressTypesRequested.Count == 0) prepare.AddressTypesRequested.Add(AddressType.DottedQuad);
                     if (o.Has("app") && prepare.ResourceDetails == null)
