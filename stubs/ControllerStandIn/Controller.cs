@@ -321,7 +321,7 @@ namespace Obrotro.Stubs
         }
 
         /// <summary>CBPv1 validates with the ticket, later versions with the launch token issued with it.</summary>
-        private static Dictionary<string, string> TakeTicket(string id, string launchToken)
+        private static Dictionary<string, string> TakeTicket(string id, string launchToken = null)
         {
             string dir = Path.Combine(O.State, "tickets");
             bool byToken = !string.IsNullOrEmpty(launchToken) && launchToken != StringNull;

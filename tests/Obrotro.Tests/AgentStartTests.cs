@@ -42,14 +42,17 @@ namespace Obrotro.Tests
             Assert.True(agent.WaitForExit(60000), "the agent did not stop");
         }
 
-        private static string Send(string call)
+        /// <summary>One obrotro-standin command (a worker call, a session-stack command); its output and messages.</summary>
+        private static string StandIn(string arguments)
         {
-            var send = Process.Start(new ProcessStartInfo("obrotro-standin", "send " + call) { RedirectStandardOutput = true, RedirectStandardError = true });
-            string reply = send.StandardOutput.ReadToEnd();
-            send.WaitForExit();
-            Assert.Equal(0, send.ExitCode);
+            var run = Process.Start(new ProcessStartInfo("obrotro-standin", arguments) { RedirectStandardOutput = true, RedirectStandardError = true });
+            string reply = run.StandardOutput.ReadToEnd() + run.StandardError.ReadToEnd();
+            run.WaitForExit();
+            Assert.Equal(0, run.ExitCode);
             return reply;
         }
+
+        private static string Send(string call) => StandIn("send " + call);
 
         private static string[] Calls(string log, string call)
         {
@@ -68,29 +71,51 @@ namespace Obrotro.Tests
         }
 
         [Fact]
-        public void AgentRegistersHeartbeatsAnswersTheWorkerSocketAndDeregisters()
+        public void AgentRegistersHeartbeatsRunsABrokeredSessionAndDeregisters()
         {
             string log = Path.GetTempFileName();
             using var standIn = StartStandIn(log);
             var agent = StartAgent();
+            string key = null;
             try
             {
                 WaitFor(() => Calls(log, "IRegistrar.Register accepted").Length == 1, 60);
+
+                // A launch right after registering: the controller's session query a moment after the
+                // Register makes the agent hard registered while the launch waits for it.
+                string prepare = Send("ILaunch.PrepareSession --user alice --domain CORP --password secret");
+                Assert.Contains("\"result\": \"Success_PrepareResult\"", prepare);
+                Assert.Single(Calls(log, "IQueryAgent.QueryAllSessions sent result=Success"));
+
+                // The client connects with the ticket: the controller validates the launch by its token,
+                // the stack gets the launched user from the prepared launch.
+                key = Regex.Match(prepare, "sessionKey=(\\S+)").Groups[1].Value;
+                string ticketHash = Regex.Match(prepare, "ticketHash=(\\S+)").Groups[1].Value;
+                Assert.StartsWith("result=1 user=alice domain=CORP ", StandIn($"isac connect key={key} ticket={ticketHash}"));
+                Assert.Contains("ticket=known", Assert.Single(Calls(log, "ITicketing.Validate accepted")));
+                Assert.Contains($"{key} connected user=CORP\\alice", StandIn("isac sessions"));
+
+                StandIn($"isac event {key} LOGON");
+                StandIn($"isac event {key} LOGONCOMPLETE");
+                WaitFor(() => Calls(log, "INotifyBroker.LogonComplete accepted").Length == 1, 30);
+                Send($"ISessionManager.LogOff --session {key}");
+                WaitFor(() => Calls(log, "INotifyBroker.Terminated accepted").Any(l => l.Contains(key)), 30);
+
                 WaitFor(() => Calls(log, "IRegistrar.Ping2 accepted").Length >= 2, 90);
                 var loads = Calls(log, "IRegistrar.Ping2 accepted")
                     .SelectMany(l => Regex.Matches(Regex.Match(l, "load=(\\S*)").Groups[1].Value, ":(-?\\d+)").Select(m => int.Parse(m.Groups[1].Value)))
                     .ToList();
                 Assert.NotEmpty(loads);
                 Assert.All(loads, load => Assert.InRange(load, 0, 10000));
-
-                // The controller's session query makes the agent hard registered; then it takes launches.
-                Assert.Contains("\"QueryResult\": \"Success\"", Send("IQueryAgent.QueryAllSessions"));
-                Assert.Contains("\"result\": \"Success_PrepareResult\"", Send("ILaunch.PrepareSession --user tester --domain LOCAL --password secret"));
             }
             finally
             {
                 StopAgent(agent);
                 standIn.Kill();
+                // What the agent keeps of the ended session.
+                using IRegistryKey agentKey = new Registry().LocalMachine.OpenSubkey(@"Software\Obrotro\VirtualDesktopAgent", true);
+                if (!string.IsNullOrEmpty(key)) agentKey.DeleteSubkeyTree(@"Policy\Session\PolicyInputValues\" + key);
+                if (!string.IsNullOrEmpty(key)) agentKey.DeleteSubkeyTree(@"SessionData\{" + key + "}");
             }
             Assert.Single(Calls(log, "IRegistrar.Deregister accepted"));
         }
