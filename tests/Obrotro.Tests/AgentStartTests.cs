@@ -44,20 +44,17 @@ namespace Obrotro.Tests
             Assert.True(agent.WaitForExit(60000), "the agent did not stop");
         }
 
-        private static string Send(string call)
+        /// <summary>One obrotro-standin command (a worker call, a session-stack command); its output and messages.</summary>
+        private static string StandIn(string arguments)
         {
-            return StandIn("send " + call, out _);
-        }
-
-        private static string StandIn(string arguments, out string info)
-        {
-            var standIn = Process.Start(new ProcessStartInfo("obrotro-standin", arguments) { RedirectStandardOutput = true, RedirectStandardError = true });
-            string reply = standIn.StandardOutput.ReadToEnd();
-            info = standIn.StandardError.ReadToEnd();
-            standIn.WaitForExit();
-            Assert.Equal(0, standIn.ExitCode);
+            var run = Process.Start(new ProcessStartInfo("obrotro-standin", arguments) { RedirectStandardOutput = true, RedirectStandardError = true });
+            string reply = run.StandardOutput.ReadToEnd() + run.StandardError.ReadToEnd();
+            run.WaitForExit();
+            Assert.Equal(0, run.ExitCode);
             return reply;
         }
+
+        private static string Send(string call) => StandIn("send " + call);
 
         private static string[] Calls(string log, string call)
         {
@@ -76,18 +73,39 @@ namespace Obrotro.Tests
         }
 
         [Fact]
-        public void AgentRegistersHeartbeatsAnswersTheWorkerSocketAndDeregisters()
+        public void AgentRegistersHeartbeatsRunsABrokeredSessionAndDeregisters()
         {
             string log = Path.GetTempFileName();
             const string keyData = "/var/xdl/vda/keydata.json";
             File.Delete(keyData);
             IRegistryKey classes = new Registry().LocalMachine.OpenSubkey(@"Software\Classes", true);
-            using var standIn = StartStandIn(log);
+            using var standIn = StartStandIn(log, "--cbp", "CBPv1_5,SupportsHelloRegisterKeyPair");
             var agent = StartAgent();
-            string instance = null;
+            string key = null, instance = null;
             try
             {
                 WaitFor(() => Calls(log, "IRegistrar.Register accepted").Length == 1, 60);
+
+                // A launch right after registering: the controller's session query a moment after the
+                // Register makes the agent hard registered while the launch waits for it.
+                string prepare = Send("ILaunch.PrepareSession --user alice --domain CORP --password secret");
+                Assert.Contains("\"result\": \"Success_PrepareResult\"", prepare);
+                Assert.Single(Calls(log, "IQueryAgent.QueryAllSessions sent result=Success"));
+
+                // The client connects with the ticket: the controller validates the launch by its token,
+                // the stack gets the launched user from the prepared launch.
+                key = Regex.Match(prepare, "sessionKey=(\\S+)").Groups[1].Value;
+                string ticketHash = Regex.Match(prepare, "ticketHash=(\\S+)").Groups[1].Value;
+                Assert.StartsWith("result=1 user=alice domain=CORP ", StandIn($"isac connect key={key} ticket={ticketHash}"));
+                Assert.Contains("ticket=known", Assert.Single(Calls(log, "ITicketing.Validate accepted")));
+                Assert.Contains($"{key} connected user=CORP\\alice", StandIn("isac sessions"));
+
+                StandIn($"isac event {key} LOGON");
+                StandIn($"isac event {key} LOGONCOMPLETE");
+                WaitFor(() => Calls(log, "INotifyBroker.LogonComplete accepted").Length == 1, 30);
+                Send($"ISessionManager.LogOff --session {key}");
+                WaitFor(() => Calls(log, "INotifyBroker.Terminated accepted").Any(l => l.Contains(key)), 30);
+
                 WaitFor(() => Calls(log, "IRegistrar.Ping2 accepted").Length >= 2, 90);
                 var loads = Calls(log, "IRegistrar.Ping2 accepted")
                     .SelectMany(l => Regex.Matches(Regex.Match(l, "load=(\\S*)").Groups[1].Value, ":(-?\\d+)").Select(m => int.Parse(m.Groups[1].Value)))
@@ -95,26 +113,16 @@ namespace Obrotro.Tests
                 Assert.NotEmpty(loads);
                 Assert.All(loads, load => Assert.InRange(load, 0, 10000));
 
-                // The controller's session query makes the agent hard registered; then it takes launches.
-                Assert.Contains("\"QueryResult\": \"Success\"", Send("IQueryAgent.QueryAllSessions"));
-
                 // Hard registered, the agent registers its key; later Ping2s carry it for validation.
-                WaitFor(() => Calls(log, "IRegistrar.RegisterKey accepted").Length == 1, 60);
-                string registerKey = Calls(log, "IRegistrar.RegisterKey accepted")[0];
+                string registerKey = Assert.Single(Calls(log, "IRegistrar.RegisterKey accepted"));
                 instance = Regex.Match(registerKey, "instance=(\\S+)").Groups[1].Value;
                 string hash = Convert.ToBase64String(SHA256.HashData(Encoding.UTF8.GetBytes(Regex.Match(registerKey, "\"PublicKey\": \"([^\"]+)\"").Groups[1].Value)));
                 WaitFor(() => Calls(log, "IRegistrar.Ping2 accepted").Any(l => l.Contains("\"InstanceId\": \"" + instance + "\", \"PublicKeyHash\": \"" + hash + "\"")), 30);
 
                 // A registered file type is answered with its open command.
-                using (var key = classes.CreateSubkey(".txt")) key.SetValue("", "txtfile");
-                using (var key = classes.CreateSubkey(@"txtfile\Shell\Open\Command")) key.SetValue("", "\"/usr/bin/gedit\" %1");
+                using (var type = classes.CreateSubkey(".txt")) type.SetValue("", "txtfile");
+                using (var type = classes.CreateSubkey(@"txtfile\Shell\Open\Command")) type.SetValue("", "\"/usr/bin/gedit\" %1");
                 Assert.Matches("\"ExtensionName\": \"\\.txt\".*\"Name\": \"txtfile\".*\"OpenExecutable\": \"gedit\"", Send("IQueryAgent.QueryAllFtas"));
-
-                // A client connects with the launch: the controller validates it and the connection is allowed.
-                Assert.Contains("\"result\": \"Success_PrepareResult\"", StandIn("send ILaunch.PrepareSession --user tester --domain LOCAL --password secret", out string issued));
-                string connect = StandIn($"isac connect key={Regex.Match(issued, "sessionKey=(\\S+)").Groups[1].Value} ticket={Regex.Match(issued, "ticketHash=(\\S+)").Groups[1].Value}", out _);
-                Assert.StartsWith("result=1 ", connect);
-                Assert.Single(Calls(log, "ITicketing.Validate accepted"));
             }
             finally
             {
@@ -126,6 +134,10 @@ namespace Obrotro.Tests
                 File.Delete(keyData);
                 File.Delete("/var/xdl/vda/ListOfDDCs.json");
                 if (instance != null) File.Delete(Path.Combine("/var/xdl/stand-in/keys", instance));
+                // What the agent keeps of the ended session.
+                using IRegistryKey agentKey = new Registry().LocalMachine.OpenSubkey(@"Software\Obrotro\VirtualDesktopAgent", true);
+                if (!string.IsNullOrEmpty(key)) agentKey.DeleteSubkeyTree(@"Policy\Session\PolicyInputValues\" + key);
+                if (!string.IsNullOrEmpty(key)) agentKey.DeleteSubkeyTree(@"SessionData\{" + key + "}");
             }
             Assert.Single(Calls(log, "IRegistrar.Deregister accepted"));
         }
