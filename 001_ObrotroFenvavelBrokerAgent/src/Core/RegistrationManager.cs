@@ -625,6 +625,11 @@ namespace Obrotro.Fenvavel.BrokerAgent
             {
                 capabilities.Add(CbpCapability.CBPv1_5.ToString());
             }
+            // KeyRegistration registers the agent's key when the controller answers with this one.
+            if (!capabilities.Contains(CbpCapability.SupportsHelloRegisterKeyPair.ToString()))
+            {
+                capabilities.Add(CbpCapability.SupportsHelloRegisterKeyPair.ToString());
+            }
             return new RegisterRequest
             {
                 Id = m_InformationManager.ComputerSID,
