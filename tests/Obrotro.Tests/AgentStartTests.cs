@@ -76,8 +76,9 @@ namespace Obrotro.Tests
         public void AgentRegistersHeartbeatsRunsABrokeredSessionAndDeregisters()
         {
             string log = Path.GetTempFileName();
-            const string keyData = "/var/xdl/vda/keydata.json";
-            File.Delete(keyData);
+            // A key kept from an earlier start would not be registered again.
+            File.Delete("/var/xdl/vda/keydata.json");
+            string[] kept = Directory.GetFiles("/var/xdl/vda");
             IRegistryKey classes = new Registry().LocalMachine.OpenSubkey(@"Software\Classes", true);
             using var standIn = StartStandIn(log, "--cbp", "CBPv1_5,SupportsHelloRegisterKeyPair");
             var agent = StartAgent();
@@ -131,8 +132,8 @@ namespace Obrotro.Tests
                 classes.DeleteSubkeyTree(".txt", false);
                 classes.DeleteSubkeyTree("txtfile", false);
                 classes.Close();
-                File.Delete(keyData);
-                File.Delete("/var/xdl/vda/ListOfDDCs.json");
+                // What the agent keeps of this start: key, controllers, policies.
+                foreach (string file in Directory.GetFiles("/var/xdl/vda").Except(kept)) File.Delete(file);
                 if (instance != null) File.Delete(Path.Combine("/var/xdl/stand-in/keys", instance));
                 // What the agent keeps of the ended session.
                 using IRegistryKey agentKey = new Registry().LocalMachine.OpenSubkey(@"Software\Obrotro\VirtualDesktopAgent", true);
