@@ -287,7 +287,7 @@ namespace Obrotro.Stubs
             System.Threading.Thread.Sleep(1000);
             try
             {
-                var reply = (QueryAllSessionsReply)WorkerSender.Call(WorkerInterface.IqueryAgent, WorkerMethod.QueryAllSessions, new QueryAllSessionsRequest(), O.Get("worker-socket", "/var/xdl/.cbpworker"));
+                var reply = (QueryAllSessionsReply)WorkerSender.Call(WorkerInterface.IqueryAgent, WorkerMethod.QueryAllSessions, new QueryAllSessionsRequest(), "/var/xdl/.cbpworker");
                 Net.Record($"IQueryAgent.QueryAllSessions sent result={reply.QueryResult} sessions={reply.SessionData.Count} {JsonFormatter.Default.Format(reply)}");
             }
             catch (Exception e) when (e is SocketException || e is IOException)
