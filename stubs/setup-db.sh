@@ -3,7 +3,8 @@
 # Not a stand-in: it sets up the real database that 014 Pal/Registry/PgSql.cs uses.
 #   - role and database "obrotro-confdb" (the role owns the database and its tables),
 #     with a password generated here, on this machine;
-#   - loads 014_ObrotroFenvavel/src/BrokerAgent/Pal/Registry/schema.sql and content.sql;
+#   - loads 014_ObrotroFenvavel/src/BrokerAgent/Pal/Registry/schema.sql and content.sql, and sets
+#     WakeOnLanEndPoint = 127.0.0.1:9 (no run may broadcast);
 #   - writes ConfigDbUser=/ConfigDbPasswd= to /etc/xdl/ctx-jproxy.conf (mode 600), where
 #     PgSql reads them; other lines of that file are kept.
 # It installs nothing and assumes a running PostgreSQL on localhost:5432, e.g. after
@@ -40,6 +41,14 @@ SQL
 
 # Tables are created as the role, so that it owns them.
 { echo "SET client_min_messages TO warning; SET ROLE \"$ROLE\";"; cat "$SQLDIR/schema.sql" "$SQLDIR/content.sql"; } | pg -d "$DB"
+
+# For the stand-in setup, not the agent's first content: Wake-on-LAN (016 WakeOnLanServer, SZ value
+# WakeOnLanEndPoint) sends to this machine's discard port instead of broadcasting to 255.255.255.255:9.
+pg -d "$DB" -v endpoint=127.0.0.1:9 <<'SQL'
+INSERT INTO "Value" ("Name", "ValueSZ", "KeyID")
+SELECT 'WakeOnLanEndPoint', :'endpoint', "ID" FROM "Key" WHERE LOWER("Path") = LOWER('HKLM\Software\Obrotro\VirtualDesktopAgent\')
+ON CONFLICT ("KeyID", LOWER("Name")) DO UPDATE SET "ValueDWORD" = NULL, "ValueSZ" = EXCLUDED."ValueSZ";
+SQL
 
 mkdir -p "$(dirname "$CONF")"
 touch "$CONF"

@@ -20,11 +20,12 @@ if [ "$(id -u)" -ne 0 ]; then
     exit 1
 fi
 
-# What the stand-ins and the programs the agent runs need: gcc/libc headers to build, the shadow tools
+# What the stand-ins and the programs the agent runs need: gcc/libc headers and libpq (libisacs.so writes the
+# registry store) to build, the shadow tools
 # (useradd...), ps, nc for the shadowing listener, ImageMagick's convert and icotool for the agent's
 # shortcut icons, hostname.
 need=()
-for pkg in gcc libc6-dev passwd procps netcat-openbsd imagemagick icoutils hostname; do
+for pkg in gcc libc6-dev libpq-dev passwd procps netcat-openbsd imagemagick icoutils hostname; do
     dpkg-query -W -f='${Status}' "$pkg" 2>/dev/null | grep -q "install ok installed" || need+=("$pkg")
 done
 if [ ${#need[@]} -gt 0 ]; then
@@ -51,16 +52,16 @@ exec dotnet "$APP/ControllerStandIn.dll" "\$@"
 EOF
 chmod 755 /usr/local/bin/obrotro-standin
 
-# State: a directory with this machine's computer account, for the LDAP stand-in.
+# State: a directory with this machine's computer account and the launched user alice, for the LDAP stand-in.
 install -d "$STATE" "$STATE/apps" "$STATE/icons" "$STATE/events" "$STATE/keys" "$STATE/shadowing"
 install -d -m 700 "$STATE/tickets"
+fqdn="$(hostname -f 2>/dev/null || hostname)"
+short="$(hostname -s | tr '[:lower:]' '[:upper:]')"
+domain="${fqdn#*.}"; [ "$domain" = "$fqdn" ] && domain=local
+dc="DC=${domain//./,DC=}"
+id="$(cat /etc/machine-id 2>/dev/null || echo 0000000000000000000000000000000)"
+sid="S-1-5-21-$((16#${id:0:7}))-$((16#${id:7:7}))-$((16#${id:14:7}))"
 if [ ! -f "$STATE/directory.ldif" ]; then
-    fqdn="$(hostname -f 2>/dev/null || hostname)"
-    short="$(hostname -s | tr '[:lower:]' '[:upper:]')"
-    domain="${fqdn#*.}"; [ "$domain" = "$fqdn" ] && domain=local
-    dc="DC=${domain//./,DC=}"
-    id="$(cat /etc/machine-id 2>/dev/null || echo 0000000000000000000000000000000)"
-    sid="S-1-5-21-$((16#${id:0:7}))-$((16#${id:7:7}))-$((16#${id:14:7}))"
     cat > "$STATE/directory.ldif" <<EOF
 # Directory for the LDAP stand-in (obrotro-standin ldap): entries separated by blank lines.
 dn: CN=$short,CN=Computers,$dc
@@ -78,6 +79,16 @@ objectSid: $sid-500
 netBiosName: $(echo "${domain%%.*}" | tr '[:lower:]' '[:upper:]')
 EOF
 fi
+# alice, also added to a directory written before her: her netBiosName in the form that LaunchManager parses
+# into alice@<domain> for a password launch without user and domain (DC= parts, then samAccountName=).
+grep -q '^sAMAccountName: alice$' "$STATE/directory.ldif" || cat >> "$STATE/directory.ldif" <<EOF
+
+dn: CN=alice,CN=Users,$dc
+objectClass: user
+sAMAccountName: alice
+objectSid: $sid-1105
+netBiosName: $dc,samAccountName=alice
+EOF
 
 if [ "${1:-}" = "--start" ]; then
     if [ -f "$STATE/serve-all.pid" ] && kill -0 "$(cat "$STATE/serve-all.pid")" 2>/dev/null; then

@@ -31,6 +31,7 @@
 #include <sys/un.h>
 #include <time.h>
 #include <unistd.h>
+#include <libpq-fe.h>
 
 #define EXPORT __attribute__((visibility("default")))
 
@@ -179,6 +180,56 @@ static void post_event(const char *key, int event, int reason)
     if (pthread_create(&t, NULL, event_thread, e) == 0) pthread_detach(t); else free(e);
 }
 
+/* The session host's records in the agent's registry store (PostgreSQL obrotro-confdb, tables "Key"/"Value" as
+ * 014 Pal/Registry/PgSql.cs and schema.sql keep them, with the credentials PgSql reads from /etc/xdl/ctx-jproxy.conf),
+ * which 002 SessionIdKeyConversion reads both ways: Software\Obrotro\Ica\Session\CtxSessions value "{KEY}" (braced,
+ * upper case) = the session number (DWORD), and Software\Obrotro\Ica\Session\<number>\Connection value CtxSessionKey
+ * = the key (SZ). Written when a session connects; at logoff the value and the session's keys go. */
+#define REG_SESSION "HKLM\\Software\\Obrotro\\Ica\\Session\\"
+static void registry_session(const char *key, int number, int connected)
+{
+    char user[256] = "", password[256] = "", line[600], name[KEY_LEN + 2], id[16], session[64], connection[80];
+    const char *sessions = REG_SESSION "CtxSessions\\";
+    FILE *f = fopen("/etc/xdl/ctx-jproxy.conf", "r");
+    while (f && fgets(line, sizeof line, f)) {
+        char *k = line + strspn(line, " \t"), *v = strchr(k, '=');
+        if (!v) continue;
+        v += 1 + strspn(v + 1, " \t\"");
+        size_t len = strcspn(v, "\r\n");
+        while (len && strchr(" \t\"", v[len - 1])) len--;
+        v[len] = 0;
+        if (strncmp(k, "ConfigDbUser", 12) == 0) snprintf(user, sizeof user, "%s", v);
+        else if (strncmp(k, "ConfigDbPasswd", 14) == 0) snprintf(password, sizeof password, "%s", v);
+    }
+    if (f) fclose(f);
+    snprintf(name, sizeof name, "{%s}", key);
+    for (char *c = name; *c; c++) *c = toupper((unsigned char)*c);
+    snprintf(id, sizeof id, "%d", number);
+    snprintf(session, sizeof session, REG_SESSION "%d\\", number);
+    snprintf(connection, sizeof connection, REG_SESSION "%d\\Connection\\", number);
+    const char *put = "INSERT INTO \"Value\" (\"Name\", \"ValueDWORD\", \"ValueSZ\", \"KeyID\") SELECT $2::text, $3::integer, $4::text, \"ID\" "
+                      "FROM \"Key\" WHERE LOWER(\"Path\") = LOWER($1) ON CONFLICT (\"KeyID\", LOWER(\"Name\")) "
+                      "DO UPDATE SET \"ValueDWORD\" = EXCLUDED.\"ValueDWORD\", \"ValueSZ\" = EXCLUDED.\"ValueSZ\"";
+    struct { const char *sql; int n; const char *params[4]; } steps[2][3] = {
+        { { "DELETE FROM \"Value\" WHERE LOWER(\"Name\") = LOWER($2) AND \"KeyID\" IN (SELECT \"ID\" FROM \"Key\" WHERE LOWER(\"Path\") = LOWER($1))", 2, { sessions, name } },
+          { "DELETE FROM \"Value\" WHERE \"KeyID\" IN (SELECT \"ID\" FROM \"Key\" WHERE starts_with(LOWER(\"Path\"), LOWER($1)))", 1, { session } },
+          { "DELETE FROM \"Key\" WHERE starts_with(LOWER(\"Path\"), LOWER($1))", 1, { session } } },
+        { { "INSERT INTO \"Key\" (\"Path\") VALUES ($1), ($2), ($3) ON CONFLICT DO NOTHING", 3, { sessions, session, connection } },
+          { put, 4, { sessions, name, id, NULL } },
+          { put, 4, { connection, "CtxSessionKey", NULL, key } } } };
+    const char *words[] = { "host", "port", "dbname", "user", "password", NULL };
+    const char *values[] = { "localhost", "5432", "obrotro-confdb", user, password, NULL };
+    PGconn *db = PQconnectdbParams(words, values, 0);
+    int ok = PQstatus(db) == CONNECTION_OK;
+    for (int i = 0; ok && i < 3; i++) {
+        PGresult *r = PQexecParams(db, steps[connected][i].sql, steps[connected][i].n, NULL, steps[connected][i].params, NULL, NULL, 0);
+        ok = PQresultStatus(r) == PGRES_COMMAND_OK;
+        PQclear(r);
+    }
+    logf_("registry session %d %s %s%s%s", number, name, connected ? "recorded" : "removed", ok ? "" : ": failed: ", ok ? "" : PQerrorMessage(db));
+    PQfinish(db);
+}
+
 /* The first non-loopback IPv4 address of this machine, else 127.0.0.1. */
 static void local_address(char *out, size_t len)
 {
@@ -278,10 +329,11 @@ EXPORT int IsacLogoffSessionKey(void *ws, const char *key)
 {
     pthread_mutex_lock(&lock);
     session_t *s = find(key);
-    int ok = s && s->state != S_PREPARED;
+    int ok = s && s->state != S_PREPARED, number = s ? (int)(s - sessions) + 1 : 0;
     if (ok) s->used = 0;
     pthread_mutex_unlock(&lock);
     logf_("LogoffSessionKey key=%s %s", key, ok ? "logged off" : "no session");
+    if (ok) registry_session(key, number, 0);
     if (ok) post_event(key, 11 /* TERMINATE */, 1 /* LOGOFF */);
     return done(ok ? CTXSTATUS_SUCCESS : CTXSTATUS_NOT_FOUND);
 }
@@ -479,9 +531,11 @@ static void command(char *line, FILE *out)
         fprintf(out, "result=%d user=%s domain=%s sessionkey=%s reconnect=%d mode=%d linger=%d credentials=%s\n", r.ValidateResult,
                 r.UserName ? r.UserName : "", r.Domain ? r.Domain : "", r.SessionKey ? r.SessionKey : "", r.IsReconnect, r.ConnectionMode,
                 r.IsSessionToLinger, r.CredentialsType ? r.CredentialsType : "");
+        int number = 0;
         if (r.ValidateResult == 1 /* ALLOW */ && r.SessionKey) {
             pthread_mutex_lock(&lock);
             session_t *s = add(r.SessionKey);
+            number = s ? (int)(s - sessions) + 1 : 0;
             if (s) {
                 s->state = S_CONNECTED; s->protocol = d.Protocol; s->last_input = (uint64_t)time(NULL);
                 snprintf(s->user, sizeof s->user, "%s", r.UserName ? r.UserName : "");
@@ -492,6 +546,7 @@ static void command(char *line, FILE *out)
             pthread_mutex_unlock(&lock);
         }
         logf_("connect key=%s result=%d sessionkey=%s", key ? key : "", r.ValidateResult, r.SessionKey ? r.SessionKey : "");
+        if (number) registry_session(r.SessionKey, number, 1);
         free(r.EncryptedPassword); free(r.SessionKey); free(r.UserName); free(r.Domain); free(r.LicenseMessageTitle);
         free(r.LicenseMessage); free(r.BrokeredUserSid); free(r.CredentialsType);
     } else if (strcmp(cmd, "event") == 0 && n >= 3) {
@@ -502,8 +557,10 @@ static void command(char *line, FILE *out)
         session_t *s = find(words[1]);
         if (s && (event == 2 || event == 9 || event == 0)) s->state = S_CONNECTED;
         if (s && event == 3) s->state = S_DISCONNECTED;
-        if (s && event == 11) s->used = 0;
+        int gone = s && event == 11 ? (int)(s - sessions) + 1 : 0;
+        if (gone) s->used = 0;
         pthread_mutex_unlock(&lock);
+        if (gone) registry_session(words[1], gone, 0);
         cb_session_event(words[1], event, reason, n > 4 ? atoi(words[4]) : 0);
         fprintf(out, "ok event=%d reason=%d known=%d\n", event, reason, s != NULL);
     } else if (strcmp(cmd, "app") == 0 && n >= 4 && cb_app_event) {

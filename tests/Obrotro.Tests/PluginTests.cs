@@ -40,6 +40,7 @@ namespace Obrotro.Tests
         public readonly PluginManager PluginManager;
 
         private readonly IRegistryKey m_LocalMachine;
+        private readonly object m_WakeOnLanEndPoint;
         private readonly ReaperThread m_Reaper = new ReaperThread(TimeSpan.FromHours(1));
         private readonly List<Delegate> m_RegistrationSubscribers = new List<Delegate>();
 
@@ -51,6 +52,7 @@ namespace Obrotro.Tests
 
             using (var agentKey = m_LocalMachine.OpenSubkey(@"Software\Obrotro\VirtualDesktopAgent", true))
             {
+                m_WakeOnLanEndPoint = agentKey.GetValue("WakeOnLanEndPoint");
                 agentKey.SetValue("WakeOnLanEndPoint", WakeOnLanListener.Client.LocalEndPoint.ToString());
             }
             using (var sessions = m_LocalMachine.CreateSubkey(SessionsKey))
@@ -148,7 +150,8 @@ namespace Obrotro.Tests
             WakeOnLanListener.Dispose();
             using (var agentKey = m_LocalMachine.OpenSubkey(@"Software\Obrotro\VirtualDesktopAgent", true))
             {
-                agentKey.DeleteValue("WakeOnLanEndPoint");
+                // The store's own endpoint (stubs/setup-db.sh) comes back, so that no later run broadcasts.
+                if (m_WakeOnLanEndPoint == null) agentKey.DeleteValue("WakeOnLanEndPoint"); else agentKey.SetValue("WakeOnLanEndPoint", m_WakeOnLanEndPoint);
             }
             using (var sessions = m_LocalMachine.OpenSubkey(SessionsKey, true))
             {
