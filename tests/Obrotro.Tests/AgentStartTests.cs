@@ -2,10 +2,13 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
+using Obrotro.Fenvavel.BrokerAgent;
 using Obrotro.Fenvavel.BrokerAgent.Pal.Registry;
 using Xunit;
 
@@ -56,6 +59,9 @@ namespace Obrotro.Tests
 
         private static string Send(string call) => StandIn("send " + call);
 
+        /// <summary>JSON without spaces as one word of a command line: each ' becomes an escaped quote.</summary>
+        private static string Json(string json) => json.Replace("'", "\\\"");
+
         private static string[] Calls(string log, string call)
         {
             using var reader = new StreamReader(new FileStream(log, FileMode.Open, FileAccess.Read, FileShare.ReadWrite));
@@ -82,7 +88,7 @@ namespace Obrotro.Tests
             IRegistryKey classes = new Registry().LocalMachine.OpenSubkey(@"Software\Classes", true);
             using var standIn = StartStandIn(log, "--cbp", "CBPv1_5,SupportsHelloRegisterKeyPair");
             var agent = StartAgent();
-            string key = null, instance = null;
+            string key = null, key2 = null, instance = null;
             try
             {
                 WaitFor(() => Calls(log, "IRegistrar.Register accepted").Length == 1, 60);
@@ -104,8 +110,38 @@ namespace Obrotro.Tests
                 StandIn($"isac event {key} LOGON");
                 StandIn($"isac event {key} LOGONCOMPLETE");
                 WaitFor(() => Calls(log, "INotifyBroker.LogonComplete accepted").Length == 1, 30);
+                // ---- issue 15 point 4 (stand-ins): the stack records the session in the registry store, so
+                // SendMessage finds its number and reaches the stack; the logoff removes the record ----
+                Assert.Contains("\"failedSessionKeys\": [ ]", Send("ISessionManager.SendMessage " + Json("{'sessionList':{'sessionKeys':[{'value':'" + key + "'}]},'message':{'text':'hi','title':'t','style':'Information'}}")));
+                Assert.Contains($"MsgToSession key={key} shown", File.ReadAllText("/var/xdl/stand-in/isacs.log"));
                 Send($"ISessionManager.LogOff --session {key}");
                 WaitFor(() => Calls(log, "INotifyBroker.Terminated accepted").Any(l => l.Contains(key)), 30);
+                using (var sessions = new Registry().LocalMachine.OpenSubkey(@"Software\Obrotro\Ica\Session\CtxSessions"))
+                {
+                    Assert.Null(sessions.GetValue("{" + key.ToUpperInvariant() + "}"));
+                }
+
+                // ---- issue 15 point 6: a password launch without user and domain gets its user from LDAP (directory.ldif) ----
+                string sid = Regex.Match(File.ReadAllText("/var/xdl/stand-in/directory.ldif"), "sAMAccountName: alice\\s+objectSid: (\\S+)").Groups[1].Value;
+                string noUser = Send("ILaunch.PrepareSession " + Json("{'brokeringToken':'" + sid + "'}") + " --user \"\" --domain \"\" --password secret");
+                key2 = Regex.Match(noUser, "sessionKey=(\\S+)").Groups[1].Value;
+                Assert.Matches("^result=1 user=alice@\\S+ domain= ", StandIn($"isac connect key={key2} ticket={Regex.Match(noUser, "ticketHash=(\\S+)").Groups[1].Value}"));
+                Send($"ISessionManager.LogOff --session {key2}");
+
+                // ---- issue 15 point 7: Wake-on-LAN goes to the endpoint that stubs/setup-db.sh writes, checked before
+                // anything is sent: no broadcast ----
+                using (var agentKey = new Registry().LocalMachine.OpenSubkey(@"Software\Obrotro\VirtualDesktopAgent"))
+                {
+                    Assert.Equal("127.0.0.1:9", agentKey.GetValue("WakeOnLanEndPoint"));
+                }
+                using (var discard = new UdpClient(new IPEndPoint(IPAddress.Loopback, 9)) { Client = { ReceiveTimeout = 10000 } })
+                {
+                    string mac = Convert.ToBase64String(AgentSupportMethods.ZipBytePayloadToByte(new byte[] { 0x02, 0x00, 0x5e, 0x10, 0x20, 0x30 }));
+                    Assert.Contains("\"Status\": \"Ok\"", Send("ISessionManager.ExecuteCommands " + Json("{'serviceName':'WakeOnLanPlugin','messages':{'MessageList':[{'CommandName':'WakeOnLan','GZippedMessage':'" + mac + "'}]}}")));
+                    var from = new IPEndPoint(IPAddress.Any, 0);
+                    Assert.Equal(102, discard.Receive(ref from).Length);
+                }
+                // ---- end of issue 15 points 4, 6, 7 ----
 
                 WaitFor(() => Calls(log, "IRegistrar.Ping2 accepted").Length >= 2, 90);
                 var loads = Calls(log, "IRegistrar.Ping2 accepted")
@@ -137,8 +173,11 @@ namespace Obrotro.Tests
                 if (instance != null) File.Delete(Path.Combine("/var/xdl/stand-in/keys", instance));
                 // What the agent keeps of the ended session.
                 using IRegistryKey agentKey = new Registry().LocalMachine.OpenSubkey(@"Software\Obrotro\VirtualDesktopAgent", true);
-                if (!string.IsNullOrEmpty(key)) agentKey.DeleteSubkeyTree(@"Policy\Session\PolicyInputValues\" + key);
-                if (!string.IsNullOrEmpty(key)) agentKey.DeleteSubkeyTree(@"SessionData\{" + key + "}");
+                foreach (string ended in new[] { key, key2 }.Where(k => !string.IsNullOrEmpty(k)))
+                {
+                    agentKey.DeleteSubkeyTree(@"Policy\Session\PolicyInputValues\" + ended, false);
+                    agentKey.DeleteSubkeyTree(@"SessionData\{" + ended + "}", false);
+                }
             }
             Assert.Single(Calls(log, "IRegistrar.Deregister accepted"));
         }
