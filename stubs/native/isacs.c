@@ -189,7 +189,7 @@ static void post_event(const char *key, int event, int reason)
 static void registry_session(const char *key, int number, int connected)
 {
     char user[256] = "", password[256] = "", line[600], name[KEY_LEN + 2], id[16], session[64], connection[80];
-    const char *sessions = REG_SESSION "CtxSessions\\";
+    const char *ctx_sessions = REG_SESSION "CtxSessions\\";
     FILE *f = fopen("/etc/xdl/ctx-jproxy.conf", "r");
     while (f && fgets(line, sizeof line, f)) {
         char *k = line + strspn(line, " \t"), *v = strchr(k, '=');
@@ -211,11 +211,11 @@ static void registry_session(const char *key, int number, int connected)
                       "FROM \"Key\" WHERE LOWER(\"Path\") = LOWER($1) ON CONFLICT (\"KeyID\", LOWER(\"Name\")) "
                       "DO UPDATE SET \"ValueDWORD\" = EXCLUDED.\"ValueDWORD\", \"ValueSZ\" = EXCLUDED.\"ValueSZ\"";
     struct { const char *sql; int n; const char *params[4]; } steps[2][3] = {
-        { { "DELETE FROM \"Value\" WHERE LOWER(\"Name\") = LOWER($2) AND \"KeyID\" IN (SELECT \"ID\" FROM \"Key\" WHERE LOWER(\"Path\") = LOWER($1))", 2, { sessions, name } },
+        { { "DELETE FROM \"Value\" WHERE LOWER(\"Name\") = LOWER($2) AND \"KeyID\" IN (SELECT \"ID\" FROM \"Key\" WHERE LOWER(\"Path\") = LOWER($1))", 2, { ctx_sessions, name } },
           { "DELETE FROM \"Value\" WHERE \"KeyID\" IN (SELECT \"ID\" FROM \"Key\" WHERE starts_with(LOWER(\"Path\"), LOWER($1)))", 1, { session } },
           { "DELETE FROM \"Key\" WHERE starts_with(LOWER(\"Path\"), LOWER($1))", 1, { session } } },
-        { { "INSERT INTO \"Key\" (\"Path\") VALUES ($1), ($2), ($3) ON CONFLICT DO NOTHING", 3, { sessions, session, connection } },
-          { put, 4, { sessions, name, id, NULL } },
+        { { "INSERT INTO \"Key\" (\"Path\") VALUES ($1), ($2), ($3) ON CONFLICT DO NOTHING", 3, { ctx_sessions, session, connection } },
+          { put, 4, { ctx_sessions, name, id, NULL } },
           { put, 4, { connection, "CtxSessionKey", NULL, key } } } };
     const char *words[] = { "host", "port", "dbname", "user", "password", NULL };
     const char *values[] = { "localhost", "5432", "obrotro-confdb", user, password, NULL };
