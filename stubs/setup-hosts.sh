@@ -5,8 +5,15 @@
 #   /var/xdl/*.sh, /var/xdl/mcs/ad_join.sh                  scripts (stubs/scripts; ScriptPath is /var/xdl)
 #   /opt/Obrotro/stand-in/ + /usr/local/bin/obrotro-standin the controller and local-server stand-in
 #   /var/xdl/stand-in/                                      its state: directory.ldif, apps/, icons/, ...
+#   /var/xdl/stand-in/gateway/cert.pem, key.pem             this machine's certificate for the gateway stand-in,
+#                                                           trusted in /usr/local/share/ca-certificates
 # With --start it also starts "obrotro-standin serve-all" in the background (log and pid in
 # /var/xdl/stand-in/), replacing one that an earlier --start left running.
+# With --websocket [PORT] it switches the agent to websocket mode: it writes the registry store's
+# HKLM\SYSTEM\CurrentControlSet\Services\ObrotroBrokerAgent\WebSocket values (Enabled=1, VdaHostId,
+# SiteAddress=https://<this machine>:PORT, CustomerId, VirtualSiteId, PrivateKey of a fresh key pair whose
+# public half goes to the gateway, PrivateKeyTimeStamp=now) and starts "obrotro-standin gateway" (default port 8443; log and pid
+# in /var/xdl/stand-in/). With --relay it stops that gateway and removes Enabled (back to the relay).
 set -euo pipefail
 
 ROOT="$(cd "$(dirname "$0")/.." && pwd)"
@@ -22,9 +29,9 @@ fi
 
 # What the stand-ins and the programs the agent runs need: gcc/libc headers to build, the shadow tools
 # (useradd...), ps, nc for the shadowing listener, ImageMagick's convert and icotool for the agent's
-# shortcut icons, hostname.
+# shortcut icons, hostname; stunnel4 and openssl for the gateway stand-in's TLS and certificate.
 need=()
-for pkg in gcc libc6-dev passwd procps netcat-openbsd imagemagick icoutils hostname; do
+for pkg in gcc libc6-dev passwd procps netcat-openbsd imagemagick icoutils hostname stunnel4 openssl ca-certificates; do
     dpkg-query -W -f='${Status}' "$pkg" 2>/dev/null | grep -q "install ok installed" || need+=("$pkg")
 done
 if [ ${#need[@]} -gt 0 ]; then
@@ -77,6 +84,64 @@ sAMAccountName: Administrator
 objectSid: $sid-500
 netBiosName: $(echo "${domain%%.*}" | tr '[:lower:]' '[:upper:]')
 EOF
+fi
+
+# The gateway stand-in's certificate: this machine's name, self-signed, trusted by this machine (the
+# system store that the agent's .NET reads).
+GW=$STATE/gateway
+NAME="$(hostname)"
+install -d -m 700 "$GW"
+if ! openssl x509 -in "$GW/cert.pem" -noout -checkhost "$NAME" 2>/dev/null | grep -q "does match"; then
+    openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=$NAME" -keyout "$GW/key.pem" -out "$GW/cert.pem" \
+        -addext "subjectAltName=DNS:$NAME,DNS:localhost,IP:127.0.0.1" -addext "basicConstraints=critical,CA:TRUE" \
+        -addext "keyUsage=critical,digitalSignature,keyEncipherment,keyCertSign" -addext "extendedKeyUsage=serverAuth" 2>/dev/null
+fi
+if ! cmp -s "$GW/cert.pem" /usr/local/share/ca-certificates/obrotro-gateway.crt; then
+    install -m 644 "$GW/cert.pem" /usr/local/share/ca-certificates/obrotro-gateway.crt
+    update-ca-certificates >/dev/null 2>&1
+fi
+
+# The WebSocket key of the registry store, through psql variables (see setup-db.sh).
+WSKEY='HKLM\SYSTEM\CurrentControlSet\Services\ObrotroBrokerAgent\WebSocket\'
+pg() { runuser -u postgres -- psql -X -q -v ON_ERROR_STOP=1 -d obrotro-confdb "$@"; }
+stop_gateway() {
+    if [ -f "$STATE/gateway.pid" ] && kill -0 "$(cat "$STATE/gateway.pid")" 2>/dev/null; then
+        kill "$(cat "$STATE/gateway.pid")"
+        sleep 1
+    fi
+    rm -f "$STATE/gateway.pid"
+}
+
+if [ "${1:-}" = "--websocket" ]; then
+    PORT="${2:-8443}"
+    stop_gateway
+    PRIVATE="$(/usr/local/bin/obrotro-standin keypair "$GW/public.key")"
+    pg -v key="$WSKEY" -v host="$(cat /proc/sys/kernel/random/uuid)" -v site="https://$NAME:$PORT/" \
+       -v customer="standin-$(hostname -s)" -v vsite="$(cat /proc/sys/kernel/random/uuid)" -v private="$PRIVATE" -v stamp="$(date +%Y-%m-%dT%H:%M:%S)" <<'SQL'
+INSERT INTO "Key" ("Path")
+SELECT p FROM unnest(ARRAY['HKLM\SYSTEM\', 'HKLM\SYSTEM\CurrentControlSet\', 'HKLM\SYSTEM\CurrentControlSet\Services\',
+                           'HKLM\SYSTEM\CurrentControlSet\Services\ObrotroBrokerAgent\', :'key']) AS p
+ON CONFLICT DO NOTHING;
+DELETE FROM "Value" WHERE "KeyID" = (SELECT "ID" FROM "Key" WHERE LOWER("Path") = LOWER(:'key'))
+   AND LOWER("Name") IN ('enabled', 'vdahostid', 'siteaddress', 'customerid', 'virtualsiteid', 'privatekey', 'privatekeytimestamp');
+INSERT INTO "Value" ("Name", "ValueDWORD", "ValueSZ", "KeyID")
+SELECT v.n, v.d, v.s, (SELECT "ID" FROM "Key" WHERE LOWER("Path") = LOWER(:'key'))
+FROM (VALUES ('Enabled', 1, NULL), ('VdaHostId', NULL, :'host'), ('SiteAddress', NULL, :'site'),
+             ('CustomerId', NULL, :'customer'), ('VirtualSiteId', NULL, :'vsite'), ('PrivateKey', NULL, :'private'),
+             ('PrivateKeyTimeStamp', NULL, :'stamp')) AS v(n, d, s);
+SQL
+    setsid /usr/local/bin/obrotro-standin gateway --port "$PORT" --log "$STATE/gateway.log" > "$STATE/gateway.out" 2>&1 < /dev/null &
+    echo $! > "$STATE/gateway.pid"
+    for _ in $(seq 100); do grep -q "listening on https" "$STATE/gateway.log" 2>/dev/null && break; sleep 0.2; done
+    echo "websocket mode: gateway stand-in at https://$NAME:$PORT/Obrotro/XaXdProxy/ (pid $(cat "$STATE/gateway.pid"), log $STATE/gateway.log)"
+fi
+
+if [ "${1:-}" = "--relay" ]; then
+    stop_gateway
+    pg -v key="$WSKEY" <<'SQL'
+DELETE FROM "Value" WHERE "KeyID" = (SELECT "ID" FROM "Key" WHERE LOWER("Path") = LOWER(:'key')) AND LOWER("Name") = 'enabled';
+SQL
+    echo "relay mode: WebSocket Enabled removed"
 fi
 
 if [ "${1:-}" = "--start" ]; then

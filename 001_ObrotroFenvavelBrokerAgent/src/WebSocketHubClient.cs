@@ -162,9 +162,9 @@ namespace Obrotro.Fenvavel.BrokerAgent
                        // this computer's SID rather than the local host name.
                        using (IAgentADSupportProvider provider = ADSupportUtilities.AgentADSupport.CreateProvider())
                        {
-                           var sid = new System.Security.Principal.SecurityIdentifier(provider.FindThisComputerSid());
+                           string sid = provider.FindThisComputerSid();
                            AgentComputerAttributes attributes = provider.FindAttributesForComputerSid(sid);
-                           eventArgs.ConnectOptions.SetRequestHeader(VdaSidHeaderKey, sid.ToString());
+                           eventArgs.ConnectOptions.SetRequestHeader(VdaSidHeaderKey, sid);
                            eventArgs.ConnectOptions.SetRequestHeader(VdaDnsNameHeaderKey, attributes.Dns);
                            eventArgs.ConnectOptions.SetRequestHeader(VdaSamNameHeaderKey, attributes.SamAccountName);
                            // Multiple SPNs are sent space-separated in one header.

@@ -24,12 +24,18 @@ namespace Obrotro.Stubs
 
         public static void Serve(Options o)
         {
+            Net.Listen(Configure(o), Handle);
+        }
+
+        /// <summary>Takes the options and what to refuse (the gateway stand-in decides with them too); returns the relay's socket.</summary>
+        public static string Configure(Options o)
+        {
             O = o;
             string path = o.Get("socket", "/var/xdl/.cbpcontroller");
             s_Refused = new HashSet<string>(o.Get("refuse", "").Split(',', StringSplitOptions.RemoveEmptyEntries), StringComparer.OrdinalIgnoreCase);
             if (o.Has("refuse-register")) s_Refused.Add("Register");
             s_RefuseFile = path + ".refuse";
-            Net.Listen(path, Handle);
+            return path;
         }
 
         /// <summary>One request per connection: a framed ToControllerMessage in, the bare reply out.</summary>
@@ -45,7 +51,7 @@ namespace Obrotro.Stubs
             Net.WriteFrame(s, reply.ToByteArray());
         }
 
-        private static bool IsRefused(string method)
+        public static bool IsRefused(string method)
         {
             var names = new HashSet<string>(s_Refused, StringComparer.OrdinalIgnoreCase);
             if (File.Exists(s_RefuseFile))
@@ -278,11 +284,11 @@ namespace Obrotro.Stubs
 
         private static string Opt(string name, string fallback) => O == null ? fallback : O.Get(name, fallback);
 
-        private static System.Guid SiteGuid() =>
+        public static System.Guid SiteGuid() =>
             new System.Guid(MD5.HashData(Encoding.UTF8.GetBytes(Opt("farm", "StandInSite"))));
 
         /// <summary>Checks a Ping2 key validation against the keys that RegisterKey stored.</summary>
-        private static KeyValidationResult ValidateKey(KeyValidationRequest kv)
+        public static KeyValidationResult ValidateKey(KeyValidationRequest kv)
         {
             if (kv == null || kv.InstanceId.Length == 0 || kv.InstanceId == StringNull)
                 return new KeyValidationResult { Result = StringNull, FailureReason = StringNull };
@@ -300,7 +306,7 @@ namespace Obrotro.Stubs
             return id;
         }
 
-        private static Dictionary<string, string> TakeTicket(string id)
+        public static Dictionary<string, string> TakeTicket(string id)
         {
             if (string.IsNullOrEmpty(id)) return null;
             string file = Path.Combine(O.State, "tickets", Safe(id));

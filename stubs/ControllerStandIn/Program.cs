@@ -1,5 +1,6 @@
 // Stand-in for the hosts the agent talks to over Unix sockets on a real VDA: the controller's local
-// relay (/var/xdl/.cbpcontroller, and the worker calls it sends to /var/xdl/.cbpworker), the local
+// relay (/var/xdl/.cbpcontroller, and the worker calls it sends to /var/xdl/.cbpworker) or, in
+// websocket mode, its cloud gateway (Gateway.cs), the local
 // LDAP, policy and event-trace servers, and a client for the control socket of the libisacs.so
 // stand-in. Written from the agent's own client code; not the product's programs. See stubs/README.md.
 using System;
@@ -21,6 +22,8 @@ namespace Obrotro.Stubs
                 switch (o.Command)
                 {
                     case "serve": Controller.Serve(o); return 0;
+                    case "gateway": Gateway.Serve(o); return 0;
+                    case "keypair": return Gateway.KeyPair(o);
                     case "ldap": LocalServers.Ldap(o); return 0;
                     case "policy": LocalServers.Policy(o); return 0;
                     case "ctxet": LocalServers.Ctxet(o); return 0;
@@ -44,6 +47,10 @@ namespace Obrotro.Stubs
 @"usage: ControllerStandIn <command> [options]
   serve [--refuse M1,M2|all] [--refuse-register] [--log FILE] [--state DIR] [--heartbeat MS]
         controller relay on /var/xdl/.cbpcontroller; also refuses the methods listed in <socket>.refuse
+  gateway [serve options] [--host NAME] [--port N] [--public-key FILE]
+        the cloud gateway: wss://NAME:N/Obrotro/XaXdProxy/ (TLS by stunnel4 with <state>/gateway/cert.pem),
+        checks the CCAuth signature against FILE (default <state>/gateway/public.key)
+  keypair FILE                                         a key pair: public half to FILE, private half to stdout
   ldap | policy | ctxet [--log FILE] [--state DIR]      one local server
   serve-all [serve options]                            the controller and the three local servers
   send <Interface>.<Method> [JSON request] [--user U --domain D --password P --app NAME]

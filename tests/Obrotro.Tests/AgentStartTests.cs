@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Text.RegularExpressions;
 using System.Threading;
 using Obrotro.Fenvavel.BrokerAgent.Pal.Registry;
@@ -17,8 +18,14 @@ namespace Obrotro.Tests
     {
         private static Process StartStandIn(string log, params string[] options)
         {
+            return StartStandIn("serve-all", "/var/xdl/.cbpcontroller", log, options);
+        }
+
+        /// <summary>Starts "obrotro-standin command" and waits for ready in its log.</summary>
+        private static Process StartStandIn(string command, string ready, string log, string[] options)
+        {
             var psi = new ProcessStartInfo("obrotro-standin") { RedirectStandardOutput = true, RedirectStandardError = true };
-            foreach (var argument in new[] { "serve-all", "--heartbeat", "1000", "--log", log }.Concat(options))
+            foreach (var argument in new[] { command, "--heartbeat", "1000", "--log", log }.Concat(options))
             {
                 psi.ArgumentList.Add(argument);
             }
@@ -27,7 +34,7 @@ namespace Obrotro.Tests
             process.ErrorDataReceived += (s, e) => { };
             process.BeginOutputReadLine();
             process.BeginErrorReadLine();
-            WaitFor(() => File.Exists(log) && File.ReadAllText(log).Contains("/var/xdl/.cbpcontroller"), 30);
+            WaitFor(() => File.Exists(log) && File.ReadAllText(log).Contains(ready), 30);
             return process;
         }
 
@@ -93,6 +100,59 @@ namespace Obrotro.Tests
                 standIn.Kill();
             }
             Assert.Single(Calls(log, "IRegistrar.Deregister accepted"));
+        }
+
+        /// <summary>
+        /// Websocket mode as stubs/setup-hosts.sh --websocket sets it up: the WebSocket values in the store
+        /// (a fresh key pair, the public half to the gateway stand-in), the gateway behind TLS with this
+        /// machine's certificate; the store goes back to relay mode afterwards.
+        /// </summary>
+        [Fact]
+        public void AgentInWebsocketModeRegistersThroughTheGatewayAnswersItsQueryAndDeregisters()
+        {
+            string log = Path.GetTempFileName(), gatewayLog = Path.GetTempFileName(), publicKey = Path.GetTempFileName();
+            var keyPair = Process.Start(new ProcessStartInfo("obrotro-standin", "keypair " + publicKey) { RedirectStandardOutput = true });
+            string privateKey = keyPair.StandardOutput.ReadToEnd().Trim();
+            keyPair.WaitForExit();
+            string[] names = { "VdaHostId", "SiteAddress", "CustomerId", "VirtualSiteId", "PrivateKey", "PrivateKeyTimeStamp", "Enabled", "Connected" };
+            IRegistryKey key = new Registry().LocalMachine.CreateSubkey(@"SYSTEM\CurrentControlSet\Services\ObrotroBrokerAgent\WebSocket");
+            using var standIn = StartStandIn(log);
+            try
+            {
+                key.SetValue("VdaHostId", Guid.NewGuid().ToString());
+                key.SetValue("SiteAddress", "https://" + Dns.GetHostName() + ":18443/");
+                key.SetValue("CustomerId", "tests");
+                key.SetValue("VirtualSiteId", Guid.NewGuid().ToString());
+                key.SetValue("PrivateKey", privateKey);
+                key.SetValue("PrivateKeyTimeStamp", DateTime.Now.ToString("s"));
+                key.SetValue("Enabled", 1);
+                using var gateway = StartStandIn("gateway", "listening on https", gatewayLog, new[] { "--port", "18443", "--public-key", publicKey });
+                var agent = StartAgent();
+                try
+                {
+                    WaitFor(() => Calls(gatewayLog, "IRegistrar.Register accepted").Length == 1, 60);
+                    Assert.Single(Calls(gatewayLog, "Gateway.Connect accepted"));
+                    WaitFor(() => Calls(gatewayLog, "IQueryAgent.QueryAllSessions answered").Length == 1, 30);
+                    Assert.Contains("result=Success", Calls(gatewayLog, "IQueryAgent.QueryAllSessions answered")[0]);
+                    WaitFor(() => Calls(gatewayLog, "IRegistrar.Ping2 accepted").Length >= 2, 90);
+                    Assert.Empty(Calls(log, "IRegistrar.Register"));
+                }
+                finally
+                {
+                    StopAgent(agent);
+                    gateway.Kill();
+                }
+                Assert.Single(Calls(gatewayLog, "IRegistrar.Deregister accepted"));
+            }
+            finally
+            {
+                foreach (string name in names.Where(n => key.GetValue(n) != null))
+                {
+                    key.DeleteValue(name);
+                }
+                key.Close();
+                standIn.Kill();
+            }
         }
 
         [Fact]

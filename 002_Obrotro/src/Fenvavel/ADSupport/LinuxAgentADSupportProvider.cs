@@ -84,7 +84,7 @@ namespace Obrotro.Fenvavel.ADSupport
         /// rethrown as ADSupportException with FailedToGetAttributes, so no partly filled result is
         /// returned.
         /// </summary>
-        public AgentComputerAttributes FindAttributesForComputerSid(SecurityIdentifier computerSid)
+        public AgentComputerAttributes FindAttributesForComputerSid(string computerSid)
         {
             Log.BrokerAgent.TraceEntry("FindAttributesForComputerSid - Entry");
 
@@ -95,13 +95,13 @@ namespace Obrotro.Fenvavel.ADSupport
                 Spns = new string[0]
             };
 
-            Log.BrokerAgent.TraceInformation("Using SID : {0}", computerSid.Value);
+            Log.BrokerAgent.TraceInformation("Using SID : {0}", computerSid);
 
             try
             {
                 ILdapSearch ldapSearch = new LdapProxy();
                 IList<string> spnsResult = ldapSearch.Search("NONE",
-                    "(objectSid=" + EscapeLdapFilterValue(computerSid.Value) + ")",
+                    "(objectSid=" + EscapeLdapFilterValue(computerSid) + ")",
                     "servicePrincipalName");
                 if (spnsResult != null && spnsResult.Count > 0)
                 {
@@ -112,7 +112,7 @@ namespace Obrotro.Fenvavel.ADSupport
                 }
 
                 IList<string> samResult = ldapSearch.Search("NONE",
-                    "(objectSid=" + EscapeLdapFilterValue(computerSid.Value) + ")",
+                    "(objectSid=" + EscapeLdapFilterValue(computerSid) + ")",
                     "sAMAccountName");
                 if (samResult != null && samResult.Count > 0)
                 {
@@ -120,7 +120,7 @@ namespace Obrotro.Fenvavel.ADSupport
                 }
 
                 IList<string> dnsResult =
-                    ldapSearch.Search("NONE", "(objectSid=" + EscapeLdapFilterValue(computerSid.Value) + ")",
+                    ldapSearch.Search("NONE", "(objectSid=" + EscapeLdapFilterValue(computerSid) + ")",
                         "dNSHostName");
                 if (dnsResult != null && dnsResult.Count > 0)
                 {
@@ -137,7 +137,7 @@ namespace Obrotro.Fenvavel.ADSupport
             catch (Exception e)
             {
                 Log.BrokerAgent.TraceError("FindAttributesForComputerSid:Error getting attributes from SID Error {0}\n{1}",
-                    computerSid.Value, e);
+                    computerSid, e);
                 throw new ADSupportException(ADSupportError.FailedToGetAttributes, e);
             }
 

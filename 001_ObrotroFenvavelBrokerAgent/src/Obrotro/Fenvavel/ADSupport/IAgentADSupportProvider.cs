@@ -14,7 +14,7 @@ namespace Obrotro.Fenvavel.ADSupport
         /// </summary>
         Guid? FindThisComputerParentOU();
 
-        AgentComputerAttributes FindAttributesForComputerSid(SecurityIdentifier computerSid);
+        AgentComputerAttributes FindAttributesForComputerSid(string computerSid);
 
         IAgentADFarm Farm { get; }
         IAgentADFarm FindFarmByGuid(string farmGuid);
