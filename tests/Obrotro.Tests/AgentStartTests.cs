@@ -131,7 +131,8 @@ namespace Obrotro.Tests
                 try
                 {
                     WaitFor(() => Calls(gatewayLog, "IRegistrar.Register accepted").Length == 1, 60);
-                    Assert.Single(Calls(gatewayLog, "Gateway.Connect accepted"));
+                    // Signed with the store's key, and naming this computer as the directory has it.
+                    Assert.Matches("sid=S-1-5-\\S+ dns=\\S+", Assert.Single(Calls(gatewayLog, "Gateway.Connect accepted")));
                     WaitFor(() => Calls(gatewayLog, "IQueryAgent.QueryAllSessions answered").Length == 1, 30);
                     Assert.Contains("result=Success", Calls(gatewayLog, "IQueryAgent.QueryAllSessions answered")[0]);
                     WaitFor(() => Calls(gatewayLog, "IRegistrar.Ping2 accepted").Length >= 2, 90);
