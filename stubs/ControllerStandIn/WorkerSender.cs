@@ -98,6 +98,7 @@ namespace Obrotro.Stubs
                         prepare.Domain = o.Get("domain", "");
                         prepare.EncryptedPassword = ByteString.CopyFrom(CredentialSecurity.EncryptPassword(CredentialSecurity.VERSION_CBP1_5, ticket, o.Get("password", "")));
                         prepare.CredentialsType = "Password";
+                        if (o.Has("sid")) prepare.BrokeringToken = o.Get("sid", ""); // the user's SID, which CBP 1.5 also takes from here
                     }
                     if (prepare.Timeout == 0) prepare.Timeout = int.Parse(o.Get("timeout", "60000")); // milliseconds, as LaunchManager reads it
                     prepare.SessionKey ??= new Obrotro.Fenvavel.LegacyCbp.CBPTypes.Guid { Value = System.Guid.NewGuid().ToString() };

@@ -184,11 +184,13 @@ static void post_event(const char *key, int event, int reason)
  * 014 Pal/Registry/PgSql.cs and schema.sql keep them, with the credentials PgSql reads from /etc/xdl/ctx-jproxy.conf),
  * which 002 SessionIdKeyConversion reads both ways: Software\Obrotro\Ica\Session\CtxSessions value "{KEY}" (braced,
  * upper case) = the session number (DWORD), and Software\Obrotro\Ica\Session\<number>\Connection value CtxSessionKey
- * = the key (SZ). Written when a session connects; at logoff the value and the session's keys go. */
+ * = the key (SZ). Beside it the session values the agent's SessionParametersAccessors reads (QueryAllSessions, QueryUsers):
+ * UserName and DomainName (SZ) and SessionState (DWORD, its Session_State: 1 connected, 2 logged on, 3 disconnected).
+ * state 1 writes them all when a session connects, 2 and 3 SessionState alone; 0 (logoff) removes the value and the session's keys. */
 #define REG_SESSION "HKLM\\Software\\Obrotro\\Ica\\Session\\"
-static void registry_session(const char *key, int number, int connected)
+static void registry_session(const char *key, int number, int state, const char *session_user, const char *session_domain)
 {
-    char user[256] = "", password[256] = "", line[600], name[KEY_LEN + 2], id[16], session[64], connection[80];
+    char user[256] = "", password[256] = "", line[600], name[KEY_LEN + 2], id[16], session[64], connection[80], state_id[16];
     const char *ctx_sessions = REG_SESSION "CtxSessions\\";
     FILE *f = fopen("/etc/xdl/ctx-jproxy.conf", "r");
     while (f && fgets(line, sizeof line, f)) {
@@ -205,28 +207,34 @@ static void registry_session(const char *key, int number, int connected)
     snprintf(name, sizeof name, "{%s}", key);
     for (char *c = name; *c; c++) *c = toupper((unsigned char)*c);
     snprintf(id, sizeof id, "%d", number);
+    snprintf(state_id, sizeof state_id, "%d", state);
     snprintf(session, sizeof session, REG_SESSION "%d\\", number);
     snprintf(connection, sizeof connection, REG_SESSION "%d\\Connection\\", number);
     const char *put = "INSERT INTO \"Value\" (\"Name\", \"ValueDWORD\", \"ValueSZ\", \"KeyID\") SELECT $2::text, $3::integer, $4::text, \"ID\" "
                       "FROM \"Key\" WHERE LOWER(\"Path\") = LOWER($1) ON CONFLICT (\"KeyID\", LOWER(\"Name\")) "
                       "DO UPDATE SET \"ValueDWORD\" = EXCLUDED.\"ValueDWORD\", \"ValueSZ\" = EXCLUDED.\"ValueSZ\"";
-    struct { const char *sql; int n; const char *params[4]; } steps[2][3] = {
+    struct { const char *sql; int n; const char *params[4]; } steps[3][6] = {
         { { "DELETE FROM \"Value\" WHERE LOWER(\"Name\") = LOWER($2) AND \"KeyID\" IN (SELECT \"ID\" FROM \"Key\" WHERE LOWER(\"Path\") = LOWER($1))", 2, { ctx_sessions, name } },
           { "DELETE FROM \"Value\" WHERE \"KeyID\" IN (SELECT \"ID\" FROM \"Key\" WHERE starts_with(LOWER(\"Path\"), LOWER($1)))", 1, { session } },
           { "DELETE FROM \"Key\" WHERE starts_with(LOWER(\"Path\"), LOWER($1))", 1, { session } } },
         { { "INSERT INTO \"Key\" (\"Path\") VALUES ($1), ($2), ($3) ON CONFLICT DO NOTHING", 3, { ctx_sessions, session, connection } },
           { put, 4, { ctx_sessions, name, id, NULL } },
-          { put, 4, { connection, "CtxSessionKey", NULL, key } } } };
+          { put, 4, { connection, "CtxSessionKey", NULL, key } },
+          { put, 4, { connection, "UserName", NULL, session_user } },
+          { put, 4, { connection, "DomainName", NULL, session_domain } },
+          { put, 4, { connection, "SessionState", state_id, NULL } } },
+        { { put, 4, { connection, "SessionState", state_id, NULL } } } };
+    int step = state < 2 ? state : 2;
     const char *words[] = { "host", "port", "dbname", "user", "password", NULL };
     const char *values[] = { "localhost", "5432", "obrotro-confdb", user, password, NULL };
     PGconn *db = PQconnectdbParams(words, values, 0);
     int ok = PQstatus(db) == CONNECTION_OK;
-    for (int i = 0; ok && i < 3; i++) {
-        PGresult *r = PQexecParams(db, steps[connected][i].sql, steps[connected][i].n, NULL, steps[connected][i].params, NULL, NULL, 0);
+    for (int i = 0; ok && i < 6 && steps[step][i].sql; i++) {
+        PGresult *r = PQexecParams(db, steps[step][i].sql, steps[step][i].n, NULL, steps[step][i].params, NULL, NULL, 0);
         ok = PQresultStatus(r) == PGRES_COMMAND_OK;
         PQclear(r);
     }
-    logf_("registry session %d %s %s%s%s", number, name, connected ? "recorded" : "removed", ok ? "" : ": failed: ", ok ? "" : PQerrorMessage(db));
+    logf_("registry session %d %s %s state=%d%s%s", number, name, state ? "recorded" : "removed", state, ok ? "" : ": failed: ", ok ? "" : PQerrorMessage(db));
     PQfinish(db);
 }
 
@@ -317,10 +325,11 @@ EXPORT int IsacDisconnectSessionKey(void *ws, const char *key)
 {
     pthread_mutex_lock(&lock);
     session_t *s = find(key);
-    int ok = s && s->state == S_CONNECTED;
+    int ok = s && s->state == S_CONNECTED, number = s ? (int)(s - sessions) + 1 : 0;
     if (ok) s->state = S_DISCONNECTED;
     pthread_mutex_unlock(&lock);
     logf_("DisconnectSessionKey key=%s %s", key, ok ? "disconnected" : "not connected");
+    if (ok) registry_session(key, number, 3, NULL, NULL);
     if (ok) post_event(key, 3 /* DISCONNECT */, 0);
     return done(ok ? CTXSTATUS_SUCCESS : CTXSTATUS_NOT_FOUND);
 }
@@ -333,7 +342,7 @@ EXPORT int IsacLogoffSessionKey(void *ws, const char *key)
     if (ok) s->used = 0;
     pthread_mutex_unlock(&lock);
     logf_("LogoffSessionKey key=%s %s", key, ok ? "logged off" : "no session");
-    if (ok) registry_session(key, number, 0);
+    if (ok) registry_session(key, number, 0, NULL, NULL);
     if (ok) post_event(key, 11 /* TERMINATE */, 1 /* LOGOFF */);
     return done(ok ? CTXSTATUS_SUCCESS : CTXSTATUS_NOT_FOUND);
 }
@@ -546,7 +555,7 @@ static void command(char *line, FILE *out)
             pthread_mutex_unlock(&lock);
         }
         logf_("connect key=%s result=%d sessionkey=%s", key ? key : "", r.ValidateResult, r.SessionKey ? r.SessionKey : "");
-        if (number) registry_session(r.SessionKey, number, 1);
+        if (number) registry_session(r.SessionKey, number, 1, r.UserName, r.Domain);
         free(r.EncryptedPassword); free(r.SessionKey); free(r.UserName); free(r.Domain); free(r.LicenseMessageTitle);
         free(r.LicenseMessage); free(r.BrokeredUserSid); free(r.CredentialsType);
     } else if (strcmp(cmd, "event") == 0 && n >= 3) {
@@ -557,10 +566,10 @@ static void command(char *line, FILE *out)
         session_t *s = find(words[1]);
         if (s && (event == 2 || event == 9 || event == 0)) s->state = S_CONNECTED;
         if (s && event == 3) s->state = S_DISCONNECTED;
-        int gone = s && event == 11 ? (int)(s - sessions) + 1 : 0;
-        if (gone) s->used = 0;
+        int number = s ? (int)(s - sessions) + 1 : 0, state = event == 11 ? 0 : event == 3 ? 3 : event == 0 || event == 8 || event == 9 ? 2 : -1;
+        if (s && event == 11) s->used = 0;
         pthread_mutex_unlock(&lock);
-        if (gone) registry_session(words[1], gone, 0);
+        if (number && state >= 0) registry_session(words[1], number, state, NULL, NULL);
         cb_session_event(words[1], event, reason, n > 4 ? atoi(words[4]) : 0);
         fprintf(out, "ok event=%d reason=%d known=%d\n", event, reason, s != NULL);
     } else if (strcmp(cmd, "app") == 0 && n >= 4 && cb_app_event) {

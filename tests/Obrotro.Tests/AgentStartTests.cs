@@ -101,7 +101,8 @@ namespace Obrotro.Tests
 
                 // A launch right after registering: the controller's session query a moment after the
                 // Register makes the agent hard registered while the launch waits for it.
-                string prepare = Send("ILaunch.PrepareSession --user alice --domain CORP --password secret");
+                string sid = Regex.Match(File.ReadAllText("/var/xdl/stand-in/directory.ldif"), "sAMAccountName: alice\\s+objectSid: (\\S+)").Groups[1].Value;
+                string prepare = Send($"ILaunch.PrepareSession --user alice --domain CORP --password secret --sid {sid}");
                 Assert.Contains("\"result\": \"Success_PrepareResult\"", prepare);
                 Assert.Single(Calls(log, "IQueryAgent.QueryAllSessions sent result=Success"));
 
@@ -116,6 +117,11 @@ namespace Obrotro.Tests
                 StandIn($"isac event {key} LOGON");
                 StandIn($"isac event {key} LOGONCOMPLETE");
                 WaitFor(() => Calls(log, "INotifyBroker.LogonComplete accepted").Length == 1, 30);
+                // The stack records the session's user and its state (logged on: Active) where the agent reads them;
+                // QueryUsers answers the controller with her SID.
+                Assert.Matches("\"ConnectionState\": \"Active\".*\"DisplayUserName\": \"alice\", \"DisplayDomain\": \"CORP\"", Send("IQueryAgent.QueryAllSessions"));
+                Send("IQueryAgent.QueryUsers " + Json("{'SessionKeys':[{'value':'" + key + "'}]}"));
+                WaitFor(() => Calls(log, $"INotifyBroker.UserNotify accepted sessionKey={key} user={sid}").Length == 1, 30);
                 // ---- issue 15 point 4 (stand-ins): the stack records the session in the registry store, so
                 // SendMessage finds its number and reaches the stack; the logoff removes the record ----
                 Assert.Contains("\"failedSessionKeys\": [ ]", Send("ISessionManager.SendMessage " + Json("{'sessionList':{'sessionKeys':[{'value':'" + key + "'}]},'message':{'text':'hi','title':'t','style':'Information'}}")));
@@ -128,7 +134,6 @@ namespace Obrotro.Tests
                 }
 
                 // ---- issue 15 point 6: a password launch without user and domain gets its user from LDAP (directory.ldif) ----
-                string sid = Regex.Match(File.ReadAllText("/var/xdl/stand-in/directory.ldif"), "sAMAccountName: alice\\s+objectSid: (\\S+)").Groups[1].Value;
                 string noUser = Send("ILaunch.PrepareSession " + Json("{'brokeringToken':'" + sid + "'}") + " --user \"\" --domain \"\" --password secret");
                 key2 = Regex.Match(noUser, "sessionKey=(\\S+)").Groups[1].Value;
                 Assert.Matches("^result=1 user=alice@\\S+ domain= ", StandIn($"isac connect key={key2} ticket={Regex.Match(noUser, "ticketHash=(\\S+)").Groups[1].Value}"));
