@@ -101,8 +101,7 @@ namespace Obrotro.Tests
 
                 // A launch right after registering: the controller's session query a moment after the
                 // Register makes the agent hard registered while the launch waits for it.
-                string sid = Regex.Match(File.ReadAllText("/var/xdl/stand-in/directory.ldif"), "sAMAccountName: alice\\s+objectSid: (\\S+)").Groups[1].Value;
-                string prepare = Send($"ILaunch.PrepareSession --user alice --domain CORP --password secret --sid {sid}");
+                string prepare = Send("ILaunch.PrepareSession --user alice --domain CORP --password secret");
                 Assert.Contains("\"result\": \"Success_PrepareResult\"", prepare);
                 Assert.Single(Calls(log, "IQueryAgent.QueryAllSessions sent result=Success"));
 
@@ -117,11 +116,8 @@ namespace Obrotro.Tests
                 StandIn($"isac event {key} LOGON");
                 StandIn($"isac event {key} LOGONCOMPLETE");
                 WaitFor(() => Calls(log, "INotifyBroker.LogonComplete accepted").Length == 1, 30);
-                // The stack records the session's user and its state (logged on: Active) where the agent reads them;
-                // QueryUsers answers the controller with her SID.
+                // The stack records the session's user and its state (logged on: Active) where the agent reads them.
                 Assert.Matches("\"ConnectionState\": \"Active\".*\"DisplayUserName\": \"alice\", \"DisplayDomain\": \"CORP\"", Send("IQueryAgent.QueryAllSessions"));
-                Send("IQueryAgent.QueryUsers " + Json("{'SessionKeys':[{'value':'" + key + "'}]}"));
-                WaitFor(() => Calls(log, $"INotifyBroker.UserNotify accepted sessionKey={key} user={sid}").Length == 1, 30);
                 // ---- issue 15 point 4 (stand-ins): the stack records the session in the registry store, so
                 // SendMessage finds its number and reaches the stack; the logoff removes the record ----
                 Assert.Contains("\"failedSessionKeys\": [ ]", Send("ISessionManager.SendMessage " + Json("{'sessionList':{'sessionKeys':[{'value':'" + key + "'}]},'message':{'text':'hi','title':'t','style':'Information'}}")));
@@ -134,9 +130,13 @@ namespace Obrotro.Tests
                 }
 
                 // ---- issue 15 point 6: a password launch without user and domain gets its user from LDAP (directory.ldif) ----
+                string sid = Regex.Match(File.ReadAllText("/var/xdl/stand-in/directory.ldif"), "sAMAccountName: alice\\s+objectSid: (\\S+)").Groups[1].Value;
                 string noUser = Send("ILaunch.PrepareSession " + Json("{'brokeringToken':'" + sid + "'}") + " --user \"\" --domain \"\" --password secret");
                 key2 = Regex.Match(noUser, "sessionKey=(\\S+)").Groups[1].Value;
                 Assert.Matches("^result=1 user=alice@\\S+ domain= ", StandIn($"isac connect key={key2} ticket={Regex.Match(noUser, "ticketHash=(\\S+)").Groups[1].Value}"));
+                // This launch carries her SID (the brokering token): QueryUsers answers the controller with it.
+                Send("IQueryAgent.QueryUsers " + Json("{'SessionKeys':[{'value':'" + key2 + "'}]}"));
+                WaitFor(() => Calls(log, $"INotifyBroker.UserNotify accepted sessionKey={key2} user={sid}").Length == 1, 30);
                 Send($"ISessionManager.LogOff --session {key2}");
 
                 // ---- issue 15 point 7: Wake-on-LAN goes to the endpoint that stubs/setup-db.sh writes, checked before
