@@ -129,12 +129,21 @@ namespace Obrotro.Stubs
 
         private static int Heartbeat => int.Parse(O.Get("heartbeat", "60000"));
 
+        /// <summary>Requests as JSON, with their IPAddress members (LogonRequest, ReconnectRequest) as text.</summary>
+        private static readonly JsonSerializerOptions RequestJson = new JsonSerializerOptions { Converters = { new IPAddressText() } };
+
+        private sealed class IPAddressText : System.Text.Json.Serialization.JsonConverter<IPAddress>
+        {
+            public override IPAddress Read(ref Utf8JsonReader reader, Type type, JsonSerializerOptions options) => IPAddress.Parse(reader.GetString());
+            public override void Write(Utf8JsonWriter writer, IPAddress value, JsonSerializerOptions options) => writer.WriteStringValue(value.ToString());
+        }
+
         /// <summary>One line per call, as the relay stand-in records them: Interface.Method, accepted/refused, key fields, the request.</summary>
         private static bool Call(string contract, string method, object request, Func<bool, string> summary)
         {
             bool refuse = Controller.IsRefused(method);
             string json;
-            try { json = JsonSerializer.Serialize(request, request?.GetType() ?? typeof(object)); }
+            try { json = JsonSerializer.Serialize(request, request?.GetType() ?? typeof(object), RequestJson); }
             catch (Exception e) when (e is NotSupportedException || e is InvalidOperationException || e is JsonException) { json = "{}"; }
             Net.Record($"{contract}.{method} {(refuse ? "refused" : "accepted")} {summary(refuse)} {json}");
             return refuse;

@@ -118,8 +118,8 @@ namespace Obrotro.Tests
                 WaitFor(() => Calls(log, "INotifyBroker.LogonComplete accepted").Length == 1, 30);
                 // The stack records the session's user and its state (logged on: Active) where the agent reads them.
                 Assert.Matches("\"ConnectionState\": \"Active\".*\"DisplayUserName\": \"alice\", \"DisplayDomain\": \"CORP\"", Send("IQueryAgent.QueryAllSessions"));
-                // ---- issue 15 point 4 (stand-ins): the stack records the session in the registry store, so
-                // SendMessage finds its number and reaches the stack; the logoff removes the record ----
+                // The stack records the session in the registry store, so SendMessage finds its number and
+                // reaches the stack; the logoff removes the record.
                 Assert.Contains("\"failedSessionKeys\": [ ]", Send("ISessionManager.SendMessage " + Json("{'sessionList':{'sessionKeys':[{'value':'" + key + "'}]},'message':{'text':'hi','title':'t','style':'Information'}}")));
                 Assert.Contains($"MsgToSession key={key} shown", File.ReadAllText("/var/xdl/stand-in/isacs.log"));
                 Send($"ISessionManager.LogOff --session {key}");
@@ -129,7 +129,7 @@ namespace Obrotro.Tests
                     Assert.Null(sessions.GetValue("{" + key.ToUpperInvariant() + "}"));
                 }
 
-                // ---- issue 15 point 6: a password launch without user and domain gets its user from LDAP (directory.ldif) ----
+                // A password launch without user and domain gets its user from LDAP (directory.ldif).
                 string sid = Regex.Match(File.ReadAllText("/var/xdl/stand-in/directory.ldif"), "sAMAccountName: alice\\s+objectSid: (\\S+)").Groups[1].Value;
                 string noUser = Send("ILaunch.PrepareSession " + Json("{'brokeringToken':'" + sid + "'}") + " --user \"\" --domain \"\" --password secret");
                 key2 = Regex.Match(noUser, "sessionKey=(\\S+)").Groups[1].Value;
@@ -139,8 +139,8 @@ namespace Obrotro.Tests
                 WaitFor(() => Calls(log, $"INotifyBroker.UserNotify accepted sessionKey={key2} user={sid}").Length == 1, 30);
                 Send($"ISessionManager.LogOff --session {key2}");
 
-                // ---- issue 15 point 7: Wake-on-LAN goes to the endpoint that stubs/setup-db.sh writes, checked before
-                // anything is sent: no broadcast ----
+                // Wake-on-LAN goes to the endpoint that stubs/setup-db.sh writes, checked before anything is
+                // sent: no broadcast.
                 using (var agentKey = new Registry().LocalMachine.OpenSubkey(@"Software\Obrotro\VirtualDesktopAgent"))
                 {
                     Assert.Equal("127.0.0.1:9", agentKey.GetValue("WakeOnLanEndPoint"));
@@ -152,7 +152,6 @@ namespace Obrotro.Tests
                     var from = new IPEndPoint(IPAddress.Any, 0);
                     Assert.Equal(102, discard.Receive(ref from).Length);
                 }
-                // ---- end of issue 15 points 4, 6, 7 ----
 
                 WaitFor(() => Calls(log, "IRegistrar.Ping2 accepted").Length >= 2, 90);
                 var loads = Calls(log, "IRegistrar.Ping2 accepted")

@@ -177,7 +177,7 @@ namespace Obrotro.Tests
         [InlineData(true)]
         public void WebSocket_EncoderDecodesJoinedItemsFromSplitSegments(bool json)
         {
-            var types = new[] { typeof(RpcConnectReply) };
+            var types = new[] { typeof(RpcConnectReply), typeof(Obrotro.Fenvavel.Protocol.Cbp.LogonRequest) };
             RpcEncodersFactory factory = json
                 ? new DataContractJsonRpcEncodersFactory(new[] { typeof(IWsCalculator) }, null, types, types)
                 : new DataContractRpcEncodersFactory(new[] { typeof(IWsCalculator) }, null, types, types);
@@ -193,6 +193,11 @@ namespace Obrotro.Tests
                     new RpcItem { ItemType = RpcItemType.Fault, MessageId = "3", Result = new RpcFault { Code = RpcFaultCode.InvalidOperationId, Message = "m" } },
                 },
             };
+            if (!json)
+            {
+                // In the agent's binary encoding, a notification whose addresses are IPAddress members (INotifyBroker.Logon).
+                packet.Items.Add(new RpcItem { MessageId = "4", ServiceId = "INotifyBroker", OperationId = "Logon", Args = new object[] { new Obrotro.Fenvavel.Protocol.Cbp.LogonRequest { ClientIp = IPAddress.Parse("127.0.0.2") } } });
+            }
 
             // The encoder writes after a 4-byte frame header into pool segments.
             var sendStream = new SendStream();
@@ -214,6 +219,7 @@ namespace Obrotro.Tests
             Assert.Equal(RpcItemType.Request, decoded.Items[0].ItemType);
             Assert.Equal(big, decoded.Items[1].Result);
             Assert.Equal(RpcFaultCode.InvalidOperationId, ((RpcFault)decoded.Items[2].Result).Code);
+            if (!json) Assert.Equal(IPAddress.Parse("127.0.0.2"), ((Obrotro.Fenvavel.Protocol.Cbp.LogonRequest)decoded.Items[3].Args[0]).ClientIp);
         }
     }
 }

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using System.Net;
 using System.Reflection;
 using System.Runtime.Serialization;
 using System.Runtime.Serialization.Json;
@@ -33,6 +34,29 @@ namespace Obrotro.Networking.WebSocket.Core
         {
             m_serializer = serializer;
             m_streamHook = streamHook;
+            if (serializer is DataContractSerializer dataContract) dataContract.SetSerializationSurrogateProvider(IPAddressSurrogate.Instance);
+        }
+
+        /// <summary>
+        /// IPAddress members of the contracts (LogonRequest, ReconnectRequest, SessionData) travel as their
+        /// text in the binary encoding (the agent's): this platform's IPAddress is not a serializable type.
+        /// </summary>
+        private sealed class IPAddressSurrogate : ISerializationSurrogateProvider
+        {
+            public static readonly IPAddressSurrogate Instance = new IPAddressSurrogate();
+
+            public Type GetSurrogateType(Type type) => type == typeof(IPAddress) ? typeof(IPAddressText) : type;
+
+            public object GetObjectToSerialize(object obj, Type targetType) => obj is IPAddress address ? new IPAddressText { Text = address.ToString() } : obj;
+
+            public object GetDeserializedObject(object obj, Type targetType) => obj is IPAddressText address ? IPAddress.Parse(address.Text) : obj;
+        }
+
+        [DataContract(Name = "IPAddress")]
+        internal sealed class IPAddressText
+        {
+            [DataMember]
+            public string Text { get; set; }
         }
 
         private bool IsBinary => !(m_serializer is DataContractJsonSerializer);
