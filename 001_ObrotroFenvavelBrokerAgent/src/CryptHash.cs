@@ -1,7 +1,7 @@
 // Stand-in for the Windows credential-encryption library (CryptHash) that LaunchManager calls to
 // encrypt a password for the session stack. That library is not available here; the password is
-// encrypted in the agent's own ticket format (CredentialSecurity: AES-128-CBC keyed by the
-// 30-hex-digit ticket), which the stack side decrypts with CredentialSecurity.DecryptPassword.
+// encrypted in the agent's own ticket format (CredentialSecurity: AES-128-CBC keyed by a 15-byte
+// ticket), which the stack side decrypts with CredentialSecurity.DecryptPassword.
 namespace Obrotro.Fenvavel.BrokerAgent
 {
     using System;
@@ -16,7 +16,8 @@ namespace Obrotro.Fenvavel.BrokerAgent
         public static class CryptHashMethods
         {
             /// <summary>
-            /// Encrypts the password with the key (the launch ticket).
+            /// Encrypts the password with the key, the ticket hash as UTF-16 text (as LaunchManager passes it):
+            /// its first 15 bytes are the ticket.
             /// </summary>
             public static byte[] EncryptPassword(EncryptionAlgorithm algorithm, string password, string key)
             {
@@ -24,7 +25,8 @@ namespace Obrotro.Fenvavel.BrokerAgent
                 {
                     throw new ArgumentOutOfRangeException(nameof(algorithm));
                 }
-                return CredentialSecurity.EncryptPassword(CredentialSecurity.VERSION_CURRENT, key, password);
+                string ticket = Convert.ToHexString(System.Text.Encoding.Unicode.GetBytes(key), 0, CredentialSecurity.TICKET_HEX_LENGTH);
+                return CredentialSecurity.EncryptPassword(CredentialSecurity.VERSION_CURRENT, ticket, password);
             }
         }
     }

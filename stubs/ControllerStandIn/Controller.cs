@@ -327,17 +327,25 @@ namespace Obrotro.Stubs
             return id;
         }
 
-        /// <summary>CBPv1 validates with the ticket, later versions with the launch token issued with it.</summary>
+        /// <summary>CBPv1 validates with the ticket hash the stack passed, as 001 AgentSupportMethods.ConvertByteArrayToString
+        /// makes it text; later versions with the launch token issued with the ticket. A ticket is used once.</summary>
         public static Dictionary<string, string> TakeTicket(string id, string launchToken = null)
         {
             string dir = Path.Combine(O.State, "tickets");
             bool byToken = !string.IsNullOrEmpty(launchToken) && launchToken != StringNull;
-            string file = !Directory.Exists(dir) ? null : Directory.GetFiles(dir).FirstOrDefault(f =>
-                Path.GetFileName(f) == Safe(id ?? "") || (byToken && File.ReadAllLines(f).Contains("token=" + launchToken)));
+            string file = !Directory.Exists(dir) ? null : Directory.GetFiles(dir).FirstOrDefault(f => Path.GetFileName(f) == Safe(id ?? "")
+                || id == Cbp1TicketText(Path.GetFileName(f)) || (byToken && File.ReadAllLines(f).Contains("token=" + launchToken)));
             if (file == null) return null;
             var values = File.ReadAllLines(file).Where(l => l.Contains('=')).ToDictionary(l => l.Split('=', 2)[0], l => l.Split('=', 2)[1]);
             File.Delete(file);
             return values;
+        }
+
+        /// <summary>The ticket's hash (UTF-16, less its last two bytes) as the agent's CBPv1 Validate carries it.</summary>
+        private static string Cbp1TicketText(string ticket)
+        {
+            byte[] hash = Obrotro.Fenvavel.BrokerAgent.CredentialSecurity.HashTicket(Obrotro.Fenvavel.BrokerAgent.CredentialSecurity.VERSION_CBP1_5, ticket);
+            return Encoding.Unicode.GetString(hash, 0, hash.Length - 2);
         }
 
         /// <summary>A published app is a .desktop file named after its browser name (state apps/ first).</summary>

@@ -105,6 +105,12 @@ namespace Obrotro.Stubs
                     prepare.TenantId ??= new Obrotro.Fenvavel.LegacyCbp.CBPTypes.Guid { Value = System.Guid.Empty.ToString() };
                     if (prepare.TicketHash.IsEmpty) prepare.TicketHash = ByteString.CopyFrom(CredentialSecurity.HashTicket(CredentialSecurity.VERSION_CBP1_5, prepare.Ticket.Data));
                     if (prepare.Protocol.Length == 0) prepare.Protocol = "ICA";
+                    // A CBPv1 agent takes the controller's ticketing service from each PrepareRequest (in the Register reply's form).
+                    if (prepare.TicketServices.Count == 0)
+                    {
+                        string ticketing = o.Get("controller", "http://localhost/").TrimEnd('/') + "/Obrotro/FenvavelController/ITicketing";
+                        prepare.TicketServices.Add(new ServiceReference { Endpoints = { new EndpointReference { Address = ticketing, Binding = "WsHttpBindingITicketingEndpoint", Contract = "ITicketing" } } });
+                    }
                     if (prepare.AddressTypesRequested.Count == 0) prepare.AddressTypesRequested.Add(AddressType.DottedQuad);
                     if (o.Has("app") && prepare.ResourceDetails == null)
                         prepare.ResourceDetails = new ResourceDetails { BrowserName = o.Get("app", ""), ResourceType = "Application" };

@@ -124,6 +124,7 @@ static const char *state_names[] = { "prepared", "connected", "disconnected" };
 typedef struct {
     int used, state, protocol; char key[KEY_LEN]; char client_ip[64]; time_t expires; uint64_t last_input;
     char user[128], domain[128], sid[192];
+    char apps[1024]; int apps_len;   /* the running apps, one NUL-terminated name an instance */
 } session_t;
 static session_t sessions[MAX_SESSIONS];
 static pthread_mutex_t lock = PTHREAD_MUTEX_INITIALIZER;
@@ -186,9 +187,10 @@ static void post_event(const char *key, int event, int reason)
  * upper case) = the session number (DWORD), and Software\Obrotro\Ica\Session\<number>\Connection value CtxSessionKey
  * = the key (SZ). Beside it the session values the agent's SessionParametersAccessors reads (QueryAllSessions, QueryUsers):
  * UserName and DomainName (SZ) and SessionState (DWORD, its Session_State: 1 connected, 2 logged on, 3 disconnected).
- * state 1 writes them all when a session connects, 2 and 3 SessionState alone; 0 (logoff) removes the value and the session's keys. */
+ * state 1 writes them all when a session connects, 2 and 3 SessionState alone; 0 (logoff) removes the value and the session's keys.
+ * With apps_hex (state -1) it writes AppNames alone, the MULTI_SZ of the session's running apps, as hex. */
 #define REG_SESSION "HKLM\\Software\\Obrotro\\Ica\\Session\\"
-static void registry_session(const char *key, int number, int state, const char *session_user, const char *session_domain)
+static void registry_session(const char *key, int number, int state, const char *session_user, const char *session_domain, const char *apps_hex)
 {
     char user[256] = "", password[256] = "", line[600], name[KEY_LEN + 2], id[16], session[64], connection[80], state_id[16];
     const char *ctx_sessions = REG_SESSION "CtxSessions\\";
@@ -213,7 +215,10 @@ static void registry_session(const char *key, int number, int state, const char 
     const char *put = "INSERT INTO \"Value\" (\"Name\", \"ValueDWORD\", \"ValueSZ\", \"KeyID\") SELECT $2::text, $3::integer, $4::text, \"ID\" "
                       "FROM \"Key\" WHERE LOWER(\"Path\") = LOWER($1) ON CONFLICT (\"KeyID\", LOWER(\"Name\")) "
                       "DO UPDATE SET \"ValueDWORD\" = EXCLUDED.\"ValueDWORD\", \"ValueSZ\" = EXCLUDED.\"ValueSZ\"";
-    struct { const char *sql; int n; const char *params[4]; } steps[3][6] = {
+    const char *put_apps = "INSERT INTO \"Value\" (\"Name\", \"ValueMultiSZ\", \"KeyID\") SELECT $2::text, decode($3, 'hex'), \"ID\" "
+                           "FROM \"Key\" WHERE LOWER(\"Path\") = LOWER($1) ON CONFLICT (\"KeyID\", LOWER(\"Name\")) "
+                           "DO UPDATE SET \"ValueMultiSZ\" = EXCLUDED.\"ValueMultiSZ\"";
+    struct { const char *sql; int n; const char *params[4]; } steps[4][6] = {
         { { "DELETE FROM \"Value\" WHERE LOWER(\"Name\") = LOWER($2) AND \"KeyID\" IN (SELECT \"ID\" FROM \"Key\" WHERE LOWER(\"Path\") = LOWER($1))", 2, { ctx_sessions, name } },
           { "DELETE FROM \"Value\" WHERE \"KeyID\" IN (SELECT \"ID\" FROM \"Key\" WHERE starts_with(LOWER(\"Path\"), LOWER($1)))", 1, { session } },
           { "DELETE FROM \"Key\" WHERE starts_with(LOWER(\"Path\"), LOWER($1))", 1, { session } } },
@@ -223,8 +228,9 @@ static void registry_session(const char *key, int number, int state, const char 
           { put, 4, { connection, "UserName", NULL, session_user } },
           { put, 4, { connection, "DomainName", NULL, session_domain } },
           { put, 4, { connection, "SessionState", state_id, NULL } } },
-        { { put, 4, { connection, "SessionState", state_id, NULL } } } };
-    int step = state < 2 ? state : 2;
+        { { put, 4, { connection, "SessionState", state_id, NULL } } },
+        { { put_apps, 3, { connection, "AppNames", apps_hex } } } };
+    int step = state < 0 ? 3 : state < 2 ? state : 2;
     const char *words[] = { "host", "port", "dbname", "user", "password", NULL };
     const char *values[] = { "localhost", "5432", "obrotro-confdb", user, password, NULL };
     PGconn *db = PQconnectdbParams(words, values, 0);
@@ -234,7 +240,7 @@ static void registry_session(const char *key, int number, int state, const char 
         ok = PQresultStatus(r) == PGRES_COMMAND_OK;
         PQclear(r);
     }
-    logf_("registry session %d %s %s state=%d%s%s", number, name, state ? "recorded" : "removed", state, ok ? "" : ": failed: ", ok ? "" : PQerrorMessage(db));
+    logf_("registry session %d %s %s state=%d%s%s", number, name, state < 0 ? "apps recorded" : state ? "recorded" : "removed", state, ok ? "" : ": failed: ", ok ? "" : PQerrorMessage(db));
     PQfinish(db);
 }
 
@@ -329,7 +335,7 @@ EXPORT int IsacDisconnectSessionKey(void *ws, const char *key)
     if (ok) s->state = S_DISCONNECTED;
     pthread_mutex_unlock(&lock);
     logf_("DisconnectSessionKey key=%s %s", key, ok ? "disconnected" : "not connected");
-    if (ok) registry_session(key, number, 3, NULL, NULL);
+    if (ok) registry_session(key, number, 3, NULL, NULL, NULL);
     if (ok) post_event(key, 3 /* DISCONNECT */, 0);
     return done(ok ? CTXSTATUS_SUCCESS : CTXSTATUS_NOT_FOUND);
 }
@@ -342,7 +348,7 @@ EXPORT int IsacLogoffSessionKey(void *ws, const char *key)
     if (ok) s->used = 0;
     pthread_mutex_unlock(&lock);
     logf_("LogoffSessionKey key=%s %s", key, ok ? "logged off" : "no session");
-    if (ok) registry_session(key, number, 0, NULL, NULL);
+    if (ok) registry_session(key, number, 0, NULL, NULL, NULL);
     if (ok) post_event(key, 11 /* TERMINATE */, 1 /* LOGOFF */);
     return done(ok ? CTXSTATUS_SUCCESS : CTXSTATUS_NOT_FOUND);
 }
@@ -555,7 +561,7 @@ static void command(char *line, FILE *out)
             pthread_mutex_unlock(&lock);
         }
         logf_("connect key=%s result=%d sessionkey=%s", key ? key : "", r.ValidateResult, r.SessionKey ? r.SessionKey : "");
-        if (number) registry_session(r.SessionKey, number, 1, r.UserName, r.Domain);
+        if (number) registry_session(r.SessionKey, number, 1, r.UserName, r.Domain, NULL);
         free(r.EncryptedPassword); free(r.SessionKey); free(r.UserName); free(r.Domain); free(r.LicenseMessageTitle);
         free(r.LicenseMessage); free(r.BrokeredUserSid); free(r.CredentialsType);
     } else if (strcmp(cmd, "event") == 0 && n >= 3) {
@@ -569,12 +575,27 @@ static void command(char *line, FILE *out)
         int number = s ? (int)(s - sessions) + 1 : 0, state = event == 11 ? 0 : event == 3 ? 3 : event == 0 || event == 8 || event == 9 ? 2 : -1;
         if (s && event == 11) s->used = 0;
         pthread_mutex_unlock(&lock);
-        if (number && state >= 0) registry_session(words[1], number, state, NULL, NULL);
+        if (number && state >= 0) registry_session(words[1], number, state, NULL, NULL, NULL);
         cb_session_event(words[1], event, reason, n > 4 ? atoi(words[4]) : 0);
         fprintf(out, "ok event=%d reason=%d known=%d\n", event, reason, s != NULL);
     } else if (strcmp(cmd, "app") == 0 && n >= 4 && cb_app_event) {
-        /* app KEY launch|kill BROWSERNAME */
-        int launch = strcmp(words[2], "launch") == 0;
+        /* app KEY launch|kill BROWSERNAME: as a session host, the session's AppNames first (one entry an instance;
+         * a kill removes one, the last leaves the list empty), then the agent's callback */
+        int launch = strcmp(words[2], "launch") == 0, number = 0;
+        size_t len = strlen(words[3]) + 1;
+        char hex[2 * sizeof sessions[0].apps + 5] = "";
+        pthread_mutex_lock(&lock);
+        session_t *s = find(words[1]);
+        if (s) {
+            number = (int)(s - sessions) + 1;
+            if (launch && s->apps_len + len < sizeof s->apps) { memcpy(s->apps + s->apps_len, words[3], len); s->apps_len += len; }
+            for (int off = 0; !launch && off < s->apps_len; off += strlen(s->apps + off) + 1)
+                if (strcasecmp(s->apps + off, words[3]) == 0) { memmove(s->apps + off, s->apps + off + len, s->apps_len - off - len); s->apps_len -= len; break; }
+            for (int i = 0; i < s->apps_len; i++) sprintf(hex + 2 * i, "%02x", (unsigned char)s->apps[i]);
+            strcat(hex, s->apps_len ? "00" : "0000");   /* the MULTI_SZ's closing NUL; an empty list is two */
+        }
+        pthread_mutex_unlock(&lock);
+        if (number) registry_session(words[1], number, -1, NULL, NULL, hex);
         cb_app_event(words[1], launch ? 0 : 1, words[3]);
         fprintf(out, "ok app=%s event=%s\n", words[3], launch ? "AppLaunch" : "AppKilled");
     } else if (strcmp(cmd, "published") == 0 && n >= 2 && cb_published) {

@@ -118,6 +118,11 @@ namespace Obrotro.Tests
                 WaitFor(() => Calls(log, "INotifyBroker.LogonComplete accepted").Length == 1, 30);
                 // The stack records the session's user and its state (logged on: Active) where the agent reads them.
                 Assert.Matches("\"ConnectionState\": \"Active\".*\"DisplayUserName\": \"alice\", \"DisplayDomain\": \"CORP\"", Send("IQueryAgent.QueryAllSessions"));
+                // An app started and ended in the session reaches the controller (the stack keeps the session's AppNames).
+                StandIn($"isac app {key} launch vim");
+                WaitFor(() => Calls(log, "INotifyBroker.AppChange accepted").Any(l => l.Contains("\"AppState\": \"Active\", \"Applications\": { \"VIM\": { \"Instances\": 1 } }")), 30);
+                StandIn($"isac app {key} kill vim");
+                WaitFor(() => Calls(log, "INotifyBroker.AppChange accepted").Any(l => l.Contains("\"AppState\": \"NoApps\"")), 30);
                 // The stack records the session in the registry store, so SendMessage finds its number and
                 // reaches the stack; the logoff removes the record.
                 Assert.Contains("\"failedSessionKeys\": [ ]", Send("ISessionManager.SendMessage " + Json("{'sessionList':{'sessionKeys':[{'value':'" + key + "'}]},'message':{'text':'hi','title':'t','style':'Information'}}")));
