@@ -93,7 +93,7 @@ namespace Obrotro.Stubs
                     string controllerBase = (r.Endpoint?.Address ?? "http://localhost/Obrotro/FenvavelController/IRegistrar").Replace("/IRegistrar", "/");
                     foreach (string contract in new[] { "ITicketing", "INotifyBroker", "IDynamicDataSink" })
                     {
-                        reply.Services.Add(new ServiceReference { Endpoints = { new EndpointReference { Address = controllerBase + contract, Binding = "WsHttpBinding" + contract + "Endpoint", Contract = contract } } });
+                        reply.Services.Add(Service(controllerBase, contract));
                     }
                     reply.ControllerCapabilities.AddRange(capabilities);
                     reply.RegistrationServices.AddRange(r.Services.SelectMany(sr => sr.Endpoints).Select(e => e.Contract));
@@ -318,6 +318,10 @@ namespace Obrotro.Stubs
             bool match = SHA256.HashData(Encoding.UTF8.GetBytes(key)).AsSpan().SequenceEqual(kv.PublicKeyHash.Span);
             return new KeyValidationResult { Result = match ? "Successful" : "KeyNotMatched", FailureReason = match ? StringNull : "public key hash differs" };
         }
+
+        /// <summary>A controller service at its base address, in the form the Register reply hands out.</summary>
+        public static ServiceReference Service(string controllerBase, string contract) =>
+            new ServiceReference { Endpoints = { new EndpointReference { Address = controllerBase + contract, Binding = "WsHttpBinding" + contract + "Endpoint", Contract = contract } } };
 
         /// <summary>Tickets are issued with their launch token by "send ILaunch.PrepareSession" and used once.</summary>
         public static string IssueTicket(string user, string domain, string password, string app, string sid, string launchToken)

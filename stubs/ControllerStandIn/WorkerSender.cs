@@ -79,6 +79,7 @@ namespace Obrotro.Stubs
         /// <summary>Fills what a controller always sends and the command line did not give.</summary>
         private static void Complete(WorkerMethod method, ref IMessage request, Options o)
         {
+            string controllerBase = o.Get("controller", "http://localhost/").TrimEnd('/') + "/Obrotro/FenvavelController/";
             switch (request)
             {
                 case SetRequest set:
@@ -106,11 +107,7 @@ namespace Obrotro.Stubs
                     if (prepare.TicketHash.IsEmpty) prepare.TicketHash = ByteString.CopyFrom(CredentialSecurity.HashTicket(CredentialSecurity.VERSION_CBP1_5, prepare.Ticket.Data));
                     if (prepare.Protocol.Length == 0) prepare.Protocol = "ICA";
                     // A CBPv1 agent takes the controller's ticketing service from each PrepareRequest (in the Register reply's form).
-                    if (prepare.TicketServices.Count == 0)
-                    {
-                        string ticketing = o.Get("controller", "http://localhost/").TrimEnd('/') + "/Obrotro/FenvavelController/ITicketing";
-                        prepare.TicketServices.Add(new ServiceReference { Endpoints = { new EndpointReference { Address = ticketing, Binding = "WsHttpBindingITicketingEndpoint", Contract = "ITicketing" } } });
-                    }
+                    if (prepare.TicketServices.Count == 0) prepare.TicketServices.Add(Controller.Service(controllerBase, "ITicketing"));
                     if (prepare.AddressTypesRequested.Count == 0) prepare.AddressTypesRequested.Add(AddressType.DottedQuad);
                     if (o.Has("app") && prepare.ResourceDetails == null)
                         prepare.ResourceDetails = new ResourceDetails { BrowserName = o.Get("app", ""), ResourceType = "Application" };
@@ -119,8 +116,7 @@ namespace Obrotro.Stubs
                     break;
                 case GetRequest get when get.SinkServices.Count == 0:
                     // The controller's notification sink goes with its query (QueryManagerCBPv1 keeps the first).
-                    string sink = o.Get("controller", "http://localhost/").TrimEnd('/') + "/Obrotro/FenvavelController/IDynamicDataSink";
-                    get.SinkServices.Add(new ServiceReference { Endpoints = { new EndpointReference { Address = sink, Binding = "WsHttpBindingIDynamicDataSinkEndpoint", Contract = "IDynamicDataSink" } } });
+                    get.SinkServices.Add(Controller.Service(controllerBase, "IDynamicDataSink"));
                     break;
                 case SessionList list when o.Has("session"):
                     list.SessionKeys.Add(new Obrotro.Fenvavel.LegacyCbp.CBPTypes.Guid { Value = o.Get("session", "") });
