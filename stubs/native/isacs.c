@@ -123,7 +123,7 @@ enum { S_PREPARED, S_CONNECTED, S_DISCONNECTED };
 static const char *state_names[] = { "prepared", "connected", "disconnected" };
 typedef struct {
     int used, state, protocol; char key[KEY_LEN]; char client_ip[64]; time_t expires; uint64_t last_input;
-    char user[128], domain[128], sid[192];
+    char user[128], domain[128], sid[192], client_name[128], client_version[64];
     char apps[1024]; int apps_len;   /* the running apps, one NUL-terminated name an instance */
 } session_t;
 static session_t sessions[MAX_SESSIONS];
@@ -185,12 +185,13 @@ static void post_event(const char *key, int event, int reason)
  * 014 Pal/Registry/PgSql.cs and schema.sql keep them, with the credentials PgSql reads from /etc/xdl/ctx-jproxy.conf),
  * which 002 SessionIdKeyConversion reads both ways: Software\Obrotro\Ica\Session\CtxSessions value "{KEY}" (braced,
  * upper case) = the session number (DWORD), and Software\Obrotro\Ica\Session\<number>\Connection value CtxSessionKey
- * = the key (SZ). Beside it the session values the agent's SessionParametersAccessors reads (QueryAllSessions, QueryUsers):
- * UserName and DomainName (SZ) and SessionState (DWORD, its Session_State: 1 connected, 2 logged on, 3 disconnected).
+ * = the key (SZ). Beside it the session values the agent's SessionParametersAccessors reads (QueryAllSessions, QueryUsers,
+ * notifications): from the session s, UserName, DomainName, UserSid, ClientName and ClientVersion (SZ, what the client
+ * reported; one not known is not written), and SessionState (DWORD, its Session_State: 1 connected, 2 logged on, 3 disconnected).
  * state 1 writes them all when a session connects, 2 and 3 SessionState alone; 0 (logoff) removes the value and the session's keys.
  * With apps_hex (state -1) it writes AppNames alone, the MULTI_SZ of the session's running apps, as hex. */
 #define REG_SESSION "HKLM\\Software\\Obrotro\\Ica\\Session\\"
-static void registry_session(const char *key, int number, int state, const char *session_user, const char *session_domain, const char *apps_hex)
+static void registry_session(const char *key, int number, int state, const session_t *s, const char *apps_hex)
 {
     char user[256] = "", password[256] = "", line[600], name[KEY_LEN + 2], id[16], session[64], connection[80], state_id[16];
     const char *ctx_sessions = REG_SESSION "CtxSessions\\";
@@ -218,15 +219,18 @@ static void registry_session(const char *key, int number, int state, const char 
     const char *put_apps = "INSERT INTO \"Value\" (\"Name\", \"ValueMultiSZ\", \"KeyID\") SELECT $2::text, decode($3, 'hex'), \"ID\" "
                            "FROM \"Key\" WHERE LOWER(\"Path\") = LOWER($1) ON CONFLICT (\"KeyID\", LOWER(\"Name\")) "
                            "DO UPDATE SET \"ValueMultiSZ\" = EXCLUDED.\"ValueMultiSZ\"";
-    struct { const char *sql; int n; const char *params[4]; } steps[4][6] = {
+    struct { const char *sql; int n; const char *params[4]; } steps[4][9] = {
         { { "DELETE FROM \"Value\" WHERE LOWER(\"Name\") = LOWER($2) AND \"KeyID\" IN (SELECT \"ID\" FROM \"Key\" WHERE LOWER(\"Path\") = LOWER($1))", 2, { ctx_sessions, name } },
           { "DELETE FROM \"Value\" WHERE \"KeyID\" IN (SELECT \"ID\" FROM \"Key\" WHERE starts_with(LOWER(\"Path\"), LOWER($1)))", 1, { session } },
           { "DELETE FROM \"Key\" WHERE starts_with(LOWER(\"Path\"), LOWER($1))", 1, { session } } },
         { { "INSERT INTO \"Key\" (\"Path\") VALUES ($1), ($2), ($3) ON CONFLICT DO NOTHING", 3, { ctx_sessions, session, connection } },
           { put, 4, { ctx_sessions, name, id, NULL } },
           { put, 4, { connection, "CtxSessionKey", NULL, key } },
-          { put, 4, { connection, "UserName", NULL, session_user } },
-          { put, 4, { connection, "DomainName", NULL, session_domain } },
+          { put, 4, { connection, "UserName", NULL, s ? s->user : NULL } },
+          { put, 4, { connection, "DomainName", NULL, s ? s->domain : NULL } },
+          { put, 4, { connection, "UserSid", NULL, s ? s->sid : NULL } },
+          { put, 4, { connection, "ClientName", NULL, s ? s->client_name : NULL } },
+          { put, 4, { connection, "ClientVersion", NULL, s ? s->client_version : NULL } },
           { put, 4, { connection, "SessionState", state_id, NULL } } },
         { { put, 4, { connection, "SessionState", state_id, NULL } } },
         { { put_apps, 3, { connection, "AppNames", apps_hex } } } };
@@ -235,7 +239,8 @@ static void registry_session(const char *key, int number, int state, const char 
     const char *values[] = { "localhost", "5432", "obrotro-confdb", user, password, NULL };
     PGconn *db = PQconnectdbParams(words, values, 0);
     int ok = PQstatus(db) == CONNECTION_OK;
-    for (int i = 0; ok && i < 6 && steps[step][i].sql; i++) {
+    for (int i = 0; ok && i < 9 && steps[step][i].sql; i++) {
+        if (steps[step][i].sql == put && !steps[step][i].params[2] && !(steps[step][i].params[3] && *steps[step][i].params[3])) continue;   /* not known */
         PGresult *r = PQexecParams(db, steps[step][i].sql, steps[step][i].n, NULL, steps[step][i].params, NULL, NULL, 0);
         ok = PQresultStatus(r) == PGRES_COMMAND_OK;
         PQclear(r);
@@ -335,7 +340,7 @@ EXPORT int IsacDisconnectSessionKey(void *ws, const char *key)
     if (ok) s->state = S_DISCONNECTED;
     pthread_mutex_unlock(&lock);
     logf_("DisconnectSessionKey key=%s %s", key, ok ? "disconnected" : "not connected");
-    if (ok) registry_session(key, number, 3, NULL, NULL, NULL);
+    if (ok) registry_session(key, number, 3, NULL, NULL);
     if (ok) post_event(key, 3 /* DISCONNECT */, 0);
     return done(ok ? CTXSTATUS_SUCCESS : CTXSTATUS_NOT_FOUND);
 }
@@ -348,7 +353,7 @@ EXPORT int IsacLogoffSessionKey(void *ws, const char *key)
     if (ok) s->used = 0;
     pthread_mutex_unlock(&lock);
     logf_("LogoffSessionKey key=%s %s", key, ok ? "logged off" : "no session");
-    if (ok) registry_session(key, number, 0, NULL, NULL, NULL);
+    if (ok) registry_session(key, number, 0, NULL, NULL);
     if (ok) post_event(key, 11 /* TERMINATE */, 1 /* LOGOFF */);
     return done(ok ? CTXSTATUS_SUCCESS : CTXSTATUS_NOT_FOUND);
 }
@@ -527,7 +532,7 @@ static void command(char *line, FILE *out)
                 fprintf(out, "%s %s user=%s\\%s client=%s\n", sessions[i].key, state_names[sessions[i].state], sessions[i].domain, sessions[i].user, sessions[i].client_ip);
         pthread_mutex_unlock(&lock);
     } else if (strcmp(cmd, "connect") == 0) {
-        /* connect [key=GUID] [ticket=HEX] [launchref=HEX] [client=NAME] [addr=IP] [app=NAME] [sid=SID] [protocol=1|2] [hwid=N] */
+        /* connect [key=GUID] [ticket=HEX] [launchref=HEX] [client=NAME] [version=V] [addr=IP] [app=NAME] [sid=SID] [protocol=1|2] [hwid=N] */
         if (!cb_validate4) { fprintf(out, "error: the agent has not registered ValidateConnection4\n"); return; }
         ISAC_CONNECTION_DETAILS2 d; memset(&d, 0, sizeof d);
         const char *key = arg(words, n, "key");
@@ -547,6 +552,7 @@ static void command(char *line, FILE *out)
                 r.UserName ? r.UserName : "", r.Domain ? r.Domain : "", r.SessionKey ? r.SessionKey : "", r.IsReconnect, r.ConnectionMode,
                 r.IsSessionToLinger, r.CredentialsType ? r.CredentialsType : "");
         int number = 0;
+        session_t recorded;
         if (r.ValidateResult == 1 /* ALLOW */ && r.SessionKey) {
             pthread_mutex_lock(&lock);
             session_t *s = add(r.SessionKey);
@@ -557,11 +563,14 @@ static void command(char *line, FILE *out)
                 snprintf(s->domain, sizeof s->domain, "%s", r.Domain ? r.Domain : "");
                 snprintf(s->sid, sizeof s->sid, "%s", r.BrokeredUserSid ? r.BrokeredUserSid : d.UserSid);
                 snprintf(s->client_ip, sizeof s->client_ip, "%s", d.ClientAddress);
+                snprintf(s->client_name, sizeof s->client_name, "%s", d.ClientName);
+                snprintf(s->client_version, sizeof s->client_version, "%s", arg(words, n, "version") ? arg(words, n, "version") : "1.0.0.0");
+                recorded = *s;
             }
             pthread_mutex_unlock(&lock);
         }
         logf_("connect key=%s result=%d sessionkey=%s", key ? key : "", r.ValidateResult, r.SessionKey ? r.SessionKey : "");
-        if (number) registry_session(r.SessionKey, number, 1, r.UserName, r.Domain, NULL);
+        if (number) registry_session(r.SessionKey, number, 1, &recorded, NULL);
         free(r.EncryptedPassword); free(r.SessionKey); free(r.UserName); free(r.Domain); free(r.LicenseMessageTitle);
         free(r.LicenseMessage); free(r.BrokeredUserSid); free(r.CredentialsType);
     } else if (strcmp(cmd, "event") == 0 && n >= 3) {
@@ -575,7 +584,7 @@ static void command(char *line, FILE *out)
         int number = s ? (int)(s - sessions) + 1 : 0, state = event == 11 ? 0 : event == 3 ? 3 : event == 0 || event == 8 || event == 9 ? 2 : -1;
         if (s && event == 11) s->used = 0;
         pthread_mutex_unlock(&lock);
-        if (number && state >= 0) registry_session(words[1], number, state, NULL, NULL, NULL);
+        if (number && state >= 0) registry_session(words[1], number, state, NULL, NULL);
         cb_session_event(words[1], event, reason, n > 4 ? atoi(words[4]) : 0);
         fprintf(out, "ok event=%d reason=%d known=%d\n", event, reason, s != NULL);
     } else if (strcmp(cmd, "app") == 0 && n >= 4 && cb_app_event) {
@@ -595,7 +604,7 @@ static void command(char *line, FILE *out)
             strcat(hex, s->apps_len ? "00" : "0000");   /* the MULTI_SZ's closing NUL; an empty list is two */
         }
         pthread_mutex_unlock(&lock);
-        if (number) registry_session(words[1], number, -1, NULL, NULL, hex);
+        if (number) registry_session(words[1], number, -1, NULL, hex);
         cb_app_event(words[1], launch ? 0 : 1, words[3]);
         fprintf(out, "ok app=%s event=%s\n", words[3], launch ? "AppLaunch" : "AppKilled");
     } else if (strcmp(cmd, "published") == 0 && n >= 2 && cb_published) {

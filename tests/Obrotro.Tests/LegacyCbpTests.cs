@@ -99,6 +99,38 @@ namespace Obrotro.Tests
                 server.Wait(TimeSpan.FromSeconds(10));
             }
         }
+
+        [Fact]
+        public void NotifyCarriesANullPropertyValueAsTheNullMarker()
+        {
+            PB.ToControllerMessage seen = null;
+            using (var listener = Listen(ProtobufCommon.controllerSocketFile))
+            {
+                var server = Task.Run(() =>
+                {
+                    using (var s = listener.Accept())
+                    {
+                        seen = PB.ToControllerMessage.Parser.ParseFrom(ReadFrame(s));
+                        UDS.SendAll(s, new PB.NotifyReply { KeepAlivePeriod = 60 }.ToByteArray());
+                    }
+                });
+
+                // As the CBPv1 logoff notification tells the controller the session is gone.
+                var request = new Obrotro.Fenvavel.Protocol.Cbp.NotifyRequest
+                {
+                    QueryId = "GenericWorkerQuery",
+                    Properties = new[] { new System.Collections.Generic.KeyValuePair<string, string>("Session.0:1", null) },
+                };
+                var reply = new ProxyDynamicDataSink(new Obrotro.Fenvavel.Protocol.Cbp.ServiceReference[0]).Notify(request);
+                server.Wait(TimeSpan.FromSeconds(10));
+
+                Assert.Equal(PB.ControllerMethod.Notify, seen.Method);
+                var sent = PB.NotifyRequest.Parser.ParseFrom(seen.Data).Properties[0];
+                Assert.Equal("Session.0:1", sent.Key);
+                Assert.Equal(ProtobufCommon.STRING_NULL, sent.Value);
+                Assert.NotNull(reply);
+            }
+        }
     }
 
     /// <summary>

@@ -199,8 +199,7 @@ namespace Obrotro.Fenvavel.LegacyCbp
             
             foreach(KeyValuePair<string, string> pair in list)
             {
-                // Null keys or values are assigned directly to protobuf fields, which reject null.
-                pbList.Add(new CBPTypes.KeyValuePair{Key=pair.Key, Value=pair.Value});
+                pbList.Add(new CBPTypes.KeyValuePair{Key=Convert2ProtobufString(pair.Key), Value=Convert2ProtobufString(pair.Value)});
             }
             
             return pbList;
