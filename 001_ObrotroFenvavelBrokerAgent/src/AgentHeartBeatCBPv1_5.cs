@@ -143,6 +143,8 @@ namespace Obrotro.Fenvavel.BrokerAgent
         {
             Log.BrokerAgent.TraceEntry("AgentHeartBeatCBPv1_5.StopHeartbeat");
 
+            Thread heartBeatThread = null;
+            bool stopping = false;
             // prevent ping2 during RRI
             lock (m_Ping2Lock)
             {
@@ -150,13 +152,20 @@ namespace Obrotro.Fenvavel.BrokerAgent
                 {
                     Log.BrokerAgent.TraceInformation("AgentHeartBeatCBPv1_5.StopHeartbeat: Stopping Heartbeat");
                     m_TerminateHeartbeatThreadEvent.Set();
-                    if (m_HeartBeatThread != null)
-                    {
-                        m_HeartBeatThread.Join();
-                        m_HeartBeatThread = null;
-                    }
-                    Log.BrokerAgent.TraceInformation("AgentHeartBeatCBPv1_5.StopHeartbeat: Heartbeat should be stopped at this point");
+                    heartBeatThread = m_HeartBeatThread;
+                    m_HeartBeatThread = null;
+                    stopping = true;
                 }
+            }
+
+            // The join runs outside the lock so the thread can finish a ping it has begun.
+            if (heartBeatThread != null)
+            {
+                heartBeatThread.Join();
+            }
+            if (stopping)
+            {
+                Log.BrokerAgent.TraceInformation("AgentHeartBeatCBPv1_5.StopHeartbeat: Heartbeat should be stopped at this point");
             }
 
             Log.BrokerAgent.TraceExit("AgentHeartBeatCBPv1_5.StopHeartbeat");
