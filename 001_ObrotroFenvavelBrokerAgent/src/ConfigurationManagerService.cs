@@ -140,8 +140,8 @@ namespace Obrotro.Fenvavel.BrokerAgent
 
             // Send CDE "set" event
             CdeEvents.BrokerAgentEvents.BrokerAgentSet(
-                string.Join(",", request.WorkerSettings.Controllers),
-                string.Join(",", request.WorkerSettings.ControllerSids),
+                request.WorkerSettings.Controllers == null ? string.Empty : string.Join(",", request.WorkerSettings.Controllers),
+                request.WorkerSettings.ControllerSids == null ? string.Empty : string.Join(",", request.WorkerSettings.ControllerSids),
                 request.WorkerSettings.DesktopCatalogName,
                 request.WorkerSettings.DesktopGroupName,
                 result.ToString());
