@@ -32,8 +32,8 @@ namespace Obrotro.Fenvavel.BrokerAgent
 
         /// <summary>
         /// The mode is fixed after construction because the state object accepts only one move out
-        /// of Init. If the constructor fails partway, the state can be WebSocket while no hub
-        /// client was ever stored.
+        /// of Init. If the constructor fails partway after choosing WebSocket, a fresh state object
+        /// in WCF mode replaces it.
         /// </summary>
         public ControllerConnectionState m_ControllerConnectionState { get; set; }
 
@@ -115,9 +115,13 @@ namespace Obrotro.Fenvavel.BrokerAgent
             catch (Exception ex)
             {
                 // Errors are swallowed, so construction never throws. In websocket mode, a failed
-                // start means the factory later returns null channels instead of falling back to
-                // the legacy channel.
+                // start switches the factory to the legacy channel.
                 Log.BrokerAgent.TraceError("ControllerConnectionFactory.Ctor - Error: {0}", ex);
+                if (m_ControllerConnectionState.CurrentState == CbpConnectionState.WebSocket && m_WebSocketHubClient == null)
+                {
+                    m_ControllerConnectionState = new ControllerConnectionState();
+                    m_ControllerConnectionState.EnableWcfMode();
+                }
                 if (websocketHubClient != null)
                 {
                     websocketHubClient.Dispose();
