@@ -453,24 +453,33 @@ namespace Obrotro.Fenvavel.BrokerAgent
         /// </summary>
         private static void SwitchToUsePreregisteredKeys()
         {
-            // We try to read the key data again, because what we already have may not be the latest.
-            var keyData = KeyUtils.ReadKeyData().Value;
+            lock (lockObj)
+            {
+                // We try to read the key data again, because what we already have may not be the latest.
+                var keyData = KeyUtils.ReadKeyData().Value;
 
-            // Promotes the pre-registered keys to current; calling the shorter overload drops the
-            // New* slots, which ends the rotation.
-            KeyUtils.WriteKeyData(
-                keyData.NewPublicKey,
-                keyData.NewPrivateKey,
-                keyData.VdaInstanceId,
-                keyData.CustomerId,
-                keyData.SiteAddress,
-                keyData.VirtualSiteId,
-                keyData.NewTimestamp,
-                keyData.McsProvisioned);
+                // Another caller may already have switched and cleared the pre-registered slots.
+                if (keyData.NewPublicKey == null)
+                {
+                    return;
+                }
 
-            InformationManager.PublicKey = keyData.NewPublicKey;
-            InformationManager.PrivateKey = keyData.NewPrivateKey;
-            InformationManager.PrivateKeyTimeStamp = keyData.NewTimestamp;
+                // Promotes the pre-registered keys to current; calling the shorter overload drops the
+                // New* slots, which ends the rotation.
+                KeyUtils.WriteKeyData(
+                    keyData.NewPublicKey,
+                    keyData.NewPrivateKey,
+                    keyData.VdaInstanceId,
+                    keyData.CustomerId,
+                    keyData.SiteAddress,
+                    keyData.VirtualSiteId,
+                    keyData.NewTimestamp,
+                    keyData.McsProvisioned);
+
+                InformationManager.PublicKey = keyData.NewPublicKey;
+                InformationManager.PrivateKey = keyData.NewPrivateKey;
+                InformationManager.PrivateKeyTimeStamp = keyData.NewTimestamp;
+            }
         }
 
         private static void HandlePersistedPreregisteredKeys(KeyData keyData)
@@ -573,8 +582,8 @@ namespace Obrotro.Fenvavel.BrokerAgent
             preRegistrationTimer.Elapsed += (source, e) =>
             {
                 Log.BrokerAgent.TraceInformation("KeyRegistration.PreRegistrationTimer: Pre-registration delay of {0:c} elapsed, switching to use latest keys.", preRegistrationDelay);
-                // The switch runs on a thread-pool thread without lockObj, so it can overlap with
-                // a running registration loop.
+                // The switch runs on a thread-pool thread and takes lockObj, so it cannot overlap
+                // with a switch made by a running registration loop.
                 SwitchToUsePreregisteredKeys();
                 //Whatever are the new sign key, we need to resign our GCT token
                 NgsBootstrap.RenewGctAndResignKey();
