@@ -531,15 +531,24 @@ namespace Obrotro.Fenvavel.BrokerAgent
                 {
                     Log.LoadBalancing.TraceInformation("LoadManagement LoadBalancingMultiSession:DoSample - Sample #{0}", m_SamplesCompleted);
                 }
-                m_CpuLoadRule.DoSample();
-                m_MemoryLoadRule.DoSample();
-                m_DiskLoadRule.DoSample();
-                // AutoReset is false, so the timer fires once per Start. Restarting here, after
-                // the samples are taken and under the lock, means samples never overlap and the 30
-                // second gap runs from the end of one sample. If a rule's DoSample throws, this
-                // restart is skipped and no further samples are taken.
-                m_SampleTimer.Interval = LoadBalancingMultiSession.MovingAverageInterval; //in milliseconds
-                m_SampleTimer.Start();
+                try
+                {
+                    m_CpuLoadRule.DoSample();
+                    m_MemoryLoadRule.DoSample();
+                    m_DiskLoadRule.DoSample();
+                }
+                finally
+                {
+                    // AutoReset is false, so the timer fires once per Start. Restarting here, after
+                    // the samples are taken and under the lock, means samples never overlap and the 30
+                    // second gap runs from the end of one sample. If a rule's DoSample throws, the
+                    // timer is still restarted so that sampling continues.
+                    if (!m_Disposed)
+                    {
+                        m_SampleTimer.Interval = LoadBalancingMultiSession.MovingAverageInterval; //in milliseconds
+                        m_SampleTimer.Start();
+                    }
+                }
                 // Counted under the lock, so that the initialized test in
                 // QueryLoadBalancingPayload reads a consistent count.
                 m_SamplesCompleted++;
