@@ -529,7 +529,10 @@ namespace Obrotro.Fenvavel.BrokerAgent
 
             IncrementNotificationCounters();
 
-            m_InformationManager.PluginManager.NotifyConnectEvent(protocol);
+            if (m_InformationManager.PluginManager != null)
+            {
+                m_InformationManager.PluginManager.NotifyConnectEvent(protocol);
+            }
         }
 
         /// <summary>
@@ -772,6 +775,14 @@ namespace Obrotro.Fenvavel.BrokerAgent
                     "TotalDesktopsSession", "Total Number of Desktop Sessions", 
                     PerfCounter.PerfCounterType.NumberOfItems64);
 
+                PerfCounter.ICounterCreationData counterAnonymousSessions = g_CounterCreationDataFactory.NewInstance(
+                    "TotalAnonymousSessions", "Total Number of Anonymous Sessions",
+                    PerfCounter.PerfCounterType.NumberOfItems64);
+
+                PerfCounter.ICounterCreationData counterLeasedConnections = g_CounterCreationDataFactory.NewInstance(
+                    "TotalLeasedConnections", "Total Number of Leased Connections",
+                    PerfCounter.PerfCounterType.NumberOfItems64);
+
 
                 PerfCounter.ICounterCreationData counterTotalNotifications = g_CounterCreationDataFactory.NewInstance(
                     "TotalNotifications", "Total Number of Notifications", 
@@ -856,6 +867,8 @@ namespace Obrotro.Fenvavel.BrokerAgent
                     counterTotalSessions,
                     counterAppSessions,
                     counterDesktopSessions,
+                    counterAnonymousSessions,
+                    counterLeasedConnections,
                     
                     counterTotalNotifications, 
                     counterNotificationsPerSecond,
@@ -1066,7 +1079,7 @@ namespace Obrotro.Fenvavel.BrokerAgent
                         false, PerfCounter.PerfCounterType.RawFraction);
 
                     m_AverageMessagePayloadToBrokerBaseAsynchronous = g_PerformanceCounterFactory.NewInstance("ObrotroBrokerAgent",
-                        "AverageMessagePayloadToBrokerBaseAsynchronous",
+                        "AverageMessagePayloadToBrokerAsynchronousBase",
                         PerfCounter.PerfCounterType.RawBase);
 
                     m_AverageMessagePayloadToPluginsAsynchronous = g_PerformanceCounterFactory.NewInstance("ObrotroBrokerAgent",
@@ -1098,7 +1111,7 @@ namespace Obrotro.Fenvavel.BrokerAgent
                         false, PerfCounter.PerfCounterType.RawFraction);
 
                     m_AverageMessagePayloadToBrokerBaseSynchronous = g_PerformanceCounterFactory.NewInstance("ObrotroBrokerAgent",
-                        "AverageMessagePayloadToBrokerBaseSynchronous",
+                        "AverageMessagePayloadToBrokerSynchronousBase",
                         false, PerfCounter.PerfCounterType.RawBase);
 
                     m_AverageMessagePayloadToPluginsSynchronous = g_PerformanceCounterFactory.NewInstance("ObrotroBrokerAgent",
