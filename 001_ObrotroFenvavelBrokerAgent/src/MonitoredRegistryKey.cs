@@ -18,6 +18,11 @@ namespace Obrotro.Fenvavel.BrokerAgent
         /// Auto-reset, so each Set is consumed by a single completed wait.
         /// </summary>
         readonly AutoResetEvent m_ChangeEvent = new AutoResetEvent(false);
+        /// <summary>
+        /// Signalled by the registry; the background task waits on it and passes each signal on
+        /// to ChangeEvent and to PropertyChanged subscribers.
+        /// </summary>
+        readonly AutoResetEvent m_NotifyEvent = new AutoResetEvent(false);
         private bool m_Disposed;
         private readonly IRegistryKey m_RootKey;
         private readonly string m_KeyName;
@@ -107,10 +112,11 @@ namespace Obrotro.Fenvavel.BrokerAgent
             // wait.
             while (!m_Exiting)
             {
-                m_ChangeEvent.WaitOne();
+                m_NotifyEvent.WaitOne();
 
                 if (!m_Exiting)
                 {
+                    m_ChangeEvent.Set();
                     OnPropertyChanged();
                 }
             }
@@ -127,7 +133,7 @@ namespace Obrotro.Fenvavel.BrokerAgent
                 if (OpenKey())
                 {
                     // Kicks over and detects the new m_Key.  Will re-register for changes if we open this registry key and it is deleted.
-                    m_ChangeEvent.Set();
+                    m_NotifyEvent.Set();
                     return;
                 }
             }
@@ -142,7 +148,7 @@ namespace Obrotro.Fenvavel.BrokerAgent
                     uint monitorResult = WinApi32.RegNotifyChangeKeyValue(m_Key.Handle,
                                                                           monitorSubKeys,
                                                                           WinApi32.RegistryNotifyFilters.ValueChange,
-                                                                          m_ChangeEvent.SafeWaitHandle,
+                                                                          m_NotifyEvent.SafeWaitHandle,
                                                                           true);
                     if (0 != monitorResult)
                     {
@@ -152,7 +158,7 @@ namespace Obrotro.Fenvavel.BrokerAgent
                         {
                             m_Key.Dispose();
                             m_Key = null;
-                            m_ChangeEvent.Set();
+                            m_NotifyEvent.Set();
 
                             Log.BrokerAgent.TraceInformation("LoadManagement MonitoredRegistryKey:Monitor - Key '{0}' deleted since it was opened.", m_KeyName);
                         }
@@ -215,6 +221,8 @@ namespace Obrotro.Fenvavel.BrokerAgent
                         if (null != m_ChangeEvent)
                         {
                             // Give the monitor thread an opportunity to exit.
+                            m_NotifyEvent.Set();
+                            m_NotifyEvent.Dispose();
                             m_ChangeEvent.Set();
                             m_ChangeEvent.Dispose();
                         }
