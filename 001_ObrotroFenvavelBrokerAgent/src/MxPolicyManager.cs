@@ -267,10 +267,10 @@ namespace Obrotro.Fenvavel.BrokerAgent
                 // rewritten even without a policy change. The filter fields from the controller
                 // are also compared with the values saved last time.
                 if ((!change && (m_InformationManager.RegistrationManager.IsRegistered == false))
-                || ((string.Compare(m_SavedVdaParentOUGuid, vdaParentOUGuid, StringComparison.OrdinalIgnoreCase) == 0)
-                     && (string.Compare(m_SavedDesktopKind, desktopKind, StringComparison.OrdinalIgnoreCase) == 0)
-                     && (string.Compare(m_SavedDesktopTypeUuid, desktopTypeUuidString, StringComparison.OrdinalIgnoreCase) == 0)
-                     && !m_SavedDesktopTags.SequenceEqual(desktopTags)))
+                || ((string.Compare(m_SavedVdaParentOUGuid, vdaParentOUGuid, StringComparison.OrdinalIgnoreCase) != 0)
+                     || (string.Compare(m_SavedDesktopKind, desktopKind, StringComparison.OrdinalIgnoreCase) != 0)
+                     || (string.Compare(m_SavedDesktopTypeUuid, desktopTypeUuidString, StringComparison.OrdinalIgnoreCase) != 0)
+                     || !((m_SavedDesktopTags == desktopTags) || ((m_SavedDesktopTags != null) && (desktopTags != null) && m_SavedDesktopTags.SequenceEqual(desktopTags)))))
                 {
                     change = true;
                 }
@@ -849,7 +849,7 @@ namespace Obrotro.Fenvavel.BrokerAgent
 
             Log.BrokerAgent.TraceInformation("MxPolicyManager:ProcessLegacyMxPolicies - CurrentPolicyRuleVersion version {0}, Policy Rules Blob Length {1}",
                                                 currentPolicyRuleVersion,
-                                                policyRules.Length);
+                                                policyRules != null ? policyRules.Length : 0);
 
             // The version is stored before the blob is written, so it is updated even if the write
             // throws.
@@ -859,7 +859,7 @@ namespace Obrotro.Fenvavel.BrokerAgent
             {
                 // An empty blob is not written and reports no change. The version is still
                 // recorded above.
-                if (policyRules.Length != 0)
+                if (policyRules != null && policyRules.Length != 0)
                 {
                     policiesProcessed = true;
                     WriteLegacyPolicyBlob(policyRules, LegacyMachineFileName, LegacyUserFileName);
