@@ -31,6 +31,7 @@ namespace Obrotro.Fenvavel.BrokerAgent
         private static TimeSpan initializationPeriod;
         private static bool gctRegisterCallFailing;
         private static string tempGctResponse;
+        private static bool m_RenewalLoopStarted;
         private static bool isInitializationPeriod = true;
 
         public static IInformationManager InformationManager { get; set; }
@@ -138,13 +139,17 @@ namespace Obrotro.Fenvavel.BrokerAgent
                 return false;
             }
 
-            // The renewal loop is started only after NGS starts, so each successful attempt starts
-            // one more loop.
+            // The renewal loop is started only after NGS starts, and only by the first successful
+            // attempt.
             var initialExpiration = gctData.TicketDecoded.Exp;
-            new Task(() =>
+            if (!m_RenewalLoopStarted)
             {
-                GctRenewalLoop(initialExpiration);
-            }, TaskCreationOptions.LongRunning).Start();
+                m_RenewalLoopStarted = true;
+                new Task(() =>
+                {
+                    GctRenewalLoop(initialExpiration);
+                }, TaskCreationOptions.LongRunning).Start();
+            }
             return true;
         }
 
@@ -188,9 +193,9 @@ namespace Obrotro.Fenvavel.BrokerAgent
 
             {
                 // A GCT response that arrived earlier but could not be used is cached here and
-                // reused instead of calling RegisterGct again; it is cleared only when a later
-                // call returns no value, so a retry after a failed SignKey does not register a
-                // second ticket.
+                // reused instead of calling RegisterGct again; it is cleared when a later call
+                // returns no value, when the ticket fails validation, or once the data is
+                // persisted, so a retry after a failed SignKey does not register a second ticket.
                 var tempValue = tempGctResponse;
 
                 // Optional<string> is compared with null here, so a cached response wins; when the
@@ -212,6 +217,7 @@ namespace Obrotro.Fenvavel.BrokerAgent
                 if (!maybeDecodedTicket.HasValue)
                 {
                     Log.BrokerAgent.TraceError($"{nameof(NgsBootstrap)}.{nameof(GetGctData)}: Failed to validate signature of GCT");
+                    tempGctResponse = null;
                     return OptionalUtils.Empty<GctData>();
                 }
 
@@ -234,6 +240,7 @@ namespace Obrotro.Fenvavel.BrokerAgent
                 // letting a restart skip both broker calls.
                 GctUtils.WriteGctData(newGctData.GctResponse, newGctData.TicketDecoded, newGctData.TicketReceived, newGctData.SignedVdaPublicKey, newGctData.SignedVdaPublicKeyDecoded, newGctData.RoTPublicKeys);
                 Log.BrokerAgent.TraceInformation($"{nameof(NgsBootstrap)}.{nameof(GetGctData)}: Successfully persisted new GCT data.");
+                tempGctResponse = null;
 
                 return newGctData;
             }
@@ -315,21 +322,30 @@ namespace Obrotro.Fenvavel.BrokerAgent
         public static void RenewGctAndResignKey()
         {
             m_KeyData = KeyUtils.ReadKeyData().Value;
-            // Assumes m_NgsParams was set by a successful EstablishConnectionInternal; before that
-            // it is null.
-            m_NgsParams.VdaPrivateKey = GctUtils.ToJwkPrivateKeyBase64(m_KeyData.PrivateKey);
+            // m_NgsParams is set by a successful EstablishConnectionInternal; before that it is
+            // null and only the stored data is updated, for the next bootstrap to use.
+            if (m_NgsParams != null)
+            {
+                m_NgsParams.VdaPrivateKey = GctUtils.ToJwkPrivateKeyBase64(m_KeyData.PrivateKey);
+            }
 
             var (gctb64, gct) = GetNewGct();
             GctUtils.UpdateGct(gctb64, gct, DateTime.UtcNow);
-            m_NgsParams.Gct = gctb64;
+            if (m_NgsParams != null)
+            {
+                m_NgsParams.Gct = gctb64;
+            }
 
             var (signedPublicKey, signedkey) = GetNewSignedKey();
             GctUtils.UpdateSignedKey(signedPublicKey, signedkey);
-            m_NgsParams.VdaPublicKey = signedPublicKey;
+            if (m_NgsParams != null)
+            {
+                m_NgsParams.VdaPublicKey = signedPublicKey;
 
-            // Sent to NGS only when IsConnectionReady is true; otherwise the new values wait in
-            // m_NgsParams until the next update.
-            UpdateConnectionParams();
+                // Sent to NGS only when IsConnectionReady is true; otherwise the new values wait in
+                // m_NgsParams until the next update.
+                UpdateConnectionParams();
+            }
         }
 
         public static void ResignKey(int delaySecs)
@@ -339,10 +355,21 @@ namespace Obrotro.Fenvavel.BrokerAgent
             // wrapping to a negative sleep.
             Thread.Sleep(checked(delaySecs * 1000));
 
+            if (m_KeyData == null)
+            {
+                m_KeyData = KeyUtils.ReadKeyData().Value;
+            }
+
             var (signedPublicKey, signedkey) = GetNewSignedKey();
-            m_NgsParams.VdaPublicKey = signedPublicKey;
+            if (m_NgsParams != null)
+            {
+                m_NgsParams.VdaPublicKey = signedPublicKey;
+            }
             GctUtils.UpdateSignedKey(signedPublicKey, signedkey);
-            UpdateConnectionParams();
+            if (m_NgsParams != null)
+            {
+                UpdateConnectionParams();
+            }
         }
 
         private static void GctRenewalLoop(DateTime initialExpiration)
