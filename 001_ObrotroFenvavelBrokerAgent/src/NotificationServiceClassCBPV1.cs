@@ -461,13 +461,16 @@ namespace Obrotro.Fenvavel.BrokerAgent
 		public void OpenChannel(IntPtr userToken)
 		{
 			// WCF RPC call can be made with the impersonated user token
-			using (new WindowsIdentity(userToken))
+			using (WindowsIdentity userIdentity = new WindowsIdentity(userToken))
 			{
-				// The channel is created while the token's identity exists, as the comment above
+				// The channel is created while impersonating the token's user, as the comment above
 				// explains.
-				m_Sink = m_InformationManager.ControllerChannelFactory.CreateControllerChannel<IDynamicDataSink>(m_SinkServices, true, true, false);
+				WindowsIdentity.RunImpersonated(userIdentity.AccessToken, () =>
+				{
+					m_Sink = m_InformationManager.ControllerChannelFactory.CreateControllerChannel<IDynamicDataSink>(m_SinkServices, true, true, false);
 
-				IncrementOpenChannelCount();
+					IncrementOpenChannelCount();
+				});
 			}
 		}
 
