@@ -1473,8 +1473,8 @@ namespace Obrotro.Fenvavel.BrokerAgent
             // Get the version of the loaded assembly
             var loadedAssembly = new AssemblyName(assembly.FullName);
 
-            // If the loaded version differs from the requested one, load the requested version explicitly
-            if (loadedAssembly.Version != requestedVersion)
+            // If the loaded version is older than the requested one, load the requested version explicitly
+            if (loadedAssembly.Version < requestedVersion)
             {
                 inAppDomainAssemblyResolve = true;
                 try
@@ -1521,6 +1521,7 @@ namespace Obrotro.Fenvavel.BrokerAgent
         public bool QueueMessageToPlugin(string plugin, string commandName, byte[] payload)
         {
             Log.BrokerAgent.TraceEntry("PluginManager.QueueMessageToPlugin");
+            var queued = false;
             // m_CbpVersion is recorded only by RegistrationEventHandler on a soft or hard
             // registration. Until then it holds UnInitialized, and the message is traced and
             // ignored.
@@ -1565,6 +1566,7 @@ namespace Obrotro.Fenvavel.BrokerAgent
                                 var pluginMsg = new PluginMessage(plugin, cmdQueueMsg);
 
                                 m_PluginMessagesQueue.Enqueue(pluginMsg);
+                                queued = true;
 
                                 //Signal new message input to the message delivery thread
                                 if (!m_NewMessageEvent.SafeWaitHandle.IsClosed)
@@ -1585,7 +1587,7 @@ namespace Obrotro.Fenvavel.BrokerAgent
                 }
             }
             Log.BrokerAgent.TraceExit("PluginManager.QueueMessageToPlugin");
-            return false;
+            return queued;
         }
 
         /// <summary>
@@ -2131,6 +2133,10 @@ namespace Obrotro.Fenvavel.BrokerAgent
                 if (m_DeliverMessagesToPluginsThread != null)
                 {
                     m_DeliverMessagesToPluginsThread.Join();
+                }
+                if (m_DeliverNotificationsToPluginsThread != null)
+                {
+                    m_DeliverNotificationsToPluginsThread.Join();
                 }
 
                 //Close the terminate event now that the joined threads are gone
