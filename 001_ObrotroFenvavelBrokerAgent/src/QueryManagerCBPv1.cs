@@ -114,13 +114,16 @@ namespace Obrotro.Fenvavel.BrokerAgent
 
                     #region Initialize callback
                     // Registration callback - DDC's notification callback services. This is a one-time occurance.
-                    if (m_InformationManager.NotificationManagerWcfServices == null && request.SinkServices != null)
+                    if (m_InformationManager.NotificationManagerWcfServices == null && request.SinkServices != null && request.SinkServices.Any())
                     {
                         // The first non-null SinkServices is kept as the broker's notification
                         // callback; later values are ignored.
                         m_InformationManager.NotificationManagerWcfServices = request.SinkServices;
 
-                        Log.BrokerAgent.TraceInformation("QueryManager:Get - test - Registration Entry endpoint {0} : {1} : {2}", request.SinkServices[0].Endpoints[0].Address, request.SinkServices[0].Endpoints[0].Binding, request.SinkServices[0].Endpoints[0].Contract);
+                        if (request.SinkServices[0].Endpoints != null && request.SinkServices[0].Endpoints.Any())
+                        {
+                            Log.BrokerAgent.TraceInformation("QueryManager:Get - test - Registration Entry endpoint {0} : {1} : {2}", request.SinkServices[0].Endpoints[0].Address, request.SinkServices[0].Endpoints[0].Binding, request.SinkServices[0].Endpoints[0].Contract);
+                        }
                     }
                     #endregion
 
