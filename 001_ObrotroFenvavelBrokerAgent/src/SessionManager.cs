@@ -615,10 +615,9 @@ namespace Obrotro.Fenvavel.BrokerAgent
                             if (sessionOpFailure)
                             {
                                 failedList.Add(sessionKey);
-                                // A key listed twice in the request would make this Add throw on
-                                // the worker thread. Nothing inside the worker catches that
-                                // exception.
-                                failedListWithReason.Add(sessionKey, failureReason.ToString());
+                                // A key listed twice in the request keeps the reason of its
+                                // last failure.
+                                failedListWithReason[sessionKey] = failureReason.ToString();
                             }
                             sessionQueue.Dequeue();
                         }//if Sessions has item
@@ -658,7 +657,7 @@ namespace Obrotro.Fenvavel.BrokerAgent
                     failedList.AddRange(sessionQueue);
                     foreach (Guid sessionKey in sessionQueue)
                     {
-                        failedListWithReason.Add(sessionKey, SessionOpFailure.Timeout.ToString());
+                        failedListWithReason[sessionKey] = SessionOpFailure.Timeout.ToString();
                     }       
                     sessionQueue.Clear();
                 }
