@@ -48,7 +48,7 @@ namespace Obrotro.Fenvavel.BrokerAgent.Utilities
                 {
                     ConfigurationOptions = new CCAuthOptions
                     {
-                        SigningAlgorithm = SigningAlgorithm.ES256,
+                        SigningAlgorithm = SigningAlgorithm.RSA_SHA_256,
                         ServiceName = serviceName,
                         ServiceInstanceId = serviceInstanceId
                     },
