@@ -25,14 +25,14 @@ namespace Obrotro.Fenvavel.BrokerAgent.Utilities
             [MarshalAs(UnmanagedType.ByValArray, SizeConst = 14)]
             private readonly byte[] sa_data;     // up to 14 bytes of direct address.
             /// <summary>
-            /// The address bytes are copied into a fixed 14-byte field, so the copy throws for any
-            /// address longer than 14 bytes; an IPv6 address has 16.
+            /// The address bytes are copied after the 2-byte port into a fixed 14-byte field, so the
+            /// copy throws for any address longer than 12 bytes; an IPv6 address has 16.
             /// </summary>
             public Sockaddr(AddressFamily addressFamily, byte[] ipAddress)
             {
                 this.sa_family = (UInt16)addressFamily;
                 this.sa_data = new byte[14];
-                Array.Copy(ipAddress, this.sa_data, ipAddress.Length);
+                Array.Copy(ipAddress, 0, this.sa_data, 2, ipAddress.Length);
             }
         }
 
@@ -134,7 +134,7 @@ namespace Obrotro.Fenvavel.BrokerAgent.Utilities
 
             PhysicalAddress hostMac;
             // Builds the native address from the family and raw bytes, so an IPv4 address fills
-            // the first 4 of the 14 data bytes.
+            // data bytes 2 to 5 of the 14, after the port.
             var sockaddr = new Sockaddr(destinationIPAddress.AddressFamily, destinationIPAddress.GetAddressBytes());
 
             uint bestIfIndex;
