@@ -203,7 +203,7 @@ namespace Obrotro.Fenvavel.BrokerAgent
             Log.BrokerAgent.TraceInformation("VdaState.RegisterVdaStateInfo - enter: registeredMode {0}", registeredMode);
             try
             {
-                if (!string.IsNullOrEmpty(registeredTime))
+                if (string.IsNullOrEmpty(registeredTime))
                 {
                     registeredTime = DateTime.UtcNow.ToString(CultureInfo.InvariantCulture);
                 }
@@ -442,8 +442,8 @@ namespace Obrotro.Fenvavel.BrokerAgent
                     ObrotroPreviousVdaParameters.PreviousSiteDiscoveryMethod = vdaAccessors.SiteDiscoveryMethod.ToString();
                     // string.Join throws on a null array. The catch below then leaves these two
                     // fields, and any fields not yet assigned, unchanged.
-                    ObrotroPreviousVdaParameters.PreviousDefinedFeatures = string.Join(",", vdaAccessors.PreviousDefinedFeatures);
-                    ObrotroPreviousVdaParameters.PreviousEnabledFeatures = string.Join(",", vdaAccessors.PreviousEnabledFeatures);
+                    ObrotroPreviousVdaParameters.PreviousDefinedFeatures = string.Join(",", vdaAccessors.DefinedFeatures);
+                    ObrotroPreviousVdaParameters.PreviousEnabledFeatures = string.Join(",", vdaAccessors.EnabledFeatures);
 
                 }
             }
