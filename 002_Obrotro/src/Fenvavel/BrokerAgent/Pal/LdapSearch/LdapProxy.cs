@@ -40,7 +40,7 @@ namespace Obrotro.Fenvavel.BrokerAgent.Pal.LdapSearch
 
             bool succeed = false;
             int retry = 0;
-            // Retries up to 10 times on the same socket, one second apart.
+            // Retries up to 10 times on a fresh socket, one second apart.
             while (!succeed && retry < 10)
             {
                 retry++;
@@ -67,6 +67,8 @@ namespace Obrotro.Fenvavel.BrokerAgent.Pal.LdapSearch
                     Log.BrokerAgent.TraceInformation("LdapProxy: Error performing ldap search, retry count {0}", retry);
                     Log.BrokerAgent.TraceError(exception.Message);
                     BrokerAgentDebug.TraceInformation(exception.StackTrace);
+                    socket.Close();
+                    socket = new Socket(AddressFamily.Unix, SocketType.Stream, ProtocolType.IP);
                     Thread.Sleep(1000); // 1s
 
                     continue;
