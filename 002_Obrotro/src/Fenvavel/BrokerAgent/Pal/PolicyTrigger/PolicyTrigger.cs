@@ -47,7 +47,7 @@ namespace Obrotro.Fenvavel.BrokerAgent.Pal.PolicyTrigger
 
         private static void TriggerMachinePolicyEvaluation_Internel()
         {
-            // One socket serves every retry, so a failed Connect is retried on that same socket.
+            // A socket whose Connect failed is replaced with a new one before the next retry.
             Socket socket = new Socket(AddressFamily.Unix, SocketType.Stream, ProtocolType.IP);
             UnixDomainSocketEndPoint policserver = new UnixDomainSocketEndPoint(PolicyServiceAddress);
 
@@ -72,6 +72,8 @@ namespace Obrotro.Fenvavel.BrokerAgent.Pal.PolicyTrigger
                 catch (Exception exception)
                 {
                     Log.BrokerAgent.TraceInformation("PolicyTrigger: Error performing machine policy evaluation, retry count {0}", retry);
+                    socket.Close();
+                    socket = new Socket(AddressFamily.Unix, SocketType.Stream, ProtocolType.IP);
                     Log.BrokerAgent.TraceError(exception.Message);
                     BrokerAgentDebug.TraceInformation(exception.StackTrace);
                     Thread.Sleep(RequestIntervalInMillisecond);
