@@ -87,7 +87,12 @@ namespace Obrotro.Fenvavel.CasEvents
 
                 // Body length is total size minus header, so a size of 117 gives a 100-byte body.
                 Byte[] bodyBuff = new byte[(int)header.GetBodySize()];
-                received = _sock.Receive(bodyBuff);
+                received = 0;
+                int got;
+                while (received < bodyBuff.Length && (got = _sock.Receive(bodyBuff, received, bodyBuff.Length - received, SocketFlags.None)) > 0)
+                {
+                    received += got;
+                }
 
                 if (received != bodyBuff.Length)
                 {
