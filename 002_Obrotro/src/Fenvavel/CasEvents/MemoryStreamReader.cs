@@ -57,9 +57,13 @@ namespace Obrotro.Fenvavel.CasEvents
         public string ReadString()
         {
             var len = ReadUInt16();
-            // A length of 0 or 1 yields an empty string, and no further bytes are read.
+            // A length of 0 or 1 yields an empty string; a length of 1 also consumes the zero terminator.
             if (len <= 1)
             {
+                if (len == 1)
+                {
+                    ReadByte();
+                }
                 return "";
             }
 
