@@ -200,9 +200,9 @@ namespace Obrotro.Fenvavel.Isac
             int lastError = Marshal.GetLastWin32Error();
             if (lastError != 0 || stat != CTX_STATUS.CTXSTATUS_SUCCESS)
             {
-                // Unlike the other methods, this always passes lastError as the HRESULT, even when
-                // it is zero. The native status only appears in the message text.
-                throw new COMException("StackControl.LogoffUser: Failed to log off the user. Error: IsacLogoffSessionKey returned " + stat.ToString(), lastError);
+                // Like the other methods, this passes lastError as the HRESULT when it is set, and
+                // the native status otherwise. The status also appears in the message text.
+                throw new COMException("StackControl.LogoffUser: Failed to log off the user. Error: IsacLogoffSessionKey returned " + stat.ToString(), (lastError == 0 ? (int)stat : lastError));
             }
             Log.BrokerAgent.TraceExit("StackControl.LogoffUser: status {0}", stat);
         }
