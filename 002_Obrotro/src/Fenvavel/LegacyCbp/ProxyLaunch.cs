@@ -210,9 +210,8 @@ namespace Obrotro.Fenvavel.LegacyCbp
             cbpRequest.LingerSessionAfterLastApp = pbRequest.SessionToLingerAfterLastApp;
             cbpRequest.DisableAnonymousAutoLogoff = pbRequest.DisableAnonymousAutoLogoff;
             cbpRequest.TenantId = ProtobufCommon.Convert2CBPGuid(pbRequest.TenantId);
-            // The source here is cbpRequest.UserId, the field being assigned, not a field of
-            // pbRequest.
-            cbpRequest.UserId = ProtobufCommon.Convert2CBPString(cbpRequest.UserId);
+            // The source here is pbRequest.UserId, the field of the parsed message.
+            cbpRequest.UserId = ProtobufCommon.Convert2CBPString(pbRequest.UserId);
             cbpRequest.SessionData = ProtobufCommon.Convert2CBPListOfPairOfStringString(pbRequest.SessionData);
             cbpRequest.UserToken = ProtobufCommon.Convert2CBPString(pbRequest.UserToken);
             cbpRequest.TransactionID = ProtobufCommon.Convert2CBPString(pbRequest.TransactionID);
