@@ -220,7 +220,7 @@ namespace Obrotro.Fenvavel.LegacyCbp
 
             var users = new LegacyCbp.CBPTypes.QueryUsersReply
             {
-                QueryResult = reply.QueryResult,
+                QueryResult = ProtobufCommon.Convert2ProtobufString(reply.QueryResult),
             };
 
             return users;
