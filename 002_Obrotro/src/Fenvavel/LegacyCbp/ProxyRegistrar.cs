@@ -245,10 +245,13 @@ namespace Obrotro.Fenvavel.LegacyCbp
                 QueryAllSessionsResults = ProxyQueryAgent.Convert2ProtobufQueryAllSessionsReply(request.QueryAllSessionsResult),
                 TransactionId = ProtobufCommon.Convert2ProtobufGuid(request.TransactionId),
             };
-            // WorkerCapabilities is added without a null check. A null list, or a list holding
-            // null, makes AddRange throw. The other repeated fields go through converters that
+            // A null WorkerCapabilities list is skipped. A list holding null still makes AddRange
+            // throw. The other repeated fields go through converters that
             // always return a list.
-            pbRequest.WorkerCapabilites.AddRange(request.WorkerCapabilities);
+            if (request.WorkerCapabilities != null)
+            {
+                pbRequest.WorkerCapabilites.AddRange(request.WorkerCapabilities);
+            }
             pbRequest.ReplicasTried.AddRange(Convert2ProtobufListOfServiceReference(request.ReplicasTried));
             pbRequest.Services.AddRange(Convert2ProtobufListOfServiceReference(request.Services));
             pbRequest.Capbilities.AddRange(Convert2ProtobufListOfCapabilityDescription(request.Capabilities));
