@@ -184,7 +184,7 @@ namespace Obrotro.Fenvavel.LegacyCbp {
 
             CBPTypes.SynchronousMessageResponse synchronousMessage = new CBPTypes.SynchronousMessageResponse {
                 Status = Convert2ProtobufSuccessStatus(synchronousMessageResponse.Status),
-                ErrorMessage = synchronousMessageResponse.ErrorMessage,
+                ErrorMessage = ProtobufCommon.Convert2ProtobufString(synchronousMessageResponse.ErrorMessage),
                 GZippedMessage = ProtobufCommon.CopyToProtobufByteString(synchronousMessageResponse.GZippedMessage)
             };
 
