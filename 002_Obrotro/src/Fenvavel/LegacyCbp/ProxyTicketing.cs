@@ -155,8 +155,9 @@ namespace Obrotro.Fenvavel.LegacyCbp
             if (request == null)
                 return new CBPTypes.GetIconsRequest();
             CBPTypes.GetIconsRequest protobufRequest = new CBPTypes.GetIconsRequest();
-            // Unlike Groups above, a null IconsToFetch is not guarded here.
-            protobufRequest.IconsToFetch.Add(request.IconsToFetch);
+            // As with Groups above, a null IconsToFetch is guarded and adds nothing.
+            if (request.IconsToFetch != null)
+                protobufRequest.IconsToFetch.Add(request.IconsToFetch);
             return protobufRequest;
         }
 
