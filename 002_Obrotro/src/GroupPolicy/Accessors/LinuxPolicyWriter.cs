@@ -174,7 +174,7 @@ namespace Obrotro.GroupPolicy.Accessors
     }
 
     /// <summary>
-    /// Despite its name, this removes a subkey tree named after the value name under the path. A
+    /// Removes the named value under the path. A
     /// missing path is a no-op.
     /// </summary>
     private void DeleteValueAndEmptyKeys(string valueName, string path)
@@ -183,7 +183,7 @@ namespace Obrotro.GroupPolicy.Accessors
       var key = iLocalMachine.OpenSubkey(path, true);
       if (key != null)
       {
-        key.DeleteSubkeyTree(valueName);
+        key.DeleteValue(valueName);
         key.Close();
       }
     }
