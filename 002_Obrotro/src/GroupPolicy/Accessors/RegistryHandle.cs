@@ -1,11 +1,12 @@
 using System;
+using System.Runtime.InteropServices;
 
 using Microsoft.Win32.SafeHandles;
 
 namespace Obrotro.GroupPolicy.Accessors
 {
     /// <summary>
-    /// ReleaseHandle does nothing, so disposing never closes the underlying key.
+    /// ReleaseHandle closes the underlying key when the handle is owned.
     /// </summary>
     internal class RegistryHandle : SafeHandleZeroOrMinusOneIsInvalid
     {
@@ -25,7 +26,10 @@ namespace Obrotro.GroupPolicy.Accessors
 
         protected override bool ReleaseHandle()
         {
-            return true;
+            return RegCloseKey(handle) == 0;
         }
+
+        [DllImport("advapi32.dll")]
+        private static extern int RegCloseKey(IntPtr hKey);
     }
 }
