@@ -715,6 +715,12 @@ namespace Obrotro.Fenvavel.Protocol.Cbp
         /// </summary>
         [System.Runtime.Serialization.DataMemberAttribute(Order = 12, EmitDefaultValue = true, IsRequired = false)]
         public bool HasConnector { get; set; } = true;
+
+        [System.Runtime.Serialization.OnDeserializingAttribute]
+        private void OnDeserializing(System.Runtime.Serialization.StreamingContext context)
+        {
+            this.HasConnector = true;
+        }
     }
     
     /// <summary>
