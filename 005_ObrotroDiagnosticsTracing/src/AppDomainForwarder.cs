@@ -1,6 +1,7 @@
 using System;
 using System.Globalization;
 using System.Runtime.CompilerServices;
+using System.Security;
 
 namespace Obrotro.Diagnostics.Tracing
 {
@@ -196,6 +197,15 @@ namespace Obrotro.Diagnostics.Tracing
             public Forwarder(ITraceProvider provider)
             {
                 m_provider = provider;
+            }
+
+            /// <summary>
+            /// Returns null so the proxy stays connected for as long as the wrapper is in use.
+            /// </summary>
+            [SecurityCritical]
+            public override object InitializeLifetimeService()
+            {
+                return null;
             }
 
             #region ITraceProviderInfo Members
