@@ -570,7 +570,7 @@ namespace Obrotro.Diagnostics.Tracing
                 // exists.
                 if (value && s_logFileProvider == null)
                     Interlocked.Exchange(ref s_logFileProvider, s_backend as LogFileProvider);
-                else if (s_logFileProvider != null)
+                else if (!value && s_logFileProvider != null)
                     Interlocked.Exchange(ref s_logFileProvider, null);
             }
         }
@@ -899,7 +899,7 @@ namespace Obrotro.Diagnostics.Tracing
                 buffer = s_buffer1;
                 slot = buffer.m_slot;
                 slot2 = Interlocked.Increment(ref buffer.m_slot);
-            } while (slot2 <= slot);
+            } while (slot2 <= slot || slot2 < 0);
 
             // Slots past s_maxSlot are claimed but never stored, so the trace is dropped. The
             // consumer clamps its range to s_maxSlot to match.
