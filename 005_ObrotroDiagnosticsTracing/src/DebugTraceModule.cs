@@ -11,7 +11,7 @@ namespace Obrotro.Diagnostics.Tracing
         /// until the filter changes.
         /// </summary>
         private TraceCategoryIds m_categoryFilter = TraceCategoryIds.All;
-        private ITraceProvider m_provider = null;
+        private ITraceProvider m_provider = new NullProvider();
         private string m_moduleName = null;
         private string m_moduleGuid = null;
         /// <summary>
