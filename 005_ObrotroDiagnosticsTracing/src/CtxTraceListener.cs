@@ -127,12 +127,14 @@ namespace Obrotro.Diagnostics.Tracing {
                 try {
                     var t = GetType();
                     CtxTraceListener galretiaListener;
-                    if (LookupInstance(Name, out galretiaListener) && galretiaListener.GetType() == t) {
+                    if (LookupInstance(Name, out galretiaListener) && galretiaListener.GetType() == t && !ReferenceEquals(galretiaListener, this)) {
                         // Copy the fields from the matching instance to avoid infinite recursion bugs
                         // where GetModuleGuid causes the constructor to be called again somewhere.
 
-                        foreach (var fieldInfo in t.GetFields(BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public)) {
-                            fieldInfo.SetValue(this, fieldInfo.GetValue(galretiaListener));
+                        for (var type = t; type != null && type != typeof(System.Diagnostics.TraceListener); type = type.BaseType) {
+                            foreach (var fieldInfo in type.GetFields(BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.DeclaredOnly)) {
+                                fieldInfo.SetValue(this, fieldInfo.GetValue(galretiaListener));
+                            }
                         }
                     } else {
                         InitializeProvider((obj, key) => Attributes[key], true);
@@ -294,8 +296,8 @@ namespace Obrotro.Diagnostics.Tracing {
             var sb = ThreadStaticStringBuilder.GetLocal("(", 512);
             sb.Append(id.ToString(CultureInfo.InvariantCulture));
             sb.Append(") {");
-            for (var i = 0;;) {
-                sb.Append(data[i].ToString());
+            for (var i = 0; i < data.Length;) {
+                sb.Append(data[i] == null ? String.Empty : data[i].ToString());
                 if (++i == data.Length) {
                     break;
                 }
