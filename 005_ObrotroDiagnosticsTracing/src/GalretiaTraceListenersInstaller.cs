@@ -217,6 +217,9 @@ namespace Obrotro.Diagnostics.Tracing {
                     var typeAttribute = listenerNode.Attributes["type"];
                     if (typeAttribute != null) {
                         var type = Type.GetType(typeAttribute.Value);
+                        if (type == null) {
+                            continue;
+                        }
                         var galretiaListener = CreateGalretiaTaceListener(logger, listenerNode, nameAttribute.Value, type);
                         if (galretiaListener == null) {
                             continue;
@@ -233,6 +236,9 @@ namespace Obrotro.Diagnostics.Tracing {
                         var found = sharedListeners.TryGetValue(nameAttribute.Value, out sharedListenerNode);
                         if (found) {
                             var type = Type.GetType(sharedListenerNode.Attributes["type"].Value);
+                            if (type == null) {
+                                continue;
+                            }
                             // A reference to a shared listener builds the listener from the shared
                             // node, so its name, type and attributes apply. A name with no
                             // matching shared listener is skipped.
