@@ -284,6 +284,7 @@ namespace Obrotro.Diagnostics.Tracing
                 return 0;
             }
 
+            bool disposeWriter = true;
             try
             {
                 // Writer order: the argument, then the configured RecordWriter, then one supplied
@@ -293,6 +294,7 @@ namespace Obrotro.Diagnostics.Tracing
                     if (s_recordWriter != null)
                     {
                         recordWriter = s_recordWriter;
+                        disposeWriter = false;
                     }
                     else
                     {
@@ -357,10 +359,13 @@ namespace Obrotro.Diagnostics.Tracing
                     {
                         try
                         {
-                            // The writer is disposed here and then set to null, so the outer
-                            // finally does not dispose it a second time. The outer finally only
-                            // disposes it when an exception left before this point.
-                            recordWriter.Dispose();
+                            // The writer, unless it is the configured RecordWriter, is disposed here
+                            // and then set to null, so the outer finally does not dispose it a second
+                            // time. The outer finally only disposes it when an exception left before this point.
+                            if (disposeWriter)
+                            {
+                                recordWriter.Dispose();
+                            }
                         }
                         catch
                         { }
@@ -372,7 +377,7 @@ namespace Obrotro.Diagnostics.Tracing
             }
             finally
             {
-                if (recordWriter != null)
+                if (recordWriter != null && disposeWriter)
                 {
                     try
                     {
