@@ -625,7 +625,11 @@ namespace Obrotro.Diagnostics.Tracing
             value = settingGetter(context, TrailCountAttribute);
             if (value != null)
             {
-                int.TryParse(value, out m_trailCount);
+                int trailCnt;
+                if (int.TryParse(value, out trailCnt))
+                {
+                    m_trailCount = trailCnt;
+                }
             }
 
             value = settingGetter(context, BaseFilenameAttribute);
