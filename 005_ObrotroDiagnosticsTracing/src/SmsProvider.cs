@@ -17,7 +17,7 @@ namespace Obrotro.Diagnostics.Tracing
         /// <summary>
         /// The Configuration Manager log-file format (Platform Health)
         /// </summary>
-        private const string LineFormat = @"<![LOG[{0}]LOG]!><time=""{1:HH:mm:ss.fff}{2:0000}"" date=""{3:MM-dd-yyyy}"" component=""{4}"" context="""" type=""{5}"" thread=""{6}"" file=""{7}"">\r\n";
+        private const string LineFormat = @"<![LOG[{0}]LOG]!><time=""{1:HH:mm:ss.fff}{2:0000}"" date=""{3:MM-dd-yyyy}"" component=""{4}"" context="""" type=""{5}"" thread=""{6}"" file=""{7}"">" + "\r\n";
 
         /// <summary>
         /// Indexed by trace category index. It is filled by Mapping.Init in the static constructor,
@@ -325,7 +325,7 @@ namespace Obrotro.Diagnostics.Tracing
         {
             SmsCodes = new String[12];
 
-            if (0 == NativeMethods.GetTimeZoneInformation(out NativeMethods.TIME_ZONE_INFORMATION timeZone))
+            if (0xFFFFFFFF == NativeMethods.GetTimeZoneInformation(out NativeMethods.TIME_ZONE_INFORMATION timeZone))
             {
                 Trace.TraceError(new Win32Exception().ToString());
                 s_timeZoneBias = "+000";
