@@ -297,7 +297,11 @@ namespace Obrotro.Diagnostics.Tracing
                 m_disposeSplunkSender = disposeSplunkSender
             };
 
-            instance.InitializeProvider(null, false);
+            instance.InitializeProvider(
+                (obj, key) => DisposeSplunkSenderAttribute.Equals(key, StringComparison.OrdinalIgnoreCase)
+                    ? disposeSplunkSender.ToString()
+                    : null,
+                false);
             return instance;
 
         }
@@ -367,6 +371,9 @@ namespace Obrotro.Diagnostics.Tracing
 
                     if (SplunkVersionAttribute.Equals(key, StringComparison.OrdinalIgnoreCase))
                         return splunkVersion;
+
+                    if (DisposeSplunkSenderAttribute.Equals(key, StringComparison.OrdinalIgnoreCase))
+                        return disposeSplunkSender.ToString();
 
                     return null;
                 }, false);
