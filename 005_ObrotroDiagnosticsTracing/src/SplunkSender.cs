@@ -512,7 +512,7 @@ namespace Obrotro.Diagnostics.Tracing
                                 // A batch that a failed post left in sb is written out as its own
                                 // line before new events are appended. Each backlog line therefore
                                 // stays one batch and is replayed as one request.
-                                if (sb.Length > 0)
+                                if (sb.Length > 0 && logProvider != null)
                                 {
                                     logProvider.WriteBatch(sb, m_traceModule);
                                 }
@@ -559,15 +559,15 @@ namespace Obrotro.Diagnostics.Tracing
                                     }
                                     else
                                     {
-                                        sb.Append("\",");
+                                        sb.Append("\"");
                                     }
 
                                     List<Tuple<string, string, bool>> ignoredList = null;
-                                    // true means no key has been written yet. The first key then
-                                    // gets only an opening quote, and later keys get a leading
-                                    // comma. Both branches above already end where the first key
-                                    // needs no comma.
-                                    bool needsComma = true;
+                                    // true means no key has been written yet inside a wrapper
+                                    // object. The first key then gets only an opening quote, and
+                                    // later keys get a leading comma. Without a wrapper the first
+                                    // key follows Version, so every key gets a leading comma.
+                                    bool needsComma = m_propertiesWrapper != null;
                                     TC tc = splunkTrace.TraceContext;
                                     if (tc != null)
                                     {
@@ -848,7 +848,7 @@ namespace Obrotro.Diagnostics.Tracing
                                             string remnantEvents = UploadBacklog(isRecovery: true);
                                             if (remnantEvents != null)
                                             {
-                                                sb.Append(remnantEvents, 0, remnantEvents.Length - Environment.NewLine.Length);
+                                                sb.Append(remnantEvents);
                                             }
                                         }
                                         catch (Exception ex)
@@ -866,7 +866,7 @@ namespace Obrotro.Diagnostics.Tracing
                                     }
                                 }
                             }
-                            catch (TaskCanceledException)
+                            catch (TaskCanceledException) when (m_thread == null)
                             {
                                 break;
                             }
@@ -1184,6 +1184,10 @@ namespace Obrotro.Diagnostics.Tracing
                                         streamWriter.Write(HttpUtility.JavaScriptStringEncode(splunkTrace.Message));
                                         streamWriter.Write("\"");
                                     }
+                                    else
+                                    {
+                                        streamWriter.Write("\"");
+                                    }
 
                                     // One event per line, ended by the end marker and a newline.
                                     streamWriter.WriteLine("}%#End#%");
@@ -1369,7 +1373,7 @@ namespace Obrotro.Diagnostics.Tracing
         /// </summary>
         private string GetBacklogFileGuid()
         {
-            return Rfc4122.GenerateGuidFromName(Assembly.GetEntryAssembly().Location + ":" + m_splunkIndex + ":" + this.SourceType + ":" + m_httpEventCollectorUri).ToString();
+            return Rfc4122.GenerateGuidFromName(Assembly.GetEntryAssembly()?.Location + ":" + m_splunkIndex + ":" + this.SourceType + ":" + m_httpEventCollectorUri).ToString();
         }
 
         private SplunkBacklogProvider CreateBacklogFile()
@@ -1627,7 +1631,7 @@ namespace Obrotro.Diagnostics.Tracing
                     // wait for it, including the join of up to 10 s.
                     lock (s_instances)
                     {
-                        string key = m_outputFile != null ? (m_splunkIndex + ":" + m_outputFile) : (m_splunkIndex + ":" + m_httpEventCollectorUri);
+                        string key = s_instances.FirstOrDefault(kv => ReferenceEquals(kv.Value.Target, this)).Key ?? (m_outputFile != null ? (m_splunkIndex + ":" + m_outputFile) : (m_splunkIndex + ":" + m_httpEventCollectorUri));
                         s_instances.Remove(key);
                         Dispose(isDisposing: true);
                     }
