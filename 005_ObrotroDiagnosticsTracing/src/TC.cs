@@ -65,20 +65,19 @@ namespace Obrotro.Diagnostics.Tracing
         /// <summary>
         /// No trace metadata has been collected, valid until the first call to Add()
         /// </summary>
-        public bool IsEmpty => this.m_sb.Length <= 1;
+        public bool IsEmpty => this.m_sb == null || this.m_sb.Length <= 1;
 
         /// <summary>
         /// Some metadata has been added, invalid after ToMetadata() is called
         /// </summary>
-        public bool HasData => this.m_sb.Length > 1;
+        public bool HasData => this.m_sb != null && this.m_sb.Length > 1;
 
         /// <summary>
         /// Create metadata using the Add() method
         /// </summary>
         public static TC Create()
         {
-            // m_sb stays null, so IsEmpty and HasData throw until the first Add creates the
-            // buffer.
+            // m_sb stays null until the first Add creates the buffer.
             return new TC(null);
         }
 
@@ -494,8 +493,8 @@ namespace Obrotro.Diagnostics.Tracing
             {
                 var key = keyObjectPair.Key;
                 // Values are formatted here, so each Func runs at this point. A null non-Func
-                // value throws NullReferenceException.
-                string formatted = keyObjectPair.Value is Func<string> valueFunc ? valueFunc() : keyObjectPair.Value.ToString();
+                // value writes the key alone.
+                string formatted = keyObjectPair.Value is Func<string> valueFunc ? valueFunc() : keyObjectPair.Value?.ToString();
 
                 if (this.m_sb.Length > 1)
                 {
@@ -589,7 +588,7 @@ namespace Obrotro.Diagnostics.Tracing
                 // run at that time and may run again on each enumeration.
                 routed = ConcatIterator(routed, m_keyObjectPairs.Select(item =>
                 {
-                    string valueAsString = item.Value is Func<string> valueFunc ? valueFunc() : item.Value.ToString();
+                    string valueAsString = item.Value is Func<string> valueFunc ? valueFunc() : item.Value?.ToString();
 
                     return new Tuple<string, string, bool>(item.Key, valueAsString, true);
                 }));
@@ -630,7 +629,7 @@ namespace Obrotro.Diagnostics.Tracing
                 // Funcs again.
                 foreach (var item in m_keyObjectPairs)
                 {
-                    string valueAsString = item.Value is Func<string> valueFunc ? valueFunc() : item.Value.ToString();
+                    string valueAsString = item.Value is Func<string> valueFunc ? valueFunc() : item.Value?.ToString();
 
                     list.Add(new KeyValuePair<string, string>(item.Key, valueAsString));
                 }
@@ -672,7 +671,7 @@ namespace Obrotro.Diagnostics.Tracing
             {
                 foreach (var item in m_keyObjectPairs)
                 {
-                    string valueAsString = item.Value is Func<string> valueFunc ? valueFunc() : item.Value.ToString();
+                    string valueAsString = item.Value is Func<string> valueFunc ? valueFunc() : item.Value?.ToString();
 
                     dictionary.Add(item.Key, valueAsString);
                 }
@@ -714,7 +713,7 @@ namespace Obrotro.Diagnostics.Tracing
             {
                 foreach (var item in m_keyObjectPairs)
                 {
-                    string valueAsString = item.Value is Func<string> valueFunc ? valueFunc() : item.Value.ToString();
+                    string valueAsString = item.Value is Func<string> valueFunc ? valueFunc() : item.Value?.ToString();
 
                     dictionary.Add(item.Key, valueAsString);
                 }
