@@ -58,6 +58,8 @@ namespace Obrotro.Diagnostics.Tracing
                 if(value == null)
                 {
                     newProvider = TraceProviderFactory.CreateProvider(s_moduleName, s_moduleGuid, InitCategoryFilter, ChangeCategoryFilter, null, null);  
+                    if(!ReferenceEquals(s_provider, newProvider))
+                        (s_provider as CtxTraceListener)?.SetChangeCategoryFilterCallback(null);
                     // The new reference is published with Interlocked.Exchange so that concurrent
                     // tracers see either the old provider or the new one, never a torn value.
                     Interlocked.Exchange(ref s_provider,  newProvider);
