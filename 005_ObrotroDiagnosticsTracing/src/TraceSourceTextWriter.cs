@@ -43,5 +43,15 @@ namespace Obrotro.Diagnostics.Tracing
       // Single-character writes only buffer; any output comes from a later WriteLine.
       m_sb.Append(value);
     }
+
+    public override void Write(string value)
+    {
+      m_sb.Append(value);
+    }
+
+    public override void Write(char[] buffer, int index, int count)
+    {
+      m_sb.Append(buffer, index, count);
+    }
   }
 }
