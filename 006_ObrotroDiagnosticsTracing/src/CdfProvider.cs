@@ -533,10 +533,13 @@ namespace Obrotro.Diagnostics.Tracing
 
             set
             {
-                // The stored value is the highest index, so a value of 1023 gives 1024 slots.
+                // The stored value is the highest index, so a value of 1024 gives 1024 slots.
                 // Buffers are only allocated in InitQueue, so a change takes effect only if it is
                 // made before the first provider is initialized.
-                s_maxSlot = Math.Max(1023, value);
+                if (Interlocked.Add(ref s_queueRef, 0) == 0)
+                {
+                    s_maxSlot = Math.Max(1024, value) - 1;
+                }
             }
         }
 
@@ -765,6 +768,11 @@ namespace Obrotro.Diagnostics.Tracing
                     m_vector = new TC[s_maxSlot + 1]
                 };
 
+                if (s_event == null)
+                {
+                    s_event = new AutoResetEvent(false);
+                }
+
                 s_thread = new Thread(ConsumerThread)
                 {
                     Priority = s_backgroundPriority,
@@ -907,7 +915,7 @@ namespace Obrotro.Diagnostics.Tracing
                 snapshot = vwb.m_slot;
                 newSnapshot = Interlocked.Increment(ref vwb.m_slot);
             }
-            while (newSnapshot <= snapshot);
+            while (newSnapshot <= snapshot || newSnapshot < 0);
 
             // The counter starts at -1, so the first writer gets index 0. With the default
             // s_maxSlot of 65535, indices 0..65535 are valid and the 65537th concurrent writer
