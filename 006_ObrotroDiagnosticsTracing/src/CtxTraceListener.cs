@@ -121,14 +121,15 @@ namespace Obrotro.Diagnostics.Tracing
                 {
                     var derivedType = GetType();
                     // If a provider of exactly the same type is already registered under this
-                    // name, this listener takes over its state by copying fields. When this runs
-                    // from the constructor-registered self, it finds itself and copies nothing.
-                    if (LookupInstance(Name, out CtxTraceListener ctxTraceListener) && ctxTraceListener.GetType() == derivedType)
+                    // name, this listener takes over its state by copying fields. A listener that
+                    // finds only itself registered initializes from its own configuration.
+                    if (LookupInstance(Name, out CtxTraceListener ctxTraceListener) && !ReferenceEquals(ctxTraceListener, this) && ctxTraceListener.GetType() == derivedType)
                     {
                         // Replace trace listener instance's settings with CTX Trace switch's instance's settings
                         // Methods of a derived class will operate on state information of base class + Derived class
-                        foreach (var fieldInfo in derivedType.GetFields(BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance))
-                            fieldInfo.SetValue(this, fieldInfo.GetValue(ctxTraceListener));
+                        for (var type = derivedType; type != typeof(TraceListener); type = type.BaseType)
+                            foreach (var fieldInfo in type.GetFields(BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance | BindingFlags.DeclaredOnly))
+                                fieldInfo.SetValue(this, fieldInfo.GetValue(ctxTraceListener));
                     }
                     else
                     {
@@ -317,9 +318,9 @@ namespace Obrotro.Diagnostics.Tracing
             sb.Append(") {");
 
             var i = 0;
-            do
+            if (data.Length > 0) do
             {
-                sb.Append(data[i].ToString());
+                sb.Append(data[i]?.ToString());
                 if (++i == data.Length) break;
                 sb.Append(", ");
             } while (i < data.Length);
