@@ -231,6 +231,7 @@ namespace Obrotro.Diagnostics.Tracing
             set
             {
                 InMemoryTracing.s_includeAutoEntryExit = value;
+                s_isOnWithEntryExit = s_isOn && value;
             }
         }
         /// <summary>
@@ -249,6 +250,7 @@ namespace Obrotro.Diagnostics.Tracing
             set
             {
                 InMemoryTracing.s_includeAutoPerformance = value;
+                s_isOnWithPerformance = s_isOn && value;
             }
         }
 
@@ -304,6 +306,7 @@ namespace Obrotro.Diagnostics.Tracing
                 return 0;
             }
 
+            bool disposeWriter = true;
             try
             {
                 if (recordWriter == null)
@@ -312,6 +315,7 @@ namespace Obrotro.Diagnostics.Tracing
                     if (s_recordWriter != null)
                     {
                         recordWriter = s_recordWriter;
+                        disposeWriter = false;
                     }
                     else
                     {
@@ -364,9 +368,9 @@ namespace Obrotro.Diagnostics.Tracing
 
                         // keep this defensive against piggy flush... Let/cause others to get access to buffers...
 #pragma warning disable AsyncFixer01
-                        tracker.Stop();
+                        tracker?.Stop();
                         Thread.Sleep(0);
-                        tracker.Start();
+                        tracker?.Start();
 #pragma warning restore AsyncFixer01
                     }
                 }
@@ -374,10 +378,9 @@ namespace Obrotro.Diagnostics.Tracing
             }
             finally
             {
-                // The writer is disposed on every path, including a caller-supplied writer and the
-                // one set through RecordWriter, so these must tolerate being disposed after each
-                // flush.
-                if (recordWriter != null)
+                // The writer is disposed on every path, including a caller-supplied writer, but not
+                // the long-lived one set through RecordWriter.
+                if (recordWriter != null && disposeWriter)
                 {
                     try
                     {
