@@ -91,14 +91,15 @@ namespace Obrotro.Diagnostics.Tracing
 
         #region Implementation
         /// <summary>
-        /// Records are reused in place. Only the first overload keeps TraceContext, so a value left
-        /// from an earlier Load of the same slot can remain.
+        /// Records are reused in place. The overload without a trace context clears TraceContext, so
+        /// no value from an earlier Load of the same slot remains.
         /// </summary>
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         internal void Load(ITraceProviderInfo provider, TraceCategory category, string? message, object?[]? args)
         {
             this.Provider = provider;
             this.Category = category;
+            this.TraceContext = default!;
             this.Message = message;
             this.Args = args;
             this.Timestamp = DateTime.UtcNow;
