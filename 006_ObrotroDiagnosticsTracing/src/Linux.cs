@@ -42,6 +42,12 @@ public class DebugTraceModuleEx<TInstaller> where TInstaller : DebugTraceModuleI
         }
         set
         {
+            // The static constructor cleared the filter for lack of a provider; it opens again
+            // once a provider is assigned.
+            if (s_provider == null)
+            {
+                s_categoryFilter = TraceCategoryIds.All;
+            }
             ITraceProvider traceProvider;
             if (value == null)
             {
@@ -111,8 +117,12 @@ public class DebugTraceModuleEx<TInstaller> where TInstaller : DebugTraceModuleI
     static DebugTraceModuleEx()
     {
         // The static provider is only built when the factory allows it. Otherwise s_provider stays
-        // null, and a trace call whose category is enabled would dereference null.
-        if (TraceProviderFactory.InitStaticTraceModuleProviders)
+        // null and the filter is cleared, so trace calls do not go to the provider.
+        if (!TraceProviderFactory.InitStaticTraceModuleProviders)
+        {
+            s_categoryFilter = 0;
+        }
+        else
         {
             // ChangeCategoryFilter is passed so the provider can push filter changes back into
             // s_categoryFilter.
