@@ -159,9 +159,10 @@ namespace Obrotro.Diagnostics
             bool waitDebugger = force ||
                                 string.Equals(bool.TrueString, ConfigurationManager.AppSettings["DebuggerSupport." + Constants.WaitForDebuggerOnStartupEnabled],
                                               StringComparison.OrdinalIgnoreCase);
-            // TryParse leaves 0 when the setting is missing or not a number. A timeout of 0 or
-            // less means no wait at all, even with force.
-            int.TryParse(ConfigurationManager.AppSettings["DebuggerSupport." + Constants.WaitForDebuggerTimeoutSeconds], out var waitForDebuggerTimeoutSeconds);
+            // A setting that is missing or not a number falls back to the default timeout. A
+            // timeout of 0 or less means no wait at all, even with force.
+            if (!int.TryParse(ConfigurationManager.AppSettings["DebuggerSupport." + Constants.WaitForDebuggerTimeoutSeconds], out var waitForDebuggerTimeoutSeconds))
+                waitForDebuggerTimeoutSeconds = Constants.DefaultWaitForDebuggerTimeoutSeconds;
             int.TryParse(ConfigurationManager.AppSettings["DebuggerSupport." + Constants.WaitForDebuggerIntervalMillieconds], out var waitForDebuggerIntervalMillieconds);
             // A missing, zero or negative interval falls back to 1000 ms.
             if (waitForDebuggerIntervalMillieconds <= 0)
@@ -199,7 +200,8 @@ namespace Obrotro.Diagnostics
                 }
                 // The timeout is re-read on every pass but is still measured from the first start
                 // time. Lowering it below the time already spent ends the wait at the next check.
-                int.TryParse(ConfigurationManager.AppSettings["DebuggerSupport." + Constants.WaitForDebuggerTimeoutSeconds], out waitForDebuggerTimeoutSeconds);
+                if (!int.TryParse(ConfigurationManager.AppSettings["DebuggerSupport." + Constants.WaitForDebuggerTimeoutSeconds], out waitForDebuggerTimeoutSeconds))
+                    waitForDebuggerTimeoutSeconds = Constants.DefaultWaitForDebuggerTimeoutSeconds;
                 if (waitForDebuggerTimeoutSeconds <= 0)
                 {
                     Trace.TraceInformation("Waiting for debugger to attach before starting the Service is no longer enabled");
