@@ -254,7 +254,9 @@ namespace Obrotro.Diagnostics.Tracing
                 SettingGetterExtension.With(
                 SettingGetterExtension.With(
                 SettingGetterExtension.With(
-                SettingGetterExtension.With((SettingGetter)null, SplunkIndexAttribute, splunkSender.SplunkIndex),
+                SettingGetterExtension.With(
+                SettingGetterExtension.With((SettingGetter)null, DisposeSplunkSenderAttribute, disposeSplunkSender.ToString(CultureInfo.InvariantCulture)),
+                SplunkIndexAttribute, splunkSender.SplunkIndex),
                 SplunkTokenAttribute, splunkSender.SplunkToken),
                 SplunkHttpEventCollectorUriAttribute, splunkSender.HttpEventCollectorUri.ToString()),
                 SplunkSourceTypeAttribute, splunkSender.SourceType),
@@ -319,7 +321,9 @@ namespace Obrotro.Diagnostics.Tracing
                 SettingGetterExtension.With(
                 SettingGetterExtension.With(
                 SettingGetterExtension.With(
-                SettingGetterExtension.With((SettingGetter)null, SplunkIndexAttribute, splunkIndex),
+                SettingGetterExtension.With(
+                SettingGetterExtension.With((SettingGetter)null, DisposeSplunkSenderAttribute, disposeSplunkSender.ToString(CultureInfo.InvariantCulture)),
+                SplunkIndexAttribute, splunkIndex),
                 SplunkTokenAttribute, splunkToken),
                 SplunkHttpEventCollectorUriAttribute, httpEventCollectorUri.AbsoluteUri),
                 SplunkSourceTypeAttribute, splunkSourceType),
