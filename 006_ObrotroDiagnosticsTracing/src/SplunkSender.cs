@@ -52,6 +52,7 @@ namespace Obrotro.Diagnostics.Tracing
 		private string m_sourceType = DefaultSourceType;
 		private int m_backlogTrailCount = DefaultBacklogTrailCount;
 		private int m_refCount = 1;
+		private string m_registryKey;
 
 		private static readonly Dictionary<string, WeakReference> s_instances = new Dictionary<string, WeakReference>(StringComparer.OrdinalIgnoreCase);
 
@@ -407,6 +408,7 @@ namespace Obrotro.Diagnostics.Tracing
 				else
 				{
 					instance = new SplunkSender(splunkIndex, outputFile, isWorkspaceCloud, traceModule);
+					instance.m_registryKey = key;
 					s_instances.Add(key, new WeakReference(instance, true));
 				}
 				return instance;
@@ -452,6 +454,7 @@ namespace Obrotro.Diagnostics.Tracing
 				else
 				{
 					instance = new SplunkSender(splunkIndex, splunkToken, httpEventCollectorUri, traceModule);
+					instance.m_registryKey = key;
 					s_instances.Add(key, new WeakReference(instance, true));
 				}
 				return instance;
@@ -898,7 +901,7 @@ namespace Obrotro.Diagnostics.Tracing
 												int limit = overflowLength + m_maxEventCharLength - 3;
 												if (sb.Length > limit)
 												{
-													sb.Length = limit;
+													sb.Length = GetSafeCutLength(sb, limit);
 												}
 											}
 										}
@@ -1083,10 +1086,10 @@ namespace Obrotro.Diagnostics.Tracing
 											}
 										}
 									}
-									catch (TaskCanceledException)
+									catch (TaskCanceledException) when (m_thread == null)
 									{
-										// Both an HttpClient timeout and the shutdown cancellation
-										// arrive here. sb keeps the batch in either case.
+										// Only the shutdown cancellation arrives here; an HttpClient
+										// timeout is a failed post and backs off below.
 										break;
 									}
 									catch (Exception ex)
@@ -1265,6 +1268,32 @@ namespace Obrotro.Diagnostics.Tracing
 			} while (++index != json.Length);
 
 			sb.Append(json, startIndex, copyLength);
+		}
+
+		/// <summary> Returns length, or less so that a cut there does not split an escape sequence. </summary>
+		private static int GetSafeCutLength(StringBuilder sb, int length)
+		{
+			// An escape sequence is at most 6 chars (\uXXXX), so only the last few chars can be split.
+			for (int i = length - 1; i >= 0 && i > length - 6; i--)
+			{
+				if (sb[i] != '\\')
+				{
+					continue;
+				}
+
+				int run = 0;
+				for (int j = i; j >= 0 && sb[j] == '\\'; j--)
+				{
+					run++;
+				}
+
+				if (run % 2 == 1)
+				{
+					int escapeLength = sb[i + 1] == 'u' ? 6 : 2;
+					return i + escapeLength > length ? i : length;
+				}
+			}
+			return length;
 		}
 
 		/// <summary> Escape C# string into a JSON compatible string, cf. https://tools.ietf.org/html/rfc7159#section-7 </summary>
@@ -1488,6 +1517,10 @@ namespace Obrotro.Diagnostics.Tracing
 									{
 										writer.Write("\",\"Message\":\"");
 										writer.Write(HttpUtility.JavaScriptStringEncode(splunkTrace.Message));
+										writer.Write("\"");
+									}
+									else
+									{
 										writer.Write("\"");
 									}
 									writer.WriteLine("}%#End#%");
@@ -2128,20 +2161,20 @@ namespace Obrotro.Diagnostics.Tracing
 			// Each GetInstance hit adds a reference. Only the last Dispose removes the registry
 			// entry and tears the instance down. This happens under the registry lock, so a
 			// concurrent GetInstance cannot return an instance that is being torn down.
-			if (Interlocked.Decrement(ref m_refCount) == 0)
+			lock (s_instances)
 			{
-				try
+				if (Interlocked.Decrement(ref m_refCount) == 0)
 				{
-					lock (s_instances)
+					try
 					{
-						var key = (m_outputFile != null ? m_splunkIndex + ":" + m_outputFile : m_splunkIndex + ":" + m_httpEventCollectorUri?.ToString());
+						var key = m_registryKey;
 						s_instances.Remove(key);
 						Dispose(true);
 					}
-				}
-				finally
-				{
-					GC.SuppressFinalize(this);
+					finally
+					{
+						GC.SuppressFinalize(this);
+					}
 				}
 			}
 		}
