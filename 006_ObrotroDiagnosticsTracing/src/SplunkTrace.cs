@@ -117,7 +117,7 @@ namespace Obrotro.Diagnostics.Tracing
         }
 
         private string m_format;
-        private readonly object[] m_args;
+        private object[] m_args;
 
         /// <inheritdoc/>
         public DateTime Time { get; set; }
@@ -151,9 +151,9 @@ namespace Obrotro.Diagnostics.Tracing
 
             set
             {
-                // Only the format is replaced and the stored arguments stay, so a new value with
-                // placeholders such as "{0}" is still formatted with them.
+                // The stored arguments are dropped, so the new value is returned exactly as given.
                 m_format = value;
+                m_args = null;
             }
         }
 
