@@ -286,7 +286,7 @@ namespace Obrotro.Networking.WebSocket.Core
             // CancelImpl synchronously, so the callback is cleared before the item is first queued
             // and the worker never adds it to the set. useSynchronizationContext is false, so the
             // callback runs on the thread that cancels the token.
-            cancellationToken.Register(Cancel, workItem, false);
+            RegisterCancel(tcs.Task, workItem, cancellationToken);
 
             Enqueue(workItem);
 
@@ -347,7 +347,7 @@ namespace Obrotro.Networking.WebSocket.Core
 
             // Registered before Enqueue for the same reason as in the other overloads: an
             // already-cancelled token clears the callback before the item is first queued.
-            cancellationToken.Register(Cancel, workItem, false);
+            RegisterCancel(tcs.Task, workItem, cancellationToken);
 
             Enqueue(workItem);
 
@@ -476,7 +476,7 @@ namespace Obrotro.Networking.WebSocket.Core
 
             // Registered before Enqueue, so an already-cancelled token clears the callback before
             // the item is first queued.
-            cancellationToken.Register(Cancel, workItem, false);
+            RegisterCancel(tcs.Task, workItem, cancellationToken);
 
             Enqueue(workItem);
 
@@ -538,7 +538,7 @@ namespace Obrotro.Networking.WebSocket.Core
 
             // Registered before Enqueue, so an already-cancelled token clears the callback before
             // the item is first queued.
-            cancellationToken.Register(Cancel, workItem, false);
+            RegisterCancel(tcs.Task, workItem, cancellationToken);
 
             Enqueue(workItem);
 
@@ -656,7 +656,7 @@ namespace Obrotro.Networking.WebSocket.Core
 
             // Registered before Enqueue, so a token that is already cancelled keeps the delay out
             // of the sorted set.
-            cancellationToken.Register(Cancel, workItem, false);
+            RegisterCancel(tcs.Task, workItem, cancellationToken);
 
             Enqueue(workItem);
 
@@ -751,7 +751,7 @@ namespace Obrotro.Networking.WebSocket.Core
             workItem.m_callBack = ExecuteTask;
             workItem.m_args = new TaskHandler(action, tcs);
 
-            cancellationToken.Register(Cancel, workItem, false);
+            RegisterCancel(tcs.Task, workItem, cancellationToken);
 
             InvokeWorkItem(workItem);
 
@@ -808,7 +808,7 @@ namespace Obrotro.Networking.WebSocket.Core
             workItem.m_callBack = ExecuteTask;
             workItem.m_args = new TaskHandlerWithArgs(action, arguments, tcs);
 
-            cancellationToken.Register(Cancel, workItem, false);
+            RegisterCancel(tcs.Task, workItem, cancellationToken);
 
             InvokeWorkItem(workItem);
 
@@ -863,7 +863,7 @@ namespace Obrotro.Networking.WebSocket.Core
             workItem.m_callBack = ExecuteTask;
             workItem.m_args = new TaskHandler<TReturn>(function, tcs);
 
-            cancellationToken.Register(Cancel, workItem, false);
+            RegisterCancel(tcs.Task, workItem, cancellationToken);
 
             InvokeWorkItem(workItem);
 
@@ -920,7 +920,7 @@ namespace Obrotro.Networking.WebSocket.Core
             workItem.m_callBack = ExecuteTask;
             workItem.m_args = new TaskHandlerWithArgs<TReturn>(function, arguments, tcs);
 
-            cancellationToken.Register(Cancel, workItem, false);
+            RegisterCancel(tcs.Task, workItem, cancellationToken);
 
             InvokeWorkItem(workItem);
 
@@ -1202,7 +1202,31 @@ namespace Obrotro.Networking.WebSocket.Core
             // callback enqueues the cancel request, so a token firing after TryCancel adds
             // nothing.
             if (workItem.m_callBack != null && Interlocked.Exchange(ref workItem.m_callBack, null) != null)
+            {
+                CancelWorkItem(workItem);
                 Enqueue(workItem);
+            }
+        }
+
+        /// <summary>
+        /// Cancels the task behind a work item, if it has one.
+        /// </summary>
+        private static void CancelWorkItem(WorkItem workItem)
+        {
+            var handler = workItem.m_args as ITaskHandler;
+            if (handler != null)
+                handler.Cancel();
+            else
+                workItem.Cancel();
+        }
+
+        /// <summary>
+        /// Registers the token callback and releases the registration once the task completes.
+        /// </summary>
+        private void RegisterCancel(Task task, WorkItem workItem, CancellationToken cancellationToken)
+        {
+            var registration = cancellationToken.Register(Cancel, workItem, false);
+            task.ContinueWith(t => registration.Dispose(), CancellationToken.None, TaskContinuationOptions.ExecuteSynchronously, TaskScheduler.Default);
         }
 
         #endregion
@@ -1244,18 +1268,18 @@ namespace Obrotro.Networking.WebSocket.Core
                     // The task completes only after the action returns. An exception from the
                     // action faults the task instead of escaping to the thread running the item.
                     Action();
-                    Tcs.SetResult(null);
+                    Tcs.TrySetResult(null);
                 }
                 catch (Exception e)
                 {
-                    Tcs.SetException(e);
+                    Tcs.TrySetException(e);
                 }
             }
 
             [MethodImpl(MethodImplOptions.AggressiveInlining)]
             public void Cancel()
             {
-                Tcs.SetCanceled();
+                Tcs.TrySetCanceled();
             }
         }
 
@@ -1285,18 +1309,18 @@ namespace Obrotro.Networking.WebSocket.Core
                     // The stored arguments are passed through unchanged. As with the plain
                     // handler, an exception faults the task instead of escaping.
                     Action(Arguments);
-                    Tcs.SetResult(null);
+                    Tcs.TrySetResult(null);
                 }
                 catch (Exception e)
                 {
-                    Tcs.SetException(e);
+                    Tcs.TrySetException(e);
                 }
             }
 
             [MethodImpl(MethodImplOptions.AggressiveInlining)]
             public void Cancel()
             {
-                Tcs.SetCanceled();
+                Tcs.TrySetCanceled();
             }
         }
 
@@ -1323,18 +1347,18 @@ namespace Obrotro.Networking.WebSocket.Core
                 {
                     // The task's result is the function's return value. An exception from the
                     // function faults the task instead of escaping.
-                    Tcs.SetResult(Function());
+                    Tcs.TrySetResult(Function());
                 }
                 catch (Exception e)
                 {
-                    Tcs.SetException(e);
+                    Tcs.TrySetException(e);
                 }
             }
 
             [MethodImpl(MethodImplOptions.AggressiveInlining)]
             public void Cancel()
             {
-                Tcs.SetCanceled();
+                Tcs.TrySetCanceled();
             }
         }
 
@@ -1363,18 +1387,18 @@ namespace Obrotro.Networking.WebSocket.Core
                 {
                     // The stored arguments go to the function, and its return value becomes the
                     // task's result.
-                    Tcs.SetResult(Function(Arguments));
+                    Tcs.TrySetResult(Function(Arguments));
                 }
                 catch (Exception e)
                 {
-                    Tcs.SetException(e);
+                    Tcs.TrySetException(e);
                 }
             }
 
             [MethodImpl(MethodImplOptions.AggressiveInlining)]
             public void Cancel()
             {
-                Tcs.SetCanceled();
+                Tcs.TrySetCanceled();
             }
         }
 
@@ -1397,13 +1421,13 @@ namespace Obrotro.Networking.WebSocket.Core
             {
                 // A delay runs no user code, so reaching its due time just completes the task with
                 // null.
-                Tcs.SetResult(null);
+                Tcs.TrySetResult(null);
             }
 
             [MethodImpl(MethodImplOptions.AggressiveInlining)]
             public void Cancel()
             {
-                Tcs.SetCanceled();
+                Tcs.TrySetCanceled();
             }
         }
 
