@@ -327,9 +327,9 @@ namespace Obrotro.Networking.WebSocket.Core
                     // Enqueue then raises it to 1 and schedules a fresh worker.
                     if (Interlocked.Add(ref m_queueCount, count) > 0)
                     {
-                        // The drain continues on this same pool thread, so the one-at-a-time order
-                        // is kept without handing off to another thread.
-                        QueueWorker(null);
+                        // The drain continues on a newly scheduled pool worker, so the one-at-a-time
+                        // order is kept without growing this thread's stack.
+                        ThreadPool.UnsafeQueueUserWorkItem(m_queueWorker, null);
                     }
                 }
             }
