@@ -51,13 +51,13 @@ namespace Obrotro.Networking.WebSocket.Core
                         else
                         {
                             // Finds the char written just before the newline and indent that
-                            // followed the matching opener. The 3 covers CRLF plus one char, so
-                            // this assumes AppendLine writes two chars.
-                            var drsPrevIndex = drsStringBuilder.Length - (3/*CRLF + nextment space*/ + indentSize * drsIndentation);
+                            // followed the matching opener. The offset covers the newline written
+                            // by AppendLine plus one char.
+                            var drsPrevIndex = drsStringBuilder.Length - (Environment.NewLine.Length + 1 + indentSize * drsIndentation);
 
-                            var drsPrevChar = drsStringBuilder[drsPrevIndex];
+                            var drsPrevChar = drsPrevIndex >= 0 ? drsStringBuilder[drsPrevIndex] : '\0';
 
-                            --drsIndentation;
+                            drsIndentation = Math.Max(0, drsIndentation - 1);
 
                             // An empty pair such as "[]" has its newline and indent removed so it
                             // stays on one line.
