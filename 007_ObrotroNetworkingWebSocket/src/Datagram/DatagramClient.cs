@@ -163,7 +163,7 @@ namespace Obrotro.Networking.WebSocket.Datagram
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         public Task<DatagramConnection> ConnectAsync(Uri remoteUri)
         {
-            return ConnectAsync(remoteUri, (ConnectOptions)null, CancellationToken.None);
+            return ConnectAsync(remoteUri, (ConnectOptions)null);
         }
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         public async Task<DatagramConnection> ConnectAsync(Uri remoteUri, ConnectOptions connectOptions)
@@ -302,6 +302,7 @@ namespace Obrotro.Networking.WebSocket.Datagram
                     m_isDisposed = false;
                     GC.ReRegisterForFinalize(this);
                 }
+                m_connections = m_connections ?? new ConcurrentDictionary<DatagramConnection, object>();
                 m_internalStopAsyncTask = null;
             }
         }
