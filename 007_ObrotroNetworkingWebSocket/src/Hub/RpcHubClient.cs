@@ -959,7 +959,7 @@ namespace Obrotro.Networking.WebSocket.Hub
             {
                // User defined work items have their own threads, other work items are dispatched on the global .NET ThreadPool.
                var options = m_rpcOptions.DispatchThreadPool as BondedDispatchThreadPool;
-               if ((options != null) && (options.MaxThreads != m_options.MaxDispatchConcurrency) && (options.MaxThreadIdleTime != m_options.MaxDispatchThreadIdleTime))
+               if ((options == null) || (options.MaxThreads != m_options.MaxDispatchConcurrency) || (options.MaxThreadIdleTime != m_options.MaxDispatchThreadIdleTime))
                {
                   m_rpcOptions.DispatchThreadPool = new BondedDispatchThreadPool
                   {
@@ -1852,10 +1852,10 @@ namespace Obrotro.Networking.WebSocket.Hub
                   m_connections = new RpcHubConnection[0];
                }
 
-               m_sequencedTimer.DispatchAsync -= SequencedTimer_DispatchAsync;
+               if (m_sequencedTimer != null) { m_sequencedTimer.DispatchAsync -= SequencedTimer_DispatchAsync; }
                try
                {
-                  m_sequencedTimer.Dispose();
+                  m_sequencedTimer?.Dispose();
                }
                finally
                {
