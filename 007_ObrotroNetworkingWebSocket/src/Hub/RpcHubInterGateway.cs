@@ -513,10 +513,10 @@ namespace Obrotro.Networking.WebSocket.Hub
         {
             using (Log.Hub.TraceEntryExit(new TC(typeof(RpcHubInterGateway).Name), "RpcHubInterGateway.OnServerAcceptConnectionAsync"))
             {
-                // The comparison here ignores case, while the client filter and the wake-up filter
+                // The comparison here matches the client filter and the wake-up filter, which
                 // use CompareOrdinal. A connecting peer whose HostId sorts lower is refused, so
                 // only one connection is kept between each pair of gateways.
-                if (string.Compare(eventArgs.HostId, HostId, StringComparison.OrdinalIgnoreCase) < 0)
+                if (string.CompareOrdinal(eventArgs.HostId, HostId) < 0)
                 {
                     // In order to prevent two connections to go from gateways to their peers, the connection is dropped,
                     // and this gateway connects to the peer as a client instead.
