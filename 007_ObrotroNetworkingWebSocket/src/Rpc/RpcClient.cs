@@ -967,8 +967,8 @@ namespace Obrotro.Networking.WebSocket.Rpc
 
             Task IDatagramHandler.DisconnectedAsync(DisconnectedReason reason, Exception exceptionCaught)
             {
-                // A close with no exception is read as the server refusing the connection. Only
-                // real errors are kept in DisconnectedException for the checks in ConnectExAsync.
+                // A close with no exception is read as the server refusing the connection. Either
+                // error is kept in DisconnectedException for the checks in ConnectExAsync.
                 // The TrySet calls do nothing once the handshake has finished.
                 if (exceptionCaught != null)
                 {
@@ -977,7 +977,8 @@ namespace Obrotro.Networking.WebSocket.Rpc
                 }
                 else
                 {
-                    TrySetException(new ConnectionRejectedException("The server closed the connection."));
+                    DisconnectedException = new ConnectionRejectedException("The server closed the connection.");
+                    TrySetException(DisconnectedException);
                 }
 
                 return System.Threading.Tasks.Task.CompletedTask;
