@@ -231,7 +231,7 @@ namespace Obrotro.Networking.WebSocket.Rpc
             // because it is always replaced, never changed in place.
             lock (m_connectionId)
             {
-                return Array.AsReadOnly(m_sourceStreams);
+                return Array.AsReadOnly(m_sourceStreams ?? new RpcBytesSourceStream[0]);
             }
         }
 
@@ -305,7 +305,7 @@ namespace Obrotro.Networking.WebSocket.Rpc
             {
                 lock (m_sendQueue)
                 {
-                    return Array.AsReadOnly(m_targetStreams);
+                    return Array.AsReadOnly(m_targetStreams ?? new RpcBytesTargetStream[0]);
                 }
             }
             catch (Exception exception)
