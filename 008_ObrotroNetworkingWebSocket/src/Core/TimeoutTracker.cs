@@ -82,7 +82,7 @@ namespace Obrotro.Networking.WebSocket.Core
         {
             return left.m_timeout == right.m_timeout &&
                    left.m_minTimeLeft == right.m_minTimeLeft &&
-                   left.m_stopwatch.Elapsed == right.m_stopwatch.Elapsed;
+                   ReferenceEquals(left.m_stopwatch, right.m_stopwatch);
         }
 
         public override bool Equals(object obj)
