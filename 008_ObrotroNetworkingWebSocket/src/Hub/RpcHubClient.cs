@@ -176,15 +176,14 @@ namespace Obrotro.Networking.WebSocket.Hub
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         public void SendPropertiesOneWay(DynamicProperties properties)
         {
-            // The connection is picked only to read IsClient and choose the service id. The proxy
-            // itself comes from a separate round-robin pick of channels, which may land on a
-            // different connection.
+            // The connection is picked to read IsClient and choose the service id. The proxy
+            // itself comes from the same connection, so the service id matches its side.
             var connection = GetConnectionRoundRobin();
             // A null pick means there are no connections, and this is reported as
             // InvalidOperationException instead of a null dereference.
             if (connection == null) throw new InvalidOperationException("No channels are aavailable.");
 
-            var serviceProxy = GetChannelRoundRobin<IRpcHub>(connection.Connection.IsClient ? RpcHubServerServiceId : RpcHubClientServiceId);
+            var serviceProxy = connection.Connection.GetProxy<IRpcHub>(connection.Connection.IsClient ? RpcHubServerServiceId : RpcHubClientServiceId);
             serviceProxy.SendPropertiesOneWay(new Properties() { Dictionary = properties });
         }
 
