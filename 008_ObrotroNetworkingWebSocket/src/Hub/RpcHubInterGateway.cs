@@ -463,7 +463,7 @@ namespace Obrotro.Networking.WebSocket.Hub
             // is answered with a 409 rejection, because the gateway with the higher HostId is the
             // one that dials out. The rejection also tells it to connect to us itself, so we rerun
             // the sequenced timer at once.
-            if (string.Compare(eventArgs.HostId, m_hostId, StringComparison.OrdinalIgnoreCase) < 0)
+            if (string.CompareOrdinal(eventArgs.HostId, m_hostId) < 0)
             {
                 eventArgs.Reject(409, RpcGatewayServerAcceptConnectionRejectedDescription);
 
