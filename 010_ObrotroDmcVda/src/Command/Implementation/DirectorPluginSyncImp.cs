@@ -549,9 +549,12 @@ namespace Obrotro.Dmc.Vda.Command.Implementation
             // server be terminated.
             ShadowSession serverRecord;
             int reqType = 1;
-            if (shadowSessionMap.TryGetValue(sessionKey, out serverRecord))
+            lock (g_shadowLock)
             {
-                reqType = IsLocalPortFree(serverRecord.PortNumber) ? 1 : 2;
+                if (shadowSessionMap.TryGetValue(sessionKey, out serverRecord))
+                {
+                    reqType = IsLocalPortFree(serverRecord.PortNumber) ? 1 : 2;
+                }
             }
 
             if (!GetUserDecision(sessionId, reqType))
@@ -565,18 +568,21 @@ namespace Obrotro.Dmc.Vda.Command.Implementation
                 // starts. The old server is killed only when it was still listening (reqType 2).
                 // Removing the record also frees its port reservation and deletes its password
                 // file.
-                if (shadowSessionMap.TryGetValue(sessionKey, out serverRecord))
+                lock (g_shadowLock)
                 {
-                    Plugin.TraceInformation(String.Format("DirectorPluginSyncImp.GetRAConnectionString: Check whether VNC server for session: {0}! still exists",sessionKey));
-                    if (reqType == 2)
+                    if (shadowSessionMap.TryGetValue(sessionKey, out serverRecord))
                     {
-                        //user has allowed previous pop up, 2 indicates terminating vnc server
-                        Plugin.TraceInformation(String.Format("DirectorPluginSyncImp.GetRAConnectionString: terminate current vnc server for {0}",sessionKey));
-                        serverRecord.KillShadowSession(GetScript("sessionshadowing"));
-                    }
+                        Plugin.TraceInformation(String.Format("DirectorPluginSyncImp.GetRAConnectionString: Check whether VNC server for session: {0}! still exists",sessionKey));
+                        if (reqType == 2)
+                        {
+                            //user has allowed previous pop up, 2 indicates terminating vnc server
+                            Plugin.TraceInformation(String.Format("DirectorPluginSyncImp.GetRAConnectionString: terminate current vnc server for {0}",sessionKey));
+                            serverRecord.KillShadowSession(GetScript("sessionshadowing"));
+                        }
 
-                    Plugin.TraceInformation(String.Format("DirectorPluginSyncImp.GetRAConnectionString: VNC server no longer exists for session: {0}, remove the record.",sessionKey));
-                    RemoveVncServerRecord(serverRecord);
+                        Plugin.TraceInformation(String.Format("DirectorPluginSyncImp.GetRAConnectionString: VNC server no longer exists for session: {0}, remove the record.",sessionKey));
+                        RemoveVncServerRecord(serverRecord);
+                    }
                 }
 
                 // Reserves the port in portUsageSet as well as finding it, so every path after
@@ -650,9 +656,12 @@ namespace Obrotro.Dmc.Vda.Command.Implementation
             // files of servers that have exited are reclaimed on every request.
             RemoveFreedVncServerRecords();
 
-            foreach (KeyValuePair<string, ShadowSession> pair in shadowSessionMap)
+            lock (g_shadowLock)
             {
-                Plugin.TraceInformation(String.Format("DirectorPluginSyncImp.GetRAConnectionString: key: {0}, session: {1}", pair.Key, pair.Value));
+                foreach (KeyValuePair<string, ShadowSession> pair in shadowSessionMap)
+                {
+                    Plugin.TraceInformation(String.Format("DirectorPluginSyncImp.GetRAConnectionString: key: {0}, session: {1}", pair.Key, pair.Value));
+                }
             }
 
             Plugin.TraceInformation("DirectorPluginSyncImp.GetRAConnectionString: Port used: ");
