@@ -23,7 +23,7 @@ namespace Obrotro.ObrotroRegistryKey
         ///<summary>No more data is available.</summary>
         NoMoreItems = 0x0103,  // winerror
         ///<summary>Indicates that <c>MsiDatabaseOpenView</c> or <c>MsiDatabaseMergeEx</c> was previously called.</summary>
-        AlreadyInitialized = 0x4E1,
+        AlreadyInitialized = 0x4DF,
         ///<summary>Service could not be started.</summary>
         InstallServiceFailure = 1601,
         ///<summary>User cancelled installation.</summary>
