@@ -50,8 +50,16 @@ namespace Obrotro.ObrotroRegistryKey
         /// Callers pass a class length of 0, so no class name is returned and only the counts and
         /// maximum lengths are used.
         /// </summary>
-        [DllImport("advapi32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
-        public static extern uint RegQueryInfoKey(SafeRegistryHandle hkey, out StringBuilder lpClass, ref uint lpcbClass, IntPtr reserved, out uint lpcSubKeys, out uint lpcbMaxSubKeyLen, out uint lpcbMaxClassLen, out uint lpcValues, out uint lpcbMaxValueNameLen, out uint lpcbMaxValueLen, out uint lpcbSecurityDescriptor, IntPtr lpftLastWriteTime);
+        public static uint RegQueryInfoKey(SafeRegistryHandle hkey, out StringBuilder lpClass, ref uint lpcbClass, IntPtr reserved, out uint lpcSubKeys, out uint lpcbMaxSubKeyLen, out uint lpcbMaxClassLen, out uint lpcValues, out uint lpcbMaxValueNameLen, out uint lpcbMaxValueLen, out uint lpcbSecurityDescriptor, IntPtr lpftLastWriteTime)
+        {
+            StringBuilder buffer = lpcbClass == 0 ? null : new StringBuilder((int)lpcbClass);
+            uint result = RegQueryInfoKeyNative(hkey, buffer, ref lpcbClass, reserved, out lpcSubKeys, out lpcbMaxSubKeyLen, out lpcbMaxClassLen, out lpcValues, out lpcbMaxValueNameLen, out lpcbMaxValueLen, out lpcbSecurityDescriptor, lpftLastWriteTime);
+            lpClass = buffer ?? new StringBuilder();
+            return result;
+        }
+
+        [DllImport("advapi32.dll", EntryPoint = "RegQueryInfoKey", CharSet = CharSet.Unicode, SetLastError = true)]
+        private static extern uint RegQueryInfoKeyNative(SafeRegistryHandle hkey, StringBuilder lpClass, ref uint lpcbClass, IntPtr reserved, out uint lpcSubKeys, out uint lpcbMaxSubKeyLen, out uint lpcbMaxClassLen, out uint lpcValues, out uint lpcbMaxValueNameLen, out uint lpcbMaxValueLen, out uint lpcbSecurityDescriptor, IntPtr lpftLastWriteTime);
 
         /// <summary>
         /// A null lpData with lpcbData 0 asks only for the type and the required size; a second
