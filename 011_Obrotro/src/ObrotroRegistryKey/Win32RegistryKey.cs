@@ -242,7 +242,7 @@ namespace Obrotro.ObrotroRegistryKey
                     // Multi-strings end with two UTF-16 NULs, which take 4 bytes and are cut off
                     // before the split. For example, "a\0b\0\0" is 10 bytes; the first 6 bytes
                     // give "a\0b", which splits into { "a", "b" }.
-                    result = Encoding.Unicode.GetString(data, 0, data.Length - 4).Split('\0');
+                    result = data.Length < 4 ? new string[0] : Encoding.Unicode.GetString(data, 0, data.Length - 4).Split('\0');
                     break;
 
                 // Binary data and any other kind is returned as the raw byte array.
@@ -338,9 +338,9 @@ namespace Obrotro.ObrotroRegistryKey
                         break;
 
                     case RegistryValueKind.DWord:
-                        // Any positive int is stored as 1 and anything else as 0. For example, 5
-                        // becomes 1 and -3 becomes 0.
-                        dataToWrite = BitConverter.GetBytes(((int)value > 0) ? 1 : 0);
+                        // The int is stored as its four bytes. For example, 5 stays 5 and -3
+                        // stays -3.
+                        dataToWrite = BitConverter.GetBytes((int)value);
                         break;
 
                     case RegistryValueKind.MultiString:
