@@ -223,9 +223,8 @@ namespace Obrotro.VersionRepository
         public static T Deserialize<T>(string xml)
         {
             var ser = new DataContractSerializer(typeof(T));
-            // The string is turned into bytes as ASCII before parsing, so characters outside ASCII
-            // are replaced.
-            using (var ms = new MemoryStream(Encoding.ASCII.GetBytes(xml))) 
+            // The string is turned into bytes as UTF-8 before parsing, so every character is kept.
+            using (var ms = new MemoryStream(Encoding.UTF8.GetBytes(xml))) 
             {
                 var obj = ser.ReadObject(ms);
                 return (T)obj;
