@@ -244,9 +244,9 @@ namespace Obrotro.Monitor.Common.Extensions
                 case FieldComparisonType.TextIs:
                 case FieldComparisonType.TextContains:
                 case FieldComparisonType.TextEndsWith:
-                    comparison.Append(searchCriterion.Value);
+                    comparison.Append((searchCriterion.Value ?? string.Empty).Replace("\"", "\"\""));
                     // This closes the quote and parenthesis opened by the map fragment, such as
-                    // .StartsWith(". The value is added without escaping.
+                    // .StartsWith(". Quote characters in the value are doubled.
                     comparison.Append(TerminateString);
                     break;
                 case FieldComparisonType.NumberLessThan:
@@ -255,6 +255,13 @@ namespace Obrotro.Monitor.Common.Extensions
                 case FieldComparisonType.NumberGreaterThanOrEqual:
                 case FieldComparisonType.NumberGreaterThan:
                 case FieldComparisonType.BooleanIs:
+                    double numberValue;
+                    bool booleanValue;
+                    if (!double.TryParse(searchCriterion.Value, NumberStyles.Float, CultureInfo.InvariantCulture, out numberValue) && !bool.TryParse(searchCriterion.Value, out booleanValue))
+                    {
+                        throw new ArgumentException("Invalid comparison value");
+                    }
+
                     comparison.Append(searchCriterion.Value);
                     break;
                 case FieldComparisonType.TimeGreaterThan:
