@@ -53,7 +53,7 @@ namespace Obrotro.Monitor.Common.Extensions
                 }
 
             }
-            catch (InvalidCastException e)
+            catch (Exception e) when (e is InvalidCastException || e is FormatException)
             {
                 // Properties set before the failure stay set, and -1 signals the partial copy.
                 FenvavelTrace.Plugin.TraceError("Failed to convert config setting properly.", e.Message);
