@@ -10,6 +10,7 @@ namespace Obrotro.Monitor.Common
   public abstract class MultithreadedCollectionQueue<T> : IDisposable
   {
     private Collection<T> _queue;
+    private readonly object _queueLock = new object();
     private bool maxQueueSizeExceeded = false;
     protected abstract void ProcessData(Collection<T> data);
 
@@ -80,7 +81,7 @@ namespace Obrotro.Monitor.Common
 
         var count = 0;
 
-        lock (_queue)
+        lock (_queueLock)
         {
           count = _queue.Count;
         }
@@ -117,7 +118,7 @@ namespace Obrotro.Monitor.Common
     {
       var queueSize = 0;
 
-      lock (_queue)
+      lock (_queueLock)
       {
         queueSize = _queue.Count;
 
@@ -164,7 +165,11 @@ namespace Obrotro.Monitor.Common
     {
       // Swaps in an empty collection so producers keep adding while ProcessData works on the old
       // one.
-      var data = Interlocked.Exchange(ref _queue, new Collection<T>());
+      Collection<T> data;
+      lock (_queueLock)
+      {
+        data = Interlocked.Exchange(ref _queue, new Collection<T>());
+      }
       DataReadyEvent.Reset();
 
       return data;
