@@ -12,7 +12,7 @@ namespace Obrotro.Monitor.Diagnostics.Exceptions
     public class ConstructorNotFoundException : ArgumentNullException
     {
         public ConstructorNotFoundException() : base() { }
-        public ConstructorNotFoundException(string message) : base(message) { }
+        public ConstructorNotFoundException(string message) : base(null, message) { }
         public ConstructorNotFoundException(string message, Exception inner) : base(message, inner) { }
 
         protected ConstructorNotFoundException(SerializationInfo info, StreamingContext context)
@@ -23,7 +23,7 @@ namespace Obrotro.Monitor.Diagnostics.Exceptions
         /// The message is formatted with the invariant culture, so log text does not vary with the
         /// machine's locale.
         /// </summary>
-        public ConstructorNotFoundException(string format, params object[] formatReplacements) : base(string.Format(CultureInfo.InvariantCulture, format, formatReplacements)) { }
+        public ConstructorNotFoundException(string format, params object[] formatReplacements) : base(null, string.Format(CultureInfo.InvariantCulture, format, formatReplacements)) { }
         public ConstructorNotFoundException(Exception inner, string format, params object[] formatReplacements) : base(string.Format(CultureInfo.InvariantCulture, format, formatReplacements), inner) { }
     }
 }
