@@ -21,7 +21,7 @@ namespace Obrotro.Monitor.Diagnostics.Exceptions
         }
 
         public DataProviderAlreadyRegisteredException(Guid guid, string message)
-            : base(message)
+            : base(null, message)
         {
             _guid = guid;
             // The flag is kept apart from the GUID value so ToString can tell an unassigned GUID
@@ -30,7 +30,7 @@ namespace Obrotro.Monitor.Diagnostics.Exceptions
         }
 
         public DataProviderAlreadyRegisteredException(string message)
-            : base(message)
+            : base(null, message)
         {
         }
 
@@ -40,7 +40,7 @@ namespace Obrotro.Monitor.Diagnostics.Exceptions
         }
 
         public DataProviderAlreadyRegisteredException(string format, params object[] formatReplacements)
-            : base(string.Format(CultureInfo.InvariantCulture, format, formatReplacements))
+            : base(null, string.Format(CultureInfo.InvariantCulture, format, formatReplacements))
         {
         }
 
