@@ -21,14 +21,14 @@ namespace Obrotro.Monitor.Diagnostics.Exceptions
         }
 
         public DataProviderNotRegisteredException(Guid guid, string message)
-            : base(message)
+            : base(null, message)
         {
             _guid = guid;
             _guidAssigned = true;
         }
 
         public DataProviderNotRegisteredException(string message)
-            : base(message)
+            : base(null, message)
         {
         }
 
@@ -38,7 +38,7 @@ namespace Obrotro.Monitor.Diagnostics.Exceptions
         }
 
         public DataProviderNotRegisteredException(string format, params object[] formatReplacements)
-            : base(string.Format(CultureInfo.InvariantCulture, format, formatReplacements))
+            : base(null, string.Format(CultureInfo.InvariantCulture, format, formatReplacements))
         {
         }
 
