@@ -12,7 +12,7 @@ namespace Obrotro.Monitor.Diagnostics.Exceptions
     public class MissingMandatoryClassAttributeException : ArgumentNullException
     {
         public MissingMandatoryClassAttributeException() : base() { }
-        public MissingMandatoryClassAttributeException(string message) : base(message) { }
+        public MissingMandatoryClassAttributeException(string message) : base(null, message) { }
         public MissingMandatoryClassAttributeException(string message, Exception inner) : base(message, inner) { }
 
         protected MissingMandatoryClassAttributeException(SerializationInfo info, StreamingContext context)
@@ -23,7 +23,7 @@ namespace Obrotro.Monitor.Diagnostics.Exceptions
         /// The message is formatted with the invariant culture. A bad format string throws before
         /// this exception exists.
         /// </summary>
-        public MissingMandatoryClassAttributeException(string format, params object[] formatReplacements) : base(string.Format(CultureInfo.InvariantCulture, format, formatReplacements)) { }
+        public MissingMandatoryClassAttributeException(string format, params object[] formatReplacements) : base(null, string.Format(CultureInfo.InvariantCulture, format, formatReplacements)) { }
         public MissingMandatoryClassAttributeException(Exception inner, string format, params object[] formatReplacements) : base(string.Format(CultureInfo.InvariantCulture, format, formatReplacements), inner) { }
     }
 }
