@@ -11,7 +11,7 @@ namespace Obrotro.Monitor.Diagnostics.Exceptions
     public class MissingXmlNodeAttributeException : ArgumentNullException
     {
         public MissingXmlNodeAttributeException() : base() { }
-        public MissingXmlNodeAttributeException(string message) : base(message) { }
+        public MissingXmlNodeAttributeException(string message) : base(null, message) { }
         public MissingXmlNodeAttributeException(string message, Exception inner) : base(message, inner) { }
 
         protected MissingXmlNodeAttributeException(SerializationInfo info, StreamingContext context)
@@ -22,7 +22,7 @@ namespace Obrotro.Monitor.Diagnostics.Exceptions
         /// The invariant culture keeps formatted numbers and dates in the message stable across
         /// locales.
         /// </summary>
-        public MissingXmlNodeAttributeException(string format, params object[] formatReplacements) : base(string.Format(CultureInfo.InvariantCulture, format, formatReplacements)) { }
+        public MissingXmlNodeAttributeException(string format, params object[] formatReplacements) : base(null, string.Format(CultureInfo.InvariantCulture, format, formatReplacements)) { }
         public MissingXmlNodeAttributeException(Exception inner, string format, params object[] formatReplacements) : base(string.Format(CultureInfo.InvariantCulture, format, formatReplacements), inner) { }
     }
 }
