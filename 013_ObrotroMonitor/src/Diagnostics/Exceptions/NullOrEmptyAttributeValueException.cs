@@ -12,7 +12,7 @@ namespace Obrotro.Monitor.Diagnostics.Exceptions
     public class NullOrEmptyAttributeValueException : ArgumentNullException
     {
         public NullOrEmptyAttributeValueException() : base() { }
-        public NullOrEmptyAttributeValueException(string message) : base(message) { }
+        public NullOrEmptyAttributeValueException(string message) : base(null, message) { }
         public NullOrEmptyAttributeValueException(string message, Exception inner) : base(message, inner) { }
 
         protected NullOrEmptyAttributeValueException(SerializationInfo info, StreamingContext context)
@@ -23,7 +23,7 @@ namespace Obrotro.Monitor.Diagnostics.Exceptions
         /// The message is formatted with the invariant culture, and placeholders must match the
         /// arguments or formatting throws.
         /// </summary>
-        public NullOrEmptyAttributeValueException(string format, params object[] formatReplacements) : base(string.Format(CultureInfo.InvariantCulture, format, formatReplacements)) { }
+        public NullOrEmptyAttributeValueException(string format, params object[] formatReplacements) : base(null, string.Format(CultureInfo.InvariantCulture, format, formatReplacements)) { }
         public NullOrEmptyAttributeValueException(Exception inner, string format, params object[] formatReplacements) : base(string.Format(CultureInfo.InvariantCulture, format, formatReplacements), inner) { }
     }
 }
