@@ -32,7 +32,7 @@ namespace Obrotro.Monitor.Diagnostics.Exceptions
         /// </summary>
         /// <param name="message"></param>
         public TypeNotFoundException(String message)
-            : base(message)
+            : base(null, message)
         {
         }
 
@@ -52,7 +52,7 @@ namespace Obrotro.Monitor.Diagnostics.Exceptions
         /// <param name="format"></param>
         /// <param name="formatReplacements"></param>
         public TypeNotFoundException(String format, params object[] formatReplacements)
-            : base(string.Format(CultureInfo.InvariantCulture, format, formatReplacements))
+            : base(null, string.Format(CultureInfo.InvariantCulture, format, formatReplacements))
         {
         }
 
