@@ -142,7 +142,7 @@ namespace Obrotro.Monitor.VdaPlugin
                     SessionId =sessionId.ToString(),
                     SessionKey=sessionKey
                 };
-                dataCache.Add(autoRConnection);
+                lock (dataCache) dataCache.Add(autoRConnection);
             }
         }
         private void CollectResourceData()
@@ -207,7 +207,7 @@ namespace Obrotro.Monitor.VdaPlugin
                         SessionId = sessionId.ToString(),
                         SessionKey = sessionKey
                     };
-                    simulatedDataCache.Add(autoRConnection);
+                    lock (simulatedDataCache) simulatedDataCache.Add(autoRConnection);
                 }
             }
         }
