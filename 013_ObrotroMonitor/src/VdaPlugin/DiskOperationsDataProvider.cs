@@ -257,7 +257,18 @@ namespace Obrotro.Monitor.VdaPlugin
                     }
 
                     // Write simulated data in XML file
-                    Initialize(configSection);
+                    // Counters are created and primed on one tick and sampled on a later one,
+                    // because the first NextValue of a rate counter returns 0.
+                    if (diskIopsCounter == null || diskLatencyCounter == null)
+                    {
+                        Initialize(configSection);
+                        if (isInitialized)
+                        {
+                            diskIopsCounter.NextValue();
+                            diskLatencyCounter.NextValue();
+                        }
+                        return;
+                    }
                     // This real sample also lands in dataCache, which Aggregate does not read in
                     // simulation mode.
                     VdaDiskOperationData diskData = CollectDiskOperationData();
