@@ -82,7 +82,18 @@ namespace Obrotro.Monitor.VdaPlugin
                 {
                     // Due time 0 makes the first push run immediately, then every
                     // AutoReconnectPushInterval seconds, converted to milliseconds for the timer.
-                    autoReconnectDataPushTimer = new Timer((state) => Push(this.autoReconnectDataProvider.Aggregate), null, 0, (int)(this.configSection!.AutoReconnectPushInterval) * 1000);
+                    autoReconnectDataPushTimer = new Timer((state) =>
+                    {
+                        AutoReconnectDataProvider? provider;
+                        lock (syncLock)
+                        {
+                            provider = this.autoReconnectDataProvider;
+                        }
+                        if (provider != null)
+                        {
+                            Push(provider.Aggregate);
+                        }
+                    }, null, 0, (int)(this.configSection!.AutoReconnectPushInterval) * 1000);
                 }
                 else
                 {
