@@ -76,11 +76,11 @@ namespace Obrotro.Monitor.VdaPlugin
             int sessionId = 0;
 
             regK = reg.LocalMachine.OpenSubkey(@"Software\Obrotro\Ica\Session\CtxSessions");
-            if (SessionKey != Guid.Empty)
+            if (SessionKey != Guid.Empty && regK != null)
             {
                 Plugin.TraceInformation("Get SessionKey: {0}", SessionKey);
                 string keyValueName = '{' + SessionKey.ToString().ToUpper() + '}';
-                // Throws if the sessions key is missing, the value is absent or its data is not an
+                // Throws if the value is absent or its data is not an
                 // int; regK is then left unclosed.
                 sessionId = ((int)regK.GetValue(keyValueName));
             }
