@@ -71,7 +71,7 @@ namespace Obrotro.Monitor.VdaPlugin
                     // A due time of 0 makes the first push happen immediately, then every
                     // ResourcePushInterval seconds. A callback that is already running may still
                     // complete after Dispose.
-                    machineDataPushTimer = new Timer((state) => { Push(machineDataProvider.Aggregate); }, null, 0, configSection.ResourcePushInterval * 1000);
+                    machineDataPushTimer = new Timer((state) => { lock (syncLock) { if (machineDataProvider != null) { Push(machineDataProvider.Aggregate); } } }, null, 0, configSection.ResourcePushInterval * 1000);
                 }
                 else
                 {
