@@ -55,8 +55,10 @@ namespace Obrotro.Fenvavel.BrokerAgent.Pal.LdapSearch
                     Log.BrokerAgent.TraceError(ex.Message);
                     BrokerAgentDebug.TraceInformation(ex.StackTrace);
 
-                    // A failure at any step, including decoding, retries the whole exchange on the
-                    // same socket after one second.
+                    // A failure at any step, including decoding, retries the whole exchange on a
+                    // new socket after one second.
+                    ldapRequestSocket.Close();
+                    ldapRequestSocket = new Socket(AddressFamily.Unix, SocketType.Stream, ProtocolType.IP);
                     Thread.Sleep(1000);
                 }
             }
