@@ -55,14 +55,14 @@ namespace Obrotro.Fenvavel.BrokerAgent.Pal.LocalMappedAccount
 
             foreach (string s in strs)
             {
-                // Each script line is expected to be "name:value". A line is matched by the
-                // substring it contains, and uid is tested before the others. Lines are split on
-                // ':' and only the second part is kept.
-                if (s.Contains("uid"))
+                // Each script line is expected to be "name:value". An id line is matched by the
+                // name it starts with, other lines by the substring they contain, and uid is tested
+                // before the others. Lines are split on ':' and only the second part is kept.
+                if (s.TrimStart().StartsWith("uid"))
                 {
                     UInt32.TryParse(s.Split(':')[1],out uid);
                 }
-                else if (s.Contains("gid"))
+                else if (s.TrimStart().StartsWith("gid"))
                 {
                     UInt32.TryParse(s.Split(':')[1],out gid);
                 }
