@@ -204,10 +204,10 @@ namespace Obrotro.Fenvavel.BrokerAgent.Pal.PerfCounter
                     case PerfCounterType.CountPerTimeInterval32:
                     case PerfCounterType.CountPerTimeInterval64:
                     {
-                        // The tick difference is multiplied by TicksPerSecond rather than divided
-                        // by it. For example, 1 s (10,000,000 ticks) becomes 1e14, so rates come
-                        // out scaled far down.
-                        long elapsedTicks = (DateTime.Now.Ticks - PreviousTimestamp.Ticks) * TimeSpan.TicksPerSecond;
+                        // The tick difference is divided by TicksPerSecond to give the elapsed time
+                        // in seconds. For example, 1 s (10,000,000 ticks) becomes 1, so rates come
+                        // out per second.
+                        double elapsedTicks = (double)(DateTime.Now.Ticks - PreviousTimestamp.Ticks) / TimeSpan.TicksPerSecond;
                         float value = 0;
                         // A zero elapsed value, as when the clock has not advanced since the last
                         // update, returns 0 and avoids dividing by zero.
