@@ -50,6 +50,9 @@ namespace Obrotro.Fenvavel.BrokerAgent.Pal.PolicyTrigger
                     Log.BrokerAgent.TraceError(ex.Message);
                     BrokerAgentDebug.TraceInformation(ex.StackTrace);
 
+                    policyRequestSocket.Close();
+                    policyRequestSocket = new Socket(AddressFamily.Unix, SocketType.Stream, ProtocolType.IP);
+
                     Thread.Sleep(1000);
                 }
             }
