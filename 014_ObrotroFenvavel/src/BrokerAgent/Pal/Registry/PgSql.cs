@@ -805,7 +805,7 @@ namespace Obrotro.Fenvavel.BrokerAgent.Pal.Registry
                     // The pattern ends with the trailing separator, so HKLM\A\ matches HKLM\A\B\
                     // but not HKLM\AB\. The node itself is included.
                     NpgsqlCommand cmd = new NpgsqlCommand("SELECT \"ID\", \"Path\" FROM \"Key\" WHERE \"Path\" ILIKE @path", connection);
-                    cmd.Parameters.AddWithValue("@path", AbsolutePathDB().Replace("\\", "\\\\") + "%");
+                    cmd.Parameters.AddWithValue("@path", AbsolutePathDB().Replace("\\", "\\\\").Replace("_", "\\_").Replace("%", "\\%") + "%");
                     List<PgSql> children = new List<PgSql>();
                     using (var reader = cmd.ExecuteReader())
                     {
