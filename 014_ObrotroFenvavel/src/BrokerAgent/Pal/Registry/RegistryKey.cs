@@ -353,8 +353,9 @@ namespace Obrotro.Fenvavel.BrokerAgent.Pal.Registry
                 throw new InvalidOperationException("Key is readOnly");
             }
 
-            // Every failure in this block is caught below and only logged, including the
-            // has-children exception, so callers never see it.
+            // Every failure in this block is caught below and only logged, except the
+            // has-children exception, which reaches the caller.
+            InvalidOperationException hasChildren = null;
             try
             {
                 // A missing subkey is ignored silently.
@@ -366,7 +367,8 @@ namespace Obrotro.Fenvavel.BrokerAgent.Pal.Registry
                         // Per the documentation, it is an error to have a sub key
                         if (subKeyToBeDelete.ChildrenNames().Length > 0)
                         {
-                            throw new InvalidOperationException(string.Format("Key '{0}' has children", subKeyToBeDelete.AbsolutePath()));
+                            hasChildren = new InvalidOperationException(string.Format("Key '{0}' has children", subKeyToBeDelete.AbsolutePath()));
+                            throw hasChildren;
                         }
 
                         Log.Registry.TraceInformation("RegistryKey.DeleteSubkey: Delete subkey, name: {0}", subkeyName);
@@ -379,7 +381,7 @@ namespace Obrotro.Fenvavel.BrokerAgent.Pal.Registry
                 Log.Registry.TraceError("RegistryKey.CreateSubkey: Failed to delete sub key {0}. Error: {1}", subkeyName, e.Message);
                 Log.RegistryDebug.TraceInformation("Exception: {0}", e.GetType().FullName);
             }
-            catch (Exception e)
+            catch (Exception e) when (e != hasChildren)
             {
                 Log.Registry.TraceError("RegistryKey.DeleteSubkey: Failed to delete sub key {0}. Error: {1}", subkeyName, e.Message);
                 Log.RegistryDebug.TraceInformation("Exception: {0}", e.GetType().FullName);
