@@ -38,7 +38,7 @@ namespace Obrotro.Fenvavel.ShortcutDiscovery
                         filePath));
                 }
             }
-            catch (IOException e)
+            catch (Exception e) when (e is IOException || e is UnauthorizedAccessException)
             {
                 BrokerAgent.Log.ShortcutEnumerator.TraceError(string.Format("AppCleanScheduler.run:  Failed with exception: {0}", e.GetBaseException()));
                 BrokerAgent.Log.ShortcutEnumeratorDebug.TraceInformation("Exception: {0}", e);
