@@ -285,6 +285,11 @@ namespace Obrotro.Fenvavel.ShortcutDiscovery
                         return returnPath;
                     }
                 }
+
+                if (!string.IsNullOrEmpty(returnPath))
+                {
+                    return returnPath;
+                }
             }
 
             // If no folder matches, this is the last folder's result, which is empty.
