@@ -31,7 +31,7 @@ namespace Obrotro.Fenvavel.ShortcutDiscovery
 
         /// <summary>
         /// Runs the OS info script with -r and looks for Red Hat Enterprise Linux or CentOS in its
-        /// output. The part after the first dot in the last whitespace-separated word must parse as
+        /// output. The part before the first dot in the last whitespace-separated word must parse as
         /// an integer of at least 8, otherwise the result is false.
         /// </summary>
         public static bool IsRHEL8orAbove()
@@ -65,7 +65,7 @@ namespace Obrotro.Fenvavel.ShortcutDiscovery
                 {
                     int n = 0;
 
-                    if (int.TryParse(vs[1], out n))
+                    if (int.TryParse(vs[0], out n))
                     {
                         if (n >= 8)
                         {
