@@ -376,5 +376,50 @@ namespace Obrotro.Tests
                 manager.StopRegistrationManager();
             }
         }
+
+        /// <summary>
+        /// A sample that throws (the disk counter cannot be read at first) does not end sampling:
+        /// a later sample, 30 seconds on, reports the disk index.
+        /// </summary>
+        [Fact]
+        public void LoadBalancingMultiSessionKeepsSamplingAfterASampleThrows()
+        {
+            var registry = new CoreMemoryRegistry();
+            registry.Set("Software\\Policies\\Obrotro\\LoadManagement", "CpuUsageExcludedProcessPriority", -1);
+            InformationManager.g_Registry = registry.Registry();
+            InformationManager.g_RegistryFactory = registry.Factory();
+            InformationManager.g_BrokerAgentOS = BrokerAgentOS.Linux;
+            Obrotro.Fenvavel.BrokerAgent.Cde.Events.CdeEvents.BrokerAgentEvents = CoreFake<Obrotro.Fenvavel.BrokerAgent.Cde.Events.IBrokerAgentCdeEvents>.Create((name, args) => null);
+            InformationManager.g_MemoryUsage = CoreFake<IMemoryUsage>.Create((name, args) => name == "GetTotalMemoryInMb" ? (object)8192UL : null);
+            InformationManager.g_PerformanceCounterFactory = CoreFake<IPerformanceCounterFactory>.Create((name, args) => null);
+            var agentParameters = CoreFake<Obrotro.Fenvavel.BrokerAgent.Accessors.IAgentParametersAccessors>.Create((name, args) => null);
+            PolicyUtilities.PolicySettingsFactory = CoreFake<IPolicySettingsFactory>.Create((name, args) => name == "CreateAgentParametersAccessors" ? agentParameters : null);
+
+            var counters = new CounterFactory();
+            counters.Values["% Processor Time"] = 25;
+            counters.Values["Available MBytes"] = 100;
+            LoadRule.PerformanceFactory = counters;
+
+            using (var loadBalancing = new LoadBalancingMultiSession(null, CoreFake<Obrotro.Fenvavel.BrokerAgent.EventLogManagement.IAgentEventLogManager>.Create((name, args) => null)))
+            {
+                // The first sample runs after about a second and throws on the disk counter.
+                Thread.Sleep(4000);
+                counters.Values["Avg. Disk Queue Length"] = 4;
+
+                IList<LoadRuleIndex> payload;
+                int maxSessions, tolerance;
+                Obrotro.Fenvavel.Protocol.Constants.RdsMaintenanceMode mode;
+                bool initialized, sendNow;
+                DateTime deadline = DateTime.UtcNow.AddSeconds(45);
+                do
+                {
+                    Thread.Sleep(500);
+                    loadBalancing.QueryLoadBalancingPayload(out payload, out maxSessions, out tolerance, out mode, out initialized, out sendNow);
+                }
+                while (IndexOf(payload, "Disk") != 2929 && DateTime.UtcNow < deadline);
+
+                Assert.Equal(2929, IndexOf(payload, "Disk"));
+            }
+        }
     }
 }
