@@ -421,5 +421,27 @@ namespace Obrotro.Tests
                 Assert.Equal(2929, IndexOf(payload, "Disk"));
             }
         }
+
+        /// <summary>
+        /// The owner that waits on ChangeEvent is woken when the watched key, missing at first,
+        /// appears; the key's own background task does not take the signal from it.
+        /// </summary>
+        [Fact]
+        public void MonitoredRegistryKeySignalsItsOwnerWhenTheKeyAppears()
+        {
+            var registry = new CoreMemoryRegistry();
+            const string keyName = "Software\\Obrotro\\VirtualDesktopAgent\\PvdStatus";
+            var eventLog = CoreFake<Obrotro.Fenvavel.BrokerAgent.EventLogManagement.IAgentEventLogManager>.Create((name, args) => null);
+            using (var monitoredKey = new MonitoredRegistryKey(eventLog, registry.Registry().LocalMachine, keyName))
+            {
+                // Lets the background task reach its wait.
+                Thread.Sleep(500);
+                registry.Set(keyName, "PvdStatus", 1);
+
+                monitoredKey.Monitor();
+
+                Assert.True(monitoredKey.ChangeEvent.WaitOne(TimeSpan.FromSeconds(5)), "owner not signalled");
+            }
+        }
     }
 }
