@@ -79,5 +79,18 @@ namespace Obrotro.Tests
             Assert.Equal("Rejected", cdeResult);
             Assert.Contains("ReRegisterWithAnyDdc", calls);
         }
+
+        [Fact]
+        public void CoreControllerConnectionFactory_FallsBackToTheLegacyChannelWhenTheGatewayCannotStart()
+        {
+            Obrotro.Fenvavel.Protocol.Controller.IRegistrar legacyChannel = CoreFake<Obrotro.Fenvavel.Protocol.Controller.IRegistrar>.Create((name, args) => null);
+            var legacyCbp = CoreFake<Obrotro.Fenvavel.LegacyCbp.ILegacyCbp>.Create((name, args) => name == "AttemptConnection" ? legacyChannel : null);
+            // Websocket mode is on, but the gateway client cannot start: there is no instance id.
+            var im = CoreFake<IInformationManager>.Create((name, args) => name == "get_WebSocketEnabled" ? (object)true : null);
+
+            var factory = new ControllerConnectionFactory(legacyCbp, im);
+
+            Assert.Same(legacyChannel, factory.CreateControllerChannel<Obrotro.Fenvavel.Protocol.Controller.IRegistrar>(new EndpointReference(), false, false));
+        }
     }
 }
