@@ -925,13 +925,15 @@ namespace Obrotro.Fenvavel.BrokerAgent
         /// </summary>
         public void OpenChannel(IntPtr userToken)
         {
-            // The identity is created and disposed of around the channel creation, but it is not
-            // passed into CreateControllerChannel.
+            // The channel is created while impersonating the token's user.
             using (WindowsIdentity userSecurityContext = new WindowsIdentity(userToken))
             {
-                this.m_Sink = this.m_InformationManager.ControllerChannelFactory.CreateControllerChannel<INotifyBroker>(
-                    this.m_SinkServices, true, true, false);
-                IncrementOpenChannelCount();
+                WindowsIdentity.RunImpersonated(userSecurityContext.AccessToken, () =>
+                {
+                    this.m_Sink = this.m_InformationManager.ControllerChannelFactory.CreateControllerChannel<INotifyBroker>(
+                        this.m_SinkServices, true, true, false);
+                    IncrementOpenChannelCount();
+                });
             }
         }
 
