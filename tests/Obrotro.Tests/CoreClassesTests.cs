@@ -443,5 +443,57 @@ namespace Obrotro.Tests
                 Assert.True(monitoredKey.ChangeEvent.WaitOne(TimeSpan.FromSeconds(5)), "owner not signalled");
             }
         }
+
+        /// <summary>
+        /// SessionManager on a stack whose Disconnect runs the given action for each key.
+        /// </summary>
+        private static SessionManager SessionManagerOnStack(Action<Guid> disconnect)
+        {
+            IStackManager stack = CoreFake<IStackManager>.Create((name, args) =>
+            {
+                if (name == "Disconnect")
+                {
+                    disconnect((Guid)args[0]);
+                }
+                return null;
+            });
+            SessionManager.Initialize(CoreFake<IInformationManager>.Create((name, args) => name == "get_StackManager" ? stack : null));
+            Obrotro.Fenvavel.BrokerAgent.Cde.Events.CdeEvents.BrokerAgentEvents = CoreFake<Obrotro.Fenvavel.BrokerAgent.Cde.Events.IBrokerAgentCdeEvents>.Create((name, args) => null);
+            return new SessionManager();
+        }
+
+        [Fact]
+        public void SessionManagerReportsASessionListedTwiceThatFailsOnce()
+        {
+            Guid key = Guid.NewGuid();
+            var manager = SessionManagerOnStack(sessionKey => { throw new SessionNotFoundException(sessionKey); });
+
+            var reply = manager.Disconnect(new SessionList { SessionKeys = new List<Guid> { key, key }, MaximumWaitTime = -1 });
+
+            Assert.Equal(new[] { key, key }, reply.FailedSessionKeys);
+            Assert.Equal(Obrotro.Fenvavel.Protocol.Constants.SessionOpFailure.NoSuchSession.ToString(), reply.FailedSessionKeysWithReason[key]);
+        }
+
+        [Fact]
+        public void SessionManagerReportsASessionListedTwiceThatFailedAndThenTimedOut()
+        {
+            Guid key = Guid.NewGuid();
+            int calls = 0;
+            var release = new ManualResetEventSlim();
+            var manager = SessionManagerOnStack(sessionKey =>
+            {
+                // The second Disconnect of the key outlasts the request's wait.
+                if (Interlocked.Increment(ref calls) > 1)
+                {
+                    release.Wait(TimeSpan.FromSeconds(10));
+                }
+                throw new SessionNotFoundException(sessionKey);
+            });
+
+            var reply = manager.Disconnect(new SessionList { SessionKeys = new List<Guid> { key, key }, MaximumWaitTime = 500 });
+            release.Set();
+
+            Assert.Equal(Obrotro.Fenvavel.Protocol.Constants.SessionOpFailure.Timeout.ToString(), reply.FailedSessionKeysWithReason[key]);
+        }
     }
 }
