@@ -495,5 +495,29 @@ namespace Obrotro.Tests
 
             Assert.Equal(Obrotro.Fenvavel.Protocol.Constants.SessionOpFailure.Timeout.ToString(), reply.FailedSessionKeysWithReason[key]);
         }
+
+        [Fact]
+        public void QueryManagerTakesTheControllersCallbackAfterAQueryWithAnEmptySinkList()
+        {
+            IList<ServiceReference> callback = null;
+            QueryManagerCBPv1.Initialize(CoreFake<IInformationManager>.Create((name, args) =>
+            {
+                if (name == "set_NotificationManagerWcfServices")
+                {
+                    callback = (IList<ServiceReference>)args[0];
+                }
+                return name == "get_NotificationManagerWcfServices" ? callback : null;
+            }));
+            var sinkServices = new List<ServiceReference>
+            {
+                new ServiceReference { Endpoints = new List<EndpointReference> { new EndpointReference { Address = "http://ddc1.test/sink", Binding = "http", Contract = "IDynamicDataSink" } } }
+            };
+            var queryManager = new QueryManagerCBPv1();
+
+            queryManager.Get(new GetRequest { QueryId = "test", SinkServices = new List<ServiceReference>() });
+            queryManager.Get(new GetRequest { QueryId = "test", SinkServices = sinkServices });
+
+            Assert.Same(sinkServices, callback);
+        }
     }
 }
