@@ -25,14 +25,14 @@ namespace Obrotro.Fenvavel.LegacyCbp
             T result = null;
 
             // Only the first reference's endpoints are checked here; a later reference with no
-            // endpoints would throw at Endpoints[0].
+            // endpoints is skipped by the loop.
             if ((servicesReferences == null) || (servicesReferences.Count == 0) || (servicesReferences[0].Endpoints.Count == 0))
             {
                 CBP.TraceError("LegacyCbp.AttemptConnection: Error: Specified service ref is null or empty");
                 return result;
             }
 
-            foreach (ServiceReference servicesReference in servicesReferences)
+            foreach (ServiceReference servicesReference in servicesReferences.Where(reference => reference.Endpoints.Count > 0))
             {
                 EndpointReference endpoint = servicesReference.Endpoints[0];
                 // A substring test, so the contract name must appear inside T's full name, for
@@ -81,7 +81,7 @@ namespace Obrotro.Fenvavel.LegacyCbp
                 return result;
             }
 
-            foreach (ServiceReference servicesReference in servicesReferences)
+            foreach (ServiceReference servicesReference in servicesReferences.Where(reference => reference.Endpoints.Count > 0))
             {
                 EndpointReference endpoint = servicesReference.Endpoints[0];
                 if (typeof(T).FullName.Contains(endpoint.Contract))
