@@ -69,5 +69,18 @@ namespace Obrotro.Tests
                 File.Delete(socketPath);
             }
         }
+
+        [Fact]
+        public void PrepareSessionRequestHandsTheUserIdToTheWorker()
+        {
+            var request = new PB.PrepareRequest
+            {
+                SessionKey = new PB.Guid { Value = Guid.NewGuid().ToString() },
+                TenantId = new PB.Guid { Value = Guid.Empty.ToString() },
+                UserId = "user-42",
+            };
+
+            Assert.Equal("user-42", ProxyLaunch.Convert2CBPPrepareRequest(request).UserId);
+        }
     }
 }
