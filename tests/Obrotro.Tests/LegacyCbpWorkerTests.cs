@@ -82,5 +82,18 @@ namespace Obrotro.Tests
 
             Assert.Equal("user-42", ProxyLaunch.Convert2CBPPrepareRequest(request).UserId);
         }
+
+        [Fact]
+        public void ExecuteCommandsReplyOfASuccessWithoutErrorMessageIsSent()
+        {
+            var responses = new Obrotro.Fenvavel.Protocol.Cbp.SynchronousMessageResponseList
+            {
+                ResponseList = new[] { new Obrotro.Fenvavel.Protocol.Cbp.SynchronousMessageResponse { Status = Obrotro.Fenvavel.Protocol.Cbp.SuccessStatus.Ok } },
+            };
+
+            var sent = Assert.Single(ProxySessionManager.Convert2ProtobufSynchronousMessageResponseList(responses).ResponseList);
+            Assert.Equal(PB.SuccessStatus.Ok, sent.Status);
+            Assert.Equal(ProtobufCommon.STRING_NULL, sent.ErrorMessage);
+        }
     }
 }
