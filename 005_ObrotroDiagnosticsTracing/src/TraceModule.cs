@@ -49,7 +49,10 @@ namespace Obrotro.Diagnostics.Tracing
                     // guid captured by SetProvider and the setting getter. The factory is passed
                     // this module's filter callbacks, so a rebuilt provider can set and change
                     // this module's filter again.
-                    Interlocked.Exchange(ref m_provider, TraceProviderFactory.CreateProvider(m_moduleName, m_moduleGuid, InitCategoryFilter, ChangeCategoryFilter, m_settingGetter));
+                    ITraceProvider newProvider = TraceProviderFactory.CreateProvider(m_moduleName, m_moduleGuid, InitCategoryFilter, ChangeCategoryFilter, m_settingGetter);
+                    if (!ReferenceEquals(m_provider, newProvider) && m_provider as CtxTraceListener != null)
+                        ((CtxTraceListener)m_provider).SetChangeCategoryFilterCallback(null);
+                    Interlocked.Exchange(ref m_provider, newProvider);
                 }
                 else
                 {
