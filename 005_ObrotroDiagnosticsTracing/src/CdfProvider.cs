@@ -523,8 +523,13 @@ namespace Obrotro.Diagnostics.Tracing
             // s_maxSlot is the last index, so the size is one more than it.
             get => s_maxSlot + 1;
             // Values below 1024 are raised to 1024. For example, setting 100 gives s_maxSlot =
-            // 1023 and a size of 1024.
-            set => s_maxSlot = Math.Max((1024 - 1), value);
+            // 1023 and a size of 1024. The buffers are allocated by InitQueue, so a value set
+            // while the queue runs is not taken.
+            set
+            {
+                if (Interlocked.Add(ref s_queueRef, 0) == 0)
+                    s_maxSlot = Math.Max(1024, value) - 1;
+            }
         }
 
         public static bool AutoExitOnDomainUnload { get; set; } = true;
