@@ -764,6 +764,10 @@ namespace Obrotro.Diagnostics.Tracing
                 s_buffer1 = new Buffer { m_vector = new TC[s_maxSlot + 1] };
                 s_buffer2 = new Buffer { m_vector = new TC[s_maxSlot + 1] };
 
+                // Stop takes the event away, so a queue that starts again needs a new one.
+                if (s_event == null)
+                    s_event = new AutoResetEvent(false);
+
                 // create provider thread, set its priority and name, and start it:
                 s_thread = new Thread(ConsumerThread)
                 {
