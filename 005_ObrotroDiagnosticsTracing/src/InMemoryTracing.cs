@@ -213,9 +213,8 @@ namespace Obrotro.Diagnostics.Tracing
             }
             set
             {
-                // Storage flags are worked out again only on the next change of Enabled or of
-                // trace-in-memory state; this setter does not reapply them.
                 s_includeAutoEntryExit = value;
+                s_isOnWithEntryExit = s_isOn && value;
             }
         }
 
