@@ -231,6 +231,7 @@ namespace Obrotro.Diagnostics.Tracing
             set
             {
                 s_includeAutoPerformance = value;
+                s_isOnWithPerformance = s_isOn && value;
             }
         }
 
