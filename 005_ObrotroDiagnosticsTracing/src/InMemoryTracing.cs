@@ -348,11 +348,11 @@ namespace Obrotro.Diagnostics.Tracing
 
                             // Control our performance trace behavior so that we don't treat flush as an enormous
                             // chunk of time spent doing work
-                            tracker.Stop();
+                            tracker?.Stop();
                             // The tracker is paused around a yield of the thread's time slice, so
                             // time given to other threads is not charged to the flush.
                             Thread.Sleep(0);
-                            tracker.Start();
+                            tracker?.Start();
                         }
                     }
                     finally
