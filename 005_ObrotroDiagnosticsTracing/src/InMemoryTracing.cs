@@ -616,6 +616,7 @@ namespace Obrotro.Diagnostics.Tracing
         {
             Provider = provider;
             Category = category;
+            TraceContext = null;
             Message = message;
             Args = args;
             // Stored in UTC, so ordering stays correct across changes to local time.
