@@ -64,4 +64,29 @@ namespace Obrotro.Tests
             Assert.All(list, p => Assert.Equal(("k", "v"), (p.Key, p.Value)));
         }
     }
+
+    public class TracingMendTests
+    {
+        [Fact]
+        public void AnUnreadableTrailCountKeepsTheOldLogFiles()
+        {
+            string folder = Directory.CreateTempSubdirectory().FullName;
+            string[] archived = { "keep.2020-01-01.00.00.00.log", "keep.2020-01-02.00.00.00.log" };
+            foreach (string name in archived)
+            {
+                File.WriteAllText(Path.Combine(folder, name), "old\n");
+            }
+            var settings = new Dictionary<string, string>
+            {
+                ["TraceProvider.Tests.TrailCount.baseFilename"] = Path.Combine(folder, "keep"),
+                ["TraceProvider.Tests.TrailCount.trailCount"] = "two",
+            };
+
+            var provider = TraceProviderFactory.CreateProvider("Tests.TrailCount", null, filter => { }, (p, filter) => { },
+                (context, key) => settings.GetValueOrDefault(key), "LogFileProvider");
+            ((IDisposable)provider).Dispose();
+
+            Assert.All(archived, name => Assert.True(File.Exists(Path.Combine(folder, name)), name));
+        }
+    }
 }
