@@ -88,5 +88,22 @@ namespace Obrotro.Tests
 
             Assert.All(archived, name => Assert.True(File.Exists(Path.Combine(folder, name)), name));
         }
+
+        [Fact]
+        public void TextWrittenBeforeAnEmptyWriteLineIsTraced()
+        {
+            var output = new StringWriter();
+            var source = new System.Diagnostics.TraceSource("Tests.TextWriter", System.Diagnostics.SourceLevels.All);
+            source.Listeners.Clear();
+            source.Listeners.Add(new System.Diagnostics.TextWriterTraceListener(output));
+
+            var writer = new TraceSourceTextWriter(source);
+            writer.Write("disk ");
+            writer.Write(42);
+            writer.WriteLine();
+            source.Flush();
+
+            Assert.Contains("disk 42", output.ToString());
+        }
     }
 }
