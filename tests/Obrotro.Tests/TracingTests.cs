@@ -105,5 +105,13 @@ namespace Obrotro.Tests
 
             Assert.Contains("disk 42", output.ToString());
         }
+
+        [Fact]
+        public void AnObjectValueThatIsNullWritesTheKeyAlone()
+        {
+            TC traceContext = TC.Create().Add("user", (object)null).Add("id", (object)7);
+
+            Assert.Equal("\"user\", \"id\"=\"7\"", traceContext.ToMetadata());
+        }
     }
 }
