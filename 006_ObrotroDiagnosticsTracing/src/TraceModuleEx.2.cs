@@ -30,6 +30,12 @@ namespace Obrotro.Diagnostics.Tracing
             }
             set
             {
+                // The static constructor cleared the filter for lack of a provider; it opens
+                // again once a provider is assigned.
+                if (s_provider == null)
+                {
+                    s_categoryFilter = TraceCategoryIds.All;
+                }
                 if (value == null)
                 {
                     // A null assignment builds a default provider from the module name and GUID
@@ -103,9 +109,13 @@ namespace Obrotro.Diagnostics.Tracing
         static TraceModuleEx()
         {
             // When the factory flag is off, no provider is created here and s_provider stays null
-            // until TraceProvider is assigned. Any trace call that reaches the provider or the
-            // buffer before then dereferences null.
-            if (TraceProviderFactory.InitStaticTraceModuleProviders)
+            // until TraceProvider is assigned; the filter is cleared, so trace calls do not go
+            // to the provider before then.
+            if (!TraceProviderFactory.InitStaticTraceModuleProviders)
+            {
+                s_categoryFilter = 0;
+            }
+            else
             {
                 SetProvider(TraceProviderFactory.CreateProvider(typeof(TInstaller), ChangeCategoryFilter, null, null));
             }
