@@ -114,4 +114,38 @@ namespace Obrotro.Tests
             Assert.Equal("\"user\", \"id\"=\"7\"", traceContext.ToMetadata());
         }
     }
+
+    public class SplunkTracingTests
+    {
+        [Fact]
+        public void FolderSenderAskedAgainAfterItsDisposeIsANewOne()
+        {
+            string folder = Directory.CreateTempSubdirectory().FullName + Path.DirectorySeparatorChar;
+            SplunkSender first = SplunkSender.GetInstance(folder, false);
+            first.Dispose();
+            SplunkSender second = SplunkSender.GetInstance(folder, false);
+            try
+            {
+                Assert.NotSame(first, second);
+                Assert.False(second.IsDisposed);
+            }
+            finally
+            {
+                second.Dispose();
+            }
+        }
+
+        [Fact]
+        public void CloudFileEventWithoutMessageEndsWithAClosedVersion()
+        {
+            string folder = Directory.CreateTempSubdirectory().FullName;
+            SplunkSender sender = SplunkSender.GetInstance(Path.Combine(folder, "SA_agent.log"), true);
+            sender.FlushOnShutdown = true;
+            sender.Send(new SplunkTrace("agent", string.Empty));
+            sender.Dispose();
+
+            string text = string.Concat(Directory.GetFiles(folder).Select(File.ReadAllText)).Trim();
+            Assert.EndsWith("\"}%#End#%", text);
+        }
+    }
 }
