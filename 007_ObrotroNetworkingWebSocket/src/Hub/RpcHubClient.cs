@@ -605,7 +605,7 @@ namespace Obrotro.Networking.WebSocket.Hub
          var rpcHubConnection = GetConnectionRoundRobin();
          if (rpcHubConnection == null) { throw new InvalidOperationException("No channels are aavailable."); }
 
-         var response = await GetChannelRoundRobin<IRpcHub>(rpcHubConnection.Connection.IsClient ? RpcHubClient.RpcHubServerServiceId : RpcHubClient.RpcHubClientServiceId).ExchangePropertiesAsync(new Properties { Dictionary = properties }).ConfigureAwait(false);
+         var response = await rpcHubConnection.Connection.GetProxy<IRpcHub>(rpcHubConnection.Connection.IsClient ? RpcHubClient.RpcHubServerServiceId : RpcHubClient.RpcHubClientServiceId).ExchangePropertiesAsync(new Properties { Dictionary = properties }).ConfigureAwait(false);
          return (DynamicProperties)response.Dictionary;
       }
 
@@ -624,7 +624,7 @@ namespace Obrotro.Networking.WebSocket.Hub
          var rpcHubConnection = GetConnectionRoundRobin();
          if (rpcHubConnection == null) { throw new InvalidOperationException("No channels are aavailable."); }
 
-         GetChannelRoundRobin<IRpcHub>(rpcHubConnection.Connection.IsClient ? RpcHubClient.RpcHubServerServiceId : RpcHubClient.RpcHubClientServiceId).SendPropertiesOneWay(new Properties { Dictionary = properties });
+         rpcHubConnection.Connection.GetProxy<IRpcHub>(rpcHubConnection.Connection.IsClient ? RpcHubClient.RpcHubServerServiceId : RpcHubClient.RpcHubClientServiceId).SendPropertiesOneWay(new Properties { Dictionary = properties });
       }
 
       [MethodImpl(MethodImplOptions.AggressiveInlining)]
