@@ -172,6 +172,36 @@ namespace Obrotro.Tests
             }
         }
 
+        [Fact]
+        public async Task WebSocket_GatewaysWhoseHostIdsDifferInCaseLinkUp()
+        {
+            // "C" sorts before "b" by ordinal, so "b" dials "C"; ignoring case the order is the other way.
+            var ids = new[] { "b", "C" };
+            var peerPorts = new[] { FreePort(), FreePort() };
+            var peers = ids.Select((id, i) => new RpcHubUriInfo { HostId = id, Uri = new Uri("ws://127.0.0.1:" + peerPorts[i] + "/peers/") }).ToArray();
+            var servers = new List<RpcHubServer>();
+            try
+            {
+                for (var i = 0; i < ids.Length; i++)
+                {
+                    var server = RpcHubServer.GetServerInstance(Guid.NewGuid().ToString());
+                    servers.Add(server);
+                    await server.StartServerAsync(ids[i], new RpcHubServerOptions { Url = "http://127.0.0.1:" + FreePort() + "/hub/", UseJsonEncoding = false },
+                        RpcHubInterGateway.GetInterGatewayInstance(Guid.NewGuid().ToString()), e => Task.FromResult<IEnumerable<RpcHubUriInfo>>(peers),
+                        new RpcHubInterGatewayOptions { Url = "http://127.0.0.1:" + peerPorts[i] + "/peers/", UseJsonEncoding = false });
+                }
+                Assert.NotNull(await WaitFor(() => servers[0].InterGateway.Connections.ContainsKey("C") ? "linked" : null));
+            }
+            finally
+            {
+                foreach (var server in servers)
+                {
+                    server.InterGateway?.Dispose();
+                    server.Dispose();
+                }
+            }
+        }
+
         [Theory]
         [InlineData(false)]
         [InlineData(true)]
