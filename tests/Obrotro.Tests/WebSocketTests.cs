@@ -202,6 +202,13 @@ namespace Obrotro.Tests
             }
         }
 
+        [Fact]
+        public void WebSocket_JsonFormatterKeepsEmptyObjectOnOneLine()
+        {
+            var nl = Environment.NewLine;
+            Assert.Equal("{" + nl + "  \"a\": {}" + nl + "}", JsonTextFormatter.Format("{\"a\":{}}"));
+        }
+
         [Theory]
         [InlineData(false)]
         [InlineData(true)]
