@@ -209,6 +209,15 @@ namespace Obrotro.Tests
             Assert.Equal("{" + nl + "  \"a\": {}" + nl + "}", JsonTextFormatter.Format("{\"a\":{}}"));
         }
 
+        [Fact]
+        public void WebSocket_DelayIsCancelledWithItsToken()
+        {
+            using var cts = new CancellationTokenSource();
+            var delay = StaticThreadPoolDeferredScheduler.Instance.Delay(TimeSpan.FromHours(1), cts.Token);
+            cts.Cancel();
+            Assert.True(SpinWait.SpinUntil(() => delay.IsCanceled, TimeSpan.FromSeconds(5)));
+        }
+
         [Theory]
         [InlineData(false)]
         [InlineData(true)]
