@@ -15,6 +15,7 @@ using Obrotro.Fenvavel.BrokerAgent.Pal.Plugin;
 using Obrotro.Fenvavel.BrokerAgent.Pal.Registry;
 using Obrotro.Fenvavel.CommandQueueInterface;
 using Obrotro.Fenvavel.Protocol.Cbp;
+using Obrotro.VersionRepository;
 using Obrotro.WmiProxyPlugin;
 using Xunit;
 using AgentCommandQueue = Obrotro.Fenvavel.BrokerAgent.CommandQueue;
@@ -261,6 +262,20 @@ namespace Obrotro.Tests
             Assert.Equal(PluginSynchronousMessageSuccessStatus.CommandNotRecognized, response.Status);
             Assert.Equal(SuccessStatus.Fail, pluginResponse.Status);
             Assert.Equal("Invalid Command : UNKNOWNCOMMAND", pluginResponse.ErrorMessage);
+        }
+    }
+
+    public class VersionRepositoryTests
+    {
+        [Fact]
+        public void ProductListKeepsNonAsciiNamesThroughSerializeAndBack()
+        {
+            var products = new List<Product> { new Product("Bürodienst", "7.15") };
+
+            var read = VersionRepositoryQuery.ProductXmlInfoToClass(VersionRepositoryQuery.Serialize(products));
+
+            Assert.Equal("Bürodienst", read.Single().Name);
+            Assert.Equal("7.15", read.Single().VersionNumber);
         }
     }
 }
