@@ -98,7 +98,7 @@ namespace Obrotro.Tests
 
             using (var key = m_LocalMachine.OpenSubkey(m_Path, true))
             {
-                key.DeleteSubkey("Parent");
+                Assert.Throws<InvalidOperationException>(() => key.DeleteSubkey("Parent"));
                 Assert.Equal(new[] { "Parent" }, key.GetSubkeyNames());
 
                 key.DeleteSubkeyTree("Parent");
