@@ -108,6 +108,20 @@ namespace Obrotro.Tests
         }
 
         [Fact]
+        public void DeletingAKeyTreeWithAnUnderscoreLeavesTheSiblingItCouldMatch()
+        {
+            m_LocalMachine.CreateSubkey(m_Path + @"\A_B\Child").Close();
+            m_LocalMachine.CreateSubkey(m_Path + @"\AxB\Child").Close();
+
+            using (var key = m_LocalMachine.OpenSubkey(m_Path, true))
+            {
+                key.DeleteSubkeyTree("A_B");
+                Assert.Equal(new[] { "AxB" }, key.GetSubkeyNames());
+                Assert.NotNull(m_LocalMachine.OpenSubkey(m_Path + @"\AxB\Child"));
+            }
+        }
+
+        [Fact]
         public void FirstContentHoldsWhatTheAgentReadsAtStart()
         {
             using (var vda = m_LocalMachine.OpenSubkey(@"Software\Obrotro\VirtualDesktopAgent"))
