@@ -132,6 +132,24 @@ namespace Obrotro.Tests
         }
 
         [Fact]
+        public void RedHatReleaseEightPointFiveCountsAsEightOrAbove()
+        {
+            string script = Path.Combine(Path.GetTempPath(), "obrotro-osinfo-" + Guid.NewGuid().ToString("N") + ".sh");
+            File.WriteAllText(script, "#!/bin/sh\necho \"Red Hat Enterprise Linux 8.5\"\n");
+            File.SetUnixFileMode(script, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+            try
+            {
+                PubAppUtils.SetOsInfoScript(script);
+                Assert.True(PubAppUtils.IsRHEL8orAbove());
+            }
+            finally
+            {
+                PubAppUtils.SetOsInfoScript(null);
+                File.Delete(script);
+            }
+        }
+
+        [Fact]
         public void ProtectedDataComesBackOnlyWithTheSameEntropy()
         {
             var protector = new DataProtector();
