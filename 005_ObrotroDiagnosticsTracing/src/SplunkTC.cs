@@ -194,7 +194,7 @@ namespace Obrotro.Diagnostics.Tracing
                     return string.Format(CultureInfo.InvariantCulture, m_format, m_args);
                 return m_format;
             }
-            set { m_format = value; }
+            set { m_format = value; m_args = null; }
         }
 
 
