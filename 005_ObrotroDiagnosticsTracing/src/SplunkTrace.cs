@@ -14,7 +14,7 @@ namespace Obrotro.Diagnostics.Tracing
     public class SplunkTrace : ISplunkTrace
     {
         private string m_format;
-        private readonly object[] m_args;
+        private object[] m_args;
 
         /// <summary>
         /// Creates a message-only splunk trace, with the specified message, that can be logged by a Splunk Sender. 
@@ -165,7 +165,7 @@ namespace Obrotro.Diagnostics.Tracing
                     return string.Format(CultureInfo.InvariantCulture, m_format, m_args);
                 return m_format;
             }
-            set { m_format = value; }
+            set { m_format = value; m_args = null; }
         }
 
 
