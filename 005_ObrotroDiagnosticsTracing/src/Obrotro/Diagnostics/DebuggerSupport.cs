@@ -138,9 +138,9 @@ namespace Obrotro.Diagnostics
                 || string.Equals(bool.TrueString, ConfigurationManager.AppSettings["DebuggerSupport.WaitForDebuggerOnStartupEnabled"], System.StringComparison.OrdinalIgnoreCase);
 
             int totalWaitSeconds;
-            // A missing or unparsable value leaves zero here, which ends the method below without
-            // waiting.
-            int.TryParse(ConfigurationManager.AppSettings["DebuggerSupport.WaitForDebuggerTimeoutSeconds"], out totalWaitSeconds);
+            // A missing or unparsable value falls back to the default timeout.
+            if (!int.TryParse(ConfigurationManager.AppSettings["DebuggerSupport.WaitForDebuggerTimeoutSeconds"], out totalWaitSeconds))
+                totalWaitSeconds = Constants.DefaultWaitForDebuggerTimeoutSeconds;
             int waitIntervalMilliseconds;
             // A missing, unparsable, zero or negative interval is replaced by the default of 1000
             // ms further down.
@@ -150,8 +150,8 @@ namespace Obrotro.Diagnostics
                 return;
             }
 
-            // The timeout applies even when force is set, so forcing still waits only if a
-            // positive timeout is configured.
+            // The timeout applies even when force is set: a timeout of 0 or less means no wait
+            // at all.
             if (totalWaitSeconds <= 0)
             { return; }
 
@@ -185,7 +185,8 @@ namespace Obrotro.Diagnostics
                     Trace.TraceInformation("Waiting for debugger to attach before starting the Service is no longer enabled");
                     return;
                 }
-                int.TryParse(ConfigurationManager.AppSettings["DebuggerSupport.WaitForDebuggerTimeoutSeconds"], out totalWaitSeconds);
+                if (!int.TryParse(ConfigurationManager.AppSettings["DebuggerSupport.WaitForDebuggerTimeoutSeconds"], out totalWaitSeconds))
+                    totalWaitSeconds = Constants.DefaultWaitForDebuggerTimeoutSeconds;
                 if (totalWaitSeconds <= 0) {
                     Trace.TraceInformation("Waiting for debugger to attach before starting the Service is no longer enabled");
                     return;
