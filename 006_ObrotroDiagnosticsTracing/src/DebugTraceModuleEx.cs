@@ -12,7 +12,7 @@ namespace Obrotro.Diagnostics.Tracing
         /// This starts as All, so every category reaches the provider until the filter is changed.
         /// </summary>
         private TraceCategoryIds m_categoryFilter = TraceCategoryIds.All;
-        private ITraceProvider m_provider;
+        private ITraceProvider m_provider = new NullProvider();
         private string m_moduleName;
         private string m_moduleGuid;
         private readonly SettingGetter m_settingGetter;
