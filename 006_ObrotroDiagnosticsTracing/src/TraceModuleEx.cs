@@ -36,9 +36,11 @@ namespace Obrotro.Diagnostics.Tracing
                 {
                     // Assigning null does not clear the provider. It builds a new one from the
                     // stored module name and guid, the change callback and the setting getter. The
-                    // replacement gets the callback from the factory, so the old provider's
-                    // callback is not detached on this path.
+                    // replacement gets the callback from the factory; the old provider's callback
+                    // is detached unless the factory handed back the same provider.
                     ITraceProvider createdTraceProvider = TraceProviderFactory.CreateProvider(m_moduleName, m_moduleGuid, new ChangeCategoryFilter(ChangeCategoryFilter), m_settingGetter);
+                    if (!ReferenceEquals(m_provider, createdTraceProvider))
+                        (m_provider as GalretiaTraceListener)?.SetChangeCategoryFilterCallback(null);
                     Interlocked.Exchange(ref m_provider, createdTraceProvider);
                     return;
                 }
