@@ -41,8 +41,10 @@ namespace Obrotro.Diagnostics.Tracing
                     // A null assignment builds a default provider from the module name and GUID
                     // captured in SetProvider. If the static constructor never ran SetProvider,
                     // both values are still null when they reach the factory. The old provider's
-                    // filter callback is not detached on this path.
+                    // filter callback is detached unless the factory handed back the same provider.
                     var newProvider = TraceProviderFactory.CreateProvider(s_moduleName, s_moduleGuid, ChangeCategoryFilter, null, null);
+                    if (!ReferenceEquals(s_provider, newProvider))
+                        (s_provider as CtxTraceListener)?.SetChangeCategoryFilterCallback(null);
                     Interlocked.Exchange(ref s_provider, newProvider);
                 }
                 else
