@@ -13,11 +13,11 @@ namespace Obrotro.Fenvavel.BrokerAgent.Pal.PolicyTrigger
         {
             // A separate thread carries the connect, send and up to ten one-second retries, so the
             // caller returns at once and never sees whether the request was delivered.
-            Thread thread = new Thread(TriggerMachinePolicyEvaluation_Internel);
+            Thread thread = new Thread(TriggerMachinePolicyEvaluation_Internal);
             thread.Start();
         }
 
-        private static void TriggerMachinePolicyEvaluation_Internel()
+        private static void TriggerMachinePolicyEvaluation_Internal()
         {
             Socket policyRequestSocket = new Socket(AddressFamily.Unix, SocketType.Stream, ProtocolType.IP);
             UnixDomainSocketEndPoint policyRequestEndPoint = new UnixDomainSocketEndPoint(PolicyServiceAddress);

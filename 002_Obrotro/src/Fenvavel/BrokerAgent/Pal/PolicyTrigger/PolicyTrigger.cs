@@ -35,7 +35,7 @@ namespace Obrotro.Fenvavel.BrokerAgent.Pal.PolicyTrigger
             // We cannot do user policy evaluation until machine policy evaluation is done.
             // So trigger machine policy evaluation in new thread first, then do user
             // one.
-            (new Thread(TriggerMachinePolicyEvaluation_Internel)).Start();
+            (new Thread(TriggerMachinePolicyEvaluation_Internal)).Start();
 
             // The user thread starts one second after the machine thread, without waiting for it
             // to finish; the delay is the only ordering between them.
@@ -45,7 +45,7 @@ namespace Obrotro.Fenvavel.BrokerAgent.Pal.PolicyTrigger
 
         #region machine policy evaluation trigger
 
-        private static void TriggerMachinePolicyEvaluation_Internel()
+        private static void TriggerMachinePolicyEvaluation_Internal()
         {
             // A socket whose Connect failed is replaced with a new one before the next retry.
             Socket socket = new Socket(AddressFamily.Unix, SocketType.Stream, ProtocolType.IP);
