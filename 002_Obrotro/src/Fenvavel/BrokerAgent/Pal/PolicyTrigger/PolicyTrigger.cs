@@ -49,7 +49,7 @@ namespace Obrotro.Fenvavel.BrokerAgent.Pal.PolicyTrigger
         {
             // A socket whose Connect failed is replaced with a new one before the next retry.
             Socket socket = new Socket(AddressFamily.Unix, SocketType.Stream, ProtocolType.IP);
-            UnixDomainSocketEndPoint policserver = new UnixDomainSocketEndPoint(PolicyServiceAddress);
+            UnixDomainSocketEndPoint policyServer = new UnixDomainSocketEndPoint(PolicyServiceAddress);
 
             byte[] sendbuff = System.Text.Encoding.ASCII.GetBytes(MachinePolicySecurityString);
 
@@ -63,7 +63,7 @@ namespace Obrotro.Fenvavel.BrokerAgent.Pal.PolicyTrigger
 
                 try
                 {
-                    socket.Connect(policserver);
+                    socket.Connect(policyServer);
                     Log.BrokerAgent.TraceInformation("PolicyTrigger: Send machine policy evaluation request to policy service.");
                     socket.Send(sendbuff);
 
@@ -135,7 +135,7 @@ namespace Obrotro.Fenvavel.BrokerAgent.Pal.PolicyTrigger
         // Try to evaluate user policy one by one
         private static void TriggerUserPolicyEvaluation_Iter(List<int> sessionIds)
         {
-            UnixDomainSocketEndPoint policserver = new UnixDomainSocketEndPoint(PolicyServiceAddress);
+            UnixDomainSocketEndPoint policyServer = new UnixDomainSocketEndPoint(PolicyServiceAddress);
 
             byte[] recvbuff = new byte[1];
 
@@ -155,7 +155,7 @@ namespace Obrotro.Fenvavel.BrokerAgent.Pal.PolicyTrigger
                         // request per connection.
                         Socket socket = new Socket(AddressFamily.Unix, SocketType.Stream, ProtocolType.IP);
 
-                        socket.Connect(policserver);
+                        socket.Connect(policyServer);
 
                         socket.Send(System.Text.Encoding.ASCII.GetBytes(ObrotroPolicySecurityString + sessionId.ToString()));
 
