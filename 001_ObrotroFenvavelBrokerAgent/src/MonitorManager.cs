@@ -968,7 +968,7 @@ namespace Obrotro.Fenvavel.BrokerAgent
                     IncrementRegistrationCounters();
                     break;
                 case RegistrationEvent.NotRegistered:
-                    IncremenDeRegistrationCounters();
+                    IncrementDeRegistrationCounters();
                     break;
             }
         }
@@ -1269,7 +1269,7 @@ namespace Obrotro.Fenvavel.BrokerAgent
                 );
         }
 
-        private void IncremenDeRegistrationCounters()
+        private void IncrementDeRegistrationCounters()
         {
             ProcessPerformanceCounter(
                 delegate()
