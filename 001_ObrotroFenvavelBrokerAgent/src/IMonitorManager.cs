@@ -16,7 +16,7 @@ namespace Obrotro.Fenvavel.BrokerAgent
         /// </summary>
         void AddSessionStateEntry(Guid sessionKey,
             AgentsState sessionState,
-            TerminateReasonCode reasoneCode,
+            TerminateReasonCode reasonCode,
             string userSid,
             string brokeredUserName,
             string additionalInfo,

@@ -33,7 +33,7 @@ namespace Obrotro.Fenvavel.BrokerAgent
         /// </summary>
         void NotifySessionEvent(Guid sessionKey,
             AgentSessionEvent sessionEvent,
-            TerminateReasonCode reasoneCode,
+            TerminateReasonCode reasonCode,
             byte[] rdsCal, int rdsCalId);
 
         /// <summary>

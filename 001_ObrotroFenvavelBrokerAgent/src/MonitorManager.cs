@@ -108,10 +108,10 @@ namespace Obrotro.Fenvavel.BrokerAgent
             /// Updates the latest state before the event log step, then appends to the history. The
             /// history therefore ends with the same entry that MostRecentStateEntry holds.
             /// </summary>
-            public void AddStateEntry(Guid sessionKey, AgentsState sessionState, TerminateReasonCode reasoneCode, string userSid, string additionalInfo, object additionalObject)
+            public void AddStateEntry(Guid sessionKey, AgentsState sessionState, TerminateReasonCode reasonCode, string userSid, string additionalInfo, object additionalObject)
             {
                 this.MostRecentSessionState = sessionState;
-                this.MostRecentStateEntry = new MonitorManager.StateEntry(sessionKey, sessionState, reasoneCode, userSid, additionalInfo, additionalObject);
+                this.MostRecentStateEntry = new MonitorManager.StateEntry(sessionKey, sessionState, reasonCode, userSid, additionalInfo, additionalObject);
 
                 DoCdeProcessing(sessionState, MostRecentStateEntry);
 
@@ -156,7 +156,7 @@ namespace Obrotro.Fenvavel.BrokerAgent
                         case AgentsState.LogoffNotification:
                         case AgentsState.TerminateNotification:
                             this.m_EventLogManager.DetectedInfo("BrokeredSessionState",
-                                Obrotro.BrokerAgent.EventLog.EventIds.BrokeredSessionStateTerminateNotificationInfo, this.SessionKey, this.BrokeredUserName, stateEntry.ReasoneCode.ToString());
+                                Obrotro.BrokerAgent.EventLog.EventIds.BrokeredSessionStateTerminateNotificationInfo, this.SessionKey, this.BrokeredUserName, stateEntry.ReasonCode.ToString());
                             break;
                         default:
                             break;
@@ -211,17 +211,17 @@ namespace Obrotro.Fenvavel.BrokerAgent
             public Guid SessionKey { get; private set; }
             public AgentsState SessionState { get; private set; }
             public DateTime EntryTimeStamp { get; private set; }
-            public TerminateReasonCode ReasoneCode { get; private set; }
+            public TerminateReasonCode ReasonCode { get; private set; }
             private string UserSid { get; set; }
             public string AdditionalInfo { get; private set; }
             private object AdditionalObject { get; set; }
             
-            public StateEntry(Guid sessionKey, AgentsState sessionState, TerminateReasonCode reasoneCode, string userSid, string additionalInfo, object additionalObject)
+            public StateEntry(Guid sessionKey, AgentsState sessionState, TerminateReasonCode reasonCode, string userSid, string additionalInfo, object additionalObject)
             {
                 this.SessionKey = sessionKey;
                 this.SessionState = sessionState;
                 this.EntryTimeStamp = DateTime.UtcNow;
-                this.ReasoneCode = reasoneCode;
+                this.ReasonCode = reasonCode;
                 this.UserSid = userSid;
                 this.AdditionalInfo = additionalInfo;
                 this.AdditionalObject = additionalObject;
@@ -357,12 +357,12 @@ namespace Obrotro.Fenvavel.BrokerAgent
         /// finally cleanup. Cleanup must come last so the entry still exists when it is traced and
         /// when the state is recorded.
         /// </summary>
-        public void AddSessionStateEntry(Guid sessionKey, AgentsState sessionState, TerminateReasonCode reasoneCode, 
+        public void AddSessionStateEntry(Guid sessionKey, AgentsState sessionState, TerminateReasonCode reasonCode, 
             string userSid, string brokedUserName, string additionalInfo, object additionalObject)
         {
             Log.MonitorManager.TraceEntry
                 ("MonitorManagement:AddSessionStateEntry - entry sessionKey {0}, sessionState {1}, reasoneCode {2}, userSid {3}    {4}",
-                sessionKey, sessionState, reasoneCode, userSid, additionalInfo);
+                sessionKey, sessionState, reasonCode, userSid, additionalInfo);
 
             IncrementNotificationCounters();
 
@@ -442,7 +442,7 @@ namespace Obrotro.Fenvavel.BrokerAgent
                 
             // Passes null for domain, launch token and tenant fields when creating the entry, so
             // an entry first made here is never brokered.
-            mostRecentMonitorEntry.AddStateEntry(sessionKey, sessionState, reasoneCode, userSid, additionalInfo, additionalObject);
+            mostRecentMonitorEntry.AddStateEntry(sessionKey, sessionState, reasonCode, userSid, additionalInfo, additionalObject);
 
             AgentSessionEvent pluginEvent;
             // LogoffNotification is not in the table, so plugins receive it as Terminate with the
@@ -456,7 +456,7 @@ namespace Obrotro.Fenvavel.BrokerAgent
 
             if (m_InformationManager.PluginManager != null)
             {
-                 m_InformationManager.PluginManager.NotifySessionEvent(sessionKey, pluginEvent, reasoneCode);
+                 m_InformationManager.PluginManager.NotifySessionEvent(sessionKey, pluginEvent, reasonCode);
             }
 
             // Disconnect also drops the history entry, so after a disconnect the tenant and

@@ -106,13 +106,13 @@ namespace Obrotro.Fenvavel.BrokerAgent
             Enqueue(NotificationType.NotifyConnection, new NotifyConnectEntry { Protocol = protocol });
         }
 
-        public void NotifySessionEvent(Guid sessionKey, AgentSessionEvent sessionEvent, TerminateReasonCode reasoneCode, byte[] rdsCal, int rdsCalId)
+        public void NotifySessionEvent(Guid sessionKey, AgentSessionEvent sessionEvent, TerminateReasonCode reasonCode, byte[] rdsCal, int rdsCalId)
         {
             var entry = new NotifySessionEntry
             {
                 SessionKey = sessionKey,
                 SessionEvent = sessionEvent,
-                ReasonCode = reasoneCode,
+                ReasonCode = reasonCode,
                 RdsCal = rdsCal,
                 RdsCalId = rdsCalId,
                 LogonComplete = sessionEvent == AgentSessionEvent.LogonComplete
