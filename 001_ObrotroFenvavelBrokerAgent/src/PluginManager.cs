@@ -1400,7 +1400,7 @@ namespace Obrotro.Fenvavel.BrokerAgent
             }
 
             //Retrieve the plugin capabilities across all plugins
-            foreach (var p in m_PluginsList.Select(kVp => kVp.Value))
+            foreach (var p in m_PluginsList.Select(pair => pair.Value))
             {
                 if (p.Initialized)
                 {
@@ -2153,12 +2153,12 @@ namespace Obrotro.Fenvavel.BrokerAgent
                 m_NewMessageEvent.Close();
 
                 // Ensure all the plugins are stopped and disposed gracefully
-                foreach (var pPair in m_PluginsList.Select(kVp => kVp.Value))
+                foreach (var plugin in m_PluginsList.Select(pair => pair.Value))
                 {
                     try
                     {
-                        pPair.StopPlugin();
-                        pPair.Dispose();
+                        plugin.StopPlugin();
+                        plugin.Dispose();
                     }
                     catch (Exception e)
                     {
