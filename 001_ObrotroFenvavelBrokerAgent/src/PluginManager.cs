@@ -625,16 +625,16 @@ namespace Obrotro.Fenvavel.BrokerAgent
                 return;
             }
 
-            var threadArray = new WaitHandle[2];
-            threadArray[0] = m_NewMessageEvent;
-            threadArray[1] = m_TerminateEvent;
+            var waitHandles = new WaitHandle[2];
+            waitHandles[0] = m_NewMessageEvent;
+            waitHandles[1] = m_TerminateEvent;
 
             while (true)
             {
                 try
                 {
                     // Start waiting for new events
-                    var waitReturn = WaitHandle.WaitAny(threadArray);
+                    var waitReturn = WaitHandle.WaitAny(waitHandles);
 
                     // WaitAny returns the lowest signalled index. While both events are set, the
                     // new-message branch wins, so messages queued before termination are delivered
@@ -725,16 +725,16 @@ namespace Obrotro.Fenvavel.BrokerAgent
                 return;
             }
 
-            var threadArray = new WaitHandle[2];
-            threadArray[0] = m_NewNotificationEvent;
-            threadArray[1] = m_TerminateEvent;
+            var waitHandles = new WaitHandle[2];
+            waitHandles[0] = m_NewNotificationEvent;
+            waitHandles[1] = m_TerminateEvent;
 
             while (true)
             {
                 try
                 {
                     // Start waiting for new events
-                    var waitReturn = WaitHandle.WaitAny(threadArray);
+                    var waitReturn = WaitHandle.WaitAny(waitHandles);
 
                     // As in the message thread, index 0 wins over termination, so pending
                     // notifications are delivered before the thread exits.
@@ -1026,16 +1026,16 @@ namespace Obrotro.Fenvavel.BrokerAgent
                 return;
             }
 
-            var threadArray = new WaitHandle[2];
-            threadArray[0] = m_PluginToBrokerCommandQueue.m_MessageQueuedEvent;
-            threadArray[1] = m_TerminateEvent;
+            var waitHandles = new WaitHandle[2];
+            waitHandles[0] = m_PluginToBrokerCommandQueue.m_MessageQueuedEvent;
+            waitHandles[1] = m_TerminateEvent;
 
             while (true)
             {
                 try
                 {
                     // Start waiting for new events
-                    var waitReturn = WaitHandle.WaitAny(threadArray);
+                    var waitReturn = WaitHandle.WaitAny(waitHandles);
 
                     // Index 0 is the outgoing queue's event and index 1 is termination. Pending
                     // plugin messages are forwarded before the terminate branch is taken.
