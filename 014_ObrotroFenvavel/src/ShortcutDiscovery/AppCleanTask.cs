@@ -11,7 +11,7 @@ namespace Obrotro.Fenvavel.ShortcutDiscovery
         /// Deletes every file in APP_WINDOWS_TYPE_ICON_DIR, including links made for duplicate
         /// icons, not only icons from the latest run.
         /// </summary>
-        public void run(object a)
+        public void run(object state)
         {
             /* 
              * Wait the enumeration procedure ending.
