@@ -90,8 +90,8 @@ namespace Obrotro.Fenvavel.ShortcutDiscovery
                 // reset.
                 cts = new CancellationTokenSource();
             }
-            AppCleanTask acThread = new AppCleanTask();
-            ThreadPool.QueueUserWorkItem(new WaitCallback(acThread.run), cts.Token);
+            AppCleanTask cleanTask = new AppCleanTask();
+            ThreadPool.QueueUserWorkItem(new WaitCallback(cleanTask.run), cts.Token);
         }
     }
 }
