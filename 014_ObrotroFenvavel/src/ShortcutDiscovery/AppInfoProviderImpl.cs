@@ -210,15 +210,15 @@ namespace Obrotro.Fenvavel.ShortcutDiscovery
             string envDataDirs = PubAppUtils.GetEnvValue(PubAppConst.ENV_XDG_DATA_DIRS);
             if (!string.IsNullOrEmpty(envDataDirs))
             {
-                string[] temp = envDataDirs.Split(PubAppConst.OPERATOR_SEPARATOR_COLON, StringSplitOptions.None);
-                foreach (string t in temp)
+                string[] dataDirs = envDataDirs.Split(PubAppConst.OPERATOR_SEPARATOR_COLON, StringSplitOptions.None);
+                foreach (string dataDir in dataDirs)
                 {
                     BrokerAgent.Log.ShortcutEnumerator.TraceInformation(
                         string.Format(
                             "AppInfoProviderImpl.getLinuxIconPath: search {0} under {1}.",
-                            PubAppConst.APP_ICON_DIR_BASE, t));
+                            PubAppConst.APP_ICON_DIR_BASE, dataDir));
 
-                    iconDir = t + PubAppConst.APP_ICON_DIR_BASE;
+                    iconDir = dataDir + PubAppConst.APP_ICON_DIR_BASE;
                     if (Directory.Exists(iconDir))
                     {
                         dirList.Add(iconDir);
