@@ -270,16 +270,16 @@ namespace Obrotro.Fenvavel.ShortcutDiscovery
                 //Search in 'hicolor' resoution directory.
                 if (string.IsNullOrEmpty(returnPath))
                 {
-                    string[] temp = AgentUtils.ExecScriptMultiline(PubAppConst.COMMAND_FIND
+                    string[] foundFiles = AgentUtils.ExecScriptMultiline(PubAppConst.COMMAND_FIND
                         , new[]
                         {
                             dir, "-name", iconPath + PubAppConst.OPERATOR_DOT + PubAppConst.APP_ICON_SUFFIX_PNG,
                             "-o", "-name", iconPath + PubAppConst.OPERATOR_DOT + PubAppConst.APP_ICON_SUFFIX_SVG,
                             "-o", "-name", iconPath + PubAppConst.OPERATOR_DOT + PubAppConst.APP_ICON_SUFFIX_XPM
                         });
-                    if (temp != null && temp.Length > 0 && !string.IsNullOrEmpty(temp[0]))
+                    if (foundFiles != null && foundFiles.Length > 0 && !string.IsNullOrEmpty(foundFiles[0]))
                     {
-                        returnPath = temp[0];
+                        returnPath = foundFiles[0];
                         BrokerAgent.Log.ShortcutEnumerator.TraceInformation(
                             "Finally, return path " + returnPath + ".");
                         return returnPath;
