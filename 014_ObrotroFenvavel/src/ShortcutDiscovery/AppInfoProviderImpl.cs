@@ -261,8 +261,7 @@ namespace Obrotro.Fenvavel.ShortcutDiscovery
 
                         if (File.Exists(candidate))
                         {
-                            returnPath = candidate;
-                            return returnPath;
+                            return candidate;
                         }
                     }
                 }
