@@ -14,8 +14,7 @@ namespace Obrotro.Fenvavel.ShortcutDiscovery
         /// </summary>
         public static string GetEnvValue(string envName)
         {
-            string value = null;
-            value = Environment.GetEnvironmentVariable(envName);
+            string value = Environment.GetEnvironmentVariable(envName);
 
             if (value != null)
             {
