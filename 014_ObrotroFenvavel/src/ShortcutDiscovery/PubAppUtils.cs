@@ -57,16 +57,16 @@ namespace Obrotro.Fenvavel.ShortcutDiscovery
             string result = AgentUtils.ExecScript(script, new string[] { "-r" });
             if (result.IndexOf("Red Hat Enterprise Linux") >=0 || result.IndexOf("CentOS") >= 0)
             {
-                string[] data = result.Split();
-                string version = data[data.Length - 1];
-                string[] vs = version.Split('.');
-                if (vs.Length > 1)
+                string[] words = result.Split();
+                string version = words[words.Length - 1];
+                string[] versionParts = version.Split('.');
+                if (versionParts.Length > 1)
                 {
-                    int n = 0;
+                    int majorVersion = 0;
 
-                    if (int.TryParse(vs[0], out n))
+                    if (int.TryParse(versionParts[0], out majorVersion))
                     {
-                        if (n >= 8)
+                        if (majorVersion >= 8)
                         {
                             return true;
                         }
