@@ -207,13 +207,13 @@ namespace Obrotro.Fenvavel.BrokerAgent.Pal.PerfCounter
                         // The tick difference is divided by TicksPerSecond to give the elapsed time
                         // in seconds. For example, 1 s (10,000,000 ticks) becomes 1, so rates come
                         // out per second.
-                        double elapsedTicks = (double)(DateTime.Now.Ticks - PreviousTimestamp.Ticks) / TimeSpan.TicksPerSecond;
+                        double elapsedSeconds = (double)(DateTime.Now.Ticks - PreviousTimestamp.Ticks) / TimeSpan.TicksPerSecond;
                         float value = 0;
                         // A zero elapsed value, as when the clock has not advanced since the last
                         // update, returns 0 and avoids dividing by zero.
-                        if(elapsedTicks > 0)
+                        if(elapsedSeconds > 0)
                         {
-                            value = (float)(((double)RawValue - (double)PreviousRawValue) / elapsedTicks);
+                            value = (float)(((double)RawValue - (double)PreviousRawValue) / elapsedSeconds);
                         }
 
                         return value;
