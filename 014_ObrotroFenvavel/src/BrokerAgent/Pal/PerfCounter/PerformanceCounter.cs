@@ -213,7 +213,7 @@ namespace Obrotro.Fenvavel.BrokerAgent.Pal.PerfCounter
                         // update, returns 0 and avoids dividing by zero.
                         if(elapsedSeconds > 0)
                         {
-                            value = (float)(((double)RawValue - (double)PreviousRawValue) / elapsedSeconds);
+                            value = (float)(((double)RawValue - PreviousRawValue) / elapsedSeconds);
                         }
 
                         return value;
@@ -222,7 +222,7 @@ namespace Obrotro.Fenvavel.BrokerAgent.Pal.PerfCounter
                     case PerfCounterType.AverageCount64:
                     {
                         // A base of zero or less yields 0 instead of dividing by zero.
-                        return RawBaseValue > 0 ? (float)((double)RawValue / (double)RawBaseValue) : (float) 0;
+                        return RawBaseValue > 0 ? (float)((double)RawValue / RawBaseValue) : (float) 0;
                     }
 
                     default:
