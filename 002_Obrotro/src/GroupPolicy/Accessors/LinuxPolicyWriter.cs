@@ -167,9 +167,9 @@ namespace Obrotro.GroupPolicy.Accessors
         PolicySettingsBase.PolicySettingAttribute attr = GetAttribute(prop);
         if (attr == null)
           continue;
-        DeleteValueAndEmptyKeys(attr.Value, attr.FullPath(sessionId));
+        DeleteValue(attr.Value, attr.FullPath(sessionId));
         if (!attr.SuppressLocalDefault)
-          DeleteValueAndEmptyKeys(attr.Value, attr.LocalDefaultPath);
+          DeleteValue(attr.Value, attr.LocalDefaultPath);
       }
     }
 
@@ -177,7 +177,7 @@ namespace Obrotro.GroupPolicy.Accessors
     /// Removes the named value under the path. A
     /// missing path is a no-op.
     /// </summary>
-    private void DeleteValueAndEmptyKeys(string valueName, string path)
+    private void DeleteValue(string valueName, string path)
     {
       var iLocalMachine = new Obrotro.Fenvavel.BrokerAgent.Pal.Registry.Registry().LocalMachine;
       var key = iLocalMachine.OpenSubkey(path, true);
