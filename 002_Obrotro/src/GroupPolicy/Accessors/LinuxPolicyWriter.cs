@@ -179,8 +179,8 @@ namespace Obrotro.GroupPolicy.Accessors
     /// </summary>
     private void DeleteValue(string valueName, string path)
     {
-      var iLocalMachine = new Obrotro.Fenvavel.BrokerAgent.Pal.Registry.Registry().LocalMachine;
-      var key = iLocalMachine.OpenSubkey(path, true);
+      var localMachine = new Obrotro.Fenvavel.BrokerAgent.Pal.Registry.Registry().LocalMachine;
+      var key = localMachine.OpenSubkey(path, true);
       if (key != null)
       {
         key.DeleteValue(valueName);
@@ -198,8 +198,8 @@ namespace Obrotro.GroupPolicy.Accessors
       // An empty Guid would collide with other empty keys, so it is rejected.
       if (sessionKey == Guid.Empty)
         throw new ArgumentNullException(nameof(sessionKey));
-      var iLocalMachine = new Obrotro.Fenvavel.BrokerAgent.Pal.Registry.Registry().LocalMachine;
-      var key = iLocalMachine.CreateSubkey(CtxSessionKey);
+      var localMachine = new Obrotro.Fenvavel.BrokerAgent.Pal.Registry.Registry().LocalMachine;
+      var key = localMachine.CreateSubkey(CtxSessionKey);
       if (key == null)
       {
         throw new IOException($"CreateSubkey error: sessionId = {sessionId}");
@@ -215,8 +215,8 @@ namespace Obrotro.GroupPolicy.Accessors
     {
       if (sessionKey == Guid.Empty)
         throw new ArgumentNullException(nameof(sessionKey));
-      var iLocalMachine = new Obrotro.Fenvavel.BrokerAgent.Pal.Registry.Registry().LocalMachine;
-      var key = iLocalMachine.OpenSubkey(CtxSessionKey, true);
+      var localMachine = new Obrotro.Fenvavel.BrokerAgent.Pal.Registry.Registry().LocalMachine;
+      var key = localMachine.OpenSubkey(CtxSessionKey, true);
       if (key != null)
       {
         // Nothing is done when the CtxSessions key is absent.
@@ -252,9 +252,9 @@ namespace Obrotro.GroupPolicy.Accessors
 
     private static void WriteToRegistry(PropertyInfo prop, string keyPath, string valueName, object value)
     {
-      var iLocalMachine = new Obrotro.Fenvavel.BrokerAgent.Pal.Registry.Registry().LocalMachine;
+      var localMachine = new Obrotro.Fenvavel.BrokerAgent.Pal.Registry.Registry().LocalMachine;
       // CreateSubkey opens the key if it already exists, so repeated writes overwrite the value.
-      IRegistryKey key = iLocalMachine.CreateSubkey(keyPath);
+      IRegistryKey key = localMachine.CreateSubkey(keyPath);
       if (key == null)
       {
         throw new IOException($"CreateSubkey error: keyPath = {keyPath}, valueName = {valueName}, value = {value}");
