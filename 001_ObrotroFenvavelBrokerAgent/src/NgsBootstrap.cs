@@ -196,11 +196,9 @@ namespace Obrotro.Fenvavel.BrokerAgent
                 // reused instead of calling RegisterGct again; it is cleared when a later call
                 // returns no value, when the ticket fails validation, or once the data is
                 // persisted, so a retry after a failed SignKey does not register a second ticket.
-                var tempValue = tempGctResponse;
-
                 // Optional<string> is compared with null here, so a cached response wins; when the
                 // cache is null RegisterGct runs and its result replaces the cache.
-                var newGctResponse = tempValue ?? RegisterGct();
+                var newGctResponse = tempGctResponse ?? RegisterGct();
                 tempGctResponse = newGctResponse.GetValueOrDefault(null);
                 // Both values are required; a missing signed key returns empty while keeping the
                 // cached GCT response for the next try.
