@@ -72,8 +72,7 @@ namespace Obrotro.Fenvavel.CasEvents
                 // size.
                 byte[] headerBuff = new byte[IpcHeader.HEADER_SIZE];
 
-                int received = 0;
-                received = _sock.Receive(headerBuff);
+                int received = _sock.Receive(headerBuff);
 
                 // Any count other than the header size ends processing, including 0 when the peer
                 // closes.
