@@ -38,7 +38,7 @@ namespace Obrotro.Fenvavel.CasEvents
             }
 
             // Little-endian: the bytes 0x34, 0x12 yield 0x1234.
-            var val = (int)_bytes[_pos] + ((int)(_bytes[_pos + 1]) << 8);
+            var val = _bytes[_pos] + (_bytes[_pos + 1] << 8);
             _pos += 2;
             return (UInt16)val;
         }
