@@ -77,7 +77,7 @@ namespace Obrotro.Fenvavel.BrokerAgent
                         // for personal, set the FIPsStackFeatures flag to any post for newer DDC, set it for usesspi only on set call
                         if (m_InformationManager.LogonType == LogonType.Personal)
                         {
-                            m_InformationManager.StackManager.SetStackFeatures(0, (uint)1);
+                            m_InformationManager.StackManager.SetStackFeatures(0, 1);
                         }
                         else
                         {
