@@ -35,7 +35,7 @@ namespace Obrotro.Fenvavel.Isac
             CtxLogInit();
         }
 
-        public void CancelPrepareForConnection(Guid SessionKey /* SessionKey*/)
+        public void CancelPrepareForConnection(Guid SessionKey)
         {
             Log.BrokerAgent.TraceEntry("StackControl.CancelPrepareForConnection");
 
@@ -54,7 +54,7 @@ namespace Obrotro.Fenvavel.Isac
             Log.BrokerAgent.TraceExit("StackControl.CancelPrepareForConnection: status {0}", stat);
         }
 
-        public void Disconnect(System.Guid SessionKey /* SessionKey*/)
+        public void Disconnect(System.Guid SessionKey)
         {
             Log.BrokerAgent.TraceEntry("StackControl.Disconnect");
 
@@ -148,7 +148,7 @@ namespace Obrotro.Fenvavel.Isac
             return null;
         }
 
-        public UserInfo GetUserInfo(System.Guid SessionKey /* SessionKey*/)
+        public UserInfo GetUserInfo(System.Guid SessionKey)
         {
             Log.BrokerAgent.TraceEntry("StackControl.GetUserInfo");
 
@@ -192,7 +192,7 @@ namespace Obrotro.Fenvavel.Isac
             return userinfo;
         }
 
-        public void LogoffUser(System.Guid SessionKey /* SessionKey*/)
+        public void LogoffUser(System.Guid SessionKey)
         {
             Log.BrokerAgent.TraceEntry("StackControl.LogoffUser");
 
@@ -423,7 +423,7 @@ namespace Obrotro.Fenvavel.Isac
             Log.BrokerAgent.TraceExit("StackControl.QueryStackCapabilities");
         }
 
-        public void SendMessageToSession(System.Guid SessionKey /* SessionKey*/, string MessageTitle, string MessageText, uint Style, uint Timeout)
+        public void SendMessageToSession(System.Guid SessionKey, string MessageTitle, string MessageText, uint Style, uint Timeout)
         {
             Log.BrokerAgent.TraceEntry("StackControl.SendMessageToSession");
 
