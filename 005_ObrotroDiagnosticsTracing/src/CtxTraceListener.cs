@@ -98,9 +98,9 @@ namespace Obrotro.Diagnostics.Tracing {
             if (str == null) {
                 Enabled = true;
             } else {
-                bool bool_Enabled;
-                if (Boolean.TryParse(str, out bool_Enabled)) {
-                    Enabled = bool_Enabled;
+                bool enabled;
+                if (Boolean.TryParse(str, out enabled)) {
+                    Enabled = enabled;
                 } else {
                     Enabled = true;
                 }
