@@ -220,7 +220,7 @@ namespace Obrotro.Diagnostics.Tracing {
                         if (type == null) {
                             continue;
                         }
-                        var galretiaListener = CreateGalretiaTaceListener(logger, listenerNode, nameAttribute.Value, type);
+                        var galretiaListener = CreateGalretiaTraceListener(logger, listenerNode, nameAttribute.Value, type);
                         if (galretiaListener == null) {
                             continue;
                         }
@@ -242,7 +242,7 @@ namespace Obrotro.Diagnostics.Tracing {
                             // A reference to a shared listener builds the listener from the shared
                             // node, so its name, type and attributes apply. A name with no
                             // matching shared listener is skipped.
-                            var galretiaListener = CreateGalretiaTaceListener(logger, sharedListenerNode, sharedListenerNode.Attributes["name"].Value, type);
+                            var galretiaListener = CreateGalretiaTraceListener(logger, sharedListenerNode, sharedListenerNode.Attributes["name"].Value, type);
                             if (galretiaListener == null) {
                                 continue;
                             }
@@ -393,7 +393,7 @@ namespace Obrotro.Diagnostics.Tracing {
                     if (nameAttribute == null) {
                         continue;
                     }
-                    var galretiaListener = CreateGalretiaTaceListener(logger, listenerNode, nameAttribute.Value, type);
+                    var galretiaListener = CreateGalretiaTraceListener(logger, listenerNode, nameAttribute.Value, type);
                     if (galretiaListener != null) {
                             action(galretiaListener);
                     }
@@ -401,7 +401,7 @@ namespace Obrotro.Diagnostics.Tracing {
             }
         }
 
-        private static CtxTraceListener CreateGalretiaTaceListener(IInstallerLogger logger, XmlNode listenerNode, string name, Type type) {
+        private static CtxTraceListener CreateGalretiaTraceListener(IInstallerLogger logger, XmlNode listenerNode, string name, Type type) {
             
             logger.LogMessage();
             logger.LogMessage("{0}:", name);
