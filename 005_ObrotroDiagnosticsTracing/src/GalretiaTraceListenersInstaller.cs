@@ -353,10 +353,10 @@ namespace Obrotro.Diagnostics.Tracing {
                 ScanListenerChildNodes(logger, sharedListenersSectionNode.ChildNodes, action);
             }
             
-            var _sourcesSectionNode =
+            var sourcesSectionNode =
                     xmlDocument.DocumentElement.SelectSingleNode(@"/configuration/system.diagnostics/sources");
-            if (_sourcesSectionNode != null && _sourcesSectionNode.ChildNodes != null) {
-                foreach (XmlNode sourceNode in _sourcesSectionNode.ChildNodes) {
+            if (sourcesSectionNode != null && sourcesSectionNode.ChildNodes != null) {
+                foreach (XmlNode sourceNode in sourcesSectionNode.ChildNodes) {
                     if (sourceNode is XmlElement) {
                         // Listeners declared under each source are scanned too. Each declaration
                         // produces its own new instance.
