@@ -61,14 +61,14 @@ namespace Obrotro.Diagnostics.Tracing
         private const bool DefaultAppendMode = true;
         private const long DefaultSizeLimit = 100 * 1024 * 1024;
         private const long MaxSizeLimit = long.MaxValue - 1;
-        private const int DefaulTrailCount = 2; // (current file + one previous archived file)
+        private const int DefaultTrailCount = 2; // (current file + one previous archived file)
         protected bool m_appendMode = DefaultAppendMode;
         private string m_baseFileName;
         protected string m_componentName;
         private FileStream m_stream; // null when file is closed
         private Mutex m_writeMutex; // We need this lock to make sure file offset does not change midway between seek() and write() calls.
         protected long m_sizeLimit = DefaultSizeLimit;
-        protected int m_trailCount = DefaulTrailCount;
+        protected int m_trailCount = DefaultTrailCount;
         private const int BufferSize = 16 * 1024;
         private Encoder m_encoder; // Encodes strings into UTF8.
         private byte[] m_byteBuffer;
