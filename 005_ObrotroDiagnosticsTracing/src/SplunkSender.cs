@@ -481,7 +481,7 @@ namespace Obrotro.Diagnostics.Tracing
                 // affect this thread.
                 int defaultInterval = (int)Math.Min(this.AutoFlushInterval.TotalMilliseconds, Int32.MaxValue);
                 // The current wait timeout in milliseconds, shortened while backing off.
-                int events = defaultInterval;
+                int waitTimeout = defaultInterval;
                 int backoutInterval = 0;
                 Stopwatch stopwatch = Stopwatch.StartNew();
 
@@ -494,7 +494,7 @@ namespace Obrotro.Diagnostics.Tracing
                     {
                         // Wakes when Send has queued a full batch, on SendAndFlush, Flush or
                         // shutdown, or when the timeout runs out.
-                        m_event.WaitOne(events);
+                        m_event.WaitOne(waitTimeout);
 
                         // A 10 ms pause that also watches the cancellation token. Once shutdown
                         // cancels it, this throws TaskCanceledException, which is caught below to
@@ -820,7 +820,7 @@ namespace Obrotro.Diagnostics.Tracing
                                         // A successful post after the window ends the series, and
                                         // back-off and the wait return to their defaults.
                                         backoutInterval = 0;
-                                        events = defaultInterval;
+                                        waitTimeout = defaultInterval;
 
                                         // If we have a backlog, close out so we do not delete it
                                         // 
@@ -893,7 +893,7 @@ namespace Obrotro.Diagnostics.Tracing
                                         stopwatch.Restart();
 
                                         backoutInterval = 1000; // wait 1 sec before doing up interval phase
-                                        events = Math.Min(defaultInterval, backoutInterval);
+                                        waitTimeout = Math.Min(defaultInterval, backoutInterval);
 
                                         try { m_traceModule.TraceInformation(new TC(), "SplunkSender.WorkerThread - backoutInterval = 1 second"); }
                                         catch { }
@@ -921,12 +921,12 @@ namespace Obrotro.Diagnostics.Tracing
                                     {
                                         stopwatch.Restart();
                                         backoutInterval = backoutInterval * 2;
-                                        events = Math.Min(defaultInterval, backoutInterval);
+                                        waitTimeout = Math.Min(defaultInterval, backoutInterval);
                                     }
                                     else
                                     {
                                         stopwatch.Restart();
-                                        events = Math.Min(defaultInterval, backoutInterval);
+                                        waitTimeout = Math.Min(defaultInterval, backoutInterval);
                                     }
 
                                     try { m_traceModule.TraceInformation(new TC(), "SplunkSender.WorkerThread - backoutInterval = {0} seconds", (backoutInterval / 1000)); }
