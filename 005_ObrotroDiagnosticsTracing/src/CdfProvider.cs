@@ -831,18 +831,18 @@ namespace Obrotro.Diagnostics.Tracing
             {
                 wakeUpProvider.Set();
             }
-            catch (Exception t1)
+            catch (Exception ex)
             {
-                TraceModules.System.TraceError(t1.ToString());
+                TraceModules.System.TraceError(ex.ToString());
             }
 
             try
             {
                 wakeUpProvider.Close();
             }
-            catch (Exception t2)
+            catch (Exception ex)
             {
-                TraceModules.System.TraceError(t2.ToString());
+                TraceModules.System.TraceError(ex.ToString());
             }
 
             // set provider thread#0 to its normal priority level
@@ -854,9 +854,9 @@ namespace Obrotro.Diagnostics.Tracing
             {
                 // provider thread is ending ...
             }
-            catch (Exception t3)
+            catch (Exception ex)
             {
-                TraceModules.System.TraceError(t3.ToString());
+                TraceModules.System.TraceError(ex.ToString());
             }
 
             // Give it a chance to end ...
@@ -866,9 +866,9 @@ namespace Obrotro.Diagnostics.Tracing
                 // millisecondsTimeout.
                 t.Join(millisecondsTimeout);
             }
-            catch (Exception t4)
+            catch (Exception ex)
             {
-                TraceModules.System.TraceError(t4.ToString());
+                TraceModules.System.TraceError(ex.ToString());
             }
         }
 
