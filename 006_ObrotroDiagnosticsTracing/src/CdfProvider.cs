@@ -1023,10 +1023,10 @@ namespace Obrotro.Diagnostics.Tracing
                                     // element. After about 65 spins the entry is skipped, and it
                                     // is left in the array, where it can be read on a later pass
                                     // over this buffer.
-                                    var wright = new SpinWait();
+                                    var spinWait = new SpinWait();
                                     for (var spin = 0; spin <= 64 && traceContext == null; spin++)
                                     {
-                                        wright.SpinOnce();
+                                        spinWait.SpinOnce();
                                         traceContext = ta[tai];
                                     }
                                 }
