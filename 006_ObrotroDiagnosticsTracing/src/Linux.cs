@@ -182,12 +182,12 @@ public class DebugTraceModuleEx<TInstaller> where TInstaller : DebugTraceModuleI
         {
             // The buffer is read once into a local so the slot bump and the record write both use
             // the same buffer, even if InMemoryTracing swaps it meanwhile.
-            InMemoryTracingBuffer s_buffer = InMemoryTracing.s_buffer;
+            InMemoryTracingBuffer buffer = InMemoryTracing.s_buffer;
             // Slot is bumped with Interlocked.Increment so concurrent callers each claim a
             // distinct index; the modulo wraps it into the ring, so with a buffer size of 1024 the
             // 1025th record overwrites index 1. Once Slot passes int.MaxValue the increment wraps
             // negative and the modulo gives a negative index.
-            s_buffer.Records[Interlocked.Increment(ref s_buffer.Slot) % InMemoryTracing.s_bufferSize].Load(s_provider, TraceCategory.Verbose, s_tcModifier.ModifyTc(traceContext), message, null);
+            buffer.Records[Interlocked.Increment(ref buffer.Slot) % InMemoryTracing.s_bufferSize].Load(s_provider, TraceCategory.Verbose, s_tcModifier.ModifyTc(traceContext), message, null);
         }
     }
 
@@ -201,8 +201,8 @@ public class DebugTraceModuleEx<TInstaller> where TInstaller : DebugTraceModuleI
         }
         else if (InMemoryTracing.s_isOn)
         {
-            InMemoryTracingBuffer s_buffer = InMemoryTracing.s_buffer;
-            s_buffer.Records[Interlocked.Increment(ref s_buffer.Slot) % InMemoryTracing.s_bufferSize].Load(s_provider, TraceCategory.Verbose, s_tcModifier.ModifyTc(traceContext), format, args);
+            InMemoryTracingBuffer buffer = InMemoryTracing.s_buffer;
+            buffer.Records[Interlocked.Increment(ref buffer.Slot) % InMemoryTracing.s_bufferSize].Load(s_provider, TraceCategory.Verbose, s_tcModifier.ModifyTc(traceContext), format, args);
         }
     }
 
@@ -216,8 +216,8 @@ public class DebugTraceModuleEx<TInstaller> where TInstaller : DebugTraceModuleI
         }
         else if (InMemoryTracing.s_isOn)
         {
-            InMemoryTracingBuffer s_buffer = InMemoryTracing.s_buffer;
-            s_buffer.Records[Interlocked.Increment(ref s_buffer.Slot) % InMemoryTracing.s_bufferSize].Load(s_provider, TraceCategory.Information, s_tcModifier.ModifyTc(traceContext), message, null);
+            InMemoryTracingBuffer buffer = InMemoryTracing.s_buffer;
+            buffer.Records[Interlocked.Increment(ref buffer.Slot) % InMemoryTracing.s_bufferSize].Load(s_provider, TraceCategory.Information, s_tcModifier.ModifyTc(traceContext), message, null);
         }
     }
 
@@ -231,8 +231,8 @@ public class DebugTraceModuleEx<TInstaller> where TInstaller : DebugTraceModuleI
         }
         else if (InMemoryTracing.s_isOn)
         {
-            InMemoryTracingBuffer s_buffer = InMemoryTracing.s_buffer;
-            s_buffer.Records[Interlocked.Increment(ref s_buffer.Slot) % InMemoryTracing.s_bufferSize].Load(s_provider, TraceCategory.Information, s_tcModifier.ModifyTc(traceContext), format, args);
+            InMemoryTracingBuffer buffer = InMemoryTracing.s_buffer;
+            buffer.Records[Interlocked.Increment(ref buffer.Slot) % InMemoryTracing.s_bufferSize].Load(s_provider, TraceCategory.Information, s_tcModifier.ModifyTc(traceContext), format, args);
         }
     }
 
@@ -246,8 +246,8 @@ public class DebugTraceModuleEx<TInstaller> where TInstaller : DebugTraceModuleI
         }
         else if (InMemoryTracing.s_isOn)
         {
-            InMemoryTracingBuffer s_buffer = InMemoryTracing.s_buffer;
-            s_buffer.Records[Interlocked.Increment(ref s_buffer.Slot) % InMemoryTracing.s_bufferSize].Load(s_provider, TraceCategory.Warning, s_tcModifier.ModifyTc(traceContext), message, null);
+            InMemoryTracingBuffer buffer = InMemoryTracing.s_buffer;
+            buffer.Records[Interlocked.Increment(ref buffer.Slot) % InMemoryTracing.s_bufferSize].Load(s_provider, TraceCategory.Warning, s_tcModifier.ModifyTc(traceContext), message, null);
         }
     }
 
@@ -261,8 +261,8 @@ public class DebugTraceModuleEx<TInstaller> where TInstaller : DebugTraceModuleI
         }
         else if (InMemoryTracing.s_isOn)
         {
-            InMemoryTracingBuffer s_buffer = InMemoryTracing.s_buffer;
-            s_buffer.Records[Interlocked.Increment(ref s_buffer.Slot) % InMemoryTracing.s_bufferSize].Load(s_provider, TraceCategory.Warning, s_tcModifier.ModifyTc(traceContext), format, args);
+            InMemoryTracingBuffer buffer = InMemoryTracing.s_buffer;
+            buffer.Records[Interlocked.Increment(ref buffer.Slot) % InMemoryTracing.s_bufferSize].Load(s_provider, TraceCategory.Warning, s_tcModifier.ModifyTc(traceContext), format, args);
         }
     }
 
@@ -276,8 +276,8 @@ public class DebugTraceModuleEx<TInstaller> where TInstaller : DebugTraceModuleI
         }
         else if (InMemoryTracing.s_isOn)
         {
-            InMemoryTracingBuffer s_buffer = InMemoryTracing.s_buffer;
-            s_buffer.Records[Interlocked.Increment(ref s_buffer.Slot) % InMemoryTracing.s_bufferSize].Load(s_provider, TraceCategory.Error, s_tcModifier.ModifyTc(traceContext), message, null);
+            InMemoryTracingBuffer buffer = InMemoryTracing.s_buffer;
+            buffer.Records[Interlocked.Increment(ref buffer.Slot) % InMemoryTracing.s_bufferSize].Load(s_provider, TraceCategory.Error, s_tcModifier.ModifyTc(traceContext), message, null);
         }
     }
 
@@ -291,8 +291,8 @@ public class DebugTraceModuleEx<TInstaller> where TInstaller : DebugTraceModuleI
         }
         else if (InMemoryTracing.s_isOn)
         {
-            InMemoryTracingBuffer s_buffer = InMemoryTracing.s_buffer;
-            s_buffer.Records[Interlocked.Increment(ref s_buffer.Slot) % InMemoryTracing.s_bufferSize].Load(s_provider, TraceCategory.Error, s_tcModifier.ModifyTc(traceContext), format, args);
+            InMemoryTracingBuffer buffer = InMemoryTracing.s_buffer;
+            buffer.Records[Interlocked.Increment(ref buffer.Slot) % InMemoryTracing.s_bufferSize].Load(s_provider, TraceCategory.Error, s_tcModifier.ModifyTc(traceContext), format, args);
         }
     }
 
@@ -309,8 +309,8 @@ public class DebugTraceModuleEx<TInstaller> where TInstaller : DebugTraceModuleI
         }
         else if (InMemoryTracing.s_isOn)
         {
-            InMemoryTracingBuffer s_buffer = InMemoryTracing.s_buffer;
-            s_buffer.Records[Interlocked.Increment(ref s_buffer.Slot) % InMemoryTracing.s_bufferSize].Load(s_provider, TraceCategory.EntryExit, s_tcModifier.ModifyTc(traceContext), "Enter: " + message, null);
+            InMemoryTracingBuffer buffer = InMemoryTracing.s_buffer;
+            buffer.Records[Interlocked.Increment(ref buffer.Slot) % InMemoryTracing.s_bufferSize].Load(s_provider, TraceCategory.EntryExit, s_tcModifier.ModifyTc(traceContext), "Enter: " + message, null);
         }
     }
 
@@ -329,8 +329,8 @@ public class DebugTraceModuleEx<TInstaller> where TInstaller : DebugTraceModuleI
         }
         else if (InMemoryTracing.s_isOn)
         {
-            InMemoryTracingBuffer s_buffer = InMemoryTracing.s_buffer;
-            s_buffer.Records[Interlocked.Increment(ref s_buffer.Slot) % InMemoryTracing.s_bufferSize].Load(s_provider, TraceCategory.EntryExit, s_tcModifier.ModifyTc(traceContext), "Enter: " + format, args);
+            InMemoryTracingBuffer buffer = InMemoryTracing.s_buffer;
+            buffer.Records[Interlocked.Increment(ref buffer.Slot) % InMemoryTracing.s_bufferSize].Load(s_provider, TraceCategory.EntryExit, s_tcModifier.ModifyTc(traceContext), "Enter: " + format, args);
         }
     }
 
@@ -347,8 +347,8 @@ public class DebugTraceModuleEx<TInstaller> where TInstaller : DebugTraceModuleI
         }
         else if (InMemoryTracing.s_isOn)
         {
-            InMemoryTracingBuffer s_buffer = InMemoryTracing.s_buffer;
-            s_buffer.Records[Interlocked.Increment(ref s_buffer.Slot) % InMemoryTracing.s_bufferSize].Load(s_provider, TraceCategory.EntryExit, s_tcModifier.ModifyTc(traceContext), "Exit: " + message, null);
+            InMemoryTracingBuffer buffer = InMemoryTracing.s_buffer;
+            buffer.Records[Interlocked.Increment(ref buffer.Slot) % InMemoryTracing.s_bufferSize].Load(s_provider, TraceCategory.EntryExit, s_tcModifier.ModifyTc(traceContext), "Exit: " + message, null);
         }
     }
 
@@ -365,8 +365,8 @@ public class DebugTraceModuleEx<TInstaller> where TInstaller : DebugTraceModuleI
         }
         else if (InMemoryTracing.s_isOn)
         {
-            InMemoryTracingBuffer s_buffer = InMemoryTracing.s_buffer;
-            s_buffer.Records[Interlocked.Increment(ref s_buffer.Slot) % InMemoryTracing.s_bufferSize].Load(s_provider, TraceCategory.EntryExit, s_tcModifier.ModifyTc(traceContext), "Exit: " + format, args);
+            InMemoryTracingBuffer buffer = InMemoryTracing.s_buffer;
+            buffer.Records[Interlocked.Increment(ref buffer.Slot) % InMemoryTracing.s_bufferSize].Load(s_provider, TraceCategory.EntryExit, s_tcModifier.ModifyTc(traceContext), "Exit: " + format, args);
         }
     }
 
@@ -653,10 +653,10 @@ public sealed class InMemoryEntryExit : EntryExitTracker, IDisposable
     internal InMemoryEntryExit(ITraceProvider traceProvider, [CallerMemberName] string message = "")
         : base(traceProvider, message)
     {
-        InMemoryTracingBuffer s_buffer = InMemoryTracing.s_buffer;
+        InMemoryTracingBuffer buffer = InMemoryTracing.s_buffer;
         // The base constructor has already set m_message, so the entry record uses the formatted
         // text.
-        s_buffer.Records[Interlocked.Increment(ref s_buffer.Slot) % InMemoryTracing.s_bufferSize].Load(m_provider, TraceCategory.EntryExit, "Enter: " + m_message, null);
+        buffer.Records[Interlocked.Increment(ref buffer.Slot) % InMemoryTracing.s_bufferSize].Load(m_provider, TraceCategory.EntryExit, "Enter: " + m_message, null);
     }
 
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
@@ -666,8 +666,8 @@ public sealed class InMemoryEntryExit : EntryExitTracker, IDisposable
     internal InMemoryEntryExit(ITraceProvider traceProvider, string format, params object[] args)
         : base(traceProvider, format, args)
     {
-        InMemoryTracingBuffer s_buffer = InMemoryTracing.s_buffer;
-        s_buffer.Records[Interlocked.Increment(ref s_buffer.Slot) % InMemoryTracing.s_bufferSize].Load(m_provider, TraceCategory.EntryExit, "Enter: " + m_message, null);
+        InMemoryTracingBuffer buffer = InMemoryTracing.s_buffer;
+        buffer.Records[Interlocked.Increment(ref buffer.Slot) % InMemoryTracing.s_bufferSize].Load(m_provider, TraceCategory.EntryExit, "Enter: " + m_message, null);
     }
 
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
@@ -676,8 +676,8 @@ public sealed class InMemoryEntryExit : EntryExitTracker, IDisposable
     internal InMemoryEntryExit(ITraceProvider traceProvider, TC traceContext, [CallerMemberName] string message = "")
         : base(traceProvider, traceContext, message)
     {
-        InMemoryTracingBuffer s_buffer = InMemoryTracing.s_buffer;
-        s_buffer.Records[Interlocked.Increment(ref s_buffer.Slot) % InMemoryTracing.s_bufferSize].Load(m_provider, TraceCategory.EntryExit, traceContext, "Enter: " + m_message, null);
+        InMemoryTracingBuffer buffer = InMemoryTracing.s_buffer;
+        buffer.Records[Interlocked.Increment(ref buffer.Slot) % InMemoryTracing.s_bufferSize].Load(m_provider, TraceCategory.EntryExit, traceContext, "Enter: " + m_message, null);
     }
 
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
@@ -688,15 +688,15 @@ public sealed class InMemoryEntryExit : EntryExitTracker, IDisposable
     internal InMemoryEntryExit(ITraceProvider traceProvider, TC traceContext, string format, params object[] args)
         : base(traceProvider, traceContext, format, args)
     {
-        InMemoryTracingBuffer s_buffer = InMemoryTracing.s_buffer;
-        s_buffer.Records[Interlocked.Increment(ref s_buffer.Slot) % InMemoryTracing.s_bufferSize].Load(m_provider, TraceCategory.EntryExit, traceContext, "Enter: " + m_message, null);
+        InMemoryTracingBuffer buffer = InMemoryTracing.s_buffer;
+        buffer.Records[Interlocked.Increment(ref buffer.Slot) % InMemoryTracing.s_bufferSize].Load(m_provider, TraceCategory.EntryExit, traceContext, "Enter: " + m_message, null);
     }
 
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
     [SuppressMessage("Microsoft.Design", "CA1816:CallGCSuppressFinalizeCorrectly")]
     public void Dispose()
     {
-        InMemoryTracingBuffer s_buffer = InMemoryTracing.s_buffer;
-        s_buffer.Records[Interlocked.Increment(ref s_buffer.Slot) % InMemoryTracing.s_bufferSize].Load(m_provider, TraceCategory.EntryExit, m_traceContext, "Exit: " + m_message, null);
+        InMemoryTracingBuffer buffer = InMemoryTracing.s_buffer;
+        buffer.Records[Interlocked.Increment(ref buffer.Slot) % InMemoryTracing.s_bufferSize].Load(m_provider, TraceCategory.EntryExit, m_traceContext, "Exit: " + m_message, null);
     }
 }
