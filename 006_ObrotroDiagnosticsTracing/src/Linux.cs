@@ -93,8 +93,7 @@ public class DebugTraceModuleEx<TInstaller> where TInstaller : DebugTraceModuleI
             }
             else
             {
-                ITcModifier iTcModifier2 = value;
-                iTcModifier = iTcModifier2;
+                iTcModifier = value;
             }
             s_tcModifier = iTcModifier;
         }
