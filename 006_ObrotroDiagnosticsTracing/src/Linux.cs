@@ -315,8 +315,8 @@ public class DebugTraceModuleEx<TInstaller> where TInstaller : DebugTraceModuleI
 
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
     [Conditional("DEBUG")]
-    [SuppressMessage("Microsoft.Globalization", "CA1303:DoNotPassLiteralsAsLocalizedParameters#region", Justification = "rev830584:NOT an issue, maintainer decision.")]
-    [SuppressMessage("Microsoft.Globalization", "CA1303:DoNotPassLiteralsAsLocalizedParameters", Justification = "rev830584:NOT an issue, maintainer decision.")]
+    [SuppressMessage("Microsoft.Globalization", "CA1303:DoNotPassLiteralsAsLocalizedParameters#region", Justification = "NOT an issue, maintainer decision.")]
+    [SuppressMessage("Microsoft.Globalization", "CA1303:DoNotPassLiteralsAsLocalizedParameters", Justification = "NOT an issue, maintainer decision.")]
     [SuppressMessage("Microsoft.Design", "CA1062:Validate arguments of public methods", MessageId = "0")]
     public static void TraceEntry(TC traceContext, string format, params object[] args)
     {
@@ -352,9 +352,9 @@ public class DebugTraceModuleEx<TInstaller> where TInstaller : DebugTraceModuleI
     }
 
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
-    [SuppressMessage("Microsoft.Globalization", "CA1303:DoNotPassLiteralsAsLocalizedParameters#region", Justification = "rev830584:NOT an issue, maintainer decision.")]
+    [SuppressMessage("Microsoft.Globalization", "CA1303:DoNotPassLiteralsAsLocalizedParameters#region", Justification = "NOT an issue, maintainer decision.")]
     [Conditional("DEBUG")]
-    [SuppressMessage("Microsoft.Globalization", "CA1303:DoNotPassLiteralsAsLocalizedParameters", Justification = "rev830584:NOT an issue, maintainer decision.")]
+    [SuppressMessage("Microsoft.Globalization", "CA1303:DoNotPassLiteralsAsLocalizedParameters", Justification = "NOT an issue, maintainer decision.")]
     [SuppressMessage("Microsoft.Design", "CA1062:Validate arguments of public methods", MessageId = "0")]
     public static void TraceExit(TC traceContext, string format, params object[] args)
     {
@@ -418,7 +418,7 @@ public class TraceModuleInstaller : Installer
 {
     private readonly TraceModule m_traceModule;
 
-    [SuppressMessage("Microsoft.Design", "CA1065:DoNotRaiseExceptionsInUnexpectedLocations", Justification = "rev830584:Requiring a provider is deliberate.")]
+    [SuppressMessage("Microsoft.Design", "CA1065:DoNotRaiseExceptionsInUnexpectedLocations", Justification = "Requiring a provider is deliberate.")]
     public TraceModuleInstaller(string moduleName)
     {
         m_traceModule = new TraceModule(moduleName);
@@ -438,7 +438,7 @@ public class TraceModuleInstaller : Installer
         }
     }
 
-    [SuppressMessage("Microsoft.Design", "CA1065:DoNotRaiseExceptionsInUnexpectedLocations", Justification = "rev830584:Requiring a provider is deliberate.")]
+    [SuppressMessage("Microsoft.Design", "CA1065:DoNotRaiseExceptionsInUnexpectedLocations", Justification = "Requiring a provider is deliberate.")]
     public TraceModuleInstaller(string moduleName, string moduleGuid)
     {
         m_traceModule = new TraceModule(moduleName, moduleGuid);
@@ -453,7 +453,7 @@ public class TraceModuleInstaller : Installer
         }
     }
 
-    [SuppressMessage("Microsoft.Design", "CA1065:DoNotRaiseExceptionsInUnexpectedLocations", Justification = "rev830584:Requiring a provider is deliberate.")]
+    [SuppressMessage("Microsoft.Design", "CA1065:DoNotRaiseExceptionsInUnexpectedLocations", Justification = "Requiring a provider is deliberate.")]
     public TraceModuleInstaller()
     {
         Type type = GetType();
@@ -659,9 +659,9 @@ public sealed class InMemoryEntryExit : EntryExitTracker, IDisposable
     }
 
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
-    [SuppressMessage("Microsoft.Globalization", "CA1303:DoNotPassLiteralsAsLocalizedParameters", Justification = "rev830584:NOT an issue, maintainer decision.")]
+    [SuppressMessage("Microsoft.Globalization", "CA1303:DoNotPassLiteralsAsLocalizedParameters", Justification = "NOT an issue, maintainer decision.")]
     [SuppressMessage("Microsoft.Design", "CA1062:Validate arguments of public methods", MessageId = "0")]
-    [SuppressMessage("Microsoft.Globalization", "CA1303:DoNotPassLiteralsAsLocalizedParameters#region", Justification = "rev830584:NOT an issue, maintainer decision.")]
+    [SuppressMessage("Microsoft.Globalization", "CA1303:DoNotPassLiteralsAsLocalizedParameters#region", Justification = "NOT an issue, maintainer decision.")]
     internal InMemoryEntryExit(ITraceProvider traceProvider, string format, params object[] args)
         : base(traceProvider, format, args)
     {
@@ -682,8 +682,8 @@ public sealed class InMemoryEntryExit : EntryExitTracker, IDisposable
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
     [SuppressMessage("Microsoft.Design", "CA1062:Validate arguments of public methods", MessageId = "0")]
     [SuppressMessage("Microsoft.Design", "CA1062:Validate arguments of public methods", MessageId = "1")]
-    [SuppressMessage("Microsoft.Globalization", "CA1303:DoNotPassLiteralsAsLocalizedParameters", Justification = "rev830584:NOT an issue, maintainer decision.")]
-    [SuppressMessage("Microsoft.Globalization", "CA1303:DoNotPassLiteralsAsLocalizedParameters#region", Justification = "rev830584:NOT an issue, maintainer decision.")]
+    [SuppressMessage("Microsoft.Globalization", "CA1303:DoNotPassLiteralsAsLocalizedParameters", Justification = "NOT an issue, maintainer decision.")]
+    [SuppressMessage("Microsoft.Globalization", "CA1303:DoNotPassLiteralsAsLocalizedParameters#region", Justification = "NOT an issue, maintainer decision.")]
     internal InMemoryEntryExit(ITraceProvider traceProvider, TC traceContext, string format, params object[] args)
         : base(traceProvider, traceContext, format, args)
     {
