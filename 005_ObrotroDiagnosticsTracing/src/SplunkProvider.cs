@@ -423,7 +423,7 @@ namespace Obrotro.Diagnostics.Tracing
                 SplunkIndexAttribute,
                 SplunkTokenAttribute,
                 SplunkHttpEventCollectorUriAttribute,
-            }; ;
+            };
 
         }
 
