@@ -22,9 +22,9 @@ namespace Obrotro.Networking.WebSocket.Core
         protected override String FormatText(Stream utf8Stream)
         {
             // The reader disposes the stream it is given.
-            using (var drsReader = new StreamReader(utf8Stream, Encoding.UTF8, detectEncodingFromByteOrderMarks: false))
+            using (var reader = new StreamReader(utf8Stream, Encoding.UTF8, detectEncodingFromByteOrderMarks: false))
             {
-                return JsonTextFormatter.Format(drsReader.ReadToEnd(), indentSize: 2);
+                return JsonTextFormatter.Format(reader.ReadToEnd(), indentSize: 2);
             }
         }
 
@@ -36,13 +36,13 @@ namespace Obrotro.Networking.WebSocket.Core
         {
             // The hook's reader stream sits between the raw bytes and the JSON reader, matching
             // how messages were encoded.
-            using (var drsJsonStream = m_streamHook == null ? stream : m_streamHook.InsertReaderStream(stream))
+            using (var jsonStream = m_streamHook == null ? stream : m_streamHook.InsertReaderStream(stream))
             {
-                var drsDocument = XElement.Load(JsonReaderWriterFactory.CreateJsonReader(drsJsonStream, new XmlDictionaryReaderQuotas()));
+                var document = XElement.Load(JsonReaderWriterFactory.CreateJsonReader(jsonStream, new XmlDictionaryReaderQuotas()));
 
                 // The query runs lazily, after the stream is disposed; this works only because
                 // XElement.Load has already read everything.
-                return drsDocument.XPathSelectElements("//Items//item").Select(
+                return document.XPathSelectElements("//Items//item").Select(
                     item => new RpcDecoderRecoveryItem
                     {
                         ItemType = item.Element("ItemType")?.Value,

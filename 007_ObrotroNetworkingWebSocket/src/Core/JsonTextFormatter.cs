@@ -15,27 +15,27 @@ namespace Obrotro.Networking.WebSocket.Core
         [SuppressMessage("Microsoft.Maintainability", "CA1502:AvoidExcessiveComplexity")]
         public static String Format(String input, Int32 indentSize = IndentSize)
         {
-            var drsStringBuilder = new StringBuilder(input.Length * 2);
+            var stringBuilder = new StringBuilder(input.Length * 2);
 
             // Holds the opening quote character while inside a string, or '\0' when outside one.
-            var drsInQuote = '\0';
-            var drsIndentation = 0;
+            var inQuote = '\0';
+            var indentation = 0;
 
-            for (var drsIndex = 0; drsIndex < input.Length; ++drsIndex)
+            for (var index = 0; index < input.Length; ++index)
             {
-                var drsChar = input[drsIndex];
+                var ch = input[index];
 
-                switch (drsChar)
+                switch (ch)
                 {
                     case '{':
                     case '[':
                     {
-                        drsStringBuilder.Append(drsChar);
+                        stringBuilder.Append(ch);
 
-                        if (drsInQuote == '\0')
+                        if (inQuote == '\0')
                         {
-                            drsStringBuilder.AppendLine();
-                            drsStringBuilder.Append(' ', indentSize * ++drsIndentation);
+                            stringBuilder.AppendLine();
+                            stringBuilder.Append(' ', indentSize * ++indentation);
                         }
 
                         break;
@@ -44,33 +44,33 @@ namespace Obrotro.Networking.WebSocket.Core
                     case '}':
                     case ']':
                     {
-                        if (drsInQuote != '\0')
+                        if (inQuote != '\0')
                         {
-                            drsStringBuilder.Append(drsChar);
+                            stringBuilder.Append(ch);
                         }
                         else
                         {
                             // Finds the char written just before the newline and indent that
                             // followed the matching opener. The offset covers the newline written
                             // by AppendLine plus one char.
-                            var drsPrevIndex = drsStringBuilder.Length - (Environment.NewLine.Length + 1 + indentSize * drsIndentation);
+                            var prevIndex = stringBuilder.Length - (Environment.NewLine.Length + 1 + indentSize * indentation);
 
-                            var drsPrevChar = drsPrevIndex >= 0 ? drsStringBuilder[drsPrevIndex] : '\0';
+                            var prevChar = prevIndex >= 0 ? stringBuilder[prevIndex] : '\0';
 
-                            drsIndentation = Math.Max(0, drsIndentation - 1);
+                            indentation = Math.Max(0, indentation - 1);
 
                             // An empty pair such as "[]" has its newline and indent removed so it
                             // stays on one line.
-                            if ((drsChar == ']' && drsPrevChar == '[') || (drsChar == '}' && drsPrevChar == '{'))
+                            if ((ch == ']' && prevChar == '[') || (ch == '}' && prevChar == '{'))
                             {
-                                drsStringBuilder.Length = drsPrevIndex + 1;
-                                drsStringBuilder.Append(drsChar);
+                                stringBuilder.Length = prevIndex + 1;
+                                stringBuilder.Append(ch);
                             }
                             else
                             {
-                                drsStringBuilder.AppendLine();
-                                drsStringBuilder.Append(' ', indentSize * drsIndentation);
-                                drsStringBuilder.Append(drsChar);
+                                stringBuilder.AppendLine();
+                                stringBuilder.Append(' ', indentSize * indentation);
+                                stringBuilder.Append(ch);
                             }
                         }
 
@@ -80,20 +80,20 @@ namespace Obrotro.Networking.WebSocket.Core
                     case '\'':
                     case '"':
                     {
-                        drsStringBuilder.Append(drsChar);
+                        stringBuilder.Append(ch);
 
                         // Escaped quotes are not recognised, so a \" inside a string ends quote
                         // tracking early.
-                        if (drsInQuote != '\0')
+                        if (inQuote != '\0')
                         {
-                            if (drsChar == drsInQuote)
+                            if (ch == inQuote)
                             {
-                                drsInQuote = '\0';
+                                inQuote = '\0';
                             }
                         }
                         else
                         {
-                            drsInQuote = drsChar;
+                            inQuote = ch;
                         }
 
                         break;
@@ -101,12 +101,12 @@ namespace Obrotro.Networking.WebSocket.Core
 
                     case ',':
                     {
-                        drsStringBuilder.Append(drsChar);
+                        stringBuilder.Append(ch);
 
-                        if (drsInQuote == '\0')
+                        if (inQuote == '\0')
                         {
-                            drsStringBuilder.AppendLine();
-                            drsStringBuilder.Append(' ', indentSize * drsIndentation);
+                            stringBuilder.AppendLine();
+                            stringBuilder.Append(' ', indentSize * indentation);
                         }
 
                         break;
@@ -114,13 +114,13 @@ namespace Obrotro.Networking.WebSocket.Core
 
                     case ':':
                     {
-                        if (drsInQuote != '\0')
+                        if (inQuote != '\0')
                         {
-                            drsStringBuilder.Append(drsChar);
+                            stringBuilder.Append(ch);
                         }
                         else
                         {
-                            drsStringBuilder.Append(": ");
+                            stringBuilder.Append(": ");
                         }
 
                         break;
@@ -130,9 +130,9 @@ namespace Obrotro.Networking.WebSocket.Core
                     {
                         // Whitespace outside strings is dropped because the layout is rebuilt from
                         // scratch.
-                        if (drsInQuote != '\0' || !Char.IsWhiteSpace(drsChar))
+                        if (inQuote != '\0' || !Char.IsWhiteSpace(ch))
                         {
-                            drsStringBuilder.Append(drsChar);
+                            stringBuilder.Append(ch);
                         }
 
                         break;
@@ -140,7 +140,7 @@ namespace Obrotro.Networking.WebSocket.Core
                 }
             }
 
-            return drsStringBuilder.ToString();
+            return stringBuilder.ToString();
         }
     }
 }
