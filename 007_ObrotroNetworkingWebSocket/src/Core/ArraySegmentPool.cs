@@ -148,10 +148,10 @@ namespace Obrotro.Networking.WebSocket.Core
             m_bytesBlock = new byte[s_segmentsCount * s_segmentByteSize];
             m_freeOffsets = new ConcurrentBag<int>();
 
-            for (var drsIndex = 0; drsIndex < s_segmentsCount; ++drsIndex)
+            for (var index = 0; index < s_segmentsCount; ++index)
             {
                 // Offsets are multiples of the segment size, e.g. 0, 4096, 8192 and so on.
-                m_freeOffsets.Add(drsIndex * s_segmentByteSize);
+                m_freeOffsets.Add(index * s_segmentByteSize);
             }
         }
 

@@ -14,34 +14,34 @@ namespace Obrotro.Networking.WebSocket.Core
         public static Task InvokeAsync(this AsyncEventHandler<EventArgs> asyncEvent)
         {
             // A null event has no invocation list, so callers must check for subscribers first.
-            var drsDelegates = asyncEvent.GetInvocationList();
+            var handlers = asyncEvent.GetInvocationList();
 
-            if (drsDelegates.Length == 1)
+            if (handlers.Length == 1)
             {
                 // A single handler's task is returned directly, which avoids the WhenAll
                 // allocation.
-                return ((AsyncEventHandler<EventArgs>)drsDelegates[0]).Invoke(EventArgs.Empty);
+                return ((AsyncEventHandler<EventArgs>)handlers[0]).Invoke(EventArgs.Empty);
             }
             else
             {
                 // All handlers start before any is awaited; the combined task faults if any of
                 // them faults.
-                return Task.WhenAll(drsDelegates.Select(drsDelegate => ((AsyncEventHandler<EventArgs>)drsDelegate).Invoke(EventArgs.Empty)));
+                return Task.WhenAll(handlers.Select(handler => ((AsyncEventHandler<EventArgs>)handler).Invoke(EventArgs.Empty)));
             }
         }
 
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         public static Task InvokeAsync<TEventArgs>(this AsyncEventHandler<TEventArgs> asyncEvent, TEventArgs e)
         {
-            var drsDelegates = asyncEvent.GetInvocationList();
+            var handlers = asyncEvent.GetInvocationList();
 
-            if (drsDelegates.Length == 1)
+            if (handlers.Length == 1)
             {
-                return ((AsyncEventHandler<TEventArgs>)drsDelegates[0]).Invoke(e);
+                return ((AsyncEventHandler<TEventArgs>)handlers[0]).Invoke(e);
             }
             else
             {
-                return Task.WhenAll(drsDelegates.Select(drsDelegate => ((AsyncEventHandler<TEventArgs>)drsDelegate).Invoke(e)));
+                return Task.WhenAll(handlers.Select(handler => ((AsyncEventHandler<TEventArgs>)handler).Invoke(e)));
             }
         }
     }

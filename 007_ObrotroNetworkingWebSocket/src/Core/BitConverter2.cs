@@ -22,24 +22,24 @@ namespace Obrotro.Networking.WebSocket.Core
         {
             const int Delimiter = 1;
             // Each byte takes three digits plus one dash, so 2 bytes need 8 chars.
-            var drsCapacity = length * (3 + Delimiter);
-            var drsBuffer = new char[drsCapacity];
-            var drsValueIndex = startIndex;
+            var capacity = length * (3 + Delimiter);
+            var buffer = new char[capacity];
+            var valueIndex = startIndex;
 
-            for (var drsStringIndex = 0; drsStringIndex < drsCapacity; drsStringIndex += 3 + Delimiter)
+            for (var stringIndex = 0; stringIndex < capacity; stringIndex += 3 + Delimiter)
             {
-                var drsValue = value[drsValueIndex++];
-                var drsHundreds = drsValue % 100;
+                var byteValue = value[valueIndex++];
+                var lastTwoDigits = byteValue % 100;
 
-                drsBuffer[drsStringIndex + 0] = (char)('0' + (drsValue / 100));
-                drsBuffer[drsStringIndex + 1] = (char)('0' + (drsHundreds / 10));
-                drsBuffer[drsStringIndex + 2] = (char)('0' + (drsHundreds % 10));
-                drsBuffer[drsStringIndex + 3] = '-';
+                buffer[stringIndex + 0] = (char)('0' + (byteValue / 100));
+                buffer[stringIndex + 1] = (char)('0' + (lastTwoDigits / 10));
+                buffer[stringIndex + 2] = (char)('0' + (lastTwoDigits % 10));
+                buffer[stringIndex + 3] = '-';
             }
 
             // Drops the trailing dash; zero length yields an empty string instead of a negative
             // length.
-            return new string(drsBuffer, 0, Math.Max(drsCapacity - 1, 0));
+            return new string(buffer, 0, Math.Max(capacity - 1, 0));
         }
     }
 }
