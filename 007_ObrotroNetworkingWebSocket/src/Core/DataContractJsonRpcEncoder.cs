@@ -24,7 +24,7 @@ namespace Obrotro.Networking.WebSocket.Core
             // The reader disposes the stream it is given.
             using (var reader = new StreamReader(utf8Stream, Encoding.UTF8, detectEncodingFromByteOrderMarks: false))
             {
-                return JsonTextFormatter.Format(reader.ReadToEnd(), indentSize: 2);
+                return JsonTextFormatter.Format(reader.ReadToEnd());
             }
         }
 
