@@ -163,7 +163,7 @@ namespace Obrotro.Networking.WebSocket.Datagram
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         public Task<DatagramConnection> ConnectAsync(Uri remoteUri)
         {
-            return ConnectAsync(remoteUri, (ConnectOptions)null);
+            return ConnectAsync(remoteUri, null);
         }
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         public async Task<DatagramConnection> ConnectAsync(Uri remoteUri, ConnectOptions connectOptions)
