@@ -1119,9 +1119,9 @@ namespace Obrotro.Diagnostics.Tracing
 
 												backupBacklog = CreateBacklogFile();
 											}
-											catch (Exception ex2)
+											catch (Exception backlogEx)
 											{
-												try { m_traceModule.TraceWarning("SplunkSender.WorkerThread - Error: {0}", ex2); } catch { }
+												try { m_traceModule.TraceWarning("SplunkSender.WorkerThread - Error: {0}", backlogEx); } catch { }
 											}
 										}
 										else
