@@ -90,7 +90,7 @@ namespace Obrotro.Diagnostics.Tracing
         /// <summary>
         /// Application settings prefix used by the factory.  If null or empty then text value is null, else text value has a "." appended
         /// </summary>
-        public static String AppSettingsPrefix { get { return s_appSettingsPrefix; } set { var value2 = (value == null) ? "" : value.Trim(new char[] { ' ', '.' }); s_appSettingsPrefix = value2.Length > 0 ? value2 + "." : ""; } }
+        public static String AppSettingsPrefix { get { return s_appSettingsPrefix; } set { var trimmed = (value == null) ? "" : value.Trim(new char[] { ' ', '.' }); s_appSettingsPrefix = trimmed.Length > 0 ? trimmed + "." : ""; } }
 
 
         /// <summary>
