@@ -597,7 +597,7 @@ namespace Obrotro.Dmc.Vda.Command.Implementation
                 }
                 else
                 {
-                    bool useSSL = GetShaodwingUseSSL();
+                    bool useSSL = GetShadowingUseSSL();
                     password += GeneratePassword();
                     string passwdPath = GeneratePasswordFilePath();
                     Plugin.TraceInformation(String.Format("DirectorPluginSyncImp.GetRAConnectionString: Shadow session for session: {0}, sessionId {1}", sessionKey, sessionId));
@@ -1066,7 +1066,7 @@ namespace Obrotro.Dmc.Vda.Command.Implementation
         /// Same pattern as GetEnableSessionShadowing: the default 0 means no SSL, and without the
         /// registry key the last value read is kept.
         /// </summary>
-        private bool GetShaodwingUseSSL()
+        private bool GetShadowingUseSSL()
         {
             if (GetRegistryKey() != null)
             {
