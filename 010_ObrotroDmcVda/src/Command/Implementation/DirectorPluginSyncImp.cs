@@ -608,7 +608,7 @@ namespace Obrotro.Dmc.Vda.Command.Implementation
 
                     // A value above 0 is the server's process ID; 0 or -1 means the script
                     // reported no usable PID and the server is treated as not started.
-                    int procNumber = GetProceNumberFromResult(stdout);
+                    int procNumber = GetProcessIdFromResult(stdout);
 
                     // On success the reply reads e.g.
                     // "ShadowAllowed:True;UseSSL:False;PortNumber:6001;Password:<32 hex chars>";
@@ -802,7 +802,7 @@ namespace Obrotro.Dmc.Vda.Command.Implementation
         /// match, the last one wins. A non-numeric value makes TryParse set 0, which callers treat
         /// as failure. No matching line gives -1.
         /// </summary>
-        private int GetProceNumberFromResult(string[] lines)
+        private int GetProcessIdFromResult(string[] lines)
         {
             int procNumber = -1;
 
