@@ -205,17 +205,15 @@ namespace Obrotro.Monitor.Common.Extensions
         }
 
         /// <summary>
-        /// Gets time with the difference in ticks.
+        /// Parses a date string and returns its UTC ticks.
         /// </summary>
         /// <returns>
-        /// the  ticks difference
+        /// the UTC ticks of the date
         /// </returns>
-        /// <param name="diffenceInMinute">The difference in minute.</param>
-        internal static long GetTimeWithDiffernceInTicks(string diffenceInMinute)
+        /// <param name="dateText">The date string.</param>
+        internal static long GetUtcTicks(string dateText)
         {
-            // Despite the parameter name, this parses a date string and returns its UTC ticks. It
-            // is not a count of minutes.
-            return DateTime.Parse(diffenceInMinute, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal).Ticks;            
+            return DateTime.Parse(dateText, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal).Ticks;            
         }
 
         /// <summary>
@@ -271,7 +269,7 @@ namespace Obrotro.Monitor.Common.Extensions
                 case FieldComparisonType.TimeEqualTo:
                     // The date becomes UTC ticks and closes the parenthesis opened by " DateTime("
                     // in the map.
-                    comparison.Append(GetTimeWithDiffernceInTicks(searchCriterion.Value).ToString(CultureInfo.InvariantCulture));
+                    comparison.Append(GetUtcTicks(searchCriterion.Value).ToString(CultureInfo.InvariantCulture));
                     comparison.Append(RightParenthesisString);
                     break;
                 case FieldComparisonType.EnumIs:
