@@ -229,9 +229,9 @@ namespace Obrotro.Monitor.Common.Extensions
 
             // ComparisonType must match a FieldComparisonType name; otherwise Enum.Parse throws
             // ArgumentException before the switch.
-            FieldComparisonType comparisonenumValue = (FieldComparisonType)Enum.Parse(typeof(FieldComparisonType), searchCriterion.ComparisonType);
+            FieldComparisonType comparisonType = (FieldComparisonType)Enum.Parse(typeof(FieldComparisonType), searchCriterion.ComparisonType);
 
-            switch (comparisonenumValue)
+            switch (comparisonType)
             {
                 case FieldComparisonType.IsNull:
                     // The value is ignored, and the result is combined with the " == " fragment
