@@ -100,7 +100,7 @@ namespace Obrotro.Monitor.VdaPlugin
                     DateTime dt = DateTime.UtcNow;
                     // Labels the aggregate with the start of the previous UTC hour, e.g. 14:37
                     // gives 13:00.
-                    DateTime firstDayOfMonth = new DateTime(dt.Year, dt.Month, dt.Day, dt.Hour, 0, 0, 0).AddHours(-1);
+                    DateTime previousHourStart = new DateTime(dt.Year, dt.Month, dt.Day, dt.Hour, 0, 0, 0).AddHours(-1);
 
                    List<VdaEventPayload> payload = GetVdaEventPayloads();
                     // An empty cache returns null, because Average throws on an empty sequence.
@@ -118,7 +118,7 @@ namespace Obrotro.Monitor.VdaPlugin
 
                     return new VdaDiskOperationData
                     {
-                        Now = firstDayOfMonth,
+                        Now = previousHourStart,
                         DiskOperationsPerSecond = (uint)payload.Average(p => (p as VdaDiskOperationData).DiskOperationsPerSecond),
                         AverageDiskSecsPerTransfer = payload.Average(p => (p as VdaDiskOperationData).AverageDiskSecsPerTransfer)
                     };
