@@ -185,44 +185,44 @@ namespace Obrotro.Monitor.VdaPlugin
 
         private VdaDiskOperationData CollectDiskOperationData()
         {
-            VdaDiskOperationData VdaDiskOperationData = null;
+            VdaDiskOperationData diskOperationData = null;
             Stopwatch stopwatch = Stopwatch.StartNew();
 
             try
             {
-                VdaDiskOperationData = new VdaDiskOperationData();
-                VdaDiskOperationData.Now = DateTime.UtcNow;
+                diskOperationData = new VdaDiskOperationData();
+                diskOperationData.Now = DateTime.UtcNow;
 
                 // Convert.ToUInt32 rounds to the nearest integer and throws on negative or
                 // too-large values. The catch then drops the whole sample.
-                VdaDiskOperationData.DiskOperationsPerSecond = Convert.ToUInt32(diskIopsCounter.NextValue());
-                Log.Plugin.TraceInformation("{0}: IOPS: {1}", ProviderName, VdaDiskOperationData.DiskOperationsPerSecond);
+                diskOperationData.DiskOperationsPerSecond = Convert.ToUInt32(diskIopsCounter.NextValue());
+                Log.Plugin.TraceInformation("{0}: IOPS: {1}", ProviderName, diskOperationData.DiskOperationsPerSecond);
 
                 // The latency is in seconds per transfer, rounded to 5 decimals, e.g. 0.0123456
                 // becomes 0.01235.
-                VdaDiskOperationData.AverageDiskSecsPerTransfer = Math.Round(Convert.ToDouble(diskLatencyCounter.NextValue()),5);
-                Log.Plugin.TraceInformation("{0}: AvgDisksecPerTransfer: {1}", ProviderName, VdaDiskOperationData.AverageDiskSecsPerTransfer);
+                diskOperationData.AverageDiskSecsPerTransfer = Math.Round(Convert.ToDouble(diskLatencyCounter.NextValue()),5);
+                Log.Plugin.TraceInformation("{0}: AvgDisksecPerTransfer: {1}", ProviderName, diskOperationData.AverageDiskSecsPerTransfer);
               
             }
             catch
             {
-                VdaDiskOperationData = null;
+                diskOperationData = null;
                 Log.Plugin.TraceInformation("{0}: data collection failed.", ProviderName);
             }
 
             stopwatch.Stop();
             
             // Only successful samples are cached, so a failure adds nothing to the average.
-            if (VdaDiskOperationData != null)
+            if (diskOperationData != null)
             {
                 lock (dataCache)
                 {
-                    dataCache.Add(VdaDiskOperationData);
+                    dataCache.Add(diskOperationData);
                 }
                 Log.Plugin.TraceInformation("{0}: disk data collection took {1} milliseconds.", ProviderName, stopwatch.ElapsedMilliseconds);
             }
             
-            return VdaDiskOperationData;
+            return diskOperationData;
         }
 
         /// <summary>
