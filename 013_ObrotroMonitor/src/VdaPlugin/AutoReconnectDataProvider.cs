@@ -2,7 +2,6 @@ using Obrotro.Fenvavel.BrokerAgent.Log;
 using Obrotro.Monitor.VdaPlugin.VdaCommands;
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.Globalization;
 using System.Threading;
 
@@ -147,7 +146,6 @@ namespace Obrotro.Monitor.VdaPlugin
         }
         private void CollectResourceData()
         {
-            var wtStopwatch = Stopwatch.StartNew();
             try
             {
                 var sessionList = autoReconnectSearcher.GetUserSessions();
@@ -174,7 +172,6 @@ namespace Obrotro.Monitor.VdaPlugin
             {
                 Plugin.TraceInformation("{0}: AutoConnect data collection failed", ProviderName);
             }
-            wtStopwatch.Stop();
         }
 
         private bool CheckAndPrepareSimulationMode(EuemWmiConfigSection configSection)
