@@ -93,7 +93,7 @@ namespace Obrotro.Monitor.VdaPlugin
                         {
                             Push(provider.Aggregate);
                         }
-                    }, null, 0, (int)(this.configSection!.AutoReconnectPushInterval) * 1000);
+                    }, null, 0, this.configSection!.AutoReconnectPushInterval * 1000);
                 }
                 else
                 {
