@@ -28,8 +28,7 @@ namespace Obrotro.Monitor.Common
       StopTokenSource = new CancellationTokenSource();
       DataReadyEvent = new ManualResetEventSlim();
       
-      var vsid = Guid.Empty;
-      Task.Factory.StartNew(() => ProcessDataLoop(StopTokenSource.Token, vsid), StopTokenSource.Token);
+      Task.Factory.StartNew(() => ProcessDataLoop(StopTokenSource.Token, Guid.Empty), StopTokenSource.Token);
     }
 
     #region IDisposable implementation
