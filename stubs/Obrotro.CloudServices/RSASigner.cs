@@ -9,8 +9,7 @@ namespace Obrotro.CloudServices.Security.CCAuth.Cryptography
 {
     public enum SigningAlgorithm
     {
-        RSA_SHA_256,
-        ES256
+        RSA_SHA_256
     }
 
     /// <summary>Signs data with an RSA private key (PKCS#1 v1.5, SHA-256).</summary>
