@@ -1,5 +1,4 @@
 using System;
-using System.Runtime.InteropServices;
 
 using Microsoft.Win32.SafeHandles;
 
@@ -26,10 +25,7 @@ namespace Obrotro.GroupPolicy.Accessors
 
         protected override bool ReleaseHandle()
         {
-            return RegCloseKey(handle) == 0;
+            return Obrotro.ObrotroRegistryKey.SafeRegistryHandle.RegCloseKey(handle) == 0;
         }
-
-        [DllImport("advapi32.dll")]
-        private static extern int RegCloseKey(IntPtr hKey);
     }
 }
