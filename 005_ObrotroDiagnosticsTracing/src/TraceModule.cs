@@ -50,8 +50,8 @@ namespace Obrotro.Diagnostics.Tracing
                     // this module's filter callbacks, so a rebuilt provider can set and change
                     // this module's filter again.
                     ITraceProvider newProvider = TraceProviderFactory.CreateProvider(m_moduleName, m_moduleGuid, InitCategoryFilter, ChangeCategoryFilter, m_settingGetter);
-                    if (!ReferenceEquals(m_provider, newProvider) && m_provider as CtxTraceListener != null)
-                        ((CtxTraceListener)m_provider).SetChangeCategoryFilterCallback(null);
+                    if (!ReferenceEquals(m_provider, newProvider))
+                        (m_provider as CtxTraceListener)?.SetChangeCategoryFilterCallback(null);
                     Interlocked.Exchange(ref m_provider, newProvider);
                 }
                 else
