@@ -330,10 +330,6 @@ namespace Obrotro.Diagnostics.Tracing
             bool disposeSplunkSender = true
             )
         {
-            if (splunkIndex == null)
-            {
-                throw new ArgumentNullException(SplunkIndexAttribute);
-            }
             if (splunkToken == null)
             {
                 throw new ArgumentNullException(SplunkTokenAttribute);

@@ -117,7 +117,8 @@ namespace Obrotro.Diagnostics.Tracing
         public SplunkTC(DateTime time, string source, TC traceContext, string message)
             : base(null)
         {
-            TraceContext = traceContext;
+            if (traceContext != null)
+                Add(traceContext);
             Time = time;
             Source = source;
             m_format = message;
@@ -136,7 +137,8 @@ namespace Obrotro.Diagnostics.Tracing
         public SplunkTC(DateTime time, string source, TC traceContext, string format, params object[] args)
             : base(null)
         {
-            TraceContext = traceContext;
+            if (traceContext != null)
+                Add(traceContext);
             Time = time;
             Source = source;
             m_format = format;

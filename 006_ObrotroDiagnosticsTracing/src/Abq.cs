@@ -3,6 +3,9 @@ using System.Diagnostics;
 using System.Runtime.InteropServices;
 using System.Threading;
 
+// The tests reach the queue directly: nothing in the library derives from it yet.
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("Obrotro.Tests")]
+
 namespace Obrotro.Diagnostics.Tracing
 {
     /// <summary>
@@ -168,9 +171,8 @@ namespace Obrotro.Diagnostics.Tracing
 
         #region Methods
         /// <summary>
-        /// Only the first caller's newInstance runs. A caller that finds the instance only after
-        /// taking the lock also adds a reference. A caller that sees it on the first read does not,
-        /// so reference counts depend on timing.
+        /// Only the first caller's newInstance runs. Every caller that finds the instance already
+        /// created adds a reference, so each caller owns one Dispose.
         /// </summary>
         public static TAbq GetInstance<TAbq>(ref TAbq instanceHolder, Func<TAbq> newInstance) 
             where TAbq : Abq<TItem>
@@ -198,6 +200,10 @@ namespace Obrotro.Diagnostics.Tracing
                         instance.AddRef();
                     }
                 }
+            }
+            else
+            {
+                instance.AddRef();
             }
 
             return instance;
@@ -356,15 +362,16 @@ namespace Obrotro.Diagnostics.Tracing
             int oldSlot, newSlot;
 
             // Repeats the claim if the consumer swapped or drained the buffer between the read and
-            // the increment. An increment landing on a drained buffer (MinValue) does not exceed
-            // the old value, so it forces a retry on the new front buffer.
+            // the increment. An increment landing on a drained buffer (MinValue), or made after the
+            // old value was already read as drained, gives a negative slot and forces a retry on the
+            // new front buffer.
             do
             {
                 buffer = m_buffer1;
                 oldSlot = buffer.m_slot;
                 newSlot = Interlocked.Increment(ref buffer.m_slot);
             }
-            while (newSlot <= oldSlot);
+            while (newSlot <= oldSlot || newSlot < 0);
 
             // Prepare ABQ for exiting
             if (newSlot > MaxSlot)

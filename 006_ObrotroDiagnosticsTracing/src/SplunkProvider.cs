@@ -284,11 +284,6 @@ namespace Obrotro.Diagnostics.Tracing
         {
             // The attribute name is used as the parameter name, so the exception names the
             // configuration key.
-            if (splunkIndex == null)
-            {
-                throw new ArgumentNullException(SplunkIndexAttribute);
-            }
-
             if (splunkToken == null)
             {
                 throw new ArgumentNullException(SplunkTokenAttribute);

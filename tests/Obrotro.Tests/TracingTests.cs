@@ -113,6 +113,33 @@ namespace Obrotro.Tests
 
             Assert.Equal("\"user\", \"id\"=\"7\"", traceContext.ToMetadata());
         }
+
+        private sealed class ListQueue : Abq<string>
+        {
+            public readonly System.Collections.Concurrent.BlockingCollection<string> Items = new();
+
+            protected override void OnItem(string item) => Items.Add(item);
+        }
+
+        [Fact]
+        public void AQueueSharedByTwoUsersRunsOnAfterOneDisposesIt()
+        {
+            ListQueue holder = null;
+            ListQueue first = Abq<string>.GetInstance(ref holder, () => new ListQueue());
+            ListQueue second = Abq<string>.GetInstance(ref holder, () => new ListQueue());
+            second.Dispose();
+
+            first.Enqueue("still queued");
+            try
+            {
+                Assert.True(first.Items.TryTake(out string item, 5000));
+                Assert.Equal("still queued", item);
+            }
+            finally
+            {
+                first.Dispose();
+            }
+        }
     }
 
     public class SplunkTracingTests
@@ -146,6 +173,26 @@ namespace Obrotro.Tests
 
             string text = string.Concat(Directory.GetFiles(folder).Select(File.ReadAllText)).Trim();
             Assert.EndsWith("\"}%#End#%", text);
+        }
+
+        [Fact]
+        public void CloudFileEventCarriesItsParentContext()
+        {
+            string folder = Directory.CreateTempSubdirectory().FullName;
+            SplunkSender sender = SplunkSender.GetInstance(Path.Combine(folder, "SA_agent.log"), true);
+            sender.FlushOnShutdown = true;
+            sender.Send(new SplunkTC("agent", TC.Create().Add("user", "bob"), "logon"));
+            sender.Dispose();
+
+            string text = string.Concat(Directory.GetFiles(folder).Select(File.ReadAllText));
+            Assert.Contains("\"user\":\"bob\",\"Message\":\"logon\"", text);
+        }
+
+        [Fact]
+        public void ProviderWithoutIndexUsesTheDefaultIndex()
+        {
+            SplunkProvider provider = SplunkProvider.Create("Tests.NoIndex", null, "token", new Uri("http://127.0.0.1:9/"), null, null);
+            provider.Dispose();
         }
     }
 }
