@@ -173,6 +173,18 @@ namespace Obrotro.Tests
         }
 
         [Fact]
+        public async Task WebSocket_RestartRaisesRestartedToItsSubscriber()
+        {
+            using var client = new RpcClient();
+            var restarted = 0;
+            client.RestartedAsync += e => { Interlocked.Increment(ref restarted); return Task.CompletedTask; };
+            // The first restart starts the new client; the second stops the running one first.
+            await client.RestartAsync();
+            await client.RestartAsync();
+            Assert.Equal(2, restarted);
+        }
+
+        [Fact]
         public async Task WebSocket_GatewaysWhoseHostIdsDifferInCaseLinkUp()
         {
             // "C" sorts before "b" by ordinal, so "b" dials "C"; ignoring case the order is the other way.

@@ -26,7 +26,7 @@ namespace Obrotro.Networking.WebSocket.Datagram
 
         public override Type ServiceType => typeof(T);
 
-        internal override IDatagramReceiver GetTarget(DatagramConnection datagramConnection) => m_selector(datagramConnection);
+        protected internal override IDatagramReceiver GetTarget(DatagramConnection datagramConnection) => m_selector(datagramConnection);
     }
 
     public class DatagramOptions

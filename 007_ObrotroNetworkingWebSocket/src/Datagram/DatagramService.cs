@@ -26,9 +26,8 @@ namespace Obrotro.Networking.WebSocket.Datagram
         #region Internal Methods
         /// <summary>
         /// This is called with the connection to get the receiver that messages for it are sent to.
-        /// Its internal access means only types in this assembly can override it.
         /// </summary>
-        internal abstract IDatagramReceiver GetTarget(DatagramConnection datagramConnection);
+        protected internal abstract IDatagramReceiver GetTarget(DatagramConnection datagramConnection);
         #endregion
     }
 }

@@ -587,8 +587,6 @@ namespace Obrotro.Networking.WebSocket.Rpc
 
                 Dispose();
 
-                // Raised after the stop has dropped RestartedAsync subscribers, so only handlers
-                // added after that stop are called.
                 await EnsureStartedAsync().ConfigureAwait(false);
                 await OnRestartedAsync().ConfigureAwait(false);
             }
@@ -1359,9 +1357,6 @@ namespace Obrotro.Networking.WebSocket.Rpc
                 m_asyncDispatchThreadPool = null;
                 m_bytesDispatchThreadPool = null;
                 m_options.IsReadOnly = false;
-                // Subscribers to RestartedAsync are dropped on every stop and must subscribe again
-                // before the next start.
-                RestartedAsync = null;
             }
             catch (Exception ex)
             {
