@@ -313,7 +313,10 @@ namespace Obrotro.ObrotroRegistryKey
                     throw new ObjectDisposedException("nativeKeyhandle");
                 }
                 // This overload always writes a String, so value must be a string.
-                SetValue(valueName, value, RegistryValueKind.String);
+                if (!SetValue(valueName, value, RegistryValueKind.String))
+                {
+                    throw new ArgumentException(String.Format(CultureInfo.InvariantCulture, "Native registry value '{0}' write failed", valueName), "valueName");
+                }
             }
         }
 
