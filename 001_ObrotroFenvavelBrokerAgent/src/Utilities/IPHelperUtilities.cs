@@ -178,8 +178,9 @@ namespace Obrotro.Fenvavel.BrokerAgent.Utilities
         }
 
         /// <summary>
-        /// Returns the first resolved address as text, or an empty string when resolution fails or
-        /// throws; errors are logged, not raised.
+        /// Returns the first resolved IPv4 address as text (the first address of any family when
+        /// there is none), or an empty string when resolution fails or throws; errors are logged,
+        /// not raised.
         /// </summary>
         public static string GetIPAddress(string hostName)
         {
@@ -189,9 +190,9 @@ namespace Obrotro.Fenvavel.BrokerAgent.Utilities
             {
                 var ipHost = Dns.GetHostEntry(hostName);
 
-                // Takes only the first entry whatever its family, so on a dual-stack host either
-                // an IPv4 or an IPv6 address can come back.
-                ipAddress = ipHost.AddressList[0].ToString();
+                // Prefers an IPv4 entry, since the Sockaddr that GetPhysicalAddressOfBestInterface
+                // builds holds only an IPv4 address; a dual-stack host may list IPv6 first.
+                ipAddress = (Array.Find(ipHost.AddressList, a => a.AddressFamily == AddressFamily.InterNetwork) ?? ipHost.AddressList[0]).ToString();
                 Log.BrokerAgent.TraceInformation("GetHostEntry for {0} returned {1}", hostName, ipAddress);
             }
             catch (Exception e)
