@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -15,6 +16,9 @@ using Obrotro.Fenvavel.BrokerAgent.Pal.Plugin;
 using Obrotro.Fenvavel.BrokerAgent.Pal.Registry;
 using Obrotro.Fenvavel.CommandQueueInterface;
 using Obrotro.Fenvavel.Protocol.Cbp;
+using Obrotro.Monitor.Common.Extensions;
+using Obrotro.Monitor.VdaPlugin;
+using Obrotro.Monitor.VdaPlugin.VdaCommands;
 using Obrotro.VersionRepository;
 using Obrotro.WmiProxyPlugin;
 using Xunit;
@@ -262,6 +266,91 @@ namespace Obrotro.Tests
             Assert.Equal(PluginSynchronousMessageSuccessStatus.CommandNotRecognized, response.Status);
             Assert.Equal(SuccessStatus.Fail, pluginResponse.Status);
             Assert.Equal("Invalid Command : UNKNOWNCOMMAND", pluginResponse.ErrorMessage);
+        }
+    }
+
+    [Collection("AgentStatics")]
+    public class MonitorTests
+    {
+        private class Filter : IFilterData
+        {
+            public string ComparisonType { get; set; }
+            public string Field { get; set; }
+            public string FieldType { get; set; }
+            public string Value { get; set; }
+        }
+
+        [Theory]
+        [InlineData("TimeGreaterThan", " > ")]
+        [InlineData("TimeGreaterThanOrEqualTo", " >= ")]
+        [InlineData("TimeLesserThan", " < ")]
+        [InlineData("TimeLesserThanOrEqualTo", " <= ")]
+        public void TimeFilterComparesTheRecordsTimeToTheGivenTimeAsNamed(string comparison, string op)
+        {
+            var filter = new Filter { ComparisonType = comparison, Value = "2026-01-02T03:04:05Z" };
+
+            string expression = "StartTime" + CommonDynamicLinqHelper.FieldComparisonMap[Enum.Parse<FieldComparisonType>(comparison)]
+                + CommonDynamicLinqHelper.GetComparisonString(filter);
+
+            Assert.Equal("StartTime" + op + "DateTime(" + new DateTime(2026, 1, 2, 3, 4, 5).Ticks + ")", expression);
+        }
+
+        [Fact]
+        public void LogOnDurationReadsTheStoredTimestampsInAnyCurrentCulture()
+        {
+            var localMachine = new Registry().LocalMachine;
+            var sessionKey = Guid.NewGuid();
+            int sessionId = 80000 + new Random().Next(10000);
+            var culture = CultureInfo.CurrentCulture;
+            VdaLogonDuration duration;
+            try
+            {
+                using (var sessions = localMachine.CreateSubkey(@"Software\Obrotro\Ica\Session\CtxSessions"))
+                {
+                    sessions.SetValue("{" + sessionKey.ToString().ToUpperInvariant() + "}", sessionId);
+                }
+                using (var connection = localMachine.CreateSubkey(@"Software\Obrotro\Ica\Session\" + sessionId + @"\Connection"))
+                {
+                    connection.SetValue("SessionValidate", "2026-01-02 03:04:05");
+                    connection.SetValue("DesktopReady", "2026-01-02 03:04:35");
+                }
+                CultureInfo.CurrentCulture = new CultureInfo("ar-SA");
+
+                duration = new LogOnDurationWorker().GetLogOnDuration(sessionKey);
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+                using (var sessions = localMachine.OpenSubkey(@"Software\Obrotro\Ica\Session\CtxSessions", true))
+                {
+                    sessions.DeleteValue("{" + sessionKey.ToString().ToUpperInvariant() + "}");
+                }
+                using (var session = localMachine.OpenSubkey(@"Software\Obrotro\Ica\Session", true))
+                {
+                    session.DeleteSubkeyTree(sessionId.ToString());
+                }
+            }
+
+            Assert.Equal(new DateTime(2026, 1, 2, 3, 4, 5), duration.SessionValidate);
+            Assert.Equal(new DateTime(2026, 1, 2, 3, 4, 35), duration.DesktopReady);
+        }
+
+        [Fact]
+        public void DiskOperationPayloadSerializesThroughTheBaseTypeAndBack()
+        {
+            string xml = new VdaDiskOperationData { DiskOperationsPerSecond = 42, AverageDiskSecsPerTransfer = 0.5 }.VdaPayloadToString();
+
+            var read = Assert.IsType<VdaDiskOperationData>(VdaEventPayload.StringToVdaPayload(xml));
+            Assert.Equal(42u, read.DiskOperationsPerSecond);
+            Assert.Equal(0.5, read.AverageDiskSecsPerTransfer);
+        }
+
+        [Fact]
+        public void LogonMetricsPayloadSerializesThroughTheBaseTypeAndBack()
+        {
+            string xml = new LogonMetricsData { UserName = "alice" }.VdaPayloadToString();
+
+            Assert.Equal("alice", Assert.IsType<LogonMetricsData>(VdaEventPayload.StringToVdaPayload(xml)).UserName);
         }
     }
 

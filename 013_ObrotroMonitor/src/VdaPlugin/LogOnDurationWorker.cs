@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using Obrotro.Fenvavel.BrokerAgent;
 using Log = Obrotro.Fenvavel.BrokerAgent.Log;
 using Obrotro.Monitor.Pipeline;
@@ -69,14 +70,14 @@ namespace Obrotro.Monitor.VdaPlugin
                         ProfileLoaded = null,
                         UserInitStart = null,
                         UserInitComplete = null,
-                        DesktopReady = Convert.ToDateTime(sessionReslutionReady) as DateTime?,
-                        SessionValidate = Convert.ToDateTime(sessionValidate) as DateTime?,
-                        LogonScriptStart = (logonScriptStart == null) ? null : Convert.ToDateTime(logonScriptStart) as DateTime?,
-                        LogonScriptComplete = (logonScriptComplete == null) ? null : Convert.ToDateTime(logonScriptComplete) as DateTime?,
-                        HdxStart = (hdxStart == null) ? null : Convert.ToDateTime(hdxStart) as DateTime?,
-                        HdxEnd = (hdxEnd == null) ? null : Convert.ToDateTime(hdxEnd) as DateTime?,
-                        GroupPolicyStart = (grouppolicyStart == null) ? null : Convert.ToDateTime(grouppolicyStart) as DateTime?,
-                        GroupPolicyComplete = (grouppolicyComplete == null) ? null : Convert.ToDateTime(grouppolicyComplete) as DateTime?,
+                        DesktopReady = Convert.ToDateTime(sessionReslutionReady, CultureInfo.InvariantCulture) as DateTime?,
+                        SessionValidate = Convert.ToDateTime(sessionValidate, CultureInfo.InvariantCulture) as DateTime?,
+                        LogonScriptStart = (logonScriptStart == null) ? null : Convert.ToDateTime(logonScriptStart, CultureInfo.InvariantCulture) as DateTime?,
+                        LogonScriptComplete = (logonScriptComplete == null) ? null : Convert.ToDateTime(logonScriptComplete, CultureInfo.InvariantCulture) as DateTime?,
+                        HdxStart = (hdxStart == null) ? null : Convert.ToDateTime(hdxStart, CultureInfo.InvariantCulture) as DateTime?,
+                        HdxEnd = (hdxEnd == null) ? null : Convert.ToDateTime(hdxEnd, CultureInfo.InvariantCulture) as DateTime?,
+                        GroupPolicyStart = (grouppolicyStart == null) ? null : Convert.ToDateTime(grouppolicyStart, CultureInfo.InvariantCulture) as DateTime?,
+                        GroupPolicyComplete = (grouppolicyComplete == null) ? null : Convert.ToDateTime(grouppolicyComplete, CultureInfo.InvariantCulture) as DateTime?,
                     };
                 }
                 else

@@ -307,10 +307,10 @@ namespace Obrotro.Monitor.Common.Extensions
                 { FieldComparisonType.TimeRangeWithin, " >= DateTime(" },
                 { FieldComparisonType.TimeRangeNotWithin, " < DateTime(" },
 
-                { FieldComparisonType.TimeGreaterThanOrEqualTo, " <= DateTime(" },
-                { FieldComparisonType.TimeGreaterThan, " < DateTime(" },
-                { FieldComparisonType.TimeLesserThan, " > DateTime(" },
-                { FieldComparisonType.TimeLesserThanOrEqualTo, " >= DateTime(" },
+                { FieldComparisonType.TimeGreaterThanOrEqualTo, " >= DateTime(" },
+                { FieldComparisonType.TimeGreaterThan, " > DateTime(" },
+                { FieldComparisonType.TimeLesserThan, " < DateTime(" },
+                { FieldComparisonType.TimeLesserThanOrEqualTo, " <= DateTime(" },
                 { FieldComparisonType.TimeEqualTo, " == DateTime(" },
 
                 { FieldComparisonType.NumberLessThan, " < " },

@@ -14,6 +14,7 @@ namespace Obrotro.Monitor.VdaPlugin.VdaCommands
     [XmlInclude(typeof(VdaResourceData)), XmlInclude(typeof(VdaEuemSessionAutoReconnect))]
     [XmlInclude(typeof(VdaEuemAutoReconnectsContainer)), XmlInclude(typeof(VdaUpmLogon))]
     [XmlInclude(typeof(VdaEuemLogonServerStartup)), XmlInclude(typeof(VdaEuemLogonClientStartup)), XmlInclude(typeof(VdaLogonDuration))]
+    [XmlInclude(typeof(VdaDiskOperationData)), XmlInclude(typeof(LogonMetricsData))]
     public abstract class VdaEventPayload : EventPayload
     {
         #region Internal Variables
