@@ -131,6 +131,27 @@ namespace Obrotro.Tests
             }
         }
 
+        [Theory]
+        [InlineData("[Desktop Entry]\nName=Éditeur\nExec=/usr/bin/editeur\n")]
+        [InlineData("# Entrée localisée\n[Desktop Entry]\nName=Éditeur\nExec=/usr/bin/editeur\n")]
+        public void DesktopEntryKeepsUtf8NamesAndGivesTheDefaultForAMissingKey(string content)
+        {
+            string file = Path.Combine(Path.GetTempPath(), "obrotro-entry-" + Guid.NewGuid().ToString("N") + ".desktop");
+            File.WriteAllText(file, content);
+            try
+            {
+                var ini = new CtxIniConfigurationUtil(file);
+                ini.SetConfSection("Desktop Entry");
+                Assert.Equal("Éditeur", ini.GetConfStringValueFromCurrentSection("Name", ""));
+                Assert.Equal("", ini.GetConfStringValueFromCurrentSection("Path", ""));
+                Assert.Equal("", ini.GetConfStringValue("Desktop Entry", "Icon", ""));
+            }
+            finally
+            {
+                File.Delete(file);
+            }
+        }
+
         [Fact]
         public void RedHatReleaseEightPointFiveCountsAsEightOrAbove()
         {

@@ -69,6 +69,25 @@ namespace Obrotro.Tests
         }
 
         [Fact]
+        public void CurrentUserKeysAreWrittenAndReadLikeLocalMachineOnes()
+        {
+            var registry = new RegistryFactory().NewInstance();
+            try
+            {
+                using (var key = registry.CurrentUser.CreateSubkey(m_Name))
+                {
+                    key.SetValue("Sz", "user");
+                }
+                Assert.Equal("user", registry.GetValue("HKCU/" + m_Name, "Sz", null));
+                Assert.Null(m_LocalMachine.OpenSubkey(m_Name));
+            }
+            finally
+            {
+                registry.CurrentUser.DeleteSubkeyTree(m_Name);
+            }
+        }
+
+        [Fact]
         public void NameInOtherCaseFindsTheSameKeyValueAndSubkeys()
         {
             using (var key = m_LocalMachine.CreateSubkey(m_Path + @"\Plugins\MixedCase"))

@@ -75,8 +75,8 @@ namespace Obrotro.Fenvavel.ShortcutDiscovery
         {
             try
             {
-                // The queued task never checks its token, so cancelling does not stop an earlier
-                // task from deleting icons.
+                // The queued task checks its token after its delay, so an earlier task that was
+                // cancelled here deletes nothing.
                 cts.Cancel();
             }
             catch(Exception ex)

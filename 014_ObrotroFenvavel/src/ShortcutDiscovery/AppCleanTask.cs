@@ -22,6 +22,8 @@ namespace Obrotro.Fenvavel.ShortcutDiscovery
             // The fixed 300-second delay gives enumeration time to finish before its converted
             // icons vanish; the cache expiry time is not used here.
             Thread.Sleep(TimeSpan.FromSeconds(300));
+            // A newer schedule cancelled this run; its own task cleans later.
+            if (((CancellationToken)state).IsCancellationRequested) return;
             BrokerAgent.Log.ShortcutEnumerator.TraceInformation(
                 string.Format("AppCleanThread.run: run clean up thread to delete the converted .ico file under {0}.",
                     PubAppConst.APP_WINDOWS_TYPE_ICON_DIR));

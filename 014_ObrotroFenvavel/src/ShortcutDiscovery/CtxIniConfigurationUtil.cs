@@ -28,7 +28,8 @@ namespace Obrotro.Fenvavel.ShortcutDiscovery
             // for INI file containing '#'
             try
             {
-                data = parser.ReadFile(confFilePath);
+                // Desktop entries are UTF-8; the parser's own default would be ASCII.
+                data = parser.ReadFile(confFilePath, System.Text.Encoding.UTF8);
             }
             catch (Exception ex)
             {
@@ -40,9 +41,7 @@ namespace Obrotro.Fenvavel.ShortcutDiscovery
 
                 // Convert to memory stream
                 string str = sr.ReadToEnd();
-                // The re-read text is encoded as ASCII, so non-ASCII characters are replaced
-                // before parsing.
-                StreamReader stateNew = new StreamReader(new MemoryStream(System.Text.Encoding.ASCII.GetBytes(str.Replace("#", ";"))));
+                StreamReader stateNew = new StreamReader(new MemoryStream(System.Text.Encoding.UTF8.GetBytes(str.Replace("#", ";"))));
 
                 data = parser.ReadData(stateNew);
                 // This trace indexes the "Desktop Entry" section, so the fallback assumes a
@@ -94,8 +93,8 @@ namespace Obrotro.Fenvavel.ShortcutDiscovery
             try
             {
                 // Looks the section up again by name rather than through sectionNode. A missing
-                // key may give null rather than an exception, so the default may not be returned.
-                value = data[tmpsectionName][key];
+                // key gives null rather than an exception.
+                value = data[tmpsectionName][key] ?? defaultValue;
             }
             catch(Exception ex)
             {
@@ -112,8 +111,8 @@ namespace Obrotro.Fenvavel.ShortcutDiscovery
             // Check section exists?
             try
             {
-                // A missing section throws and yields defaultValue.
-                value = data[sectionName][key];
+                // A missing section or key yields defaultValue.
+                value = data[sectionName][key] ?? defaultValue;
             }
             catch (Exception ex)
             {

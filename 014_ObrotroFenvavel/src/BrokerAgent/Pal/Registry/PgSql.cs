@@ -158,13 +158,13 @@ namespace Obrotro.Fenvavel.BrokerAgent.Pal.Registry
 
         /// <summary>
         /// An id of -1 means the row ID is looked up lazily by GetKeyID(). The prefix check runs
-        /// after normalizing, so "HKLM\x" is accepted.
+        /// after normalizing, so "HKLM\x" and "HKCU\x" are accepted.
         /// </summary>
         public PgSql(Int32 id, String absolutePath)
         {
             this.id = id;
             this.absolutePath = NormalizePrefPath(absolutePath);
-            if (!this.absolutePath.StartsWith("/HKLM")) throw new NpgsqlException("PgSql absolute path must begin with /HKLM");
+            if (!this.absolutePath.StartsWith("/HKLM") && !this.absolutePath.StartsWith("/HKCU")) throw new NpgsqlException("PgSql absolute path must begin with /HKLM or /HKCU");
         }
 
         public PgSql(Int32 id, String parentAbsolutePath, String relativePath)
@@ -175,7 +175,7 @@ namespace Obrotro.Fenvavel.BrokerAgent.Pal.Registry
             // Both parts are normalized first, so the relative part always brings its own leading
             // slash, e.g. "/HKLM" + "/Software".
             this.absolutePath = parentPath + relativePath2;
-            if (!this.absolutePath.StartsWith("/HKLM")) throw new NpgsqlException("PgSql absolute path must begin with /HKLM");
+            if (!this.absolutePath.StartsWith("/HKLM") && !this.absolutePath.StartsWith("/HKCU")) throw new NpgsqlException("PgSql absolute path must begin with /HKLM or /HKCU");
         }
 
         public static PgSql SystemRoot()

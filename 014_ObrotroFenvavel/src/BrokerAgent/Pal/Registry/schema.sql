@@ -21,5 +21,6 @@ CREATE TABLE IF NOT EXISTS "Value" (
 );
 CREATE UNIQUE INDEX IF NOT EXISTS "Value_KeyID_Name" ON "Value" ("KeyID", LOWER("Name"));
 
--- The root key: PgSql.SystemRoot() is /HKLM, and Flush() stops at the first existing ancestor.
-INSERT INTO "Key" ("Path") VALUES ('HKLM\') ON CONFLICT DO NOTHING;
+-- The root keys: PgSql.SystemRoot() is /HKLM, PgSql.UserRoot() is /HKCU, and Flush() stops at
+-- the first existing ancestor.
+INSERT INTO "Key" ("Path") VALUES ('HKLM\'), ('HKCU\') ON CONFLICT DO NOTHING;
