@@ -336,19 +336,15 @@ namespace Obrotro.Tests
         }
 
         [Fact]
-        public void DiskOperationPayloadSerializesThroughTheBaseTypeAndBack()
+        public void DiskOperationAndLogonMetricsPayloadsSerializeThroughTheBaseTypeAndBack()
         {
             string xml = new VdaDiskOperationData { DiskOperationsPerSecond = 42, AverageDiskSecsPerTransfer = 0.5 }.VdaPayloadToString();
 
             var read = Assert.IsType<VdaDiskOperationData>(VdaEventPayload.StringToVdaPayload(xml));
             Assert.Equal(42u, read.DiskOperationsPerSecond);
             Assert.Equal(0.5, read.AverageDiskSecsPerTransfer);
-        }
 
-        [Fact]
-        public void LogonMetricsPayloadSerializesThroughTheBaseTypeAndBack()
-        {
-            string xml = new LogonMetricsData { UserName = "alice" }.VdaPayloadToString();
+            xml = new LogonMetricsData { UserName = "alice" }.VdaPayloadToString();
 
             Assert.Equal("alice", Assert.IsType<LogonMetricsData>(VdaEventPayload.StringToVdaPayload(xml)).UserName);
         }
